@@ -1,0 +1,62 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Windows;
+using System.Diagnostics;
+using LanleLia.ErrorReporter;
+using System.Threading.Tasks;
+using LanleLia.Squid.Languages;
+
+namespace Analyzer
+{
+    public partial class DownloadInstaller : Window
+    {
+        public DownloadInstaller()
+        {
+            InitializeComponent();
+            Title = LanleLia.Squid.Languages.Language.Downloading;
+            Task t = new Task(() => Download());
+            t.Start();
+        }
+
+        private void Download()
+        {
+            var urlUpdateCheck = "http://updates.example/updates/software/AnalyzerPlusSetup.exe";
+            var localFileAnalyzerPlusInstaller = Path.Combine(Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Northwind Meters"), "Updates"), "AnalyzerPlusInstaller.exe");
+
+            try
+            {
+                //First checking if the file exists
+                var request = (HttpWebRequest)WebRequest.Create(urlUpdateCheck);
+                request.Method = "HEAD";
+                var response = (HttpWebResponse)request.GetResponse();
+                response.Close();
+            }
+            catch (Exception e)
+            {
+                Exception exception = e;
+                Dispatcher.Invoke(new Action(() => { throw exception; }));
+            }
+
+            try
+            {
+                using (WebClient wbC = new WebClient())
+                {
+                    wbC.DownloadFile(urlUpdateCheck, localFileAnalyzerPlusInstaller);
+                }
+            }
+            catch (Exception e)
+            {
+                Exception exception = e;
+                Dispatcher.Invoke(new Action(() => { throw exception; }));
+            }
+
+            Dispatcher.Invoke(new Action(() =>
+            {
+                try { Process.Start(localFileAnalyzerPlusInstaller); }
+                catch (Exception e) { ErrorLogger.Exception(e); }
+                Environment.Exit(0);
+            }));
+        }
+    }
+}
