@@ -23,7 +23,6 @@ using LanleLia.Goldfish.SLM;
 using System.Xml.XPath;
 using GUILibraryWPF.UserControls.Report;
 using LanleLia.Squid.Helpers;
-using Gibraltar.Monitoring;
 using System.Security.Cryptography;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Data;

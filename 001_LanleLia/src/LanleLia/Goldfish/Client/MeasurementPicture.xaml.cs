@@ -16,7 +16,6 @@ using LanleLia.Squid.Languages;
 using LanleLia.Squid.Resources;
 using System.Drawing.Drawing2D;
 using LanleLia.Squid.User_Controls;
-using Windows = Microsoft.WindowsAPICodePack.Shell;
 using System.ComponentModel;
 using System.Collections.ObjectModel;
 using System.Windows.Media.Imaging;
