@@ -1,7 +1,7 @@
 using Microsoft.Win32;
 using LanleLia.Data;
 using LanleLia.Extra;
-using LanleLia.Goldfish.Client.Helper;
+using LanleLia.GUILibrary.Utils.Export;
 using LanleLia.Localisation;
 using LanleLia.Squid.Languages;
 using System;
