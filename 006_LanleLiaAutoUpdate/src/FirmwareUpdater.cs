@@ -24,6 +24,11 @@ namespace LanleLia.AutoUpdate
         internal const string FILE_NAME = "*.cup";
 
         /// <summary>
+        /// The address of the firmware server (setting "FirmwareServer4"; a URL or a local folder).
+        /// </summary>
+        public static string ServerAddress = Updater.ServerAddress("FirmwareServer4");
+
+        /// <summary>
         /// Stores a collection of [File Path, MD5 Hash]. 
         /// </summary>
         private static List<string[]> downloadFiles;
@@ -114,7 +119,7 @@ namespace LanleLia.AutoUpdate
                 FirmwareUpdater.downloadFiles = new List<string[]>();
 
                 WebClient web = new WebClient();
-                web.BaseAddress = "http://updates.vendor.example/firmware4/";
+                web.BaseAddress = ServerAddress;
                 web.DownloadDataCompleted += new DownloadDataCompletedEventHandler(web_DownloadDataCompleted);
 
                 string[] remoteIndex = web.DownloadString("index.php").Split('\n');

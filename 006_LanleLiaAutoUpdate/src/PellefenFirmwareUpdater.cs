@@ -16,6 +16,11 @@ namespace LanleLia.AutoUpdate
 
         internal const string FILE_NAME = "*.cup";
 
+        /// <summary>
+        /// The address of the firmware server (setting "FirmwareServer"; a URL or a local folder).
+        /// </summary>
+        public static string ServerAddress = Updater.ServerAddress("FirmwareServer");
+
         private static List<string[]> downloadFiles;
         private static int hashErrorCount = 0;
 
@@ -72,7 +77,7 @@ namespace LanleLia.AutoUpdate
                 List<string[]> updateFiles = new List<string[]>();
 
                 WebClient client = new WebClient();
-                client.BaseAddress = "http://updates.firmware-vendor.example/updates/firmware/";
+                client.BaseAddress = ServerAddress;
 
                 downloadFiles = new List<string[]>();
                 client.DownloadDataCompleted += new DownloadDataCompletedEventHandler(web_DownloadDataCompleted);
