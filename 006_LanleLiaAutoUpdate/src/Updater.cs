@@ -117,6 +117,11 @@ namespace LanleLia.AutoUpdate
                     // Not a readable update.xml.
                     break;
                 }
+                catch (InvalidDataException)
+                {
+                    // Not a readable CUP.
+                    break;
+                }
             }
 
             install.removeFiles = pending.Count > 0 ? pending.ToArray() : null;
