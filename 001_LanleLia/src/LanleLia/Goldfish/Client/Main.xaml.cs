@@ -32,7 +32,6 @@ using LanleLia.Squid.Serial;
 using Telerik.Windows;
 using Telerik.Windows.Controls;
 using Telerik.Windows.DragDrop;
-using Telerik.Windows.DragDrop.Behaviors;
 using Application = System.Windows.Application;
 using Binding = System.Windows.Data.Binding;
 using BindingGroup = System.Windows.Data.BindingGroup;

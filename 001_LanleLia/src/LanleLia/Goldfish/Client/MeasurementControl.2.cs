@@ -21,7 +21,6 @@ using System.Windows.Controls.Primitives;
 using Telerik.Windows;
 using LanleLia.Goldfish.Config;
 using LanleLia.Data;
-using Telerik.Windows.Controls.Navigation;
 using LanleLia.Goldfish.Extra;
 using Telerik.Windows.Controls;
 using LanleLia.GUI;

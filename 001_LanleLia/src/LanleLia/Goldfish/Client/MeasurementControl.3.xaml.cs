@@ -13,7 +13,6 @@ using LanleLia.Squid.Languages;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.Charting;
 using Telerik.Windows.Controls.GridView;
-using Telerik.Windows.Controls.Primitives;
 using LanleLia.Goldfish.Client.Helper;
 using System.Timers;
 using LanleLia.Squid.Data;

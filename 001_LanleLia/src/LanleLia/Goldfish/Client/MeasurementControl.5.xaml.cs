@@ -49,7 +49,6 @@ using Telerik.Windows.Controls;
 
 using LanleLia.Squid.Util;
 using CropEditor;
-using Telerik.Windows.Controls.TimeBar;
 using LanleLia.Squid.Data.AudioAcoustics;
 using LanleLia.Squid.Data.Sheets.Data;
 using Analyzer.AudioAcoustics;

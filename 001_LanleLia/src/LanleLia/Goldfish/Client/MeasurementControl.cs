@@ -43,14 +43,12 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Telerik.Windows.Controls;
-using Telerik.Windows.Controls.Navigation;
 using Telerik.Windows.Data;
 using APCore;
 using NovaUpdate;
 using Microsoft.Win32.SafeHandles;
 using AnalyserPlus.Windows;
 using ErrorReporter;
-using TypeConverter = Telerik.Windows.Data.TypeConverter;
 using Localisation;
 using Lang = LanleLia.Squid.Languages.Language;
 
