@@ -1,4 +1,4 @@
-namespace LanleLia.Squid.NoisePen.Settings
+namespace LanleLia.Squid.Data.Calculation
 {
     /// <summary>
     /// Each value equals its number, so a cast such as (byte)ExchangeRate.Q3 gives 3.

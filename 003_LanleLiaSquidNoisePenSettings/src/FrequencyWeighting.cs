@@ -1,4 +1,4 @@
-namespace LanleLia.Squid.NoisePen.Settings
+namespace LanleLia.Squid.Data.Calculation
 {
     /// <summary>
     /// A is 0, so a default or zeroed byte selects A weighting.

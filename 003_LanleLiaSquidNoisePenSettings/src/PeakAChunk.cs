@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using LanleLia.Squid.Data.Calculation;
 
 namespace LanleLia.Squid.NoisePen.Settings
 {

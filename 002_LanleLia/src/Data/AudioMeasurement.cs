@@ -48,8 +48,8 @@ namespace LanleLia.Data
         /// </exception>
         public AudioMeasurement(DateTime start, DateTime end, String fileName) : this()
         {
-            Contract.Requires<ArgumentNullException>(fileName != null);
-            Contract.Requires<ArgumentException>(fileName != "");
+            if (fileName == null) throw new ArgumentNullException("fileName");
+            if (!(fileName != "")) throw new ArgumentException("Precondition failed: fileName != \"\"");
             this.start = start;
             this.end = end;
             this.fileName = fileName;
@@ -142,8 +142,8 @@ namespace LanleLia.Data
         /// </summary>
         internal void SetWaveFileName(String fileName)
         {
-            Contract.Requires<ArgumentNullException>(fileName != null);
-            Contract.Requires<ArgumentException>(fileName != "");
+            if (fileName == null) throw new ArgumentNullException("fileName");
+            if (!(fileName != "")) throw new ArgumentException("Precondition failed: fileName != \"\"");
             this.fileName = fileName;
         }
     }

@@ -73,7 +73,7 @@ namespace LanleLia.Data
         /// </exception>
         public void Add(BasicValue value) 
         {
-            Contract.Requires<ArgumentNullException>(value != null);
+            if (value == null) throw new ArgumentNullException("value");
             // Names are unique within the basic list, while the acoustic list is checked apart, so
             // one name may be in both.
             if (basicValues.Find(bv => bv.Name == value.Name) != (BasicValue)null) 
@@ -95,7 +95,7 @@ namespace LanleLia.Data
         /// </exception>
         public void Add(AcousticValue value) 
         {
-            Contract.Requires<ArgumentNullException>(value != null);
+            if (value == null) throw new ArgumentNullException("value");
             // Only the acoustic list is checked, so a basic value with this name does not block
             // it.
             if (acousticValues.Find(av => av.Name == value.Name) != (AcousticValue)null) 
@@ -118,7 +118,7 @@ namespace LanleLia.Data
         /// </exception>
         public void AddRange(IList<BasicValue> list)
         {
-            Contract.Requires<ArgumentNullException>(list != null);
+            if (list == null) throw new ArgumentNullException("list");
             // Every item is checked before anything is added, so a failing list leaves the
             // measurement unchanged. Duplicates within the list itself are not checked against
             // each other.
@@ -149,7 +149,7 @@ namespace LanleLia.Data
         /// </exception>
         public void AddRange(IList<AcousticValue> list)
         {
-            Contract.Requires<ArgumentNullException>(list != null);
+            if (list == null) throw new ArgumentNullException("list");
             // Checks every item before adding any, so a failure adds nothing. Duplicates inside
             // the list itself are not caught.
             foreach (AcousticValue av in list)
@@ -176,8 +176,8 @@ namespace LanleLia.Data
         /// <exception cref="ArgumentException">If the name is the empty string</exception>
         public T Get<T>(string name) 
         {
-            Contract.Requires<ArgumentNullException>(name != null);
-            Contract.Requires<ArgumentException>(name != "");
+            if (name == null) throw new ArgumentNullException("name");
+            if (!(name != "")) throw new ArgumentException("Precondition failed: name != \"\"");
             // T must be exactly BasicValue or AcousticValue; any other type, even a base type,
             // gets default(T) without a search.
             if (typeof(T) == typeof(BasicValue)) 
@@ -203,8 +203,8 @@ namespace LanleLia.Data
         /// <exception cref="ArgumentException">If the name is the empty string</exception>
         public object Get(string name)
         {
-            Contract.Requires<ArgumentNullException>(name != null);
-            Contract.Requires<ArgumentException>(name != "");
+            if (name == null) throw new ArgumentNullException("name");
+            if (!(name != "")) throw new ArgumentException("Precondition failed: name != \"\"");
             // A basic value wins when both lists hold the same name.
             BasicValue basic = basicValues.Find(bv => bv.Name == name);
             if (basic != null)
@@ -237,8 +237,8 @@ namespace LanleLia.Data
         /// <exception cref="ArgumentException">If the name is the empty string.</exception>
         public bool Has(string name) 
         {
-            Contract.Requires<ArgumentNullException>(name != null);
-            Contract.Requires<ArgumentException>(name != "");
+            if (name == null) throw new ArgumentNullException("name");
+            if (!(name != "")) throw new ArgumentException("Precondition failed: name != \"\"");
             if (basicValues.Exists(bv => bv.Name == name))
             {
                 return true;
@@ -262,8 +262,8 @@ namespace LanleLia.Data
         /// <exception cref="ArgumentException">If the name is the empty string.</exception>
         public void Remove(string name)
         {
-            Contract.Requires<ArgumentNullException>(name != null);
-            Contract.Requires<ArgumentException>(name != "");
+            if (name == null) throw new ArgumentNullException("name");
+            if (!(name != "")) throw new ArgumentException("Precondition failed: name != \"\"");
             // Removes from both lists, so one name present in each goes from both.
             basicValues.RemoveAll(bv => bv.Name == name);
             acousticValues.RemoveAll(av => av.Name == name);

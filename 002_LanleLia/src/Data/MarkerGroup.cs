@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Squid = LanleLia.Squid.Data;
+using SquidData = LanleLia.Squid.Data;
 
 namespace LanleLia.Data
 {
@@ -23,7 +23,7 @@ namespace LanleLia.Data
         /// </summary>
         IList<Marker> markers;
         TimeSpan duration;
-        IList<Squid.AcousticValue> values;
+        IList<SquidData.AcousticValue> values;
         bool exclude;
         #endregion        
 
@@ -163,7 +163,7 @@ namespace LanleLia.Data
         /// <summary>
         /// Creates a instance and configures it with data from the provided values.
         /// </summary>
-        public MarkerGroup(Marker marker, IList<Marker> groupedMarkers, TimeSpan duration, IList<Squid.AcousticValue> values)
+        public MarkerGroup(Marker marker, IList<Marker> groupedMarkers, TimeSpan duration, IList<SquidData.AcousticValue> values)
         {
             Set(marker, groupedMarkers, duration, values);
 
@@ -180,7 +180,7 @@ namespace LanleLia.Data
         /// <summary>
         /// Replaces every field without checks; the lists are stored by reference, not copied.
         /// </summary>
-        internal void Set(Marker marker, IList<Marker> groupedMarkers, TimeSpan duration, IList<Squid.AcousticValue> values)
+        internal void Set(Marker marker, IList<Marker> groupedMarkers, TimeSpan duration, IList<SquidData.AcousticValue> values)
         {
             group = marker;
             markers = groupedMarkers;

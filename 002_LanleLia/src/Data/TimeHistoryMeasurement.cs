@@ -5,7 +5,7 @@ using System.Linq;
 using System.Diagnostics.Contracts;
 using System.Runtime.Serialization;
 
-using Squid = LanleLia.Squid.Data;
+using SquidData = LanleLia.Squid.Data;
 
 namespace LanleLia.Data
 {
@@ -14,7 +14,7 @@ namespace LanleLia.Data
     /// </summary>
     [Serializable]
     [DataContract(Namespace = "")]
-    public class TimeHistoryMeasurement : Squid.Measurement
+    public class TimeHistoryMeasurement : SquidData.Measurement
     {
         /// <summary>
         /// Exactly one of values and data is expected to be filled; the other is derived from it
@@ -36,11 +36,11 @@ namespace LanleLia.Data
         /// </summary>
         public TimeHistoryMeasurement(string name, string units, DateTime start, DateTime end, IList<float> values, float sampleRate) : this()
         {
-            Contract.Requires<ArgumentNullException>(name != null);
-            Contract.Requires<ArgumentException>(name != ""); 
-            Contract.Requires<ArgumentNullException>(units != null);
-            Contract.Requires<ArgumentException>(units != "");
-            Contract.Requires<ArgumentNullException>(values != null);
+            if (name == null) throw new ArgumentNullException("name");
+            if (!(name != "")) throw new ArgumentException("Precondition failed: name != \"\"");
+            if (units == null) throw new ArgumentNullException("units");
+            if (!(units != "")) throw new ArgumentException("Precondition failed: units != \"\"");
+            if (values == null) throw new ArgumentNullException("values");
 
             this.name = name;
             this.units = units;
@@ -55,11 +55,11 @@ namespace LanleLia.Data
         public TimeHistoryMeasurement(string name, string units, DateTime start, DateTime end, byte[] data, float sampleRate)
             : this()
         {
-            Contract.Requires<ArgumentNullException>(name != null);
-            Contract.Requires<ArgumentException>(name != "");
-            Contract.Requires<ArgumentNullException>(units != null);
-            Contract.Requires<ArgumentException>(units != "");
-            Contract.Requires<ArgumentNullException>(data != null);
+            if (name == null) throw new ArgumentNullException("name");
+            if (!(name != "")) throw new ArgumentException("Precondition failed: name != \"\"");
+            if (units == null) throw new ArgumentNullException("units");
+            if (!(units != "")) throw new ArgumentException("Precondition failed: units != \"\"");
+            if (data == null) throw new ArgumentNullException("data");
 
             this.name = name;
             this.units = units;
@@ -81,10 +81,10 @@ namespace LanleLia.Data
         {
             // This overload leaves both values and data null, so one of SetData or SetValues must
             // be called before Values or Data is read.
-            Contract.Requires<ArgumentNullException>(name != null);
-            Contract.Requires<ArgumentException>(name != "");
-            Contract.Requires<ArgumentNullException>(units != null);
-            Contract.Requires<ArgumentException>(units != "");
+            if (name == null) throw new ArgumentNullException("name");
+            if (!(name != "")) throw new ArgumentException("Precondition failed: name != \"\"");
+            if (units == null) throw new ArgumentNullException("units");
+            if (!(units != "")) throw new ArgumentException("Precondition failed: units != \"\"");
 
             this.name = name;
             this.units = units;
@@ -193,7 +193,7 @@ namespace LanleLia.Data
         /// </summary>
         public void SetData(byte[] data)
         {
-            Contract.Requires<ArgumentNullException>(data != null);
+            if (data == null) throw new ArgumentNullException("data");
             // Data and values are set at most once, so the two representations can never disagree.
             if (this.data != null || this.values != null)
             {
@@ -207,7 +207,7 @@ namespace LanleLia.Data
         /// </summary>
         public void SetValues(IList<float> values)
         {
-            Contract.Requires<ArgumentNullException>(values != null);
+            if (values == null) throw new ArgumentNullException("values");
             if (this.data != null || this.values != null)
             {
                 throw new InvalidOperationException("Data or Values already set.");

@@ -32,7 +32,7 @@ namespace LanleLia.Extra
         /// <returns>int number</returns>
         public static int HexToNumber(string hex)
         {
-            Contract.Requires<ArgumentNullException>(hex != null);
+            if (hex == null) throw new ArgumentNullException("hex");
 
             try
             {
@@ -61,7 +61,7 @@ namespace LanleLia.Extra
         /// <returns>int</returns>
         public static int StringToInt(string number)
         {
-            Contract.Requires<ArgumentNullException>(number != null);
+            if (number == null) throw new ArgumentNullException("number");
 
             try
             {
@@ -84,7 +84,7 @@ namespace LanleLia.Extra
         /// <returns>int</returns>
         public static float StringToFloat(string number)
         {
-            Contract.Requires<ArgumentNullException>(number != null);
+            if (number == null) throw new ArgumentNullException("number");
 
             try
             {
@@ -108,7 +108,7 @@ namespace LanleLia.Extra
         /// <returns>hexadecimal string</returns>
         public static string BytesToHex(IList<byte> data)
         {
-            Contract.Requires<ArgumentNullException>(data != null);
+            if (data == null) throw new ArgumentNullException("data");
 
             StringBuilder _tmp = new StringBuilder(data.Count * 2);
             foreach (byte b in data)
@@ -125,7 +125,7 @@ namespace LanleLia.Extra
         /// <returns>Byte array</returns>
         public static byte[] HexToBytes(string hex)
         {
-            Contract.Requires<ArgumentNullException>(hex != null);
+            if (hex == null) throw new ArgumentNullException("hex");
             try
             {
                 // An odd-length string makes the last pair read past the end, and the
@@ -160,7 +160,7 @@ namespace LanleLia.Extra
         /// <returns>hex</returns>
         public static string TextToHex(string text)
         {
-            Contract.Requires<ArgumentNullException>(text != null);
+            if (text == null) throw new ArgumentNullException("text");
 
             return BytesToHex(StringToBytes(text));
         }
@@ -172,7 +172,7 @@ namespace LanleLia.Extra
         /// <returns>Text</returns>
         public static string HexToText(string hex)
         {
-            Contract.Requires<ArgumentNullException>(hex != null);
+            if (hex == null) throw new ArgumentNullException("hex");
 
             return BytesToString(HexToBytes(hex));
         }
@@ -184,7 +184,7 @@ namespace LanleLia.Extra
         /// <returns>Byte array</returns>
         public static byte[] StringToBytes(string data)
         {
-            Contract.Requires<ArgumentNullException>(data != null);
+            if (data == null) throw new ArgumentNullException("data");
 
             try
             {
@@ -203,7 +203,7 @@ namespace LanleLia.Extra
         /// <returns>String</returns>
         public static string BytesToString(byte[] data)
         {
-            Contract.Requires<ArgumentNullException>(data != null);
+            if (data == null) throw new ArgumentNullException("data");
 
             try
             {
@@ -222,7 +222,7 @@ namespace LanleLia.Extra
         /// <returns>DateTime</returns>
         public static DateTime TimestampToDateTime(string timestamp)
         {
-            Contract.Requires<ArgumentNullException>(timestamp != null);
+            if (timestamp == null) throw new ArgumentNullException("timestamp");
 
             try
             {
@@ -238,7 +238,7 @@ namespace LanleLia.Extra
 
         public static DateTime Timestamp2ToDateTime(string timestamp)
         {
-            Contract.Requires<ArgumentNullException>(timestamp != null);
+            if (timestamp == null) throw new ArgumentNullException("timestamp");
 
             try
             {
@@ -276,7 +276,7 @@ namespace LanleLia.Extra
         /// <returns>DateTime</returns>
         public static DateTime DateToDateTime(string date)
         {
-            Contract.Requires<ArgumentNullException>(date != null);
+            if (date == null) throw new ArgumentNullException("date");
 
             try
             {

@@ -1598,7 +1598,7 @@ namespace LanleLia.GUI
                         }
                         else if (series.Label.StartsWith("TWA"))
                         {
-                            int endPos = Math.Max(drawStartIndex + sampleCount, block.Values.Count - 1);
+                            int endPos = Math.Min(drawStartIndex + sampleCount, block.Values.Count - 1);
                             double energy1 = Squid.Data.Calculation.CalcHelper.ConvertTWAToEnergy(block.Values[drawStartIndex], 1 / block.SampleRate, drawStartIndex, series.Integrator);
                             double energy2 = Squid.Data.Calculation.CalcHelper.ConvertTWAToEnergy(block.Values[endPos], 1 / block.SampleRate, sampleCount, series.Integrator);
                             lavgs.Add(Squid.Data.Calculation.CalcHelper.Calc_TWAFromEnergy(new double[] { (energy2 - energy1) }, new double[] { sampleCount / block.SampleRate }, series.Integrator));

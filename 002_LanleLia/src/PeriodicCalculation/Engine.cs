@@ -349,7 +349,8 @@ namespace LanleLia.PeriodicCalculation
                 // Marker checks use absolute time, which is the block's running end time plus the
                 // offset, advanced by one sample period per enqueued sample.
                 double timeSinceStart = currentEndTime.Subtract(start).TotalSeconds;
-                if (markerUsage == MarkerUsage.None)
+                // Default excludes nothing either, like None.
+                if (markerUsage == MarkerUsage.None || markerUsage == MarkerUsage.Default)
                 {
                     for (int f = 0; f < thData.Count; f++)
                     {
@@ -560,7 +561,7 @@ namespace LanleLia.PeriodicCalculation
                     }
                 }
             }
-            else if (periodType == PeriodType.Overall)
+            else if (periodType == PeriodType.Overall || periodType == PeriodType.Single)
             {
                 periods.Add(totalLength);
             }
@@ -960,8 +961,8 @@ namespace LanleLia.PeriodicCalculation
                             }
 
                             // Exposure level is the Leq plus 10·log10 of the seconds with data.
-                            // Zeros already taken off the duration are taken off again here.
-                            float val = Calc_LE(Converter.RecalculateLeq(th, periods[currentPeriodIndex], o, periods[currentPeriodIndex], true)[0] + frequencyWeightingOffset, (int)(results[currentPeriodIndex].Duration.TotalSeconds - (zeros / sampleRate)));
+                            // The duration already has the zeros taken off.
+                            float val = Calc_LE(Converter.RecalculateLeq(th, periods[currentPeriodIndex], o, periods[currentPeriodIndex], true)[0] + frequencyWeightingOffset, (int)results[currentPeriodIndex].Duration.TotalSeconds);
 
                             o += periods[currentPeriodIndex];
                             results[currentPeriodIndex].SetValue(calc, core.ShowDecimalPlaces(val));

@@ -26,9 +26,9 @@ namespace LanleLia.Squid.Data
 
         public AcousticValue(string name, object value, string units)
         {
-            Contract.Requires<ArgumentNullException>(name != null);
-            Contract.Requires<ArgumentNullException>(value != null);
-            Contract.Requires<ArgumentNullException>(units != null);
+            if (name == null) throw new ArgumentNullException("name");
+            if (value == null) throw new ArgumentNullException("value");
+            if (units == null) throw new ArgumentNullException("units");
 
             this.name = name;
             this.value = value;
@@ -42,8 +42,8 @@ namespace LanleLia.Squid.Data
         public AcousticValue(string name, object value, string units, string parameterData)
             : this(name, value, units)
         {
-            Contract.Requires<ArgumentNullException>(parameterData != null);
-            Contract.Requires<ArgumentException>(parameterData != "");
+            if (parameterData == null) throw new ArgumentNullException("parameterData");
+            if (!(parameterData != "")) throw new ArgumentException("Precondition failed: parameterData != \"\"");
 
             this.parameterData = parameterData;
         }
@@ -55,7 +55,7 @@ namespace LanleLia.Squid.Data
         public AcousticValue(string name, object value, string units, int groupId)
             : this(name, value, units)
         {
-            Contract.Requires<ArgumentException>(groupId > 0);
+            if (!(groupId > 0)) throw new ArgumentException("Precondition failed: groupId > 0");
 
             this.groupId = groupId;
         }
@@ -63,9 +63,9 @@ namespace LanleLia.Squid.Data
         public AcousticValue(string name, object value, string units, string parameterData, int groupId)
             : this(name, value, units)
         {
-            Contract.Requires<ArgumentNullException>(parameterData != null);
-            Contract.Requires<ArgumentException>(parameterData != "");
-            Contract.Requires<ArgumentException>(groupId > 0);
+            if (parameterData == null) throw new ArgumentNullException("parameterData");
+            if (!(parameterData != "")) throw new ArgumentException("Precondition failed: parameterData != \"\"");
+            if (!(groupId > 0)) throw new ArgumentException("Precondition failed: groupId > 0");
 
             this.parameterData = parameterData;
             this.groupId = groupId;
@@ -78,8 +78,8 @@ namespace LanleLia.Squid.Data
         /// </summary>
         public static IList<AcousticValue> CreateMultiple(IList<string> names, IList values, string units, int groupId)
         {
-            Contract.Requires<ArgumentNullException>(names != null);
-            Contract.Requires<ArgumentNullException>(values != null);
+            if (names == null) throw new ArgumentNullException("names");
+            if (values == null) throw new ArgumentNullException("values");
 
             var result = new List<AcousticValue>(names.Count);
             for (int i = 0; i < names.Count && i < values.Count; i++)
@@ -96,8 +96,8 @@ namespace LanleLia.Squid.Data
         public static IList<AcousticValue> CreateMultiple(IList<string> names, IList values, string units, string paramData,
                                                           int groupId)
         {
-            Contract.Requires<ArgumentNullException>(names != null);
-            Contract.Requires<ArgumentNullException>(values != null);
+            if (names == null) throw new ArgumentNullException("names");
+            if (values == null) throw new ArgumentNullException("values");
 
             var result = new List<AcousticValue>(names.Count);
             for (int i = 0; i < names.Count && i < values.Count; i++)
@@ -208,8 +208,8 @@ namespace LanleLia.Squid.Data
 
         public void ToXml(Stream stream)
         {
-            Contract.Requires<ArgumentNullException>(stream != null);
-            Contract.Requires<ArgumentException>(stream.CanWrite);
+            if (stream == null) throw new ArgumentNullException("stream");
+            if (!(stream.CanWrite)) throw new ArgumentException("Precondition failed: stream.CanWrite");
 
             // The stream is left open; the caller owns it.
             var dataContractSerializer = new DataContractSerializer(typeof(AcousticValue));
@@ -223,8 +223,8 @@ namespace LanleLia.Squid.Data
 
         public void ToJson(Stream stream)
         {
-            Contract.Requires<ArgumentNullException>(stream != null);
-            Contract.Requires<ArgumentException>(stream.CanWrite);
+            if (stream == null) throw new ArgumentNullException("stream");
+            if (!(stream.CanWrite)) throw new ArgumentException("Precondition failed: stream.CanWrite");
 
             // GetBytes writes no byte-order mark, and the stream is neither flushed nor closed
             // here.

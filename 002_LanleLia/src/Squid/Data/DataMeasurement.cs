@@ -81,7 +81,7 @@ namespace LanleLia.Squid.Data
 			get { return this.typeName; }
 			set
 			{
-				Contract.Requires<ArgumentNullException>(value != null);
+				if (value == null) throw new ArgumentNullException("value");
 				this.typeName = value;
 			}
 		}
@@ -206,7 +206,7 @@ namespace LanleLia.Squid.Data
 
 		public void AddRange( IList<AcousticValue> list )
 		{
-			Contract.Requires<ArgumentNullException>(list != null);
+			if (list == null) throw new ArgumentNullException("list");
 
 			// Every item is checked before any is added, so a failing list leaves the collection
 			// unchanged.

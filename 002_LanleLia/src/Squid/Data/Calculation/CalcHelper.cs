@@ -289,9 +289,9 @@ namespace LanleLia.Squid.Data.Calculation
         /// <returns></returns>
         public static float GetExposureFromLeq(float leq,int duration, Integrator integrator)
         {
-            // This formula only applies to Leq integrators, and Code Contracts throws
-            // InvalidOperationException for any other kind.
-            Contract.Requires<InvalidOperationException>(integrator.IsLeqIntegrator);
+            // This formula only applies to Leq integrators; any other kind throws
+            // InvalidOperationException.
+            if (!(integrator.IsLeqIntegrator)) throw new InvalidOperationException("Precondition failed: integrator.IsLeqIntegrator");
             if (leq == 0 || duration == 0)
             {
                 return 0;
