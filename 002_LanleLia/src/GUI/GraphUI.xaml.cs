@@ -20,7 +20,7 @@ using LanleLia.Extra.Audio;
 using LanleLia.GUI.Drawing;
 using LanleLia.GUI.Drawing.Multimedia;
 using LanleLia.GUILibrary.Behaviours;
-using LanleLia.GUILibrary.Resources;
+using LanleLia.Squid.Resources;
 using LanleLia.GUILibrary.Settings;
 using LanleLia.GUILibrary.Utils.Export;
 using LanleLia.Squid.Data;

@@ -6,7 +6,7 @@ using LanleLia.GUILibrary;
 using LanleLia.Goldfish.Client;
 using System.Collections.Generic;
 using LanleLia.Squid.Languages;
-using LanleLia.GUILibrary.Resources;
+using LanleLia.Squid.Resources;
 
 using System.Windows.Controls;
 

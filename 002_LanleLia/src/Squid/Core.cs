@@ -15,15 +15,8 @@ using LanleLia.Squid.Extra;
 using LanleLia.Goldfish.Data;
 using LanleLia.Squid.Communication;
 using LanleLia.Squid.Instrument;
-using LanleLia.Data.DatabaseDynamics.Exceptions;
-using LanleLia.Data.DatabaseDynamics.Interfaces;
-using LanleLia.Data.DatabaseDynamics.Domain;
 using LanleLia.ErrorReporter;
-using LanleLia.Squid.Contracts;
-using LanleLia.Data.DatabaseDynamics;
 using LanleLia.Data;
-using LanleLia.Squid.Locations;
-using LanleLia.Squid.Security;
 
 namespace LanleLia.Squid
 {
@@ -85,8 +78,19 @@ namespace LanleLia.Squid
         private Thread measurementStorageThread;
         private Boolean scheduledDownloadInProgress;
 
+        /// <summary>
+        /// Opens nothing yet: each caller opens its own copy of these connections.
+        /// </summary>
         private void CreateDBConnections()
-        {   
+        {
+            if (dataDBFile != null)
+            {
+                dataDBConn = new DBConnection(dataDBFile);
+            }
+            if (settingsDBFile != null)
+            {
+                settingsDBConn = new DBConnection(settingsDBFile);
+            }
         }
 
         protected Core(Int32 p)
@@ -413,7 +417,7 @@ namespace LanleLia.Squid
         {
             foreach (Data.AcousticValue v in sender.LiveData)
             {
-                this.InvokeLevelChanged(sender.UniqueIdentifier, ValueHelper.ToSingle(v.Value), v.Name);
+                this.InvokeLevelChanged(sender.UniqueIdentifier, ValueHelper.ToSingle(v), v.Name);
             }
         }
 

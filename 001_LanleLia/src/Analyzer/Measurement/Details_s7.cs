@@ -3,7 +3,7 @@ using LanleLia.Extra;
 using LanleLia.Goldfish;
 using LanleLia.Goldfish.Data;
 using LanleLia.GUI;
-using LanleLia.GUILibrary.Resources;
+using LanleLia.Squid.Resources;
 using LanleLia.Localisation;
 using LanleLia.Squid;
 using LanleLia.Squid.Data;

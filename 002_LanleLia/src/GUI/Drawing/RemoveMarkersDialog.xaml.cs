@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using LanleLia.Data;
-using LanleLia.GUILibrary.Resources;
+using LanleLia.Squid.Resources;
 using LanleLia.Goldfish.Client;
 using LanleLia.Squid.Languages;
 
