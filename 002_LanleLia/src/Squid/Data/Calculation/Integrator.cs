@@ -180,8 +180,7 @@ namespace LanleLia.Squid.Data.Calculation
                     return true;
             }
 
-            var tempCustom = "Custom";
-            if (String.IsNullOrEmpty(result.name) || result.name == "Unknown" || result.name == "Custom" || tempCustom == "Custom")
+            if (String.IsNullOrEmpty(result.name) || result.name == "Unknown" || result.name == "Custom" || result.name == Language.Custom)
             {
                 foreach (var integrator in PREDEFINED_INTEGRATORS)
                 {
@@ -196,7 +195,6 @@ namespace LanleLia.Squid.Data.Calculation
                 }
             }
 
-            tempCustom = Language.Custom;
             // A name that is empty, or that belongs to a preset whose settings no longer match,
             // becomes "Unknown" so it is shown as custom. The argument is changed in place.
             if (String.IsNullOrEmpty(result.name) || PREDEFINED_INTEGRATORS.Any(x => x.name == result.name))
