@@ -4,7 +4,7 @@ using LanleLia.Squid.Languages;
 using LanleLia.Squid.Database;
 using LanleLia.Goldfish.Data;
 using System.Diagnostics.Contracts;
-using LanleLia.Audio.AudioManager;
+using static LanleLia.Audio.AudioManager;
 using LanleLia.Audio;
 
 namespace LanleLia.Data
