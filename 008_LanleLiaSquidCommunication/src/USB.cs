@@ -284,7 +284,7 @@ namespace LanleLia.Squid.Communication
                             // come through whole. A newline byte ends a message, and the newline
                             // stays in the message. A partial line carries over into the next
                             // read.
-                            line.Append(Extra.Converter.ENCODING.GetChars(input, i, 1)[0]);
+                            line.Append(LanleLia.Extra.Converter.ENCODING.GetChars(input, i, 1)[0]);
                             if (input[i] == '\n')
                             {
                                 DoBlock(line);
@@ -343,6 +343,13 @@ namespace LanleLia.Squid.Communication
         public override bool SupportsAutoDetect
         {
             get { return true;}
+        }
+        /// <summary>
+        /// USB is the direct link, so it comes first (0) among the connection plugins.
+        /// </summary>
+        public override int Priority
+        {
+            get { return 0; }
         }
         #endregion Data Members
     }
