@@ -36,7 +36,7 @@ namespace VistaDB.Provider
                 case "FLOAT": return typeof(double);
                 case "DECIMAL": case "MONEY": return typeof(decimal);
                 case "NVARCHAR": case "VARCHAR": case "NCHAR": case "CHAR": case "NTEXT": case "TEXT": return typeof(string);
-                case "IMAGE": case "VARBINARY": case "BLOB": return typeof(byte[]);
+                case "BLOB": case "IMAGE": return typeof(byte[]);
                 default: return null;
             }
         }
@@ -103,8 +103,8 @@ namespace VistaDB.Provider
         public override string GetDataTypeName(int ordinal) { return reader.GetDataTypeName(ordinal); }
         public override DateTime GetDateTime(int ordinal) { return reader.GetDateTime(ordinal); }
         public override decimal GetDecimal(int ordinal) { return reader.GetDecimal(ordinal); }
-        public override double GetDouble(int ordinal) { return reader.GetDouble(ordinal); }
-        public override float GetFloat(int ordinal) { return reader.GetFloat(ordinal); }
+        public override double GetDouble(int ordinal) { return Convert.ToDouble(reader.GetValue(ordinal), CultureInfo.InvariantCulture); }
+        public override float GetFloat(int ordinal) { return Convert.ToSingle(reader.GetValue(ordinal), CultureInfo.InvariantCulture); }
         public override Guid GetGuid(int ordinal) { return reader.GetGuid(ordinal); }
         public override short GetInt16(int ordinal) { return reader.GetInt16(ordinal); }
         public override int GetInt32(int ordinal) { return reader.GetInt32(ordinal); }

@@ -76,7 +76,8 @@ namespace VistaDB.DDA
         public void PackDatabase(string file, string password, bool backup, OperationCallbackDelegate callback)
         {
             string packed = file + ".pack";
-            File.Delete(packed);
+            // an empty file is an empty database, which ATTACH then opens
+            File.WriteAllBytes(packed, new byte[0]);
             SqliteConnection.ClearAllPools();
             try
             {
@@ -245,7 +246,7 @@ namespace VistaDB.DDA
             if (type == typeof(float)) return "REAL";
             if (type == typeof(double)) return "FLOAT";
             if (type == typeof(decimal)) return "DECIMAL";
-            if (type == typeof(byte[])) return "IMAGE";
+            if (type == typeof(byte[])) return "BLOB";
             return "NVARCHAR";
         }
 

@@ -615,6 +615,7 @@ namespace LanleLia.Squid
                 // rows are concatenated into one series that starts at the measurement's
                 // StartTime.
                 command.CommandText = "SELECT StartTime, EndTime, Data, Name, Units, ParameterData, ID, StorageRate FROM TimeHistory WHERE Instrument = @Instrument AND ABS(DATEDIFF(second, StartTime, @Start)) < 5 AND ABS(DATEDIFF(second, EndTime, @End)) < 5 AND Name = @Name AND NOT(ParameterData = @Param)";
+                command.AddParameter("@Instrument", gMeasurement.Instrument);
                 command.AddParameter("@Start", gMeasurement.StartTime);
                 command.AddParameter("@End", gMeasurement.EndTime);
                 command.AddParameter("@Name", type);

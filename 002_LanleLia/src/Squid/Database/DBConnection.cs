@@ -310,19 +310,24 @@ namespace LanleLia.Squid.Database
 
         /// <summary>
         /// Polls once a second until the worker thread publishes a reader. If the query fails on
-        /// that thread, ReturnRemoteReader stays null and this loop never ends.
+        /// that thread, its DBException is thrown here instead.
         /// </summary>
         public static DBRemoteReader ExecuteRemoteReader(DBConnection connection, DBCommand command, DBTransaction transaction)
         {
             connection.BeginExecuteRemoteReader(command, transaction);
             while (connection.ReturnRemoteReader == null)
             {
+                if (connection.remoteError != null)
+                {
+                    throw connection.remoteError;
+                }
                 Thread.Sleep(1000);
             }
             return connection.ReturnRemoteReader;
         }
 
         private DBRemoteReader remoteReader;
+        private DBException remoteError;
         public DBRemoteReader ReturnRemoteReader
         {
             get { return remoteReader; }
@@ -335,13 +340,21 @@ namespace LanleLia.Squid.Database
         public void BeginExecuteRemoteReader(DBCommand command, DBTransaction transaction)
         {
             remoteReader = null;
+            remoteError = null;
             Thread executeReaderThread = new Thread
                 (
                 delegate(object state) 
                 {
-                    // An exception thrown here is raised on the worker thread, where nothing
-                    // catches it.
-                    remoteReader = ExecuteRemoteReader(command, transaction);
+                    // A failure is kept for the polling thread rather than left to end the
+                    // program on this one.
+                    try
+                    {
+                        remoteReader = ExecuteRemoteReader(command, transaction);
+                    }
+                    catch (DBException e)
+                    {
+                        remoteError = e;
+                    }
                 }
                 );
             executeReaderThread.Name = "Executing remote query";

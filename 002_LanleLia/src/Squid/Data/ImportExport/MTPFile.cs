@@ -541,7 +541,7 @@ namespace LanleLia.Squid.Data.ImportExport {
 				command.AddParameter("@Start", start);
 				command.AddParameter("@End", end);
 				command.AddParameter("@Instrument", instrument);
-				DBRemoteReader alarms = DBConnection.ExecuteRemoteReader(connection, command);
+				DBRemoteReader alarms = DBConnection.ExecuteRemoteReader(connection, command, null);
 				string[] names = null;
 				while(alarms.Read()) {
 					if(names == null) { names = new string[alarms.ColumnCount]; }
@@ -590,7 +590,7 @@ namespace LanleLia.Squid.Data.ImportExport {
 				command.CommandText += " WHERE Measurement >= @MinMeasID AND Measurement < @MaxMeasID";
 				command.AddParameter("@MinMeasID", minId);
 				command.AddParameter("@MaxMeasID", maxId);
-				DBRemoteReader v = DBConnection.ExecuteRemoteReader(connection, command);
+				DBRemoteReader v = DBConnection.ExecuteRemoteReader(connection, command, null);
 				while(v.Read()) {
 					if(idList.Contains(v.GetInt(4))) {
 						xml.WriteStartElement(table);
@@ -631,7 +631,7 @@ namespace LanleLia.Squid.Data.ImportExport {
 				command.CommandText += " WHERE Event >= @MinMeasID AND Event < @MaxMeasID";
 				command.AddParameter("@MinMeasID", minId);
 				command.AddParameter("@MaxMeasID", maxId);
-				DBRemoteReader v = DBConnection.ExecuteRemoteReader(connection, command);
+				DBRemoteReader v = DBConnection.ExecuteRemoteReader(connection, command, null);
 				while(v.Read()) {
 					if(idList.Contains(v.GetInt(4))) {
 						xml.WriteStartElement("TimeHistorySegment");
