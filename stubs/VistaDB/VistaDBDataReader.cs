@@ -21,22 +21,22 @@ namespace VistaDB.Provider
             this.reader = reader;
         }
 
-        /// <summary>The .NET type a declared SQL column type stands for; null for untyped values.</summary>
+        /// <summary>
+        /// The .NET type a declared column type (those the schema uses) stands for; null for
+        /// values of expressions, which keep SQLite's type.
+        /// </summary>
         private static Type DeclaredType(string declared)
         {
             switch ((declared ?? "").ToUpperInvariant().Split('(')[0].Trim())
             {
                 case "INT": case "INTEGER": return typeof(int);
-                case "BIGINT": return typeof(long);
-                case "SMALLINT": return typeof(short);
                 case "TINYINT": return typeof(byte);
                 case "BIT": return typeof(bool);
-                case "DATETIME": case "DATE": return typeof(DateTime);
+                case "DATETIME": return typeof(DateTime);
                 case "REAL": return typeof(float);
-                case "FLOAT": return typeof(double);
-                case "DECIMAL": case "MONEY": return typeof(decimal);
-                case "NVARCHAR": case "VARCHAR": case "NCHAR": case "CHAR": case "NTEXT": case "TEXT": return typeof(string);
-                case "BLOB": case "IMAGE": return typeof(byte[]);
+                case "DECIMAL": return typeof(decimal);
+                case "NVARCHAR": return typeof(string);
+                case "BLOB": return typeof(byte[]);
                 default: return null;
             }
         }

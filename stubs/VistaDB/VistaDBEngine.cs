@@ -238,13 +238,10 @@ namespace VistaDB.DDA
         private static string SqlType(Type type)
         {
             if (type == typeof(int)) return "INT";
-            if (type == typeof(long)) return "BIGINT";
-            if (type == typeof(short)) return "SMALLINT";
             if (type == typeof(byte)) return "TINYINT";
             if (type == typeof(bool)) return "BIT";
             if (type == typeof(DateTime)) return "DATETIME";
             if (type == typeof(float)) return "REAL";
-            if (type == typeof(double)) return "FLOAT";
             if (type == typeof(decimal)) return "DECIMAL";
             if (type == typeof(byte[])) return "BLOB";
             return "NVARCHAR";

@@ -6,7 +6,6 @@ namespace LanleLia.Squid.Database
     /// Any failure of the database layer, carrying the provider's exception as InnerException. The
     /// message "PACK" means the database file must be packed before it will open.
     /// </summary>
-    [Serializable]
     public class DBException : Exception
     {
         public DBException(string message)
