@@ -21,6 +21,10 @@ namespace VistaDB.DDA
         }
     }
 
+    /// <summary>
+    /// Direct access to database files. A password cannot be applied (SQLite as served has no
+    /// encryption); no caller passes one.
+    /// </summary>
     public interface IVistaDBDDA : IDisposable
     {
         IVistaDBDatabase OpenDatabase(string file, VistaDBDatabaseOpenMode mode, string password);
@@ -63,9 +67,13 @@ namespace VistaDB.DDA
             }
         }
 
+        private readonly List<Database> opened = new List<Database>();
+
         public IVistaDBDatabase OpenDatabase(string file, VistaDBDatabaseOpenMode mode, string password)
         {
-            return new Database(OpenFile(file, mode == VistaDBDatabaseOpenMode.NonexclusiveReadOnly));
+            Database database = new Database(OpenFile(file, mode == VistaDBDatabaseOpenMode.NonexclusiveReadOnly));
+            opened.Add(database);
+            return database;
         }
 
         /// <summary>
@@ -137,8 +145,14 @@ namespace VistaDB.DDA
             }
         }
 
+        /// <summary>Closes the databases opened through this object.</summary>
         public void Dispose()
         {
+            foreach (Database database in opened)
+            {
+                database.Dispose();
+            }
+            opened.Clear();
         }
     }
 
