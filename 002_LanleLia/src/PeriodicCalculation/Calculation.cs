@@ -80,7 +80,7 @@ namespace LanleLia.PeriodicCalculation
             hash = hash * 23 + (UInt32)Ln.GetHashCode();
             hash = hash * 23 + (TimeWeighting != null ? (UInt32)TimeWeighting.GetHashCode() : 0);
             hash = hash * 23 + (FrequencyWeighting != null ? (UInt32)FrequencyWeighting.GetHashCode() : 0);
-            hash = hash * 23 + (Parameters != null ? (UInt32)Parameters.GetHashCode() : 0);
+            hash = hash * 23 + (UInt32)TaktMaxTime.GetHashCode();
 
             return (Int32)hash;
         }

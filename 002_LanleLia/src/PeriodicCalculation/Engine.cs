@@ -346,9 +346,9 @@ namespace LanleLia.PeriodicCalculation
             int thCount = -1;
             if (thisStoragerate == samplesPerSec)
             {
-                // Marker checks use absolute time, which is the block's running end time plus the
-                // offset, advanced by one sample period per enqueued sample.
-                double timeSinceStart = currentEndTime.Subtract(start).TotalSeconds;
+                // Marker checks use absolute time: the block's running end time, advanced by one
+                // sample period per enqueued sample.
+                double timeSinceStart = 0;
                 // Default excludes nothing either, like None.
                 if (markerUsage == MarkerUsage.None || markerUsage == MarkerUsage.Default)
                 {

@@ -1,0 +1,140 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using LanleLia.GUI;
+using LanleLia.PeriodicCalculation;
+using LanleLia.Squid;
+using LanleLia.Squid.Database;
+using Xunit;
+
+namespace LanleLia.Tests
+{
+    /// <summary>
+    /// Periodic statistics of PeriodicCalculation.Engine over a time history built here, as the
+    /// graph asks for them.
+    /// </summary>
+    public class PeriodicCalculationTests
+    {
+        /// <summary>
+        /// A core with unopened database connections, as the comms service's core has.
+        /// </summary>
+        private class TestCore : Core
+        {
+            public TestCore() : base(1)
+            {
+                dataDBConn = new DBConnection("");
+                settingsDBConn = new DBConnection("");
+            }
+        }
+
+        private static readonly DateTime START = new DateTime(2024, 3, 1, 10, 0, 0);
+
+        /// <summary>
+        /// 1 sample/s: 10:00-10:30 at 60 dB, nothing until 11:00, then 11:00-12:00 at 70 dB.
+        /// </summary>
+        private static TimeHistorySeries History()
+        {
+            TimeHistorySeries series = new TimeHistorySeries("LAeq", GraphLineStyle.Stepped, 1, Color.Black, GraphApproximationType.Leq, GraphRecalculationType.Leq, null);
+            series.AddBlock(START, 1, Enumerable.Repeat(60f, 1800).ToList());
+            series.AddBlock(START.AddHours(1), 1, Enumerable.Repeat(70f, 3600).ToList());
+            return series;
+        }
+
+        private static Calculation Calc(CalculationType type, float ln = 0)
+        {
+            return new Calculation { DataType = "LAeq", CalcType = type, Ln = ln };
+        }
+
+        [Fact]
+        public void HourlyStatisticsLeaveOutTheGap()
+        {
+            using (TestCore core = new TestCore())
+            {
+                Engine engine = new Engine(core);
+                Calculation leq = Calc(CalculationType.Leq), max = Calc(CalculationType.Max), min = Calc(CalculationType.Min);
+                Calculation l90 = Calc(CalculationType.Ln, 90), le = Calc(CalculationType.LE);
+
+                engine.Calculate(START, START, START.AddHours(2), PeriodType.Repeat, TimeSpan.FromHours(1), null, MarkerUsage.None, false, null,
+                    new[] { leq, max, min, l90, le }, History(), new List<LanleLia.Data.Marker>());
+
+                Result[] r = engine.Results;
+                Assert.Equal(2, r.Length);
+                Assert.Equal(START.AddHours(1), r[0].EndTime);
+                // The half hour without data counts neither in the levels nor in the duration.
+                Assert.Equal(TimeSpan.FromMinutes(30), r[0].Duration);
+                Assert.Equal(60f, r[0].GetValue(leq));
+                Assert.Equal(60f, r[0].GetValue(min));
+                Assert.Equal(60f, r[0].GetValue(l90));
+                // LE = 60 + 10 log10(1800 s).
+                Assert.Equal(92.6f, r[0].GetValue(le));
+                Assert.Equal(70f, r[1].GetValue(max));
+                Assert.Equal(TimeSpan.FromHours(1), r[1].Duration);
+                Assert.Equal(105.6f, r[1].GetValue(le));
+            }
+        }
+
+        [Fact]
+        public void SinglePeriodAsTheGraphAsks()
+        {
+            using (TestCore core = new TestCore())
+            {
+                Engine engine = new Engine(core);
+                Calculation leq = Calc(CalculationType.Leq);
+                Calculation takt = new Calculation { DataType = "LAF", CalcType = CalculationType.TaktMax, TaktMaxTime = 5 };
+
+                engine.Calculate(START, START, START.AddHours(2), PeriodType.Single, TimeSpan.Zero, null, MarkerUsage.Default, true, null,
+                    new[] { leq, takt }, History(), null);
+
+                Assert.Single(engine.Results);
+                // Energy average of the 30 min at 60 dB and 60 min at 70 dB that hold data; the
+                // 5 s clock-pulse maxima of steady levels average the same.
+                Assert.Equal(68.5f, engine.Results[0].GetValue(leq));
+                Assert.Equal(68.5f, engine.Results[0].GetValue(takt));
+            }
+        }
+
+        [Fact]
+        public void MarkedTimeIsExcluded()
+        {
+            using (TestCore core = new TestCore())
+            {
+                // A user marker over 11:00-11:10, in the second block, in a group set to exclude.
+                LanleLia.Data.Marker lorry = new LanleLia.Data.Marker(START.AddHours(1), START.AddHours(1).AddMinutes(10), "Lorry", Color.Red, LanleLia.Data.Marker.Type.User, true);
+                LanleLia.Data.MarkerGroup group = new LanleLia.Data.MarkerGroup(lorry, null, TimeSpan.Zero, null);
+                group.Exclude = true;
+                Calculation leq = Calc(CalculationType.Leq);
+
+                Engine engine = new Engine(core);
+                engine.Calculate(START, START, START.AddHours(2), PeriodType.Repeat, TimeSpan.FromHours(1), null, MarkerUsage.Custom, false, new[] { group },
+                    new[] { leq }, History(), new[] { lorry });
+                Assert.Equal(TimeSpan.FromMinutes(30), engine.Results[0].Duration);
+                Assert.InRange(engine.Results[1].Duration.TotalSeconds, 2999, 3001);
+
+                // With excludeUnmarked, only the marked ten minutes are kept, and the marker is
+                // excluded too.
+                engine.Calculate(START, START, START.AddHours(2), PeriodType.Repeat, TimeSpan.FromHours(1), null, MarkerUsage.Custom, true, new[] { group },
+                    new[] { leq }, History(), new[] { lorry });
+                Assert.Equal(TimeSpan.Zero, engine.Results[1].Duration);
+            }
+        }
+
+        [Fact]
+        public void BlocksAtAnotherRateAreRefused()
+        {
+            using (TestCore core = new TestCore())
+            {
+                TimeHistorySeries series = History();
+                series.AddBlock(START.AddHours(3), 2, new List<float> { 50, 50 });
+                Assert.Throws<InvalidOperationException>(() => new Engine(core).Calculate(START, START, START.AddHours(4), PeriodType.Overall, TimeSpan.Zero, null,
+                    MarkerUsage.None, false, null, new[] { Calc(CalculationType.Leq) }, series, null));
+
+                Calculation slowTakt = new Calculation { DataType = "LAF", CalcType = CalculationType.TaktMax, TaktMaxTime = 5 };
+                TimeHistorySeries slow = new TimeHistorySeries("LAF", GraphLineStyle.Stepped, 1, Color.Black, GraphApproximationType.Leq, GraphRecalculationType.Leq, null);
+                slow.AddBlock(START, 0.5, new List<float> { 50, 50 });
+                Assert.Throws<InvalidOperationException>(() => new Engine(core).Calculate(START, START, START.AddMinutes(1), PeriodType.Overall, TimeSpan.Zero, null,
+                    MarkerUsage.None, false, null, new[] { slowTakt }, slow, null));
+            }
+        }
+    }
+}
