@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using LanleLia.Extra;
 using LanleLia.Squid.Data;
 using LanleLia.Squid.Data.Calculation;
 using LanleLia.Squid.Extra;
+using LanleLia.Squid.Resources;
 using Xunit;
 
 namespace LanleLia.Tests
@@ -113,6 +115,19 @@ namespace LanleLia.Tests
 
             Assert.Throws<ArgumentException>(() => Integrator.FromDBParamData("ER=Q7"));
             Assert.Throws<InvalidOperationException>(() => CalcHelper.GetExposureFromLeq(85, 3600, Integrator.OSHA_HC));
+        }
+
+        [Fact]
+        public void ImagesAreFoundBesideTheProgram()
+        {
+            Assert.True(ImageManager.Exists("window"));
+            // A large variant is optional: callers fall back to the plain image.
+            Assert.False(ImageManager.Exists("window_large"));
+            using (Image report = ImageManager.LoadImage("report", new Size(24, 24)))
+            {
+                Assert.Equal(24, report.Width);
+            }
+            Assert.True(System.IO.Path.IsPathRooted(ImageManager.GetPath("splash")));
         }
 
         [Fact]
