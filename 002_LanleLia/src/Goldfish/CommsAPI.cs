@@ -20,7 +20,8 @@ namespace LanleLia.Goldfish
         private PluginLoader plugins;
         internal List<Squid.Instrument.SLM> connectedInstruments;
         Timer instrumentSearchTimer;
-        FakeCore core;
+        Core core;
+        private NoiseSystem noiseSystem;
 
         bool disableSerial;
 
@@ -28,6 +29,26 @@ namespace LanleLia.Goldfish
         {
             plugins = new PluginLoader(NoiseSystem.CommsAPI);
             plugins.Load();
+            noiseSystem = NoiseSystem.CommsAPI;
+            // The core exists before the timer starts, so the first search always has one.
+            core = new FakeCore(this);
+            StartSearch();
+        }
+
+        /// <summary>
+        /// The search for a core that has its own plugins (GoldfishCore); found instruments run
+        /// under the given system.
+        /// </summary>
+        internal CommsAPI(Core core, PluginLoader plugins, NoiseSystem system)
+        {
+            this.core = core;
+            this.plugins = plugins;
+            this.noiseSystem = system;
+            StartSearch();
+        }
+
+        private void StartSearch()
+        {
             connectedInstruments = new List<Squid.Instrument.SLM>();
             // The first search runs 100 ms after construction. After that, the handler resets the
             // interval to 5 s.
@@ -35,9 +56,19 @@ namespace LanleLia.Goldfish
             instrumentSearchTimer.Elapsed += new ElapsedEventHandler(instrumentSearchTimer_Elapsed);
             instrumentSearchTimer.Start();
             Console.WriteLine("CommsAPI Started");
-            // core is assigned after the timer starts, so a first search that fires before this
-            // line would pass a null core.
-            core = new FakeCore(this);
+        }
+
+        /// <summary>
+        /// Holds the search (while an instrument is being reformatted, for example).
+        /// </summary>
+        internal void Pause()
+        {
+            instrumentSearchTimer.Stop();
+        }
+
+        internal void Resume()
+        {
+            instrumentSearchTimer.Start();
         }
 
         public Squid.Instrument.SLM[] ConnectedInstrumentsList
@@ -105,11 +136,21 @@ namespace LanleLia.Goldfish
             }
             List<Squid.Instrument.SLM> instrumentsToAdd = new List<Squid.Instrument.SLM>();
             List<Squid.Instrument.SLM> instrumentsToRemove = new List<Squid.Instrument.SLM>();
+            #region check for disconnects
+            // Runs on every search, whether or not anything new is found.
+            foreach (Squid.Instrument.SLM instrument2 in connectedInstruments)
+            {
+                if (!instrument2.IsConnected)
+                {
+                    instrumentsToRemove.Add(instrument2);
+                }
+            }
+            #endregion
             foreach (Squid.Instrument.SLM instrument in allInstruments)
             {
                 // An instrument that fails to connect is skipped and offered again on the next
                 // search.
-                instrument.CurrentNoiseSystem = NoiseSystem.CommsAPI;
+                instrument.CurrentNoiseSystem = noiseSystem;
                 try
                 {
                     instrument.Connect();
@@ -123,15 +164,6 @@ namespace LanleLia.Goldfish
                 foreach (Squid.Instrument.SLM instrument2 in connectedInstruments)
                 {
 
-                    #region check for disconnects
-                    // This check runs once for each newly found instrument. The same stale
-                    // instrument can therefore be queued for removal more than once, and Remove
-                    // simply does nothing on the later tries.
-                    if (!instrument2.IsConnected)
-                    {
-                        instrumentsToRemove.Add(instrument2);
-                    }
-                    #endregion
                     #region check for already connected
                     // A device that is already listed keeps its existing object. The new
                     // connection to it is closed so the port is not held twice.

@@ -62,7 +62,11 @@ namespace LanleLia.Goldfish
                         AssemblyName name = asm.GetName();
                         // Records each DLL that loads, whether or not it contains settings types.
                         // A DLL that throws is skipped without being recorded.
-                        assemblyList.Add(name.Name + ", " + name.Version);
+                        // base.Load has listed the DLLs that loaded already.
+                        if (!assemblyList.Contains(name.Name + ", " + name.Version))
+                        {
+                            assemblyList.Add(name.Name + ", " + name.Version);
+                        }
                     }
                     catch (ReflectionTypeLoadException)
                     {

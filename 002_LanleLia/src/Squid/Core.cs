@@ -467,7 +467,8 @@ namespace LanleLia.Squid
 
         public IList<String> GetAvailableTimeHistory(LanleLia.Data.MeasurementBase measurement, out Double sampleRate, out String leqt1ParamData, out String leqt2ParamData)
         {
-            SquidMeasurement sMeasurement = (SquidMeasurement)measurement;
+            // Goldfish measurements name their instrument by serial, Squid ones by database id.
+            Object instrument = measurement is GoldfishMeasurement ? (Object)((GoldfishMeasurement)measurement).Instrument : ((SquidMeasurement)measurement).Instrument;
             List<String> paramList = new List<String>();
             sampleRate = 0;
             leqt1ParamData = null;
@@ -482,9 +483,9 @@ namespace LanleLia.Squid
                 // A stored time history belongs to a measurement when both its start and its end
                 // lie within 5 seconds of the measurement's.
                 command.CommandText = "SELECT Name, ParameterData, StorageRate FROM TimeHistory WHERE Instrument = @Instrument AND ABS(DATEDIFF(second, StartTime, @Start)) < 5 AND ABS(DATEDIFF(second, EndTime, @End)) < 5";
-                command.AddParameter("@Instrument", sMeasurement.Instrument);
-                command.AddParameter("@Start", sMeasurement.StartTime);
-                command.AddParameter("@End", sMeasurement.EndTime);
+                command.AddParameter("@Instrument", instrument);
+                command.AddParameter("@Start", measurement.StartTime);
+                command.AddParameter("@End", measurement.EndTime);
 
                 DBReader r = connection.ExecuteReader(command);
                 while (r.Read())
@@ -544,7 +545,8 @@ namespace LanleLia.Squid
 
         public Byte[] GetThirdOctaveTimeHistory(LanleLia.Data.MeasurementBase measurement, out Double sampleRate, out String parameterData)
         {
-            SquidMeasurement sMeasurement = (SquidMeasurement)measurement;
+            // Goldfish measurements name their instrument by serial, Squid ones by database id.
+            Object instrument = measurement is GoldfishMeasurement ? (Object)((GoldfishMeasurement)measurement).Instrument : ((SquidMeasurement)measurement).Instrument;
             Byte[] returnArray = null;
             sampleRate = 1f;
             parameterData = "thirdoctave";
@@ -556,9 +558,9 @@ namespace LanleLia.Squid
 
                 DBCommand command = new DBCommand();
                 command.CommandText = "SELECT StartTime, EndTime, Data, Name, Units, ParameterData, ID, StorageRate FROM TimeHistory WHERE Instrument = @Instrument AND ABS(DATEDIFF(second, StartTime, @Start)) < 5 AND ABS(DATEDIFF(second, EndTime, @End)) < 5 AND (Name = @Name OR Name = @Name2) AND ParameterData LIKE @Param";
-                command.AddParameter("@Instrument", sMeasurement.Instrument);
-                command.AddParameter("@Start", sMeasurement.StartTime);
-                command.AddParameter("@End", sMeasurement.EndTime);
+                command.AddParameter("@Instrument", instrument);
+                command.AddParameter("@Start", measurement.StartTime);
+                command.AddParameter("@End", measurement.EndTime);
                 command.AddParameter("@Name", "LZeq");
                 command.AddParameter("@Name2", "Leq");
                 command.AddParameter("@Param", "thirdoctave%");
@@ -819,7 +821,7 @@ namespace LanleLia.Squid
         /// Overload marker. When noOverload is set ("NoOL" in the parameter data), values are taken
         /// as they are. The first non-overloaded sample closes the marker.
         /// </summary>
-        private static void NewTHOverloadTest(IList<Single> flData, IList<Marker> markers, ref Marker marker, Boolean noOverload, ref Single fValue, DateTime refTime, Double sampleRate)
+        protected static void NewTHOverloadTest(IList<Single> flData, IList<Marker> markers, ref Marker marker, Boolean noOverload, ref Single fValue, DateTime refTime, Double sampleRate)
         {
             if (!noOverload && (fValue >= 256.0f))
             {

@@ -79,13 +79,13 @@ namespace LanleLia.Goldfish.Data
             get { return this.measurement.CalibrationBefore; }
         }
  
-        public Integrator CustomIntegrator1
+        public override Integrator CustomIntegrator1
         {
             get { return this.measurement.CustomIntegrator1; }
             set { this.measurement.CustomIntegrator1 = value; }
         }
  
-        public Integrator CustomIntegrator2
+        public override Integrator CustomIntegrator2
         {
             get { return this.measurement.CustomIntegrator2; }
             set { this.measurement.CustomIntegrator2 = value; }

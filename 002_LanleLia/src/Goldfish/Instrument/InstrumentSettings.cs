@@ -35,6 +35,15 @@ namespace LanleLia.Goldfish.Instrument
         }
 
         /// <summary>
+        /// A new panel of the same kind for the instrument. Derived panels override it to take
+        /// the core and the instrument they configure.
+        /// </summary>
+        public virtual InstrumentSettings Create(GoldfishCore core, SLM instrument)
+        {
+            return (InstrumentSettings)Activator.CreateInstance(GetType());
+        }
+
+        /// <summary>
         /// Does nothing here. Derived panels override it to refresh their controls.
         /// </summary>
         public virtual void Update()

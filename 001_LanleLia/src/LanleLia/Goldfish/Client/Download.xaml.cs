@@ -142,7 +142,7 @@ namespace LanleLia.Goldfish.Client
 				{
 					switch (this.Type)
 					{
-						case GoldfishMeasurementType.OCTAVE:
+						case GoldfishMeasurementType.Octave:
 						case GoldfishMeasurementType.SOFT_TIMED_OCT:
 							return LanleLia.Squid.Languages.Language._11Octave;
 						case GoldfishMeasurementType.THIRD_OCTAVE:
@@ -183,7 +183,7 @@ namespace LanleLia.Goldfish.Client
 			{
 				get
 				{
-					return (this.Type & GoldfishMeasurementType.AUDIO) == GoldfishMeasurementType.AUDIO;
+					return (this.Type & GoldfishMeasurementType.Audio) == GoldfishMeasurementType.Audio;
 				}
 			}
 
@@ -954,7 +954,7 @@ namespace LanleLia.Goldfish.Client
 						this.selectedMeasurements.Add(m);
 						this.selectedMeasurementNumbers.Add(item.Id);
 
-						if ((item.Type & GoldfishMeasurementType.AUDIO) == GoldfishMeasurementType.AUDIO || item.HasVoiceTag)
+						if ((item.Type & GoldfishMeasurementType.Audio) == GoldfishMeasurementType.Audio || item.HasVoiceTag)
 						{
 							downloadingAudio = true;
 						}
@@ -978,7 +978,7 @@ namespace LanleLia.Goldfish.Client
 					this.selectedMeasurements.Add(m);
 					this.selectedMeasurementNumbers.Add(doubleClickMeasurement.Id);
 
-					if ((doubleClickMeasurement.Type & GoldfishMeasurementType.AUDIO) == GoldfishMeasurementType.AUDIO || doubleClickMeasurement.HasVoiceTag)
+					if ((doubleClickMeasurement.Type & GoldfishMeasurementType.Audio) == GoldfishMeasurementType.Audio || doubleClickMeasurement.HasVoiceTag)
 					{
 						downloadingAudio = true;
 					}
