@@ -128,6 +128,7 @@ namespace Gibraltar.Agent
             }
             lock (fileLock)
             {
+                Directory.CreateDirectory(Path.GetDirectoryName(SessionFile));
                 File.AppendAllText(SessionFile, text.ToString());
             }
         }
