@@ -1219,11 +1219,6 @@ namespace LanleLia.Squid.Languages
             get { return ResourceManager.GetString("LegalPeakLimit", resourceCulture); }
         }
 
-        public static string Length
-        {
-            get { return ResourceManager.GetString("Length", resourceCulture); }
-        }
-
         public static string Leq
         {
             get { return ResourceManager.GetString("Leq", resourceCulture); }
