@@ -5,19 +5,14 @@ using System.Xaml;
 
 using LanleLia.Audio;
 using LanleLia.ErrorReporter;
-using LanleLia.GUILibrary.Controls;
 using LanleLia.Goldfish;
 using LanleLia.Goldfish.Data;
-using LanleLia.Goldfish.Filter;
 using LanleLia.Goldfish.Stream;
-using LanleLia.Goldfish.Instrument.Connection;
-using LanleLia.Goldfish.Instrument.DataConverter;
 using LanleLia.Squid;
 using LanleLia.Squid.Data;
 using LanleLia.Squid.Instrument;
 using LanleLia.Squid.Languages;
 using LanleLia.Squid.Resources;
-using LanleLia.Squid.SRM;
 
 namespace LanleLia.Goldfish.Instrument {
 	public partial class CR100 : SLM {

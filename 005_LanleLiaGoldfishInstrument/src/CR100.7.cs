@@ -9,8 +9,6 @@ using LanleLia.Goldfish.Stream;
 using LanleLia.Squid;
 using LanleLia.Squid.Data;
 using LanleLia.Squid.Data.Calculation;
-using LanleLia.Squid.Data.Filter;
-using LanleLia.Squid.Data.PersonalAccess;
 using LanleLia.Squid.Instrument;
 using System;
 using System.Xml.Serialization;

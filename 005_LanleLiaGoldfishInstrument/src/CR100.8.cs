@@ -6,22 +6,14 @@ using LanleLia.Squid.Communication;
 using System.IO;
 using System.Threading;
 using LanleLia.Extra;
-using LanleLia.Squid.Workbench;
-using LanleLia.Goldfish.Archive;
 using LanleLia.Goldfish.Data;
 using LanleLia.Goldfish.Stream;
 using LanleLia.Data;
 using LanleLia.Audio;
-using LanleLia.Goldfish.Dialog;
-using AudioStreaming;
 using LanleLia.Squid.Instrument;
-using LanleLia.Squid.Instrument.Data;
 using LanleLia.Squid;
 using LanleLia.Squid.Data;
-using LegendMruDialog = LanleLia.Goldfish.Archive.LegendMruDialog;
 using LanleLia.ErrorReporter;
-using LanleLia.License;
-using LanleLia.Squid.Licensing;
 using System.Drawing.Imaging;
 
 

@@ -5,12 +5,9 @@ using System.Text;
 using LanleLia.Goldfish.Data;
 using LanleLia.Squid.Languages;
 using LanleLia.Data;
-using LanleLia.Squid.Uilities;
 using LanleLia.Squid.Data;
 using LanleLia.Squid.Data.Calculation;
 
-using LanleLia.Squid.NetControlLibrary;
-using LanleLia.Squid.Extensions;
 
 namespace LanleLia.Goldfish
 {

@@ -12,10 +12,8 @@ using LanleLia.Squid.Data;
 using LanleLia.Squid.Data.Calculation;
 using LanleLia.Squid.Resources;
 using LanleLia.Squid.Languages;
-using LanleLia.Squid.Projects.Data;
 using LanleLia.Data;
 using LanleLia.Goldfish.Data;
-using LanleLia.Goldfish.Utilities;
 
 namespace LanleLia.Goldfish
 {

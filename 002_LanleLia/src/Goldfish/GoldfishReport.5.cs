@@ -6,7 +6,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Windows.Controls;
 
-using LanleLia.Visualization;
 using LanleLia.Squid.Report;
 using LanleLia.Squid.Languages;
 using LanleLia.Squid.Data;

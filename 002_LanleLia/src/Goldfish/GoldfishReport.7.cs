@@ -5,15 +5,11 @@ using System.Security;
 using Microsoft.Win32;
 using LanleLia.Data;
 using LanleLia.Extra;
-using LanleLia.Extra.ExtendedDateTime;
 using LanleLia.Goldfish.Data;
-using LanleLia.Goldfish.Report.UI;
 using LanleLia.Squid.Data;
 using LanleLia.Squid.Data.Calculation;
 using LanleLia.Squid.Languages;
 using LanleLia.Squid.Report;
-using LocalisationManager;
-using LanleLia.Goldfish.Report.ReportData;
 
 namespace LanleLia.Goldfish
 {

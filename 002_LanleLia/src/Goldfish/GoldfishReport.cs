@@ -7,7 +7,6 @@ using System.Xml;
 using System.Windows;
 
 using LanleLia.Goldfish.Data;
-using LanleLia.Goldfish.Data.GuidedTest;
 using LanleLia.Squid.Data;
 using LanleLia.Squid.Data.Calculation;
 using LanleLia.Squid.Report;

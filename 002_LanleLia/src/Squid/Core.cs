@@ -15,15 +15,8 @@ using LanleLia.Squid.Extra;
 using LanleLia.Goldfish.Data;
 using LanleLia.Squid.Communication;
 using LanleLia.Squid.Instrument;
-using LanleLia.Data.DatabaseDynamics.Exceptions;
-using LanleLia.Data.DatabaseDynamics.Interfaces;
-using LanleLia.Data.DatabaseDynamics.Domain;
 using LanleLia.ErrorReporter;
-using LanleLia.Squid.Contracts;
-using LanleLia.Data.DatabaseDynamics;
 using LanleLia.Data;
-using LanleLia.Squid.Locations;
-using LanleLia.Squid.Security;
 
 namespace LanleLia.Squid
 {

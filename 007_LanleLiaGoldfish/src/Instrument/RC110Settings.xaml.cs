@@ -9,7 +9,6 @@ using LanleLia.Betta.Data.Calculation;
 using LanleLia.ErrorReporter;
 using LanleLia.Goldfish;
 using LanleLia.Goldfish.Instrument;
-using LanleLia.Locale;
 using LanleLia.Squid;
 using LanleLia.Squid.Data.Calculation;
 using LanleLia.Squid.Instrument;

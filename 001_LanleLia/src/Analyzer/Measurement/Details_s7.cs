@@ -1,4 +1,3 @@
-using Analyzer.Function;
 using LanleLia.Extra;
 using LanleLia.Goldfish;
 using LanleLia.Goldfish.Data;
@@ -8,7 +7,6 @@ using LanleLia.Localisation;
 using LanleLia.Squid;
 using LanleLia.Squid.Data;
 using LanleLia.Squid.Database;
-using LanleLia.Squid.Devices;
 using LanleLia.Squid.Extra;
 using LanleLia.Squid.Languages;
 using System;

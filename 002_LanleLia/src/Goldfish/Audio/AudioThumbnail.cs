@@ -4,7 +4,6 @@ using System.Runtime.Serialization.Formatters;
 using System.Runtime.Serialization.Formatters.Binary;
 
 using LanleLia.Extra;
-using LanleLia.Goldfish.Data.ProductCfg;
 
 using NAudio.Wave;
 using System.Xml.Serialization;

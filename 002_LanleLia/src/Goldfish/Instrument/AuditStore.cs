@@ -4,9 +4,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 
-using LanleLia.Goldfish.Exceptions;
-using LanleLia.Goldfish.Instrument.AuditStorage;
-using LanleLia.Goldfish.Resources;
 using LanleLia.Goldfish.Stream;
 using LanleLia.Squid.Database;
 

@@ -5,8 +5,6 @@ using System.Text;
 using System.IO;
 using System.Threading;
 using LanleLia.Audio;
-using LanleLia.Goldfish.GUI;
-using Localisation;
 
 namespace LanleLia.Goldfish.Stream
 {

@@ -7,7 +7,6 @@ using LanleLia.GUI;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Data;
 using System.Windows;
-using LanleLia.Squid.Reporting;
 using LanleLia.Squid.Languages;
 
 namespace LanleLia.Goldfish.Client

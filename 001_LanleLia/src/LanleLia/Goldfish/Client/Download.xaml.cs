@@ -10,14 +10,12 @@ using LanleLia.Goldfish.Data;
 using LanleLia.Squid.Data;
 using LanleLia.Squid.Database;
 using LanleLia.Squid.Extra;
-using LanleLia.Squid.Filters;
 using LanleLia.Squid.Instrument;
 using LanleLia.Squid.Resources;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
 using LanleLia.Squid;
 using LanleLia.Goldfish;
-using LanleLia.Squid.Instrument.Exceptions;
 using Microsoft.WindowsAPICodePack.Taskbar;
 using LanleLia.Squid.Languages;
 

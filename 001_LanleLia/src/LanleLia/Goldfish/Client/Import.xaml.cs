@@ -8,7 +8,6 @@ using Microsoft.Win32;
 using System.Threading;
 using Telerik.Windows.Controls;
 using LanleLia.Squid;
-using LanleLia.Squid.Log;
 using LanleLia.Squid.Resources;
 using LanleLia.Squid.Languages;
 using System.Windows;
@@ -17,7 +16,6 @@ using LanleLia.Goldfish.Data;
 using System.ComponentModel;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
-using LanleLia.Goldfish.Dialogs;
 using System.Windows.Documents;
 using LanleLia.Goldfish.Data.MTP2File;
 

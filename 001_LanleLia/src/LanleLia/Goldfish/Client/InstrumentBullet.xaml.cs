@@ -7,16 +7,13 @@ using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Media.Imaging;
 using System.Runtime.InteropServices;
-using LanleLia.Squid.Measurement;
 using LanleLia.Squid;
 using LanleLia.Squid.Instrument;
 using LanleLia.Goldfish.Instrument;
-using TrackDevice;
 using LanleLia.GUILibrary;
 using LanleLia.Squid.Resources;
 using System.Threading;
 using LanleLia.Squid.Languages;
-using LanleLia.Squid.Languages.Controls;
 using APErrorReport;
 using System.Windows.Threading;
 

@@ -28,7 +28,6 @@ using LanleLia.Squid.Database;
 using LanleLia.Squid.Extra;
 using LanleLia.Squid.Instrument;
 using LanleLia.Squid.Resources;
-using LanleLia.Squid.Serial;
 using Telerik.Windows;
 using Telerik.Windows.Controls;
 using Telerik.Windows.DragDrop;

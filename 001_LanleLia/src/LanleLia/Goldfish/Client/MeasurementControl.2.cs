@@ -19,7 +19,6 @@ using System.Windows.Threading;
 using System.Timers;
 using System.Windows.Controls.Primitives;
 using Telerik.Windows;
-using LanleLia.Goldfish.Config;
 using LanleLia.Data;
 using Telerik.Windows.Controls.Navigation;
 using LanleLia.Goldfish.Extra;

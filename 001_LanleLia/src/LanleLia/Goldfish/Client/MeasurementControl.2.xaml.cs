@@ -26,26 +26,14 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Resources=LanleLia.Goldfish.Client.Resources;
-using ResourceManager=Localisation.ResourceManager;
 
 
 using System.Web;
 using Gibraltar.Agent;
-using LanleLia.Analyzer;
-using LanleLia.Analyzer.Utils;
-using LanleLia.Analyzer.Utils.Metrics;
 using LanleLia.Data;
 using LanleLia.Goldfish;
-using LanleLia.Goldfish.Analyzer;
-using LanleLia.Goldfish.Client.Utils;
-using LanleLia.Goldfish.Converter;
 using LanleLia.Goldfish.Data;
-using LanleLia.Goldfish.Math;
-using LanleLia.Goldfish.Metrics;
-using LanleLia.GUI.Squid;
 using LanleLia.Squid.Extra;
-using ResourcesLoc = LanleLia.Goldfish.Client.Properties.Resources;
 using NAudio.Wave;
 using LanleLia.Goldfish.Stream;
 

@@ -16,21 +16,15 @@ using Analyzer;
 using Analyzer.Measurement;
 using LanleLia.Data;
 using LanleLia.GUI;
-using LanleLia.Gui.Drawing;
 using LanleLia.Squid.Data;
 using LanleLia.Squid.Data.Calculation;
-using LanleLia.Squid.Database.Old;
-using LanleLia.Squid.Data.Xml;
 
 using LanleLia.Localisation;
 using LanleLia.Squid.Languages;
 using System.Windows.Threading;
 
 using System.IO;
-using LanleLia.Squid.Data.Report.Measurement;
-using LanleLia.Squid.Data.Report;
 
-using Analyzer.Report;
 using System.Xml.XPath;
 using System.Xml.Xsl;
 using System.Windows.Controls.Primitives;
@@ -39,26 +33,15 @@ using Microsoft.Win32;
 using System.Globalization;
 
 using LanleLia.Goldfish.Stream;
-using LanleLia.Goldfish.Data.Measurement;
 using LanleLia.Goldfish.Data;
-using LanleLia.Goldfish.Data.HDF5.Test;
-using LanleLia.Squid.Util;
 using Analyzer.Organisation;
 using System.Windows.Threading;
 using Telerik.Windows.Controls;
 
-using LanleLia.Squid.Util;
-using CropEditor;
 using Telerik.Windows.Controls.TimeBar;
-using LanleLia.Squid.Data.AudioAcoustics;
-using LanleLia.Squid.Data.Sheets.Data;
-using Analyzer.AudioAcoustics;
 using LanleLia.Data;
-using LanleLia.Squid.Database.Csv;
 using LanleLia.Goldfish.Data;
-using LanleLia.Goldfish.PDoseBadge;
 using LanleLia.Squid.GUI;
-using LanleLia.Squid.Eurotap.Data;
 
 namespace LanleLia.Goldfish.Client
 {

@@ -9,8 +9,6 @@ using LanleLia;
 using LanleLia.Data;
 using LanleLia.GUI;
 using LanleLia.GUI.Drawing;
-using LanleLia.GUI.Controls;
-using LanleLia.GUI.Classes;
 using LanleLia.Goldfish;
 using LanleLia.Goldfish.Client.Helper;
 using LanleLia.Squid.Report;

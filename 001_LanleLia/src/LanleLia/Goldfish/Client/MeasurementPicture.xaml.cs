@@ -15,7 +15,6 @@ using LanleLia.Squid.Extra;
 using LanleLia.Squid.Languages;
 using LanleLia.Squid.Resources;
 using System.Drawing.Drawing2D;
-using LanleLia.Squid.User_Controls;
 using Windows = Microsoft.WindowsAPICodePack.Shell;
 using System.ComponentModel;
 using System.Collections.ObjectModel;

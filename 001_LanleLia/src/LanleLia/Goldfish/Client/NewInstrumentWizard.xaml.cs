@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
-using LanleLia.Goldfish.Common;
 using LanleLia.Goldfish.Stream;
 using LanleLia.Squid.Extra;
 using LanleLia.Squid.Instrument;

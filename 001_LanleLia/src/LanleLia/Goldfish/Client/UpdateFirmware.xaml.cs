@@ -22,7 +22,6 @@ using LanleLia.Squid.Instrument;
 using LanleLia.Squid.Communication;
 using LanleLia.Squid.Languages;
 using LanleLia.Squid.Resources;
-using LanleLia.Squid.Configuration;
 
 using LanleLia.ErrorReporter;
 using LanleLia.Localisation;

@@ -9,18 +9,14 @@ using MathNet.Numerics.Random;
 using MathNet.Numerics.Distributions;
 using LanleLia.Extra;
 using LanleLia.Data;
-using LanleLia.Extra.Schema;
 using LanleLia.Squid.Database;
 using LanleLia.Squid.Data;
 using LanleLia.Squid.Data.Calculation;
 
-using LanleLia.Goldfish.Core;
 using System.Xml.Serialization;
 using LanleLia.ErrorReporter;
 using LanleLia.Goldfish.Extra;
-using LanleLia.Squid.Data.Util;
 using LanleLia.Betta.Data.Calculation;
-using LanleLia.Goldfish.Data.Import;
 
 namespace LanleLia.Goldfish.Data.ImportExport
 {

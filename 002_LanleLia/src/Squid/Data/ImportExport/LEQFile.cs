@@ -4,7 +4,6 @@ using LanleLia.Squid.Database;
 using System.Collections.Generic;
 using LanleLia.Squid.Languages;
 using System.Runtime.InteropServices;
-using LanleLia.Squid.Communication.Commands;
 
 namespace LanleLia.Squid.Data.ImportExport {
     /// <summary>
