@@ -69,157 +69,157 @@ namespace LanleLia.Goldfish.Instrument
             this.instrument.Disconnected += new EventHandler(instrument_Disconnected);
             
             // translated strings
-            btnCancel.Content = Language.Close;
-            btnLoad.Content = Language.LoadFromInstrument;
-            btnSave.Content = Language.SaveToInstrument;
+            btnCancel.Content = LanleLia.Squid.Languages.Language.Close;
+            btnLoad.Content = LanleLia.Squid.Languages.Language.LoadFromInstrument;
+            btnSave.Content = LanleLia.Squid.Languages.Language.SaveToInstrument;
 
-            loadInstrument.Header = Language.LoadFromInstrument;
-            loadFile.Header = Language.LoadFromFile;
-            saveInstrument.Header = Language.SaveToInstrument;
-            saveFile.Header = Language.SaveToFile;
-            btnUpdate.Content = Language.Update;
-            btnUpdate.ToolTip = Language.UpdateToLatestFirmware;
-            btnSetClock.Content = Language.Set;
-            btnSetClock.ToolTip = Language.SetClockToCurrentTime;
+            loadInstrument.Header = LanleLia.Squid.Languages.Language.LoadFromInstrument;
+            loadFile.Header = LanleLia.Squid.Languages.Language.LoadFromFile;
+            saveInstrument.Header = LanleLia.Squid.Languages.Language.SaveToInstrument;
+            saveFile.Header = LanleLia.Squid.Languages.Language.SaveToFile;
+            btnUpdate.Content = LanleLia.Squid.Languages.Language.Update;
+            btnUpdate.ToolTip = LanleLia.Squid.Languages.Language.UpdateToLatestFirmware;
+            btnSetClock.Content = LanleLia.Squid.Languages.Language.Set;
+            btnSetClock.ToolTip = LanleLia.Squid.Languages.Language.SetClockToCurrentTime;
 
-            lblInterface.Text = Language.Interface;
+            lblInterface.Text = LanleLia.Squid.Languages.Language.Interface;
             imgInterface.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(Squid.Resources.ImageManager.GetPath("interface")));
 
-            lblIntegrating.Text = Language.Integrating;
+            lblIntegrating.Text = LanleLia.Squid.Languages.Language.Integrating;
             imgIntegrating.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(Squid.Resources.ImageManager.GetPath("measure")));
 
-            lblStorage.Text = Language.Storage;
+            lblStorage.Text = LanleLia.Squid.Languages.Language.Storage;
             imgStorage.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(Squid.Resources.ImageManager.GetPath("memory")));
 
-            lblLn.Text = Language.Ln;
+            lblLn.Text = LanleLia.Squid.Languages.Language.Ln;
             imgLn.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(Squid.Resources.ImageManager.GetPath("ln")));
             
-            lblAdvanced.Text = Language.AdvancedMode;
+            lblAdvanced.Text = LanleLia.Squid.Languages.Language.AdvancedMode;
             imgAdvanced.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(Squid.Resources.ImageManager.GetPath("config")));
 
-            lblInfo.Text = Language.Information;
+            lblInfo.Text = LanleLia.Squid.Languages.Language.Information;
             imgInfo.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(Squid.Resources.ImageManager.GetPath("summary")));
 
-            txtCustomerDetails.ToolTip = Language.InstrumentDescriptionPrompt;
-            Resources.Add("NotesTooltip", Language.InstrumentDescriptionPrompt);
+            txtCustomerDetails.ToolTip = LanleLia.Squid.Languages.Language.InstrumentDescriptionPrompt;
+            Resources.Add("NotesTooltip", LanleLia.Squid.Languages.Language.InstrumentDescriptionPrompt);
 
-            label1.Content = Language.SerialNumber;
-            label2.Content = Language.Type;
-            label6.Content = Language.Version;
-            label3.Content = Language.CurrentTime;
-            label5.Content = Language.LastRecalibration;
-            lblCust.Content = Language.Description;
+            label1.Content = LanleLia.Squid.Languages.Language.SerialNumber;
+            label2.Content = LanleLia.Squid.Languages.Language.Type;
+            label6.Content = LanleLia.Squid.Languages.Language.Version;
+            label3.Content = LanleLia.Squid.Languages.Language.CurrentTime;
+            label5.Content = LanleLia.Squid.Languages.Language.LastRecalibration;
+            lblCust.Content = LanleLia.Squid.Languages.Language.Description;
 
-            lblLang.Content = Language.Language_;
-            grpRegional.Header = Language.LanguageAndRegionalSettings;
-            lblDateTime.Content = Language.DateAndTimeFormat;
-            lblBright.Content = Language.ScreenBrightness;
-            lblDim.Content = Language.ScreenDim;
-            lblScreenSaver.Content = Language.ScreenSaver;
-            lblVtag.Content = Language.AudioNote;
-            grpColours.Header = Language.LevelColours;
-            grpScreen.Header= Language.Screen;
-            chkAutoBright.Content = Language.Auto;
-            lbl2Decimal.Content = Language.Show2DecimalPlaces;
-            lblRed.Content = Language.Red;
-            lblYellow.Content = Language.Yellow;
+            lblLang.Content = LanleLia.Squid.Languages.Language.Language_;
+            grpRegional.Header = LanleLia.Squid.Languages.Language.LanguageAndRegionalSettings;
+            lblDateTime.Content = LanleLia.Squid.Languages.Language.DateAndTimeFormat;
+            lblBright.Content = LanleLia.Squid.Languages.Language.ScreenBrightness;
+            lblDim.Content = LanleLia.Squid.Languages.Language.ScreenDim;
+            lblScreenSaver.Content = LanleLia.Squid.Languages.Language.ScreenSaver;
+            lblVtag.Content = LanleLia.Squid.Languages.Language.AudioNote;
+            grpColours.Header = LanleLia.Squid.Languages.Language.LevelColours;
+            grpScreen.Header= LanleLia.Squid.Languages.Language.Screen;
+            chkAutoBright.Content = LanleLia.Squid.Languages.Language.Auto;
+            lbl2Decimal.Content = LanleLia.Squid.Languages.Language.Show2DecimalPlaces;
+            lblRed.Content = LanleLia.Squid.Languages.Language.Red;
+            lblYellow.Content = LanleLia.Squid.Languages.Language.Yellow;
 
-            lblquick.Content = Language.QuickSettings;
-            lblName.Content = Language.Name;
-            lbler.Content = Language.ExchangeRate;
-            lbltw.Content = Language.TimeWeighting;
-            lblfw.Content = Language.FrequencyWeighting;
-            lblt.Content = Language.Threshold;
-            lblct.Content = Language.CriterionTime;
-            lblcl.Content = Language.CriterionLevel;
-            lblnameb.Content = Language.Name;
-            lblerb.Content = Language.ExchangeRate;
-            lbltwb.Content = Language.TimeWeighting;
-            lblfwb.Content = Language.FrequencyWeighting;
-            lbltb.Content = Language.Threshold;
-            lblctb.Content = Language.CriterionTime;
-            lblclb.Content = Language.CriterionLevel;
-            lblIntegName.Content = Language.Name;
-            lblIntegExcRate.Content = Language.ExchangeRate;
-            lblIntegTW.Content = Language.TimeWeighting;
-            lblIntegFW.Content = Language.FrequencyWeighting;
-            lblIntegTr.Content = Language.Threshold;
-            lblIntegCT.Content = Language.CriterionTime;
-            lblIntegCL.Content = Language.CriterionLevel;
+            lblquick.Content = LanleLia.Squid.Languages.Language.QuickSettings;
+            lblName.Content = LanleLia.Squid.Languages.Language.Name;
+            lbler.Content = LanleLia.Squid.Languages.Language.ExchangeRate;
+            lbltw.Content = LanleLia.Squid.Languages.Language.TimeWeighting;
+            lblfw.Content = LanleLia.Squid.Languages.Language.FrequencyWeighting;
+            lblt.Content = LanleLia.Squid.Languages.Language.Threshold;
+            lblct.Content = LanleLia.Squid.Languages.Language.CriterionTime;
+            lblcl.Content = LanleLia.Squid.Languages.Language.CriterionLevel;
+            lblnameb.Content = LanleLia.Squid.Languages.Language.Name;
+            lblerb.Content = LanleLia.Squid.Languages.Language.ExchangeRate;
+            lbltwb.Content = LanleLia.Squid.Languages.Language.TimeWeighting;
+            lblfwb.Content = LanleLia.Squid.Languages.Language.FrequencyWeighting;
+            lbltb.Content = LanleLia.Squid.Languages.Language.Threshold;
+            lblctb.Content = LanleLia.Squid.Languages.Language.CriterionTime;
+            lblclb.Content = LanleLia.Squid.Languages.Language.CriterionLevel;
+            lblIntegName.Content = LanleLia.Squid.Languages.Language.Name;
+            lblIntegExcRate.Content = LanleLia.Squid.Languages.Language.ExchangeRate;
+            lblIntegTW.Content = LanleLia.Squid.Languages.Language.TimeWeighting;
+            lblIntegFW.Content = LanleLia.Squid.Languages.Language.FrequencyWeighting;
+            lblIntegTr.Content = LanleLia.Squid.Languages.Language.Threshold;
+            lblIntegCT.Content = LanleLia.Squid.Languages.Language.CriterionTime;
+            lblIntegCL.Content = LanleLia.Squid.Languages.Language.CriterionLevel;
 
-            lbltimehistrate.Content = Language.TimeHistoryRate;
+            lbltimehistrate.Content = LanleLia.Squid.Languages.Language.TimeHistoryRate;
 
-            btnFormat.Content = Language.ClearMemory;
-            formatQuick.Header = Language.ClearMemory;
-            formatFull.Header = Language.Format;
+            btnFormat.Content = LanleLia.Squid.Languages.Language.ClearMemory;
+            formatQuick.Header = LanleLia.Squid.Languages.Language.ClearMemory;
+            formatFull.Header = LanleLia.Squid.Languages.Language.Format;
 
-            lblTimer.Content = Language.MeasurementTimer;
-            grpDENTimer.Header = Language.DayEveningNightTimes;
-            grpCustomTimer.Header = Language.CustomTimer;
-            lblTimerDEN1.Content = Language.Day;
-            lblTimerDEN2.Content = Language.Evening;
-            lblTimerDEN3.Content = Language.Night;
-            lblTimerDEN4.Content = Language.DENextra;
-            lblTimerCustom.Content = Language.Duration;
+            lblTimer.Content = LanleLia.Squid.Languages.Language.MeasurementTimer;
+            grpDENTimer.Header = LanleLia.Squid.Languages.Language.DayEveningNightTimes;
+            grpCustomTimer.Header = LanleLia.Squid.Languages.Language.CustomTimer;
+            lblTimerDEN1.Content = LanleLia.Squid.Languages.Language.Day;
+            lblTimerDEN2.Content = LanleLia.Squid.Languages.Language.Evening;
+            lblTimerDEN3.Content = LanleLia.Squid.Languages.Language.Night;
+            lblTimerDEN4.Content = LanleLia.Squid.Languages.Language.DENextra;
+            lblTimerCustom.Content = LanleLia.Squid.Languages.Language.Duration;
 
-            grpUserA.Header = Language.UserIntegratorA;
-            grpUserB.Header = Language.UserIntegratorB;
+            grpUserA.Header = LanleLia.Squid.Languages.Language.UserIntegratorA;
+            grpUserB.Header = LanleLia.Squid.Languages.Language.UserIntegratorB;
             grpInteg.Header = QuickSetting.ISO1996.ToString();
 
             chkTimer2.IsEnabled = false;
-            chkTimer.Content = Language.Off;
-            chkTimer1.Content = Language.Repeat;
-            chkTimer2.Content = Language.Single;
+            chkTimer.Content = LanleLia.Squid.Languages.Language.Off;
+            chkTimer1.Content = LanleLia.Squid.Languages.Language.Repeat;
+            chkTimer2.Content = LanleLia.Squid.Languages.Language.Single;
 
-            lblChangeAfterRestart.Text = Language.ChangeAfterRestart;
-            grpCalibration.Header = Language.Calibration;
-            lblCalLevel.Content = Language.Level;
+            lblChangeAfterRestart.Text = LanleLia.Squid.Languages.Language.ChangeAfterRestart;
+            grpCalibration.Header = LanleLia.Squid.Languages.Language.Calibration;
+            lblCalLevel.Content = LanleLia.Squid.Languages.Language.Level;
 
-            grpSerialPorts.Header = Language.SerialPortModes;
-            lblPort0.Content = Language.PortA;
-            lblPort1.Content = Language.PortB;
+            grpSerialPorts.Header = LanleLia.Squid.Languages.Language.SerialPortModes;
+            lblPort0.Content = LanleLia.Squid.Languages.Language.PortA;
+            lblPort1.Content = LanleLia.Squid.Languages.Language.PortB;
 
-            grpACOut.Header = Language.ACOutSettings;
-            chkACOut.Content = Language.Enabled;
-            chkPlus20.Content = Language.Plus20dB;
-            radACHigh.Content = Language.HighChannel;
-            radACLow.Content = Language.LowChannel;
+            grpACOut.Header = LanleLia.Squid.Languages.Language.ACOutSettings;
+            chkACOut.Content = LanleLia.Squid.Languages.Language.Enabled;
+            chkPlus20.Content = LanleLia.Squid.Languages.Language.Plus20dB;
+            radACHigh.Content = LanleLia.Squid.Languages.Language.HighChannel;
+            radACLow.Content = LanleLia.Squid.Languages.Language.LowChannel;
 
             // NOVA-703 - additional tooltips for the ac out left/right channel option
-            radACHigh.ToolTip = Language.HighLevelTooltip;
-            radACLow.ToolTip = Language.LowLevelTooltip;
+            radACHigh.ToolTip = LanleLia.Squid.Languages.Language.HighLevelTooltip;
+            radACLow.ToolTip = LanleLia.Squid.Languages.Language.LowLevelTooltip;
 
-            lblVdBCorrection.Content = Language.VdBCorrection;
+            lblVdBCorrection.Content = LanleLia.Squid.Languages.Language.VdBCorrection;
 
             // LN Tab
-            grpLnSet1.Header = Language.Set1;
-            grpLnSet2.Header = Language.Set2;
-            grpCustomLns.Header = Language.CustomLns;
-            lblLnDataRate.Content = Language.DataRate;
-            lblLnDataType.Content = Language.DataType;
-            lblLnFreqWeight.Content = Language.FrequencyWeighting;
-            lblLnTimeWeight.Content = Language.TimeWeighting;
+            grpLnSet1.Header = LanleLia.Squid.Languages.Language.Set1;
+            grpLnSet2.Header = LanleLia.Squid.Languages.Language.Set2;
+            grpCustomLns.Header = LanleLia.Squid.Languages.Language.CustomLns;
+            lblLnDataRate.Content = LanleLia.Squid.Languages.Language.DataRate;
+            lblLnDataType.Content = LanleLia.Squid.Languages.Language.DataType;
+            lblLnFreqWeight.Content = LanleLia.Squid.Languages.Language.FrequencyWeighting;
+            lblLnTimeWeight.Content = LanleLia.Squid.Languages.Language.TimeWeighting;
 
-            grpCustomLns2.Header = Language.CustomLns;
-            lblLn2DataRate.Content = Language.DataRate;
-            lblLn2DataType.Content = Language.DataType;
-            lblLn2FreqWeighting.Content = Language.FrequencyWeighting;
-            lblLn2TimeWeighting.Content = Language.TimeWeighting;
+            grpCustomLns2.Header = LanleLia.Squid.Languages.Language.CustomLns;
+            lblLn2DataRate.Content = LanleLia.Squid.Languages.Language.DataRate;
+            lblLn2DataType.Content = LanleLia.Squid.Languages.Language.DataType;
+            lblLn2FreqWeighting.Content = LanleLia.Squid.Languages.Language.FrequencyWeighting;
+            lblLn2TimeWeighting.Content = LanleLia.Squid.Languages.Language.TimeWeighting;
 
             // Pause UI
-            lblPause.Content = Language.Pause;
-            chkPause.Content = Language.Enabled;
+            lblPause.Content = LanleLia.Squid.Languages.Language.Pause;
+            chkPause.Content = LanleLia.Squid.Languages.Language.Enabled;
 
             // Backward erase
-            lblBackErase.Content = Language.BackEraseTime;
+            lblBackErase.Content = LanleLia.Squid.Languages.Language.BackEraseTime;
 
             // Display Mode
-            grpDisplayMode.Header = Language.DisplayMode;
-            chkStandard.Content = Language.StandardMode;
-            chkAdvanced.Content = Language.AdvancedMode;
+            grpDisplayMode.Header = LanleLia.Squid.Languages.Language.DisplayMode;
+            chkStandard.Content = LanleLia.Squid.Languages.Language.StandardMode;
+            chkAdvanced.Content = LanleLia.Squid.Languages.Language.AdvancedMode;
 
             // DC Out UI
-            grpDCOut.Header = Language.DCOutSettings;
+            grpDCOut.Header = LanleLia.Squid.Languages.Language.DCOutSettings;
 
             // img
             String name = "instruments";
@@ -252,15 +252,15 @@ namespace LanleLia.Goldfish.Instrument
             cmbLanguage.ItemsSource = Enum.GetNames(typeof(LanleLia.Goldfish.Stream.Language));
             cmbLanguage.SelectedIndex = 0;
 
-            cmbDateFormat.Items.Add(Language.Date_DDMMYY_Stroke);
-            cmbDateFormat.Items.Add(Language.Date_MMDDYY_Stroke);
-            cmbDateFormat.Items.Add(Language.Date_DDMMYY_Dot);
-            cmbDateFormat.Items.Add(Language.Date_DDMMYY_Hyphen);
-            cmbDateFormat.Items.Add(Language.Date_YYMMDD_Hyphen);
+            cmbDateFormat.Items.Add(LanleLia.Squid.Languages.Language.Date_DDMMYY_Stroke);
+            cmbDateFormat.Items.Add(LanleLia.Squid.Languages.Language.Date_MMDDYY_Stroke);
+            cmbDateFormat.Items.Add(LanleLia.Squid.Languages.Language.Date_DDMMYY_Dot);
+            cmbDateFormat.Items.Add(LanleLia.Squid.Languages.Language.Date_DDMMYY_Hyphen);
+            cmbDateFormat.Items.Add(LanleLia.Squid.Languages.Language.Date_YYMMDD_Hyphen);
             cmbDateFormat.SelectedIndex = 0;
 
-            cmbTimeFormat.Items.Add(Language.Time_HHMMSS_24);
-            cmbTimeFormat.Items.Add(Language.Time_HHMMSS_12);
+            cmbTimeFormat.Items.Add(LanleLia.Squid.Languages.Language.Time_HHMMSS_24);
+            cmbTimeFormat.Items.Add(LanleLia.Squid.Languages.Language.Time_HHMMSS_12);
             cmbTimeFormat.SelectedIndex = 0;
 
             cmbIntExchangeA.ItemsSource = Enum.GetNames(typeof(Squid.Data.Calculation.ExchangeRate));
@@ -293,55 +293,55 @@ namespace LanleLia.Goldfish.Instrument
             cmbQuickSetting.ItemsSource = Enum.GetNames(typeof(QuickSetting));
             cmbQuickSetting.SelectedIndex = 0; 
 
-            cmbDimTime.Items.Add(string.Format(Language.XMinute, "1"));
-            cmbDimTime.Items.Add(string.Format(Language.XMinutes, "5"));
-            cmbDimTime.Items.Add(string.Format(Language.XMinutes, "10"));
-            cmbDimTime.Items.Add(Language.Never);
+            cmbDimTime.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XMinute, "1"));
+            cmbDimTime.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XMinutes, "5"));
+            cmbDimTime.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XMinutes, "10"));
+            cmbDimTime.Items.Add(LanleLia.Squid.Languages.Language.Never);
             cmbDimTime.SelectedIndex = 0;
 
-            cmbScreenSaver.Items.Add(string.Format(Language.XMinute, "1"));
-            cmbScreenSaver.Items.Add(string.Format(Language.XMinutes, "5"));
-            cmbScreenSaver.Items.Add(string.Format(Language.XMinutes, "10"));
-            cmbScreenSaver.Items.Add(string.Format(Language.XMinutes, "30"));
-            cmbScreenSaver.Items.Add(string.Format(Language.XHour, "1"));
-            cmbScreenSaver.Items.Add(Language.Never);
+            cmbScreenSaver.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XMinute, "1"));
+            cmbScreenSaver.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XMinutes, "5"));
+            cmbScreenSaver.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XMinutes, "10"));
+            cmbScreenSaver.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XMinutes, "30"));
+            cmbScreenSaver.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XHour, "1"));
+            cmbScreenSaver.Items.Add(LanleLia.Squid.Languages.Language.Never);
             cmbScreenSaver.SelectedIndex = 0;
 
-            cmbTimeHistRate.Items.Add(string.Format(Language.XSeconds, "2"));
-            cmbTimeHistRate.Items.Add(string.Format(Language.XSecond, "1"));
-            cmbTimeHistRate.Items.Add(string.Format(Language.XSecond, "1/2"));
-            cmbTimeHistRate.Items.Add(string.Format(Language.XSecond, "1/4"));
-            cmbTimeHistRate.Items.Add(string.Format(Language.XSecond, "1/8"));
-            cmbTimeHistRate.Items.Add(string.Format(Language.XSecond, "1/16"));
-            cmbTimeHistRate.Items.Add(string.Format(Language.XSecond, "1/100"));
+            cmbTimeHistRate.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XSeconds, "2"));
+            cmbTimeHistRate.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XSecond, "1"));
+            cmbTimeHistRate.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XSecond, "1/2"));
+            cmbTimeHistRate.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XSecond, "1/4"));
+            cmbTimeHistRate.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XSecond, "1/8"));
+            cmbTimeHistRate.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XSecond, "1/16"));
+            cmbTimeHistRate.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XSecond, "1/100"));
             cmbTimeHistRate.SelectedIndex = 0;
 
-            cmbMaxAudioOptimus.Items.Add(string.Format(Language.XMinutes, "2"));
-            cmbMaxAudioOptimus.Items.Add(string.Format(Language.XMinutes, "5"));
-            cmbMaxAudioOptimus.Items.Add(string.Format(Language.XMinutes, "10"));
-            cmbMaxAudioOptimus.Items.Add(Language.Unlimited);
+            cmbMaxAudioOptimus.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XMinutes, "2"));
+            cmbMaxAudioOptimus.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XMinutes, "5"));
+            cmbMaxAudioOptimus.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XMinutes, "10"));
+            cmbMaxAudioOptimus.Items.Add(LanleLia.Squid.Languages.Language.Unlimited);
             cmbMaxAudioOptimus.SelectedIndex = 0;
 
-            cmbTimer.Items.Add(string.Format(Language.XMinute, "1"));
-            cmbTimer.Items.Add(string.Format(Language.XMinutes, "2"));
-            cmbTimer.Items.Add(string.Format(Language.XMinutes, "5"));
-            cmbTimer.Items.Add(string.Format(Language.XMinutes, "10"));
-            cmbTimer.Items.Add(string.Format(Language.XMinutes, "15"));
-            cmbTimer.Items.Add(string.Format(Language.XMinutes, "30"));
-            cmbTimer.Items.Add(string.Format(Language.XHour, "1"));
-            cmbTimer.Items.Add(Language.DayEveningNight);
-            cmbTimer.Items.Add(Language.Custom);
+            cmbTimer.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XMinute, "1"));
+            cmbTimer.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XMinutes, "2"));
+            cmbTimer.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XMinutes, "5"));
+            cmbTimer.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XMinutes, "10"));
+            cmbTimer.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XMinutes, "15"));
+            cmbTimer.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XMinutes, "30"));
+            cmbTimer.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XHour, "1"));
+            cmbTimer.Items.Add(LanleLia.Squid.Languages.Language.DayEveningNight);
+            cmbTimer.Items.Add(LanleLia.Squid.Languages.Language.Custom);
             cmbTimer.SelectedIndex = 0;
 
-            cmbTimerCustom.Items.Add(Language.Hours);
-            cmbTimerCustom.Items.Add(Language.Minutes);
+            cmbTimerCustom.Items.Add(LanleLia.Squid.Languages.Language.Hours);
+            cmbTimerCustom.Items.Add(LanleLia.Squid.Languages.Language.Minutes);
             cmbTimerCustom.SelectedIndex = 0;
 
-            cmbLnDataRate.Items.Add(string.Format(Language.XSecond, "1"));
-            cmbLnDataRate.Items.Add(string.Format(Language.XSecond, "1/2"));
-            cmbLnDataRate.Items.Add(string.Format(Language.XSecond, "1/4"));
-            cmbLnDataRate.Items.Add(string.Format(Language.XSecond, "1/8"));
-            cmbLnDataRate.Items.Add(string.Format(Language.XSecond, "1/16"));
+            cmbLnDataRate.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XSecond, "1"));
+            cmbLnDataRate.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XSecond, "1/2"));
+            cmbLnDataRate.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XSecond, "1/4"));
+            cmbLnDataRate.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XSecond, "1/8"));
+            cmbLnDataRate.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XSecond, "1/16"));
             cmbLnDataRate.SelectedIndex = 0;
 
             cmbLnDataType.ItemsSource = Enum.GetNames(typeof(LNDataType));
@@ -353,11 +353,11 @@ namespace LanleLia.Goldfish.Instrument
             cmbLnFreqWeighting.ItemsSource = Enum.GetNames(typeof(Squid.Data.Calculation.FrequencyWeighting));
             cmbLnFreqWeighting.SelectedIndex = 0;
 
-            cmbLn2DataRate.Items.Add(string.Format(Language.XSecond, "1"));
-            cmbLn2DataRate.Items.Add(string.Format(Language.XSecond, "1/2"));
-            cmbLn2DataRate.Items.Add(string.Format(Language.XSecond, "1/4"));
-            cmbLn2DataRate.Items.Add(string.Format(Language.XSecond, "1/8"));
-            cmbLn2DataRate.Items.Add(string.Format(Language.XSecond, "1/16"));
+            cmbLn2DataRate.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XSecond, "1"));
+            cmbLn2DataRate.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XSecond, "1/2"));
+            cmbLn2DataRate.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XSecond, "1/4"));
+            cmbLn2DataRate.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XSecond, "1/8"));
+            cmbLn2DataRate.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XSecond, "1/16"));
             cmbLn2DataRate.SelectedIndex = 0;
 
             cmbLn2DataType.ItemsSource = Enum.GetNames(typeof(LNDataType));
@@ -739,7 +739,7 @@ namespace LanleLia.Goldfish.Instrument
                     // A TmrCChunk has no separate five-minute interval on the device, and this
                     // removal shifts later entries down by one; the index tables in Load, Save and
                     // cmbTimer_SelectionChanged depend on that shift.
-                    cmbTimer.Items.Remove(string.Format(Language.XMinutes, "10"));
+                    cmbTimer.Items.Remove(string.Format(LanleLia.Squid.Languages.Language.XMinutes, "10"));
                     TmrRevC = true;
 
                     // UserTimerLength is in seconds. Whole hours are shown in hours and anything
@@ -762,7 +762,7 @@ namespace LanleLia.Goldfish.Instrument
                 }
                 else
                 {
-                    cmbTimer.Items.Remove(Language.Custom);
+                    cmbTimer.Items.Remove(LanleLia.Squid.Languages.Language.Custom);
                 }
 
 
@@ -938,7 +938,7 @@ namespace LanleLia.Goldfish.Instrument
                 // Saving while a measurement is running requires stopping it first. If the user
                 // says no, nothing is saved.
                 if (DialogResult.Yes ==
-                    MessageBox.Show(Language.SaveRunningPrompt, Language.AnalyzerPlus, MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1))
+                    MessageBox.Show(LanleLia.Squid.Languages.Language.SaveRunningPrompt, LanleLia.Squid.Languages.Language.AnalyzerPlus, MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1))
                 {
                     instrument.CurrentStatus = SLM.Status.Stopped;
                     // wait for the instrument to stop
@@ -1459,7 +1459,7 @@ namespace LanleLia.Goldfish.Instrument
 
         private void formatQuick_Click(object sender, Telerik.Windows.RadRoutedEventArgs e)
         {
-            if (DialogResult.Yes == MessageBox.Show(Language.ClearMemoryPrompt, Language.AnalyzerPlus,
+            if (DialogResult.Yes == MessageBox.Show(LanleLia.Squid.Languages.Language.ClearMemoryPrompt, LanleLia.Squid.Languages.Language.AnalyzerPlus,
                 MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2))
             {
                 ParentWindow.Close();
@@ -1470,7 +1470,7 @@ namespace LanleLia.Goldfish.Instrument
         private void formatFull_Click(object sender, Telerik.Windows.RadRoutedEventArgs e)
         {
 
-            if (DialogResult.Yes == MessageBox.Show(Language.FormatPrompt, Language.AnalyzerPlus,
+            if (DialogResult.Yes == MessageBox.Show(LanleLia.Squid.Languages.Language.FormatPrompt, LanleLia.Squid.Languages.Language.AnalyzerPlus,
                 MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2))
             {
                 ParentWindow.Close();
@@ -1480,8 +1480,8 @@ namespace LanleLia.Goldfish.Instrument
 
         private void DoFormat(Boolean quick)
         {
-            progress = new ProgressPopup(Language.AnalyzerPlus);
-            progress.Status = Language.ClearingMemory;
+            progress = new ProgressPopup(LanleLia.Squid.Languages.Language.AnalyzerPlus);
+            progress.Status = LanleLia.Squid.Languages.Language.ClearingMemory;
             progress.Show();
             BackgroundWorker bw = new BackgroundWorker();
             bw.DoWork += new DoWorkEventHandler(bw_DoWork);
@@ -1525,13 +1525,13 @@ namespace LanleLia.Goldfish.Instrument
             {
                 success = false;
             }
-            if (!success) MessageBox.Show(Language.FormatFailed, Language.AnalyzerPlus, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+            if (!success) MessageBox.Show(LanleLia.Squid.Languages.Language.FormatFailed, LanleLia.Squid.Languages.Language.AnalyzerPlus, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
         }
 
         private void DoResizeFormat()
         {
-            progress = new ProgressPopup(Language.AnalyzerPlus);
-            progress.Status = Language.ClearingMemory;
+            progress = new ProgressPopup(LanleLia.Squid.Languages.Language.AnalyzerPlus);
+            progress.Status = LanleLia.Squid.Languages.Language.ClearingMemory;
             progress.Show();
             BackgroundWorker bw = new BackgroundWorker();
             bw.DoWork += new DoWorkEventHandler(bw_DoWorkResize);
@@ -1838,10 +1838,10 @@ namespace LanleLia.Goldfish.Instrument
         private static string DisplayPartitionTime(TimeSpan time)
         {
             if (time.Days >= 2)
-                return Language.Approximately + " "+string.Format(Language.XDays, time.Days) + " " + string.Format(Language.XHours, time.Hours);
+                return LanleLia.Squid.Languages.Language.Approximately + " "+string.Format(LanleLia.Squid.Languages.Language.XDays, time.Days) + " " + string.Format(LanleLia.Squid.Languages.Language.XHours, time.Hours);
             else
             {
-                return Language.Approximately + " " + string.Format(Language.XHours, (int)time.TotalHours) + " " + string.Format(Language.XMinutes, time.Minutes);
+                return LanleLia.Squid.Languages.Language.Approximately + " " + string.Format(LanleLia.Squid.Languages.Language.XHours, (int)time.TotalHours) + " " + string.Format(LanleLia.Squid.Languages.Language.XMinutes, time.Minutes);
             }
         }
 

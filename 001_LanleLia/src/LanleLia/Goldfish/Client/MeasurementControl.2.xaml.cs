@@ -49,8 +49,8 @@ namespace LanleLia.Goldfish.Client
         private void LoadReports()
         {
             ListBoxItem summary = new ListBoxItem();
-            summary.Content = Language.Summary;
-            summary.ToolTip = Language.Summary;
+            summary.Content = LanleLia.Squid.Languages.Language.Summary;
+            summary.ToolTip = LanleLia.Squid.Languages.Language.Summary;
             // Each template is looked up first as a culture-specific file, e.g. "Summary.de.xml"
             // for German, then falls back to the neutral file in REPORTS_DIR. The Tag carries the
             // resolved path for the selection handler.
@@ -73,8 +73,8 @@ namespace LanleLia.Goldfish.Client
             if (measurement.Type == GoldfishMeasurementType.DoseBadge)
             {
                 ListBoxItem summaryDoseBadge = new ListBoxItem();
-                summaryDoseBadge.Content = Language.Report_doseBadge_Summary;
-                summaryDoseBadge.ToolTip = Language.Report_doseBadge_Summary;
+                summaryDoseBadge.Content = LanleLia.Squid.Languages.Language.Report_doseBadge_Summary;
+                summaryDoseBadge.ToolTip = LanleLia.Squid.Languages.Language.Report_doseBadge_Summary;
                 path = "Model 22 Summary.xml." + System.Globalization.CultureInfo.CurrentCulture.TwoLetterISOLanguageName + ".xml";
                 if (!System.IO.Path.IsPathRooted(path))
                     path = System.IO.Path.Combine(Report.REPORTS_DIR, path);
@@ -103,8 +103,8 @@ namespace LanleLia.Goldfish.Client
                 lstReports.Items.Add(summaryNoisePen);
             }
             ListBoxItem timeHistory = new ListBoxItem();
-            timeHistory.Content = Language.TimeHistory;
-            timeHistory.ToolTip = Language.TimeHistory;
+            timeHistory.Content = LanleLia.Squid.Languages.Language.TimeHistory;
+            timeHistory.ToolTip = LanleLia.Squid.Languages.Language.TimeHistory;
             path = "Time History." + System.Globalization.CultureInfo.CurrentCulture.TwoLetterISOLanguageName + ".xml";
             if (!System.IO.Path.IsPathRooted(path))
                 path = System.IO.Path.Combine(Report.REPORTS_DIR, path);
@@ -123,8 +123,8 @@ namespace LanleLia.Goldfish.Client
             if (HasOctave)
             {
                 ListBoxItem octave = new ListBoxItem();
-                octave.Content = Language.Octave;
-                octave.ToolTip = Language.Octave;
+                octave.Content = LanleLia.Squid.Languages.Language.Octave;
+                octave.ToolTip = LanleLia.Squid.Languages.Language.Octave;
                 path = "Octave.xml." + System.Globalization.CultureInfo.CurrentCulture.TwoLetterISOLanguageName + ".xml";
                 if (!System.IO.Path.IsPathRooted(path))
                     path = System.IO.Path.Combine(Report.REPORTS_DIR, path);
@@ -141,8 +141,8 @@ namespace LanleLia.Goldfish.Client
                 if (defSelector != null && defSelector.btnGenerateReport.IsEnabled)
                 {
                     ListBoxItem defender = new ListBoxItem();
-                    defender.Content = Language.Report_HearingDefender;
-                    defender.ToolTip = Language.Report_HearingDefender;
+                    defender.Content = LanleLia.Squid.Languages.Language.Report_HearingDefender;
+                    defender.ToolTip = LanleLia.Squid.Languages.Language.Report_HearingDefender;
                     path = "Hearing Defender.xml." + System.Globalization.CultureInfo.CurrentCulture.TwoLetterISOLanguageName + ".xml";
                     if (!System.IO.Path.IsPathRooted(path))
                         path = System.IO.Path.Combine(Report.REPORTS_DIR, path);
@@ -156,8 +156,8 @@ namespace LanleLia.Goldfish.Client
                 }
 
                 ListBoxItem defenderList = new ListBoxItem();
-                defenderList.Content = Language.Report_HearingDefenderList;
-                defenderList.ToolTip = Language.Report_HearingDefenderList;
+                defenderList.Content = LanleLia.Squid.Languages.Language.Report_HearingDefenderList;
+                defenderList.ToolTip = LanleLia.Squid.Languages.Language.Report_HearingDefenderList;
                 path = "Hearing Defender List.xml." + System.Globalization.CultureInfo.CurrentCulture.TwoLetterISOLanguageName + ".xml";
                 if (!System.IO.Path.IsPathRooted(path))
                     path = System.IO.Path.Combine(Report.REPORTS_DIR, path);
@@ -170,20 +170,20 @@ namespace LanleLia.Goldfish.Client
                 lstReports.Items.Add(defenderList);
             }
 
-            grpNotes.Header = Language.Notes;
-            grpLogo.Header = Language.Logo;
-            grpOrg.Header = Language.OrganisationOptions;
-            btnChange.Content = Language.ChangePicture;
-            chkCustomLogo.Content = Language.ShowCustomLogo;
-            chkShowPerson.Content = Language.ShowPerson;
-            chkShowPlace.Content = Language.ShowPlace;
-            chkShowProject.Content = Language.ShowProject;
-            grpDescription.Header = Language.ReportDescription;
-            lblGenerate.Text = Language.GenerateReport;
-            lblPreview.Text = Language.Preview;
-            lblSave.Text = Language.Save;
-            lblPrint.Text = Language.Print;
-            chkOpen.Content = Language.OpenAfterSave;
+            grpNotes.Header = LanleLia.Squid.Languages.Language.Notes;
+            grpLogo.Header = LanleLia.Squid.Languages.Language.Logo;
+            grpOrg.Header = LanleLia.Squid.Languages.Language.OrganisationOptions;
+            btnChange.Content = LanleLia.Squid.Languages.Language.ChangePicture;
+            chkCustomLogo.Content = LanleLia.Squid.Languages.Language.ShowCustomLogo;
+            chkShowPerson.Content = LanleLia.Squid.Languages.Language.ShowPerson;
+            chkShowPlace.Content = LanleLia.Squid.Languages.Language.ShowPlace;
+            chkShowProject.Content = LanleLia.Squid.Languages.Language.ShowProject;
+            grpDescription.Header = LanleLia.Squid.Languages.Language.ReportDescription;
+            lblGenerate.Text = LanleLia.Squid.Languages.Language.GenerateReport;
+            lblPreview.Text = LanleLia.Squid.Languages.Language.Preview;
+            lblSave.Text = LanleLia.Squid.Languages.Language.Save;
+            lblPrint.Text = LanleLia.Squid.Languages.Language.Print;
+            chkOpen.Content = LanleLia.Squid.Languages.Language.OpenAfterSave;
             imgPreview.Source = new BitmapImage(new Uri(ImageManager.GetPath("report")));
             imgSave.Source = new BitmapImage(new Uri(ImageManager.GetPath("filesave")));
             imgPrint.Source = new BitmapImage(new Uri(ImageManager.GetPath("fileprint")));
@@ -236,7 +236,7 @@ namespace LanleLia.Goldfish.Client
             System.Windows.Forms.OpenFileDialog openFileDialog = new System.Windows.Forms.OpenFileDialog();
             openFileDialog.DefaultExt = ".jpg";
             openFileDialog.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-            openFileDialog.Filter = Language.SaveImageFilter;
+            openFileDialog.Filter = LanleLia.Squid.Languages.Language.SaveImageFilter;
             if (openFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 // The path is saved to state before the image is checked, so an unreadable file
@@ -251,7 +251,7 @@ namespace LanleLia.Goldfish.Client
                     // used.
                     if (b.PixelWidth > 300 || b.PixelHeight > 120)
                     {
-                        MessageBox.Show(Language.WarningPictureTooLarge, Language.AnalyzerPlus, MessageBoxButton.OK, MessageBoxImage.Information);
+                        MessageBox.Show(LanleLia.Squid.Languages.Language.WarningPictureTooLarge, LanleLia.Squid.Languages.Language.AnalyzerPlus, MessageBoxButton.OK, MessageBoxImage.Information);
                     }
                     imgCustomLogo.Source = b;
                 }
@@ -320,7 +320,7 @@ namespace LanleLia.Goldfish.Client
             reportData.generatingNow = true;
             Cursor = System.Windows.Input.Cursors.Wait;
             proGenerating.IsIndeterminate = true;
-            lblGenerating.Text = Language.GeneratingReport;
+            lblGenerating.Text = LanleLia.Squid.Languages.Language.GeneratingReport;
 
             BackgroundWorker bw = new BackgroundWorker();
             // Generate runs off the UI thread; only a null reference there is caught, and any
@@ -356,7 +356,7 @@ namespace LanleLia.Goldfish.Client
                         chkOpen.IsEnabled = reportData.readyToUse;
                         btnGenerate.IsEnabled = reportData.readyToUse;
                         proGenerating.Value = 100;
-                        lblGenerating.Text = Language.ReportReady;
+                        lblGenerating.Text = LanleLia.Squid.Languages.Language.ReportReady;
                         btnPreview.Focus();
                         reportData.temporaryFiles.Add(reportData.reportTemp);
                         foreach (string image in reportWD.report.Images)
@@ -384,7 +384,7 @@ namespace LanleLia.Goldfish.Client
                         chkOpen.IsEnabled = reportData.readyToUse;
                         btnGenerate.IsEnabled = reportData.readyToUse;
                         proGenerating.Value = 0;
-                        lblGenerating.Text = Language.ReportNoData;
+                        lblGenerating.Text = LanleLia.Squid.Languages.Language.ReportNoData;
                         reportWD.quickReport = null;
                     }
                 }
@@ -441,7 +441,7 @@ namespace LanleLia.Goldfish.Client
             if (reportData.readyToUse && !reportData.generatingNow)
             {
                 proGenerating.IsIndeterminate = true;
-                lblGenerating.Text = Language.SavingReport;
+                lblGenerating.Text = LanleLia.Squid.Languages.Language.SavingReport;
                 ViewReport preview = new ViewReport(reportWD.report.Core, reportWD.report, reportData.reportTemp);
                 preview.SaveComplete += view_SaveComplete;
                 preview.FooterProductName = "Contoso AnalyzerPlus";
@@ -452,7 +452,7 @@ namespace LanleLia.Goldfish.Client
                 if (reportData.reportSaveFile == null)
                 {
                     proGenerating.IsIndeterminate = false;
-                    lblGenerating.Text = Language.ReportReady;
+                    lblGenerating.Text = LanleLia.Squid.Languages.Language.ReportReady;
                 }
             }
             else
@@ -473,7 +473,7 @@ namespace LanleLia.Goldfish.Client
                 return;
             }
             proGenerating.IsIndeterminate = false;
-            lblGenerating.Text = Language.ReportReady;
+            lblGenerating.Text = LanleLia.Squid.Languages.Language.ReportReady;
             if (chkOpen.IsChecked.Value)
             {
                 try

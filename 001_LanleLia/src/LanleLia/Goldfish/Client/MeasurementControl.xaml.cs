@@ -75,14 +75,14 @@ namespace LanleLia.Goldfish.Client
                     // values.
                     if (measurement.Overload)
                     {
-                        var txtOverload = new TextBlock { Text = Language.Overload, Foreground = Brushes.Red, FontWeight = FontWeights.Bold, Height = 21, Margin = new Thickness(5, 2, 2, 2) };
+                        var txtOverload = new TextBlock { Text = LanleLia.Squid.Languages.Language.Overload, Foreground = Brushes.Red, FontWeight = FontWeights.Bold, Height = 21, Margin = new Thickness(5, 2, 2, 2) };
                         pnlSummary1.Children.Add(txtOverload);
                     }
 
                     // The view is picked by comparing the combo box's selected string with
                     // localized Language resources. A selection that matches none of them falls
                     // through to the generic view at the bottom.
-                    if ((string)cmbView.SelectedItem == Language.NoiseAtWorkUK)
+                    if ((string)cmbView.SelectedItem == LanleLia.Squid.Languages.Language.NoiseAtWorkUK)
                     {
                         if (measurement.Type != GoldfishMeasurementType.Spot)
                         {
@@ -90,7 +90,7 @@ namespace LanleLia.Goldfish.Client
                             // exist. Without it only LAFMin and LAFMax are shown here.
                             if (measurement.GetValue("LAeq") != null)
                             {
-                                var txtOverall = new TextBlock { Text = Language.Overall, Height = 21, Margin = new Thickness(5, 2, 2, 5), FontWeight = FontWeights.Bold };
+                                var txtOverall = new TextBlock { Text = LanleLia.Squid.Languages.Language.Overall, Height = 21, Margin = new Thickness(5, 2, 2, 5), FontWeight = FontWeights.Bold };
                                 pnlSummary1.Children.Add(txtOverall);
                                 ValueDisplayHelper(pnlSummary1, "LAeq");
                                 ValueDisplayHelper(pnlSummary1, "LCeq");
@@ -99,7 +99,7 @@ namespace LanleLia.Goldfish.Client
                                 ValueDisplayHelper(pnlSummary1, "C-A");
                                 ValueDisplayHelper(pnlSummary1, "LEPd");
 
-                                var txtProjectedLEX = new TextBlock { Text = Language.ProjectedLEX, Height = 21, Margin = new Thickness(5, 2, 2, 5), FontWeight = FontWeights.Bold };
+                                var txtProjectedLEX = new TextBlock { Text = LanleLia.Squid.Languages.Language.ProjectedLEX, Height = 21, Margin = new Thickness(5, 2, 2, 5), FontWeight = FontWeights.Bold };
                                 pnlSummary2.Children.Add(txtProjectedLEX);
                                 ValueDisplayHelper(pnlSummary2, "ProjLex30");
                                 ValueDisplayHelper(pnlSummary2, "ProjLex1");
@@ -124,14 +124,14 @@ namespace LanleLia.Goldfish.Client
                             // shows the first custom integrator's Lavg-based results instead.
                             if (measurement.GetValue("LAeq") != null)
                             {
-                                var txtOverall = new TextBlock { Text = Language.Overall, Height = 24, Margin = new Thickness(5, 2, 2, 5), FontWeight = FontWeights.Bold };
+                                var txtOverall = new TextBlock { Text = LanleLia.Squid.Languages.Language.Overall, Height = 24, Margin = new Thickness(5, 2, 2, 5), FontWeight = FontWeights.Bold };
                                 pnlSummary1.Children.Add(txtOverall);
                                 ValueDisplayHelper(pnlSummary1, "LAeq");
                                 ValueDisplayHelper(pnlSummary1, "LCPeak");
                                 ValueDisplayHelper(pnlSummary1, "LZPeak");
                                 ValueDisplayHelper(pnlSummary1, "LEPd");
 
-                                var txtProjectedLEX = new TextBlock { Text = Language.ProjectedLEX, Height = 21, Margin = new Thickness(5, 2, 2, 5), FontWeight = FontWeights.Bold };
+                                var txtProjectedLEX = new TextBlock { Text = LanleLia.Squid.Languages.Language.ProjectedLEX, Height = 21, Margin = new Thickness(5, 2, 2, 5), FontWeight = FontWeights.Bold };
                                 pnlSummary2.Children.Add(txtProjectedLEX);
                                 ValueDisplayHelper(pnlSummary2, "ProjLex30");
                                 ValueDisplayHelper(pnlSummary2, "ProjLex1");
@@ -147,7 +147,7 @@ namespace LanleLia.Goldfish.Client
                             }
                             else
                             {
-                                var txtOverall = new TextBlock { Text = Language.Overall, Height = 24, Margin = new Thickness(5, 2, 2, 5), FontWeight = FontWeights.Bold };
+                                var txtOverall = new TextBlock { Text = LanleLia.Squid.Languages.Language.Overall, Height = 24, Margin = new Thickness(5, 2, 2, 5), FontWeight = FontWeights.Bold };
                                 pnlSummary1.Children.Add(txtOverall);
                                 ValueDisplayHelper(pnlSummary1, "Lavg1");
                                 ValueDisplayHelper(pnlSummary1, "LCPeak");
@@ -156,7 +156,7 @@ namespace LanleLia.Goldfish.Client
                                 ValueDisplayHelper(pnlSummary1, "LAE");
                                 ValueDisplayHelper(pnlSummary1, "CalcExposure1");
                                 ValueDisplayHelper(pnlSummary1, "CalcEstExposure1");
-                                var txtProjectedLEX = new TextBlock { Text = Language.ProjectedLEX, Height = 21, Margin = new Thickness(5, 2, 2, 5), FontWeight = FontWeights.Bold };
+                                var txtProjectedLEX = new TextBlock { Text = LanleLia.Squid.Languages.Language.ProjectedLEX, Height = 21, Margin = new Thickness(5, 2, 2, 5), FontWeight = FontWeights.Bold };
                                 pnlSummary2.Children.Add(txtProjectedLEX);
                                 ValueDisplayHelper(pnlSummary2, "ProjLex30");
                                 ValueDisplayHelper(pnlSummary2, "ProjLex1");
@@ -172,7 +172,7 @@ namespace LanleLia.Goldfish.Client
                             }
                         }
                     }
-                    else if ((string)cmbView.SelectedItem == Language.NoiseAtWorkEU)
+                    else if ((string)cmbView.SelectedItem == LanleLia.Squid.Languages.Language.NoiseAtWorkEU)
                     {
                         // In the EU view, a non-Spot measurement without LAeq shows nothing in
                         // panels 1 and 2 apart from an overload warning.
@@ -180,7 +180,7 @@ namespace LanleLia.Goldfish.Client
                         {
                             if (measurement.GetValue("LAeq") != null)
                             {
-                                var txtOverall = new TextBlock { Text = Language.Overall, Height = 21, Margin = new Thickness(5, 2, 2, 5), FontWeight = FontWeights.Bold };
+                                var txtOverall = new TextBlock { Text = LanleLia.Squid.Languages.Language.Overall, Height = 21, Margin = new Thickness(5, 2, 2, 5), FontWeight = FontWeights.Bold };
                                 pnlSummary1.Children.Add(txtOverall);
                                 ValueDisplayHelper(pnlSummary1, "LAeq");
                                 ValueDisplayHelper(pnlSummary1, "LCeq");
@@ -192,7 +192,7 @@ namespace LanleLia.Goldfish.Client
                                 ValueDisplayHelper(pnlSummary1, "LAFMin");
                                 ValueDisplayHelper(pnlSummary1, "LAFMax");
 
-                                var txtProjectedLEX = new TextBlock { Text = Language.ProjectedLEX, Height = 21, Margin = new Thickness(5, 2, 2, 2), FontWeight = FontWeights.Bold };
+                                var txtProjectedLEX = new TextBlock { Text = LanleLia.Squid.Languages.Language.ProjectedLEX, Height = 21, Margin = new Thickness(5, 2, 2, 2), FontWeight = FontWeights.Bold };
                                 pnlSummary2.Children.Add(txtProjectedLEX);
                                 ValueDisplayHelper(pnlSummary2, "ProjLex30");
                                 ValueDisplayHelper(pnlSummary2, "ProjLex1");
@@ -210,14 +210,14 @@ namespace LanleLia.Goldfish.Client
                         else if (measurement.Type == GoldfishMeasurementType.Spot)
                         {
                             // EU Spot results are shown without checking for LAeq first.
-                            var txtOverall = new TextBlock { Text = Language.Overall, Height = 21, Margin = new Thickness(5, 2, 2, 5), FontWeight = FontWeights.Bold };
+                            var txtOverall = new TextBlock { Text = LanleLia.Squid.Languages.Language.Overall, Height = 21, Margin = new Thickness(5, 2, 2, 5), FontWeight = FontWeights.Bold };
                             pnlSummary1.Children.Add(txtOverall);
                             ValueDisplayHelper(pnlSummary1, "LAeq");
                             ValueDisplayHelper(pnlSummary1, "LCPeak");
                             ValueDisplayHelper(pnlSummary1, "LZPeak");
                             ValueDisplayHelper(pnlSummary1, "LEX8");
 
-                            var txtProjectedLEX = new TextBlock { Text = Language.ProjectedLEX, Height = 21, Margin = new Thickness(5, 2, 2, 2), FontWeight = FontWeights.Bold };
+                            var txtProjectedLEX = new TextBlock { Text = LanleLia.Squid.Languages.Language.ProjectedLEX, Height = 21, Margin = new Thickness(5, 2, 2, 2), FontWeight = FontWeights.Bold };
                             pnlSummary2.Children.Add(txtProjectedLEX);
                             ValueDisplayHelper(pnlSummary2, "ProjLex30");
                             ValueDisplayHelper(pnlSummary2, "ProjLex1");
@@ -232,7 +232,7 @@ namespace LanleLia.Goldfish.Client
                             ValueDisplayHelper(pnlSummary2, "ProjLex12");
                         }
                     }
-                    else if ((string)cmbView.SelectedItem == Language.NoiseAtWorkDose)
+                    else if ((string)cmbView.SelectedItem == LanleLia.Squid.Languages.Language.NoiseAtWorkDose)
                     {
                         // ContinuousContinuous measurements in the dose view show up to three
                         // integrator groups, each headed by its ShowIntegrator label. The ISO
@@ -288,7 +288,7 @@ namespace LanleLia.Goldfish.Client
                             // first custom integrator's Lavg/TWA results.
                             if (measurement.GetValue("LAeq") != null)
                             {
-                                var txtOverall = new TextBlock { Text = Language.Overall, Height = 21, Margin = new Thickness(5, 2, 2, 5), FontWeight = FontWeights.Bold };
+                                var txtOverall = new TextBlock { Text = LanleLia.Squid.Languages.Language.Overall, Height = 21, Margin = new Thickness(5, 2, 2, 5), FontWeight = FontWeights.Bold };
                                 pnlSummary1.Children.Add(txtOverall);
                                 ValueDisplayHelper(pnlSummary1, "LAeq");
                                 ValueDisplayHelper(pnlSummary1, "LCPeak");
@@ -354,7 +354,7 @@ namespace LanleLia.Goldfish.Client
                                 }
                                 else if (measurement.GetValue("LAeq") != null && pnlSummary3.Children.Count > 0)
                                 {
-                                    var txtProjectedLEX = new TextBlock { Text = Language.ProjectedLEX, Height = 21, Margin = new Thickness(5, 2, 2, 2), FontWeight = FontWeights.Bold };
+                                    var txtProjectedLEX = new TextBlock { Text = LanleLia.Squid.Languages.Language.ProjectedLEX, Height = 21, Margin = new Thickness(5, 2, 2, 2), FontWeight = FontWeights.Bold };
                                     pnlSummary2.Children.Add(txtProjectedLEX);
                                     ValueDisplayHelper(pnlSummary2, "ProjLex30");
                                     ValueDisplayHelper(pnlSummary2, "ProjLex1");
@@ -383,7 +383,7 @@ namespace LanleLia.Goldfish.Client
                                 }
                                 else if (measurement.GetValue("LAeq") != null && pnlSummary2.Children.Count > 0)
                                 {
-                                    var txtProjectedLEX = new TextBlock { Text = Language.ProjectedLEX, Height = 21, Margin = new Thickness(5, 2, 2, 2), FontWeight = FontWeights.Bold };
+                                    var txtProjectedLEX = new TextBlock { Text = LanleLia.Squid.Languages.Language.ProjectedLEX, Height = 21, Margin = new Thickness(5, 2, 2, 2), FontWeight = FontWeights.Bold };
                                     pnlSummary3.Children.Add(txtProjectedLEX);
                                     ValueDisplayHelper(pnlSummary3, "ProjLex30");
                                     ValueDisplayHelper(pnlSummary3, "ProjLex1");
@@ -400,7 +400,7 @@ namespace LanleLia.Goldfish.Client
                             }
                             else if (measurement.GetValue("LAeq") != null)
                             {
-                                var txtProjectedLEX = new TextBlock { Text = Language.ProjectedLEX, Height = 21, Margin = new Thickness(5, 2, 2, 2), FontWeight = FontWeights.Bold };
+                                var txtProjectedLEX = new TextBlock { Text = LanleLia.Squid.Languages.Language.ProjectedLEX, Height = 21, Margin = new Thickness(5, 2, 2, 2), FontWeight = FontWeights.Bold };
                                 pnlSummary2.Children.Add(txtProjectedLEX);
                                 ValueDisplayHelper(pnlSummary2, "ProjLex30");
                                 ValueDisplayHelper(pnlSummary2, "ProjLex1");
@@ -422,7 +422,7 @@ namespace LanleLia.Goldfish.Client
                             // the 115 dB(A) exceedance rows as well as the usual dose values.
                             if (measurement.GetValue("LAeq") != null)
                             {
-                                var txtOverall = new TextBlock { Text = Language.Overall, Height = 21, Margin = new Thickness(5, 2, 2, 5), FontWeight = FontWeights.Bold };
+                                var txtOverall = new TextBlock { Text = LanleLia.Squid.Languages.Language.Overall, Height = 21, Margin = new Thickness(5, 2, 2, 5), FontWeight = FontWeights.Bold };
                                 pnlSummary1.Children.Add(txtOverall);
                                 ValueDisplayHelper(pnlSummary1, "LAeq");
                                 ValueDisplayHelper(pnlSummary1, "LCPeak");
@@ -493,7 +493,7 @@ namespace LanleLia.Goldfish.Client
                                 }
                                 else if (measurement.GetValue("LAeq") != null && pnlSummary3.Children.Count > 0)
                                 {
-                                    var txtProjectedLEX = new TextBlock { Text = Language.ProjectedLEX, Height = 21, Margin = new Thickness(5, 2, 2, 2), FontWeight = FontWeights.Bold };
+                                    var txtProjectedLEX = new TextBlock { Text = LanleLia.Squid.Languages.Language.ProjectedLEX, Height = 21, Margin = new Thickness(5, 2, 2, 2), FontWeight = FontWeights.Bold };
                                     pnlSummary2.Children.Add(txtProjectedLEX);
                                     ValueDisplayHelper(pnlSummary2, "ProjLex30");
                                     ValueDisplayHelper(pnlSummary2, "ProjLex1");
@@ -521,7 +521,7 @@ namespace LanleLia.Goldfish.Client
                                 }
                                 else if (measurement.GetValue("LAeq") != null && pnlSummary2.Children.Count > 0)
                                 {
-                                    var txtProjectedLEX = new TextBlock { Text = Language.ProjectedLEX, Height = 21, Margin = new Thickness(5, 2, 2, 2), FontWeight = FontWeights.Bold };
+                                    var txtProjectedLEX = new TextBlock { Text = LanleLia.Squid.Languages.Language.ProjectedLEX, Height = 21, Margin = new Thickness(5, 2, 2, 2), FontWeight = FontWeights.Bold };
                                     pnlSummary3.Children.Add(txtProjectedLEX);
                                     ValueDisplayHelper(pnlSummary3, "ProjLex30");
                                     ValueDisplayHelper(pnlSummary3, "ProjLex1");
@@ -538,7 +538,7 @@ namespace LanleLia.Goldfish.Client
                             }
                             else if (measurement.GetValue("LAeq") != null)
                             {
-                                var txtProjectedLEX = new TextBlock { Text = Language.ProjectedLEX, Height = 21, Margin = new Thickness(5, 2, 2, 2), FontWeight = FontWeights.Bold };
+                                var txtProjectedLEX = new TextBlock { Text = LanleLia.Squid.Languages.Language.ProjectedLEX, Height = 21, Margin = new Thickness(5, 2, 2, 2), FontWeight = FontWeights.Bold };
                                 pnlSummary2.Children.Add(txtProjectedLEX);
                                 ValueDisplayHelper(pnlSummary2, "ProjLex30");
                                 ValueDisplayHelper(pnlSummary2, "ProjLex1");
@@ -554,7 +554,7 @@ namespace LanleLia.Goldfish.Client
                             }
                         }
                     }
-                    else if ((string)cmbView.SelectedItem == Language.Environmental)
+                    else if ((string)cmbView.SelectedItem == LanleLia.Squid.Languages.Language.Environmental)
                     {
                         // Spot measurements skip the overall block in the environmental view, but
                         // the tonal, impulse and Ln blocks below still apply to them.
@@ -562,7 +562,7 @@ namespace LanleLia.Goldfish.Client
                         {
                             if (measurement.GetValue("LAeq") != null)
                             {
-                                var txtOverall = new TextBlock { Text = Language.Overall, Height = 21, Margin = new Thickness(5, 2, 2, 5), FontWeight = FontWeights.Bold };
+                                var txtOverall = new TextBlock { Text = LanleLia.Squid.Languages.Language.Overall, Height = 21, Margin = new Thickness(5, 2, 2, 5), FontWeight = FontWeights.Bold };
                                 pnlSummary1.Children.Add(txtOverall);
                                 ValueDisplayHelper(pnlSummary1, "LAeq");
                                 ValueDisplayHelper(pnlSummary1, "LAE");
@@ -586,7 +586,7 @@ namespace LanleLia.Goldfish.Client
                         // Ln1 gates the whole statistical block of Ln1 to Ln14 and its heading.
                         if (measurement.GetValue("Ln1") != null)
                         {
-                            var txtLn = new TextBlock { Text = Language.Ln, Height = 21, Margin = new Thickness(5, 2, 2, 2), FontWeight = FontWeights.Bold };
+                            var txtLn = new TextBlock { Text = LanleLia.Squid.Languages.Language.Ln, Height = 21, Margin = new Thickness(5, 2, 2, 2), FontWeight = FontWeights.Bold };
                             pnlSummary2.Children.Add(txtLn);
                             ValueDisplayHelper(pnlSummary2, "Ln1");
                             ValueDisplayHelper(pnlSummary2, "Ln2");
@@ -607,7 +607,7 @@ namespace LanleLia.Goldfish.Client
                     else
                     {
                         //Generic View
-                        var txtOverall = new TextBlock { Text = Language.Overall, Height = 21, Margin = new Thickness(5, 2, 2, 5), FontWeight = FontWeights.Bold };
+                        var txtOverall = new TextBlock { Text = LanleLia.Squid.Languages.Language.Overall, Height = 21, Margin = new Thickness(5, 2, 2, 5), FontWeight = FontWeights.Bold };
                         pnlSummary1.Children.Add(txtOverall);
                         ValueDisplayHelper(pnlSummary1, "LAFMax");
                         ValueDisplayHelper(pnlSummary1, "LCFMax");
@@ -616,12 +616,12 @@ namespace LanleLia.Goldfish.Client
                     // The third-octave chart is used only in the environmental view. Every other
                     // view, and the environmental view without third-octave data, falls back to
                     // the octave chart when octave data exists.
-                    if ((string)cmbView.SelectedItem == Language.Environmental && HasThirdOctave)
+                    if ((string)cmbView.SelectedItem == LanleLia.Squid.Languages.Language.Environmental && HasThirdOctave)
                     {
                         this.chartOctaveSum.Visibility = Visibility.Visible;
                         this.chartOctaveSum.DefaultView.ChartArea.DataSeries.Clear();
-                        this.chartOctaveSum.DefaultView.ChartArea.AxisX.Title = Language.Frequency_Hz;
-                        this.chartOctaveSum.DefaultView.ChartArea.AxisY.Title = Language.Level_dB;
+                        this.chartOctaveSum.DefaultView.ChartArea.AxisX.Title = LanleLia.Squid.Languages.Language.Frequency_Hz;
+                        this.chartOctaveSum.DefaultView.ChartArea.AxisY.Title = LanleLia.Squid.Languages.Language.Level_dB;
                         this.chartOctaveSum.DefaultView.ChartArea.AxisY.DefaultLabelFormat = "0";
                         // The Y axis is fixed at 20 to 140 dB in steps of 20. Levels outside that
                         // range are clipped rather than rescaling the axis.
@@ -690,8 +690,8 @@ namespace LanleLia.Goldfish.Client
                     {
                         this.chartOctaveSum.Visibility = Visibility.Visible;
                         this.chartOctaveSum.DefaultView.ChartArea.DataSeries.Clear();
-                        this.chartOctaveSum.DefaultView.ChartArea.AxisX.Title = Language.Frequency_Hz;
-                        this.chartOctaveSum.DefaultView.ChartArea.AxisY.Title = Language.Level_dB;
+                        this.chartOctaveSum.DefaultView.ChartArea.AxisX.Title = LanleLia.Squid.Languages.Language.Frequency_Hz;
+                        this.chartOctaveSum.DefaultView.ChartArea.AxisY.Title = LanleLia.Squid.Languages.Language.Level_dB;
                         this.chartOctaveSum.DefaultView.ChartArea.AxisY.DefaultLabelFormat = "0";
                         this.chartOctaveSum.DefaultView.ChartArea.AxisY.AutoRange = false;
                         this.chartOctaveSum.DefaultView.ChartArea.AxisY.MaxValue = 140;
@@ -764,7 +764,7 @@ namespace LanleLia.Goldfish.Client
                         // parameter before the period is used for that series' blocks.
                         double samplePeriod = 1000.0;
 
-                        if ((string)cmbView.SelectedItem == Language.NoiseAtWorkUK)
+                        if ((string)cmbView.SelectedItem == LanleLia.Squid.Languages.Language.NoiseAtWorkUK)
                         {
                             if (availableTimeHistory.Contains("LAeq"))
                             {
@@ -793,7 +793,7 @@ namespace LanleLia.Goldfish.Client
                                 graphTimeHistory.Series.Add(lineseries);
                             }
                         }
-                        else if ((string)cmbView.SelectedItem == Language.NoiseAtWorkEU)
+                        else if ((string)cmbView.SelectedItem == LanleLia.Squid.Languages.Language.NoiseAtWorkEU)
                         {
                             if (availableTimeHistory.Contains("LAeq"))
                             {
@@ -831,7 +831,7 @@ namespace LanleLia.Goldfish.Client
                                 graphTimeHistory.Series.Add(lineseries);
                             }
                         }
-                        else if ((string)cmbView.SelectedItem == Language.NoiseAtWorkDose)
+                        else if ((string)cmbView.SelectedItem == LanleLia.Squid.Languages.Language.NoiseAtWorkDose)
                         {
                             if (availableTimeHistory.Contains("LAeq"))
                             {
@@ -885,7 +885,7 @@ namespace LanleLia.Goldfish.Client
                                 new TimeHistorySeries("Lavg2", graphStyle, 1, graphTimeHistory.GetNextPalletteColour(), GraphApproximationType.Step, GraphRecalculationType.Average, measurement.CustomIntegrator2);
                             }
                         }
-                        else if ((string)cmbView.SelectedItem == Language.Environmental)
+                        else if ((string)cmbView.SelectedItem == LanleLia.Squid.Languages.Language.Environmental)
                         {
                             if (availableTimeHistory.Contains("LAeq"))
                             {

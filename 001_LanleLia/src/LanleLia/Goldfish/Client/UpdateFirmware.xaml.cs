@@ -220,20 +220,20 @@ namespace LanleLia.Goldfish.Client
                 finished = false;
                 failed = false;
 
-                Title = Language.FirmwareUpdate;
+                Title = LanleLia.Squid.Languages.Language.FirmwareUpdate;
                 Icon = BitmapFrame.Create(new Uri(ImageManager.GetPath("window")));
 
-                btnUpload.Content = Language.StartUpdate;
-                btnCancel.Content = Language.Cancel;
-                btnAccept.Content = Language.IAccept;
+                btnUpload.Content = LanleLia.Squid.Languages.Language.StartUpdate;
+                btnCancel.Content = LanleLia.Squid.Languages.Language.Cancel;
+                btnAccept.Content = LanleLia.Squid.Languages.Language.IAccept;
 
-                expStart.Header = "1 - " + Language.StartAction;
-                lblStartWarning.Text = Language.FirmwareUpdateDownloadWarning;
-                lblRelNotes.Text = Language.ReleaseNotes + "…";
+                expStart.Header = "1 - " + LanleLia.Squid.Languages.Language.StartAction;
+                lblStartWarning.Text = LanleLia.Squid.Languages.Language.FirmwareUpdateDownloadWarning;
+                lblRelNotes.Text = LanleLia.Squid.Languages.Language.ReleaseNotes + "…";
 
-                lblWarning1.Text = Language.FirmwareUpdateWarning1;
-                lblWarning2.Text = Language.FirmwareUpdateWarning2;
-                lblWarning3.Text = Language.FirmwareUpdateWarning3;
+                lblWarning1.Text = LanleLia.Squid.Languages.Language.FirmwareUpdateWarning1;
+                lblWarning2.Text = LanleLia.Squid.Languages.Language.FirmwareUpdateWarning2;
+                lblWarning3.Text = LanleLia.Squid.Languages.Language.FirmwareUpdateWarning3;
 
                 for (int i = 0; i < updateStages.ItemsElementName.Length; i++)
                 {
@@ -251,12 +251,12 @@ namespace LanleLia.Goldfish.Client
                             break;
 
                         case ItemsChoiceType.format:
-                            stage.Header = (i + 2).ToString() + " - " + Language.ClearMemory;
+                            stage.Header = (i + 2).ToString() + " - " + LanleLia.Squid.Languages.Language.ClearMemory;
                             stage.ContentTemplate = (DataTemplate)this.Resources["ProgressStage"];
                             break;
 
                         case ItemsChoiceType.reboot:
-                            stage.Header = (i + 2).ToString() + " - " + Language.Restart;
+                            stage.Header = (i + 2).ToString() + " - " + LanleLia.Squid.Languages.Language.Restart;
                             stage.ContentTemplate = (DataTemplate)this.Resources["ProgressStage"];
                             break;
 
@@ -267,12 +267,12 @@ namespace LanleLia.Goldfish.Client
                             break;
 
                         case ItemsChoiceType.upload:
-                            stage.Header = (i + 2).ToString() + " - " + Language.UploadFirmware;
+                            stage.Header = (i + 2).ToString() + " - " + LanleLia.Squid.Languages.Language.UploadFirmware;
                             stage.ContentTemplate = (DataTemplate)this.Resources["ProgressTimeLeftStage"];
                             break;
 
                         case ItemsChoiceType.optimize:
-                            stage.Header = (i + 2).ToString() + " - " + Language.OptimiseStorage;
+                            stage.Header = (i + 2).ToString() + " - " + LanleLia.Squid.Languages.Language.OptimiseStorage;
                             stage.ContentTemplate = (DataTemplate)this.Resources["ProgressStage"];
                             break;
                     }
@@ -282,8 +282,8 @@ namespace LanleLia.Goldfish.Client
                     
                 }
 
-                expFinish.Header = (updateStages.ItemsElementName.Length + 2).ToString() + " - " + Language.Finished;
-                lblFinish.Text = Language.InstrumentUpdateFinished;
+                expFinish.Header = (updateStages.ItemsElementName.Length + 2).ToString() + " - " + LanleLia.Squid.Languages.Language.Finished;
+                lblFinish.Text = LanleLia.Squid.Languages.Language.InstrumentUpdateFinished;
                 imgFinish.Source = new BitmapImage(new Uri(ImageManager.GetPath("greentick_big")));
 
 
@@ -347,7 +347,7 @@ namespace LanleLia.Goldfish.Client
                     }
                 }
 
-                lblStart.Text = string.Format(Language.PressStartToUpdate, version, (int)estTime.TotalMinutes);
+                lblStart.Text = string.Format(LanleLia.Squid.Languages.Language.PressStartToUpdate, version, (int)estTime.TotalMinutes);
 
                 okToUpdate = true;
             }
@@ -395,13 +395,13 @@ namespace LanleLia.Goldfish.Client
 
             if (instrument.SubType != "BOOT" && instrument.SubType != "UPGRADER" && instrument.SubType != "------" && instrument.Battery.InternalLevel < 50)
             {
-                System.Windows.Forms.MessageBox.Show(Language.FirmwareUpdateBatteryLow, Language.AnalyzerPlus, 
+                System.Windows.Forms.MessageBox.Show(LanleLia.Squid.Languages.Language.FirmwareUpdateBatteryLow, LanleLia.Squid.Languages.Language.AnalyzerPlus, 
                     System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
                 Close();
                 return;
             }
 
-            btnUpload.Content = Language.PleaseWait;
+            btnUpload.Content = LanleLia.Squid.Languages.Language.PleaseWait;
             btnUpload.IsEnabled = false;
 
             //Do the work on a background worker
@@ -466,7 +466,7 @@ namespace LanleLia.Goldfish.Client
                         break;
 
                     case ItemsChoiceType.format:
-                        state.ProgressText = Language.ClearingMemory;
+                        state.ProgressText = LanleLia.Squid.Languages.Language.ClearingMemory;
                         bw.ReportProgress(0, state);
 
 
@@ -533,7 +533,7 @@ namespace LanleLia.Goldfish.Client
                         break;
 
                     case ItemsChoiceType.reboot:
-                        state.ProgressText = Language.RestartingInstrument;
+                        state.ProgressText = LanleLia.Squid.Languages.Language.RestartingInstrument;
                         bw.ReportProgress(0, state);
 
                         bool success2 = false;
@@ -625,7 +625,7 @@ namespace LanleLia.Goldfish.Client
                         break;
 
                     case ItemsChoiceType.optimize:
-                        state.ProgressText = Language.OptimisingStorage;
+                        state.ProgressText = LanleLia.Squid.Languages.Language.OptimisingStorage;
                         bw.ReportProgress(0, state);
                         
                         break;
@@ -650,7 +650,7 @@ namespace LanleLia.Goldfish.Client
             {
                 //Reconnect
                 state.Progress = -1;
-                state.ProgressText = Language.Connecting;
+                state.ProgressText = LanleLia.Squid.Languages.Language.Connecting;
                 bw.ReportProgress(0, state);
                 Thread.Sleep(2000);
 
@@ -719,7 +719,7 @@ namespace LanleLia.Goldfish.Client
                     WaitForResponse("UPLOAD " + upload_target, 40000);
 
                     state.Progress = -1;
-                    state.ProgressText = Language.Uploading;
+                    state.ProgressText = LanleLia.Squid.Languages.Language.Uploading;
                     bw.ReportProgress(0, state);
 
                     System.Threading.Thread.Sleep(2000);
@@ -775,7 +775,7 @@ namespace LanleLia.Goldfish.Client
                 if (success)
                 {
                     state.Progress = -1;
-                    state.ProgressText = Language.Verifying;
+                    state.ProgressText = LanleLia.Squid.Languages.Language.Verifying;
                     bw.ReportProgress(0, state);
 
                     if (currentVersion <= new Version("1.0.384") && target == "A")
@@ -985,11 +985,11 @@ namespace LanleLia.Goldfish.Client
         {
             Activate();
 
-            btnUpload.Content = Language.Close;
+            btnUpload.Content = LanleLia.Squid.Languages.Language.Close;
             btnUpload.IsEnabled = true;
             finished = true;
 
-            if (failed) System.Windows.Forms.MessageBox.Show(Language.UpdateFailedMessage, Language.AnalyzerPlus, 
+            if (failed) System.Windows.Forms.MessageBox.Show(LanleLia.Squid.Languages.Language.UpdateFailedMessage, LanleLia.Squid.Languages.Language.AnalyzerPlus, 
                 System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
         }
 
@@ -1066,7 +1066,7 @@ namespace LanleLia.Goldfish.Client
             {
                 notes = firmwarePath + notes; //..or a local file
             }
-            WebPopup.ShowDialog(Language.ReleaseNotes, notes + "#" + instrument.SubType.Replace(":", ""));
+            WebPopup.ShowDialog(LanleLia.Squid.Languages.Language.ReleaseNotes, notes + "#" + instrument.SubType.Replace(":", ""));
         }
     }
 }
