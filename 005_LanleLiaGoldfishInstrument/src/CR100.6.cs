@@ -9,7 +9,6 @@ using System.Xml.Serialization;
 using System.Diagnostics;
 using System.Windows;
 using System.Xml.XPath;
-using Gibraltar.Monitoring;
 using System.Security.Cryptography;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Data;

@@ -31,7 +31,6 @@ using LanleLia.Squid.Resources;
 using Telerik.Windows;
 using Telerik.Windows.Controls;
 using Telerik.Windows.DragDrop;
-using Telerik.Windows.DragDrop.Behaviors;
 using Application = System.Windows.Application;
 using Binding = System.Windows.Data.Binding;
 using BindingGroup = System.Windows.Data.BindingGroup;

@@ -20,7 +20,6 @@ using System.Timers;
 using System.Windows.Controls.Primitives;
 using Telerik.Windows;
 using LanleLia.Data;
-using Telerik.Windows.Controls.Navigation;
 using LanleLia.Goldfish.Extra;
 using Telerik.Windows.Controls;
 using LanleLia.GUI;

@@ -38,7 +38,6 @@ using Analyzer.Organisation;
 using System.Windows.Threading;
 using Telerik.Windows.Controls;
 
-using Telerik.Windows.Controls.TimeBar;
 using LanleLia.Data;
 using LanleLia.Goldfish.Data;
 using LanleLia.Squid.GUI;

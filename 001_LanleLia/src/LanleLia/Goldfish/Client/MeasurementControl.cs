@@ -36,10 +36,8 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Telerik.Windows.Controls;
-using Telerik.Windows.Controls.Navigation;
 using Telerik.Windows.Data;
 using Microsoft.Win32.SafeHandles;
-using TypeConverter = Telerik.Windows.Data.TypeConverter;
 using Lang = LanleLia.Squid.Languages.Language;
 
 namespace LanleLia.Goldfish.Client {
