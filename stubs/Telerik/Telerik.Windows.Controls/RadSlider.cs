@@ -58,3 +58,23 @@ namespace Telerik.Windows.Controls
         }
     }
 }
+
+namespace Telerik.Windows.Controls
+{
+    /// <summary>
+    /// A range from <see cref="Start"/> to <see cref="End"/>.
+    /// </summary>
+    public struct SelectionRange<T>
+    {
+        public SelectionRange(T start, T end)
+            : this()
+        {
+            this.Start = start;
+            this.End = end;
+        }
+
+        public T Start { get; private set; }
+
+        public T End { get; private set; }
+    }
+}
