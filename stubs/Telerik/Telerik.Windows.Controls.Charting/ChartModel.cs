@@ -359,20 +359,14 @@ namespace Telerik.Windows.Controls.Charting
     }
 
     /// <summary>
-    /// The clicked point, its series and its index.
+    /// The index of the clicked point in its series.
     /// </summary>
     public class ChartItemClickEventArgs : EventArgs
     {
-        public ChartItemClickEventArgs(DataSeries dataSeries, DataPoint dataPoint, int itemIndex)
+        public ChartItemClickEventArgs(int itemIndex)
         {
-            this.DataSeries = dataSeries;
-            this.DataPoint = dataPoint;
             this.ItemIndex = itemIndex;
         }
-
-        public DataSeries DataSeries { get; private set; }
-
-        public DataPoint DataPoint { get; private set; }
 
         public int ItemIndex { get; private set; }
     }

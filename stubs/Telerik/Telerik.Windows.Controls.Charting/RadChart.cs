@@ -450,7 +450,7 @@ namespace Telerik.Windows.Controls
             Tuple<Rect, DataSeries, int> hit = this.HitTest(e.GetPosition(this));
             if (hit != null)
             {
-                this.defaultView.ChartArea.OnItemClick(new ChartItemClickEventArgs(hit.Item2, hit.Item2[hit.Item3], hit.Item3));
+                this.defaultView.ChartArea.OnItemClick(new ChartItemClickEventArgs(hit.Item3));
             }
         }
     }
