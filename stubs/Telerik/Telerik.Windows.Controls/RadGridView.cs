@@ -3,6 +3,7 @@
 // Excel XML.
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
@@ -31,6 +32,7 @@ namespace Telerik.Windows.Controls
             DependencyProperty.Register("GroupHeaderTemplate", typeof(DataTemplate), typeof(RadGridView), new PropertyMetadata(null, (d, e) => ((RadGridView)d).ApplyDescriptors()));
 
         private readonly GridViewColumnCollection columns = new GridViewColumnCollection();
+        private readonly List<GridViewColumn> autoColumns = new List<GridViewColumn>();
 
         public RadGridView()
         {
@@ -128,8 +130,28 @@ namespace Telerik.Windows.Controls
 
         protected override void OnItemsSourceChanged(IEnumerable oldValue, IEnumerable newValue)
         {
+            foreach (GridViewColumn column in this.autoColumns)
+            {
+                this.columns.Remove(column);
+            }
+            this.autoColumns.Clear();
             base.OnItemsSourceChanged(oldValue, newValue);
             this.ApplyDescriptors();
+        }
+
+        /// <summary>
+        /// Generated columns are data columns in <see cref="Columns"/>, as declared ones are.
+        /// </summary>
+        protected override void OnAutoGeneratingColumn(DataGridAutoGeneratingColumnEventArgs e)
+        {
+            base.OnAutoGeneratingColumn(e);
+            if (!e.Cancel)
+            {
+                e.Cancel = true;
+                GridViewDataColumn column = new GridViewDataColumn { Header = e.PropertyName, DataMemberBinding = new Binding(e.PropertyName) };
+                this.autoColumns.Add(column);
+                this.columns.Add(column);
+            }
         }
 
         private void ApplyDescriptors()
