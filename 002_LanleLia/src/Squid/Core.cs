@@ -436,6 +436,7 @@ namespace LanleLia.Squid
             {
                 value += " " + correction.ToString();
             }
+            this.InvokeStatusChanged(iid, value);
         }
 
         public String GetInstrumentName(Int32 Id)

@@ -173,8 +173,8 @@ namespace LanleLia.Squid.Communication {
         
         public virtual string GetData() {
             // Returns the oldest queued entry, or an empty string when the queue is empty or holds
-            // null.
-            lock (this) {
+            // null. The lock is the one receivers take to fill the queue.
+            lock (bufferLock) {
                 if (HasData) {
                     string buffer = this.buffer.Dequeue();
                     if ((buffer != null)) {
