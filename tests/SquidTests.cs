@@ -118,6 +118,26 @@ namespace LanleLia.Tests
         }
 
         [Fact]
+        public void OctaveTimeHistoryBandsAreRead()
+        {
+            // Two samples of ten octave bands, hundredths of a dB, as CR100 stores them; band 5 is 1 kHz.
+            byte[] data = new byte[2 * 10 * 2];
+            BitConverter.GetBytes((ushort)6550).CopyTo(data, 5 * 2);
+            BitConverter.GetBytes((ushort)(6600 + 25600)).CopyTo(data, (10 + 5) * 2);
+            int band = OctaveHelper.GetBandNumber_Display("1KHz");
+            Assert.Equal(5, band);
+            Assert.Equal(0.0, OctaveHelper.A_WEIGHTING[band]);
+            // The overload flag (+256 dB) stays for the caller's overload check.
+            Assert.Equal(new[] { 65.5f, 322f }, OctaveTHHelper.ReadLevels(band, data, "octave;ushort*100", false));
+            Assert.Equal(new[] { 15.5f, 272f }, OctaveTHHelper.ReadLevels(band, data, "octave;ushort[+50*100];NoOL", false));
+
+            Assert.Equal(22, OctaveHelper.GetBandNumberThird_Display("1kHz3"));
+            Assert.Equal(OctaveHelper.GetThirdOctaveBands_Display().Length, OctaveHelper.C_WEIGHTING_THIRD.Length);
+            Assert.Equal(-1, OctaveHelper.GetBandNumber_Display("LAeq"));
+            Assert.Throws<ArgumentOutOfRangeException>(() => OctaveTHHelper.ReadLevels(-1, data, "octave;ushort*100", false));
+        }
+
+        [Fact]
         public void ImagesAreFoundBesideTheProgram()
         {
             Assert.True(ImageManager.Exists("window"));
