@@ -78,8 +78,19 @@ namespace LanleLia.Squid
         private Thread measurementStorageThread;
         private Boolean scheduledDownloadInProgress;
 
+        /// <summary>
+        /// Opens nothing yet: each caller opens its own copy of these connections.
+        /// </summary>
         private void CreateDBConnections()
-        {   
+        {
+            if (dataDBFile != null)
+            {
+                dataDBConn = new DBConnection(dataDBFile);
+            }
+            if (settingsDBFile != null)
+            {
+                settingsDBConn = new DBConnection(settingsDBFile);
+            }
         }
 
         protected Core(Int32 p)
@@ -406,7 +417,7 @@ namespace LanleLia.Squid
         {
             foreach (Data.AcousticValue v in sender.LiveData)
             {
-                this.InvokeLevelChanged(sender.UniqueIdentifier, ValueHelper.ToSingle(v.Value), v.Name);
+                this.InvokeLevelChanged(sender.UniqueIdentifier, ValueHelper.ToSingle(v), v.Name);
             }
         }
 
@@ -425,6 +436,7 @@ namespace LanleLia.Squid
             {
                 value += " " + correction.ToString();
             }
+            this.InvokeStatusChanged(iid, value);
         }
 
         public String GetInstrumentName(Int32 Id)
