@@ -5,13 +5,25 @@ using System.Text;
 using System.IO;
 using System.Threading;
 using LanleLia.Audio;
-using LanleLia.Goldfish.GUI;
-using Localisation;
 
 namespace LanleLia.Goldfish.Stream
 {
     public class SettingsStream : GFWaveStream
     {
+        /// <summary>
+        /// Instructions the host writes into the "cmd" chunk (see Command and CommandResponse).
+        /// The instrument answers 100000 for failed and 100004 for disconnected. StartNoMeasurement
+        /// is the restart that brings the instrument back up idle (CR100.CMD_RESOURCE_RESTART).
+        /// </summary>
+        public enum HostState : uint
+        {
+            StartNoMeasurement = 5,
+            FormatCard = 0x21,
+            IsCardConnected = 0x163,
+            AreFactorySettingsValid = 0x190,
+            ClearMemory = 0x244
+        }
+
         //Unbuffered access to the instrument's file (FILE_FLAG_NO_BUFFERING).
         private const FileOptions NoBuffering = (FileOptions)0x20000000;
 
@@ -1148,9 +1160,9 @@ namespace LanleLia.Goldfish.Stream
                     tmr.UseTimers = tmrB.UseTimers;
                     // A 10-minute interval is carried over as a custom interval of 600 seconds (10
                     // * 60) instead of the fixed value.
-                    if (tmrB.Interval == TimerInterval.TIMER_10MIN)
+                    if (tmrB.Interval == TimerInterval.TenMinutes)
                     {
-                        tmr.Interval = TimerInterval.TIMER_CUSTOM;
+                        tmr.Interval = TimerInterval.CustomPeriod;
                         tmr.UserTimerLength = 10 * 60;
                     }
                     else
@@ -1169,9 +1181,9 @@ namespace LanleLia.Goldfish.Stream
                     TmrAChunk tmrA = (TmrAChunk)source.Chunks["tmr"];
                     tmr.UseTimers = tmrA.UseTimers;
                     tmr.Interval = tmrA.Interval;
-                    if(tmrA.Interval == TimerInterval.TIMER_10MIN)
+                    if(tmrA.Interval == TimerInterval.TenMinutes)
                     {
-                        tmr.Interval = TimerInterval.TIMER_CUSTOM;
+                        tmr.Interval = TimerInterval.CustomPeriod;
                         tmr.UserTimerLength = 10 * 60;
                     }
                     else

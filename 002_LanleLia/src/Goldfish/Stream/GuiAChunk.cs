@@ -1,0 +1,22 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace LanleLia.Goldfish.Stream
+{
+    /// <summary>
+    /// Display settings ("guia", key "gui"). Brightness 0 is automatic; times are seconds.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public class GuiAChunk
+    {
+        public Language language;
+        public DateFormat dateFormat;
+        public TimeFormat timeFormat;
+        public byte currentViewMode;
+        public TimeWeighting timeWeighting;
+        public ushort fullBrightness;
+        public ushort dimmedBrightness;
+        public ushort actionLevel1;
+        public ushort actionLevel2;
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+
+namespace LanleLia.Goldfish.Stream
+{
+    /// <summary>
+    /// Time format of the instrument's display.
+    /// </summary>
+    public enum TimeFormat : byte
+    {
+        HHMMSS_24,
+        HHMMSS_12
+    }
+}
