@@ -10,7 +10,7 @@ namespace LanleLia.Goldfish.Stream
     public class IdAChunk
     {
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)] public string serial;
-        public ushort boardRevision;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 8)] public string boardRevision;
         public ushort firmwareMajor;
         public ushort firmwareMinor;
         public ushort firmwareBuild;

@@ -10,9 +10,9 @@ namespace LanleLia.Goldfish.Stream
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public class SysCChunk : SysBChunk
     {
-        public ushort fsHeaderSizeInBytes;
-        public ushort fsDataWriteSizeInSectors;
-        public ushort fsTimeHistoryRecordSizeInBytes;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)] public ushort[] fsHeaderSizeInBytes = new ushort[8];
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)] public ushort[] fsDataWriteSizeInSectors = new ushort[8];
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)] public ushort[] fsTimeHistoryRecordSizeInBytes = new ushort[8];
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)] public ushort[] fsPartitionSize = new ushort[8];
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)] public ushort[] fsFileSize = new ushort[8];
         public uint fsTotalSize;
