@@ -481,22 +481,22 @@ namespace LanleLia.Goldfish.Instrument
             if (settings.Chunks.ContainsKey("cap") && !file)
             {
                 CapAChunk cap = (CapAChunk)settings.Chunks["cap"];
-                hasAudio = (cap.basic & CapBasic.Audio) == CapBasic.Audio;
-                hasPause = (cap.basic & CapBasic.Pause) == CapBasic.Pause;
-                hasSingleTimer = (cap.basic & CapBasic.Timers) == CapBasic.Timers;
-                hasRepeatTimer = (cap.advanced & CapAdvanced.Timer) == CapAdvanced.Timer;
-                hasLns = (cap.advanced & CapAdvanced.Ln) == CapAdvanced.Ln;
-                hasLns2 = (cap.advanced & CapAdvanced.ExtraLn) == CapAdvanced.ExtraLn;
-                hasStorage = (cap.basic & CapBasic.Storage) == CapBasic.Storage;
-                hasVoiceTag = (cap.basic & CapBasic.VoiceTag) == CapBasic.VoiceTag;
-                hasIntegrating = (cap.basic & CapBasic.Integrating) == CapBasic.Integrating;
-                isNoiseNuisance = (cap.specialInstruments & CapSpecial.VPS) == CapSpecial.VPS;
-                hasOctave = (cap.octave & CapOctave.Octave) == CapOctave.Octave;
-                hasThirdOctave = (cap.octave & CapOctave.ThirdOctave) == CapOctave.ThirdOctave;
-                hasPrint = (cap.advanced & CapAdvanced.Print) == CapAdvanced.Print;
-                hasTriggers = (cap.advanced & CapAdvanced.Tgr) == CapAdvanced.Tgr;
-                hasModem = (cap.advanced & CapAdvanced.Modem) == CapAdvanced.Modem;
-                hasGps = (cap.advanced & CapAdvanced.Gps) == CapAdvanced.Gps;
+                hasAudio = (cap.basic & CapBasicModes.Audio) == CapBasicModes.Audio;
+                hasPause = (cap.basic & CapBasicModes.Pause) == CapBasicModes.Pause;
+                hasSingleTimer = (cap.basic & CapBasicModes.SingleTimer) == CapBasicModes.SingleTimer;
+                hasRepeatTimer = (cap.advanced & CapAdvancedModes.Timer) == CapAdvancedModes.Timer;
+                hasLns = (cap.advanced & CapAdvancedModes.Ln) == CapAdvancedModes.Ln;
+                hasLns2 = (cap.advanced & CapAdvancedModes.ExtraLn) == CapAdvancedModes.ExtraLn;
+                hasStorage = (cap.basic & CapBasicModes.Storage) == CapBasicModes.Storage;
+                hasVoiceTag = (cap.basic & CapBasicModes.VoiceTag) == CapBasicModes.VoiceTag;
+                hasIntegrating = (cap.basic & CapBasicModes.Integrating) == CapBasicModes.Integrating;
+                isNoiseNuisance = (cap.specialInstruments & CapSpecialInstruments.VPS) == CapSpecialInstruments.VPS;
+                hasOctave = (cap.octave & CapOctaveModes.Octave) == CapOctaveModes.Octave;
+                hasThirdOctave = (cap.octave & CapOctaveModes.ThirdOctave) == CapOctaveModes.ThirdOctave;
+                hasPrint = (cap.advanced & CapAdvancedModes.Print) == CapAdvancedModes.Print;
+                hasTriggers = (cap.advanced & CapAdvancedModes.Triggers) == CapAdvancedModes.Triggers;
+                hasModem = (cap.advanced & CapAdvancedModes.Modem) == CapAdvancedModes.Modem;
+                hasGps = (cap.advanced & CapAdvancedModes.GPS) == CapAdvancedModes.GPS;
             }
 
             if (settings.Chunks.ContainsKey("id") && !file)

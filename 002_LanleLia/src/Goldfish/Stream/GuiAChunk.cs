@@ -4,7 +4,8 @@ using System.Runtime.InteropServices;
 namespace LanleLia.Goldfish.Stream
 {
     /// <summary>
-    /// Display settings ("guia", key "gui"). Brightness 0 is automatic; times are seconds.
+    /// Display settings ("guia", key "gui"). Brightness 0 is automatic; screen dim and saver
+    /// times are seconds (0 = never).
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public class GuiAChunk
@@ -18,5 +19,7 @@ namespace LanleLia.Goldfish.Stream
         public ushort dimmedBrightness;
         public ushort actionLevel1;
         public ushort actionLevel2;
+        public ushort screenDimTime;
+        public ushort screenSaverTime;
     }
 }

@@ -5,7 +5,8 @@ namespace LanleLia.Goldfish.Stream
 {
     /// <summary>
     /// System settings ("sysa", key "sys"): the instrument's model, its description, microphone
-    /// and preamplifier, and auto-off time in minutes (0 = never).
+    /// and preamplifier, and auto-off time in minutes (0 = never), and the quota and file size of each file type on the
+    /// memory card.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public class SysAChunk
@@ -17,5 +18,7 @@ namespace LanleLia.Goldfish.Stream
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)] public string preampType;
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)] public string preampSerial;
         public ushort autoOffTime;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)] public ushort[] fsPartitionSize = new ushort[8];
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)] public ushort[] fsFileSize = new ushort[8];
     }
 }

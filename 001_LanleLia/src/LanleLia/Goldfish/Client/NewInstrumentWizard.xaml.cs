@@ -125,13 +125,13 @@ namespace LanleLia.Goldfish.Client
             if (settings.Chunks.ContainsKey("cap"))
             {
                 CapAChunk chunk = (CapAChunk)settings.Chunks["cap"];
-                data.hasAudio = (chunk.basic & InstrumentBasicCapabilities.AudioAvailable) == InstrumentBasicCapabilities.AudioAvailable;
-                data.hasTimer = (chunk.advanced & InstrumentAdvancedCapabilities.MeasurementTimer) == InstrumentAdvancedCapabilities.MeasurementTimer;
-                data.hasLns = (chunk.advanced & InstrumentAdvancedCapabilities.LookAndSee) == InstrumentAdvancedCapabilities.LookAndSee;
+                data.hasAudio = (chunk.basic & CapBasicModes.Audio) == CapBasicModes.Audio;
+                data.hasTimer = (chunk.advanced & CapAdvancedModes.Timer) == CapAdvancedModes.Timer;
+                data.hasLns = (chunk.advanced & CapAdvancedModes.Ln) == CapAdvancedModes.Ln;
                 // hasStorage is taken from the battery capability bit, not from a storage bit.
-                data.hasStorage = (chunk.basic & InstrumentBasicCapabilities.BatteryAvailable) == InstrumentBasicCapabilities.BatteryAvailable;
-                data.hasVoiceTag = (chunk.basic & InstrumentBasicCapabilities.VoiceTagAvailable) == InstrumentBasicCapabilities.VoiceTagAvailable;
-                data.hasIntegrating = (chunk.basic & InstrumentBasicCapabilities.IntegrationAvailable) == InstrumentBasicCapabilities.IntegrationAvailable;
+                data.hasStorage = (chunk.basic & CapBasicModes.Battery) == CapBasicModes.Battery;
+                data.hasVoiceTag = (chunk.basic & CapBasicModes.VoiceTag) == CapBasicModes.VoiceTag;
+                data.hasIntegrating = (chunk.basic & CapBasicModes.Integrating) == CapBasicModes.Integrating;
             }
 
             pages = new List<Page>();
