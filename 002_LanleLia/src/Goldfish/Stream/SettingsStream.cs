@@ -1313,8 +1313,8 @@ namespace LanleLia.Goldfish.Stream
 			// changes below.
 			bool resigned = false;
 			// Source must have an "id" chunk here, whatever happened above; a missing key throws.
-			if (source.Chunks["id"] is LanleLia.Goldfish.Stream.IdAChunk
-			    || source.Chunks["id"] is LanleLia.Goldfish.Stream.IdBChunk)
+			if (source.Chunks["id"].GetType() == typeof(LanleLia.Goldfish.Stream.IdAChunk)
+			    || source.Chunks["id"].GetType() == typeof(LanleLia.Goldfish.Stream.IdBChunk))
 			{
 				resigned = true;
 			}
