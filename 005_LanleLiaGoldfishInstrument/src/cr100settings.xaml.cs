@@ -2013,7 +2013,7 @@ namespace LanleLia.Goldfish.Instrument
                     int j = 0;
                     foreach (OldTriggerRule t in rul.rules)
                     {
-                        if (j <= firstRuleLoc || j > firstRuleLoc + size)
+                        if (j < firstRuleLoc || j >= firstRuleLoc + size)
                         {
                             ruleL.Add(t);
                         }

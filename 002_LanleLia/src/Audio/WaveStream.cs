@@ -251,8 +251,23 @@ namespace LanleLia.Audio
             }
         }
 
+        /// <summary>
+        /// Marshals a chunk to its bytes. A fixed-size table (ByValArray) that holds fewer entries
+        /// than its size is written with default (blank) entries after them.
+        /// </summary>
         public static byte[] StructToBytes(object value)
         {
+            foreach (System.Reflection.FieldInfo field in value.GetType().GetFields())
+            {
+                MarshalAsAttribute marshalAs = (MarshalAsAttribute)Attribute.GetCustomAttribute(field, typeof(MarshalAsAttribute));
+                Array table = field.GetValue(value) as Array;
+                if (marshalAs != null && marshalAs.Value == UnmanagedType.ByValArray && table != null && table.Length < marshalAs.SizeConst)
+                {
+                    Array full = Array.CreateInstance(field.FieldType.GetElementType(), marshalAs.SizeConst);
+                    Array.Copy(table, full, table.Length);
+                    field.SetValue(value, full);
+                }
+            }
             int size = Marshal.SizeOf(value.GetType());
             byte[] buffer = new byte[size];
             IntPtr ptr = Marshal.AllocHGlobal(size);
