@@ -235,7 +235,7 @@ namespace LanleLia.Goldfish.Stream
 
         /// <summary>
         /// Joins the audio of several files into one: format and chunks of the first file, data
-        /// of all of them in order. Progress is reported in percent of the files done.
+        /// of all of them in order. Progress reports the number of files joined so far.
         /// </summary>
         public static void Combine(string target, string[] files, ProgressDelegate progress)
         {
@@ -264,7 +264,7 @@ namespace LanleLia.Goldfish.Stream
                     }
                     if (progress != null)
                     {
-                        progress((i + 1) * 100 / files.Length);
+                        progress(i + 1);
                     }
                 }
             }
