@@ -13,6 +13,7 @@ using LanleLia.Extra;
 using LanleLia.ErrorReporter;
 using System.Windows;
 using LanleLia.Squid.Languages;
+using Language = LanleLia.Squid.Languages.Language;
 using System.Threading;
 using Gibraltar.Agent;
 using LanleLia.Squid;

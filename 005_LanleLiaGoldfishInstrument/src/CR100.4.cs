@@ -14,6 +14,7 @@ using LanleLia.Squid.Data;
 using LanleLia.Squid.Data.Calculation;
 using LanleLia.Squid.Instrument;
 using LanleLia.Squid.Languages;
+using Language = LanleLia.Squid.Languages.Language;
 using LanleLia.ErrorReporter;
 using LanleLia.Audio;
 

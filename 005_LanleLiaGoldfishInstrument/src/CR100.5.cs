@@ -16,6 +16,7 @@ using LanleLia.Squid;
 using LanleLia.Squid.Data;
 using LanleLia.Squid.Instrument;
 using LanleLia.Squid.Languages;
+using Language = LanleLia.Squid.Languages.Language;
 using LanleLia.Squid.Resources;
 using LanleLia.Squid.SRM;
 

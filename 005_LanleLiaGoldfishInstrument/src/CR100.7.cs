@@ -15,6 +15,7 @@ using LanleLia.Squid.Instrument;
 using System;
 using System.Xml.Serialization;
 using LanleLia.Squid.Languages;
+using Language = LanleLia.Squid.Languages.Language;
 
 namespace LanleLia.Goldfish.Instrument
 {

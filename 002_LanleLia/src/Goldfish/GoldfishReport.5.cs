@@ -9,6 +9,7 @@ using System.Windows.Controls;
 using LanleLia.Visualization;
 using LanleLia.Squid.Report;
 using LanleLia.Squid.Languages;
+using Language = LanleLia.Squid.Languages.Language;
 using LanleLia.Squid.Data;
 using LanleLia.Squid.Data.Calculation;
 using LanleLia.Squid.Database;

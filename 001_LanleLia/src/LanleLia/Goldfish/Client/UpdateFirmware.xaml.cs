@@ -21,6 +21,7 @@ using LanleLia.AutoUpdate;
 using LanleLia.Squid.Instrument;
 using LanleLia.Squid.Communication;
 using LanleLia.Squid.Languages;
+using Language = LanleLia.Squid.Languages.Language;
 using LanleLia.Squid.Resources;
 using LanleLia.Squid.Configuration;
 

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using LanleLia.Goldfish.Stream;
 using LanleLia.Squid.Data.Calculation;
+using ExchangeRate = LanleLia.Squid.Data.Calculation.ExchangeRate;
+using TimeWeighting = LanleLia.Squid.Data.Calculation.TimeWeighting;
+using FrequencyWeighting = LanleLia.Squid.Data.Calculation.FrequencyWeighting;
 using LanleLia.Extra;
 
 namespace LanleLia.Betta.Data.Calculation
