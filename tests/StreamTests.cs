@@ -57,6 +57,7 @@ namespace LanleLia.Tests
                 CapAChunk cap = (CapAChunk)settings.Chunks["cap"];
                 Assert.Equal(0x1122334455667788UL, cap.hash);
                 Assert.Equal(CapBasicModes.Audio | CapBasicModes.Storage, cap.basic);
+                Assert.Equal("12345", ((IdDChunk)settings.Instrument).serial);
             }
         }
 
