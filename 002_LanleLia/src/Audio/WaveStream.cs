@@ -145,16 +145,16 @@ namespace LanleLia.Audio
 
         /// <summary>
         /// Attaches the stream. A stream that holds bytes is parsed; an empty one starts a new file
-        /// whose header is written on Flush.
+        /// whose header is written on Flush. A stream that cannot seek (an archive entry) is read
+        /// front to back, so its data can be read once, from the start.
         /// </summary>
         public void Open(System.IO.Stream stream)
         {
             this.stream = stream;
             fileFormat = ExpectedFileFormat;
             position = 0;
-            if (stream.Length > 0)
+            if (!stream.CanSeek || stream.Length > 0)
             {
-                stream.Position = 0;
                 ReadHeader();
             }
             else
@@ -171,7 +171,11 @@ namespace LanleLia.Audio
         /// </summary>
         protected virtual void ReadHeader()
         {
-            stream.Position = 0;
+            bool seekable = stream.CanSeek;
+            if (seekable)
+            {
+                stream.Position = 0;
+            }
             BinaryReader reader = new BinaryReader(stream, Encoding.ASCII);
             fileHeader = ReadChunkHeader(reader);
             if (fileHeader.chunkName != "RIFF")
@@ -183,22 +187,34 @@ namespace LanleLia.Audio
             {
                 throw new IOException("unexpected file format '" + fileFormat + "', expected '" + ExpectedFileFormat + "'");
             }
-            if (AllowCheckBackupHeaders && (fileHeader.chunkSize == 0 || fileHeader.chunkSize + 8L > stream.Length))
+            if (seekable && AllowCheckBackupHeaders && (fileHeader.chunkSize == 0 || fileHeader.chunkSize + 8L > stream.Length))
             {
                 fileHeader.chunkSize = (uint)(stream.Length - 8);
             }
-            long end = Math.Min(fileHeader.chunkSize + 8L, stream.Length);
+            long end = seekable ? Math.Min(fileHeader.chunkSize + 8L, stream.Length) : fileHeader.chunkSize + 8L;
             chunks.Clear();
-            while (stream.Position + 8 <= end)
+            long offset = 12;
+            while (offset + 8 <= end)
             {
                 ChunkHeader header = ReadChunkHeader(reader);
-                long bodyStart = stream.Position;
-                if (bodyStart + header.chunkSize > end)
+                offset += 8;
+                if (offset + header.chunkSize > end)
                 {
                     throw new EndOfStreamException("chunk '" + header.chunkName + "' runs past the end of the file");
                 }
-                ReadChunk(reader, header);
-                stream.Position = bodyStart + Pad(header.chunkSize);
+                if (ReadChunk(reader, header) && !seekable)
+                {
+                    break;
+                }
+                offset += Pad(header.chunkSize);
+                if (seekable)
+                {
+                    stream.Position = offset;
+                }
+                else if ((header.chunkSize & 1) == 1)
+                {
+                    reader.ReadByte();
+                }
             }
         }
 
@@ -216,7 +232,7 @@ namespace LanleLia.Audio
             }
             if (chunkHeader.chunkName == "data")
             {
-                dataStart = stream.Position;
+                dataStart = stream.CanSeek ? stream.Position : 0;
                 dataLength = chunkHeader.chunkSize;
                 return true;
             }
@@ -458,7 +474,10 @@ namespace LanleLia.Audio
             {
                 return 0;
             }
-            stream.Position = dataStart + position;
+            if (stream.CanSeek)
+            {
+                stream.Position = dataStart + position;
+            }
             int read = stream.Read(buffer, offset, (int)Math.Min(count, left));
             position += read;
             return read;
