@@ -155,6 +155,10 @@ namespace LanleLia.Audio
             position = 0;
             if (!stream.CanSeek || stream.Length > 0)
             {
+                if (stream.CanSeek)
+                {
+                    stream.Position = 0;
+                }
                 ReadHeader();
             }
             else
