@@ -29,7 +29,7 @@ namespace LanleLia.Goldfish.Data.ImportExport
 
         public static void StoreDoseBadgeMeasurements(GoldfishCore core, List<DoseBadgeMeasurement> measurements)
         {
-            Database database = core.MainDatabase;
+            LanleLia.Squid.Database.DBConnection database = core.MainDatabase;
 
             List<Measurement> tempList = new List<Measurement>();
 
