@@ -52,7 +52,10 @@ namespace LanleLia.Goldfish
         private Settings settings;
         private int currentDatabase;
         private string auditDBFile;
-        private GoldfishPluginLoader goldfishPlugins;
+        /// <summary>
+        /// The GoldfishPluginLoader, made when first asked for (its settings pages are WPF types).
+        /// </summary>
+        private PluginLoader goldfishPlugins;
         private CommsAPI instrumentSearch;
         private Person[] people = new Person[0];
         private Place[] places = new Place[0];
@@ -81,9 +84,24 @@ namespace LanleLia.Goldfish
             CopyStarterDatabase(auditDBFile);
             OpenDatabases(settings.Databases[currentDatabase].Path, settingsFile);
             QuickReload();
-            goldfishPlugins = new GoldfishPluginLoader();
-            LoadPlugins(goldfishPlugins);
-            instrumentSearch = new CommsAPI(this, goldfishPlugins, NoiseSystem.Actual);
+        }
+
+        /// <summary>
+        /// Loads the plugins (instruments, connections, import/export, settings pages) and starts
+        /// looking for connected instruments, once.
+        /// </summary>
+        private void LoadGoldfishPlugins()
+        {
+            lock (cacheLock)
+            {
+                if (goldfishPlugins == null)
+                {
+                    GoldfishPluginLoader loader = new GoldfishPluginLoader();
+                    LoadPlugins(loader);
+                    goldfishPlugins = loader;
+                    instrumentSearch = new CommsAPI(this, loader, NoiseSystem.Actual);
+                }
+            }
         }
 
         /// <summary>
@@ -131,7 +149,17 @@ namespace LanleLia.Goldfish
 
         public int CurrentDatabase { get { return currentDatabase; } }
 
-        public GoldfishPluginLoader Plugins { get { return goldfishPlugins; } }
+        /// <summary>
+        /// The plugins; the first call loads them and starts the instrument search.
+        /// </summary>
+        public GoldfishPluginLoader Plugins
+        {
+            get
+            {
+                LoadGoldfishPlugins();
+                return (GoldfishPluginLoader)goldfishPlugins;
+            }
+        }
 
         /// <summary>
         /// A connection of its own to the audit database; the caller disposes it.
@@ -1108,22 +1136,37 @@ namespace LanleLia.Goldfish
         #endregion
 
         #region Instruments and storing
-        public SLM[] ConnectedInstrumentsList { get { return instrumentSearch.ConnectedInstrumentsList; } }
+        /// <summary>
+        /// The instruments the search has connected (none before the plugins are loaded).
+        /// </summary>
+        public SLM[] ConnectedInstrumentsList { get { return instrumentSearch == null ? new SLM[0] : instrumentSearch.ConnectedInstrumentsList; } }
 
         public void PauseInstrumentSearch()
         {
-            instrumentSearch.Pause();
+            if (instrumentSearch != null)
+            {
+                instrumentSearch.Pause();
+            }
         }
 
         public void RestartInstrumentSearch()
         {
-            instrumentSearch.Resume();
+            if (instrumentSearch != null)
+            {
+                instrumentSearch.Resume();
+            }
         }
 
+        /// <summary>
+        /// Also drops the instrument from the search's list, so the next search can add it again.
+        /// </summary>
         public override void Disconnect(SLM instrument)
         {
             instrument.Disconnect();
-            instrumentSearch.connectedInstruments.Remove(instrument);
+            if (instrumentSearch != null)
+            {
+                instrumentSearch.connectedInstruments.Remove(instrument);
+            }
         }
 
         /// <summary>

@@ -514,7 +514,7 @@ namespace LanleLia.Goldfish.Data
                     overload = true;
                     v = (level % 1000).ToString(Converter.INTERNAL_CULTURE);
                 }
-                detail[names[i]] = new AcousticValue(names[i], v, units, parameterData);
+                detail[names[i]] = parameterData == null ? new AcousticValue(names[i], v, units) : new AcousticValue(names[i], v, units, parameterData);
             }
             if (!string.IsNullOrEmpty(parameterData) && (name == "Leq2" || name == "Leq3"))
             {

@@ -1,0 +1,350 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using LanleLia.Data;
+using LanleLia.Goldfish;
+using LanleLia.Goldfish.Data;
+using LanleLia.Squid.Data;
+using LanleLia.Squid.Data.Calculation;
+using LanleLia.Squid.Database;
+using Xunit;
+using Measurement = LanleLia.Squid.Data.Measurement;
+
+namespace LanleLia.Tests
+{
+    /// <summary>
+    /// The Goldfish layer through GoldfishCore as the client drives it: a main database made from
+    /// the shipped schema, the settings database in GoldfishCore.MAIN_PATH (a temporary folder
+    /// here) and the plugins folder beside the program.
+    /// </summary>
+    public class GoldfishTests : IDisposable
+    {
+        private static readonly string home = Path.Combine(Path.GetTempPath(), "lanlelia-goldfish-" + Guid.NewGuid().ToString("N"));
+        private readonly string file = Path.Combine(Path.GetTempPath(), "lanlelia-gf-" + Guid.NewGuid().ToString("N") + ".piapd");
+        private readonly GoldfishCore core;
+
+        static GoldfishTests()
+        {
+            // MAIN_PATH lies under the user's application-data folder; point that at a temporary one.
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
+        }
+
+        public GoldfishTests()
+        {
+            core = MakeCore();
+        }
+
+        /// <summary>
+        /// Kept out of the constructor so that GoldfishCore's statics are set up only after the
+        /// static constructor has pointed the application-data folder elsewhere.
+        /// </summary>
+        private GoldfishCore MakeCore()
+        {
+            string schema = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Database", "schema.sql"));
+            Directory.CreateDirectory(GoldfishCore.MAIN_PATH);
+            foreach (string db in new[] { file, GoldfishCore.MAIN_PATH + "settings.goldfish" })
+            {
+                File.Delete(db);
+                File.WriteAllBytes(db, new byte[0]);
+                DBConnection connection = new DBConnection(db);
+                connection.ExecuteScript(schema);
+                connection.Dispose();
+            }
+            return new GoldfishCore(new Settings(new DatabaseInfo(file), null, null, null, true));
+        }
+
+        public void Dispose()
+        {
+            core.Dispose();
+            DBConnection.ClearAllPools();
+            File.Delete(file);
+        }
+
+        private int Insert(string sql, params object[] nameValues)
+        {
+            DBConnection connection = core.MainDatabase;
+            try
+            {
+                connection.Open();
+                DBCommand command = new DBCommand(sql);
+                for (int i = 0; i < nameValues.Length; i += 2)
+                {
+                    command.AddParameter((string)nameValues[i], nameValues[i + 1]);
+                }
+                connection.Execute(command);
+                DBReader reader = connection.ExecuteReader(new DBCommand("SELECT @@IDENTITY"));
+                reader.Read();
+                int id = reader.GetInt(0);
+                reader.Close();
+                reader.Dispose();
+                return id;
+            }
+            finally
+            {
+                connection.Close();
+                connection.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// A measurement as the CR:100 driver lists it for download (NoiseSystem.Actual).
+        /// </summary>
+        private static Measurement Downloaded(int sequence, DateTime start, int seconds, string type, float laeq, params AcousticValue[] values)
+        {
+            Measurement m = new Measurement();
+            m.TableName = "Measurement";
+            m.AddMeasurementValue("StartTime", start);
+            m.AddMeasurementValue("EndTime", start.AddSeconds(seconds));
+            m.AddMeasurementValue("Type", type);
+            m.AddMeasurementValue("Instrument", "012345");
+            m.AddMeasurementValue("SequenceNum", sequence);
+            m.AddValue(new AcousticValue("LAeq", (double)laeq, "dB"));
+            foreach (AcousticValue v in values)
+            {
+                m.AddValue(v);
+            }
+            return m;
+        }
+
+        private Group NewGroup(string name)
+        {
+            Group group = new Group(0, name, "notes");
+            group.Id = Insert("INSERT INTO GroupTab (Name, Notes) VALUES (@Name, @Notes)", "@Name", name, "@Notes", "notes");
+            core.AddGroup(group);
+            return group;
+        }
+
+        private void Link(Group group, GoldfishMeasurement m)
+        {
+            Insert("INSERT INTO GroupLink (GroupID, Measurement) VALUES (@GroupID, @Measurement)", "@GroupID", group.Id, "@Measurement", m.Id);
+        }
+
+        [Fact]
+        public void OrganisationRecordsAreStoredAndLoadedBack()
+        {
+            Person person = new Person(0, "P7", "Ann", "Lee", "Works", "", null);
+            person.Id = Insert("INSERT INTO Person (Identifier, FirstNames, LastName, Department, Notes, Picture) VALUES (@Identifier, @FirstNames, @LastName, @Department, @Notes, @Picture)",
+                "@Identifier", person.Identifier, "@FirstNames", person.FirstNames, "@LastName", person.LastName, "@Department", person.Department, "@Notes", person.Notes, "@Picture", null);
+            core.AddPerson(person);
+            int placeId = core.FindCreatePlace("Press shop");
+            int parentId = Insert("INSERT INTO Project (Name, ParentProject, Notes, Picture) VALUES (@Name, @ParentProject, @Notes, @Picture)", "@Name", "Plant", "@ParentProject", 0, "@Notes", "", "@Picture", null);
+            Insert("INSERT INTO Project (Name, ParentProject, Notes, Picture) VALUES (@Name, @ParentProject, @Notes, @Picture)", "@Name", "Line 2", "@ParentProject", parentId, "@Notes", "", "@Picture", null);
+            Group group = NewGroup("Survey");
+
+            Assert.Equal(placeId, core.FindCreatePlace("Press shop"));
+            Assert.Equal(group.Id, core.GetGroupID("Survey"));
+            Assert.Equal(-1, core.GetGroupID("None such"));
+
+            core.QuickReload();
+            Assert.Equal("Ann Lee", Assert.Single(core.People).FullName);
+            Assert.Equal("Press shop", Assert.Single(core.Places).Name);
+            Project child = core.Projects.Single(p => p.Name == "Line 2");
+            Assert.Equal("Plant", child.Parent.Name);
+            Assert.Same(child, Assert.Single(core.LoadProjects(child.Parent)));
+            Assert.Equal("Survey", core.FindGroup(group.Id).Name);
+
+            core.RemoveProject(child.Parent);
+            Assert.Equal(0, core.Projects.Single().ParentId);
+        }
+
+        [Fact]
+        public void DownloadedMeasurementsAreStoredLinkedToAGroupAndLoadedWithTheirValues()
+        {
+            DateTime start = new DateTime(2024, 3, 4, 9, 0, 0);
+            Integrator osha = new Integrator(Integrator.OSHA_HC) { name = "Custom" };
+            Measurement first = Downloaded(1, start, 3600, "OctaveAudio", 85.2f,
+                new AcousticValue("Leq2", 80.5, "dB") { ParameterData = osha.ToDBParamData() },
+                new AcousticValue("Ln5", 70.0, "dB"), new AcousticValue("Ln1", 90.0, "dB"));
+            first.ParameterData = "NoOL;Overload";
+            Measurement second = Downloaded(2, start.AddHours(2), 1800, "Basic", 1091.0f);
+
+            List<string> stored = new List<string>();
+            core.StoringComplete += stored.Add;
+            core.StoreMeasurements(new[] { first, second });
+            Assert.Equal(2, core.CurrentDownload.Count);
+            core.StoreMeasurementsNow(new[] { first, second });
+            Assert.Equal(new[] { "Measurement" }, stored);
+
+            Group group = NewGroup("Shift");
+            GoldfishMeasurement a = core.LoadMeasurement(core.CurrentDownloadIdList[1]);
+            GoldfishMeasurement b = core.LoadMeasurement("012345", start.AddHours(2));
+            Link(group, a);
+            Link(group, b);
+
+            // GroupedMeasurement, which LoadMeasurements(group) hands out, overrides a WPF-typed
+            // member and does not load under Mono; the group's measurements are read as the tree
+            // lists them.
+            GoldfishMeasurement[] inGroup = core.LoadMeasurementsSearch("").Where(m => m.Groups.Contains(group)).ToArray();
+            Assert.Equal(new[] { group }, core.LoadGroups("012345"));
+            Assert.Equal(2, inGroup.Length);
+            new Group().LoadDetails(core.MainDatabase, inGroup);
+
+            GoldfishMeasurement ga = inGroup[0];
+            Assert.Equal(GoldfishMeasurementType.OctaveAudio, ga.Type);
+            Assert.True((ga.Type & GoldfishMeasurementType.Audio) == GoldfishMeasurementType.Audio);
+            Assert.Equal(TimeSpan.FromHours(1), ga.Duration);
+            Assert.Equal(85.2f, ga.LAeq, 2);
+            Assert.True(ga.Overload);
+            Assert.Equal("Custom", ga.CustomIntegrator1.name);
+            Assert.Equal(ExchangeRate.Q5, ga.CustomIntegrator1.exchangeRate);
+
+            // Without "NoOL" a level above 1000 carries the overload flag.
+            Assert.Equal(91.0f, inGroup[1].LAeq, 2);
+            Assert.True(inGroup[1].Overload);
+            Assert.Equal(GoldfishMeasurementType.Basic, inGroup[1].Type);
+        }
+
+        [Fact]
+        public void TreeQueriesFindMeasurementsByOrganisationInstrumentGroupAndText()
+        {
+            int person = Insert("INSERT INTO Person (Identifier, FirstNames, LastName) VALUES ('P1', 'Bo', 'Ek')");
+            int place = Insert("INSERT INTO Place (Name) VALUES ('Hall')");
+            int project = Insert("INSERT INTO Project (Name, ParentProject) VALUES ('Audit', 0)");
+            string sql = "INSERT INTO Measurement (Name, Type, StartTime, EndTime, Instrument, Person, Place, Project, Notes) VALUES (@Name, 'Basic', @Start, @End, @Instrument, @Person, @Place, @Project, @Notes)";
+            DateTime t = new DateTime(2024, 5, 6, 8, 0, 0);
+            int grouped = Insert(sql, "@Name", "Morning", "@Start", t, "@End", t.AddHours(1), "@Instrument", "A1", "@Person", person, "@Place", place, "@Project", project, "@Notes", "forklift");
+            Insert(sql, "@Name", "Noon", "@Start", t.AddHours(4), "@End", t.AddHours(5), "@Instrument", "A1", "@Person", person, "@Place", place, "@Project", project, "@Notes", "");
+            Insert(sql, "@Name", "Other", "@Start", t, "@End", t.AddHours(1), "@Instrument", "B2", "@Person", null, "@Place", null, "@Project", null, "@Notes", "");
+            core.QuickReload();
+            Group group = NewGroup("Week");
+            Insert("INSERT INTO GroupLink (GroupID, Measurement) VALUES (@G, @M)", "@G", group.Id, "@M", grouped);
+
+            Person p = core.People.Single();
+            Place pl = core.Places.Single();
+            Project pr = core.Projects.Single();
+            Assert.Equal(new[] { group }, core.LoadGroups(p));
+            Assert.Equal(new[] { group }, core.LoadGroups(pl));
+            Assert.Equal(new[] { group }, core.LoadGroups(pr));
+            Assert.Equal(new[] { group }, core.LoadGroups("A1"));
+            Assert.Empty(core.LoadGroups("B2"));
+            Assert.Equal("Noon", Assert.Single(core.LoadMeasurementsUngrouped(p)).Name);
+            Assert.Equal("Noon", Assert.Single(core.LoadMeasurementsUngrouped(pl)).Name);
+            Assert.Equal("Noon", Assert.Single(core.LoadMeasurementsUngrouped(pr)).Name);
+            Assert.Equal(new[] { "Noon" }, core.LoadMeasurementsUngrouped("A1").Select(m => m.Name));
+            Assert.Same(p, core.LoadMeasurementsUngrouped("A1")[0].Person);
+            Assert.Equal("Morning", Assert.Single(core.LoadMeasurementsSearch("FORK")).Name);
+            Assert.Equal(new[] { "A1", "B2" }, core.AllInstruments.Select(i => i.serial));
+        }
+
+        [Fact]
+        public void DeletedMeasurementsGoToTheRecycleBinAndComeBackOrArePurged()
+        {
+            string sql = "INSERT INTO Measurement (Name, StartTime, EndTime, Instrument) VALUES (@Name, @Start, @Start, 'C3')";
+            Insert(sql, "@Name", "Keep", "@Start", new DateTime(2024, 1, 1));
+            Insert(sql, "@Name", "Bin", "@Start", new DateTime(2024, 1, 2));
+            GoldfishMeasurement bin = core.LoadMeasurementsUngrouped("C3").Single(m => m.Name == "Bin");
+
+            core.DeleteMeasurement(bin, true);
+            Assert.Equal(new[] { "Keep" }, core.LoadMeasurementsUngrouped("C3").Select(m => m.Name));
+            Assert.Equal("Bin", Assert.Single(core.GetDeletedMeasurements()).Name);
+            Assert.Null(core.LoadMeasurement(bin.Id));
+
+            core.DeleteMeasurement(bin, false);
+            Assert.Empty(core.GetDeletedMeasurements());
+            Assert.Equal(2, core.LoadMeasurementsUngrouped("C3").Length);
+
+            // The recycle bin's purge, as DeletedList sends it.
+            core.DeleteMeasurement(bin, true);
+            DBConnection connection = core.MainDatabase;
+            connection.Open();
+            connection.Execute(new DBCommand("DELETE FROM Measurement WHERE Deleted = TRUE"));
+            connection.Close();
+            connection.Dispose();
+            Assert.Empty(core.GetDeletedMeasurements());
+            Assert.Equal(new[] { "Keep" }, core.LoadMeasurementsUngrouped("C3").Select(m => m.Name));
+        }
+
+        [Fact]
+        public void ExposureIsWorkedOutFromStoredMeasurements()
+        {
+            DateTime start = new DateTime(2024, 3, 4, 8, 0, 0);
+            Integrator q5 = new Integrator("Mine", ExchangeRate.Q5, TimeWeighting.Slow, 0, 90, 28800, FrequencyWeighting.A);
+            core.StoreMeasurementsNow(new[] {
+                Downloaded(1, start, 14400, "Basic", 90f, new AcousticValue("Lavg1", 90.0, "dB"), new AcousticValue("Leq2", 88.0, "dB") { ParameterData = q5.ToDBParamData() }),
+                Downloaded(2, start.AddHours(4), 14400, "Basic", 80f) });
+            GoldfishMeasurement[] measurements = core.LoadMeasurementsUngrouped("012345");
+            new Group().LoadDetails(core.MainDatabase, measurements);
+
+            ExposureMeasurementItem first = new ExposureMeasurementItem(measurements[0]) { Maximum = 86400 };
+            first.Init();
+            Assert.Equal(14400, first.End - first.Start);
+            Assert.Equal(86.99, first.Lex, 2);
+            Assert.Equal(0.5 * Math.Pow(10, (86.99 - 85) / 10), first.FracExposure, 3);
+
+            // Lavg1 is normalised with the measurement's own integrator (5 dB exchange rate).
+            first.DataType = "Lavg1";
+            Assert.Equal(85.0, first.Lex, 2);
+
+            first.DataType = "LAeq";
+            ExposureMeasurementItem second = new ExposureMeasurementItem(measurements[1]) { Maximum = 86400 };
+            second.Init();
+            double daily = ExposureMeasurementItem.TotalExposure(true, new[] { first, second });
+            Assert.Equal(Math.Round(10 * Math.Log10((Math.Pow(10, 9) + Math.Pow(10, 8)) / 2), 2), daily, 2);
+            double weekly = ExposureMeasurementItem.TotalExposure(false, new[] { first });
+            Assert.Equal(Math.Round(86.99 - 10 * Math.Log10(5), 2), weekly, 1);
+        }
+
+        [Fact]
+        public void HearingProtectorsAreRankedByTheLevelAtTheEar()
+        {
+            DBConnection settings = core.SettingsDatabase;
+            settings.Open();
+            foreach (object[] row in new[] { new object[] { "Acme", "Muff", 10f }, new object[] { "Acme", "Plug", 30f } })
+            {
+                DBCommand command = new DBCommand("INSERT INTO Defender (Manufacturer, Name, Type, APV31, APV63, APV125, APV250, APV500, APV1000, APV2000, APV4000, APV8000, APV16000) VALUES (@M, @N, 'Muff', @A, @A, @A, @A, @A, @A, @A, @A, @A, @A)");
+                command.AddParameter("@M", row[0]);
+                command.AddParameter("@N", row[1]);
+                command.AddParameter("@A", row[2]);
+                settings.Execute(command);
+            }
+            settings.Close();
+            settings.Dispose();
+
+            // A flat 90 dB octave spectrum: A-weighted it sums to about 97 dB(A).
+            float[] bands = Enumerable.Repeat(90f, 10).ToArray();
+            DefenderResult measured = new DefenderResult("Measured", bands[0], bands[1], bands[2], bands[3], bands[4], bands[5], bands[6], bands[7], bands[8], bands[9]);
+            List<HearingDefender> defenders = core.LoadHearingDefenders();
+            GoldfishCore.CalculateAssumedLevels(defenders, measured, false);
+
+            double aSum = 10 * Math.Log10(OctaveHelper.A_WEIGHTING.Sum(w => Math.Pow(10, (90 + w) / 10)));
+            HearingDefender muff = defenders.Single(d => d.Name == "Muff");
+            HearingDefender plug = defenders.Single(d => d.Name == "Plug");
+            Assert.Equal(aSum - 10, muff.AssumedLevel, 1);
+            Assert.Equal(aSum - 30, plug.AssumedLevel, 1);
+
+            GoldfishCore.CalculateAssumedLevels(defenders, measured, true);
+            Assert.Equal(aSum - 6, muff.AssumedLevel, 1);
+
+            // The protector chosen for a measurement is stored with it and found again.
+            int id = Insert("INSERT INTO Measurement (Name, StartTime, EndTime, Instrument) VALUES ('D', @T, @T, 'D1')", "@T", new DateTime(2024, 2, 2));
+            GoldfishMeasurement m = core.LoadMeasurement(id);
+            m.SelectedDefender = plug;
+            m.StoreDefender(core.MainDatabase);
+            GoldfishMeasurement again = core.LoadMeasurement(id);
+            again.LoadDetails(core.MainDatabase);
+            again.LoadDefender(defenders);
+            Assert.Same(plug, again.SelectedDefender);
+        }
+
+        [Fact]
+        public void ANoiseRatingIsTheHighestCurveABandReaches()
+        {
+            // NR curves pass 1 kHz at their own number; NC50 is 51 dB at 1 kHz.
+            float[] flat = new float[] { 0, 0, 0, 0, 0, 60f, 0, 0, 0, 0 };
+            double band;
+            Assert.Equal(60, GoldfishMeasurement.FindNR(out band, flat));
+            Assert.Equal(5, band);
+            flat[5] = 51f;
+            Assert.Equal(50, GoldfishMeasurement.FindNC(out band, flat), 1);
+        }
+
+        [Fact]
+        public void NoValidDatabaseIsReportedAsACoreException()
+        {
+            Settings none = new Settings(new DatabaseInfo(file + ".missing"), null, null, null, true);
+            LanleLia.Squid.CoreException ex = Assert.Throws<LanleLia.Squid.CoreException>(() => new GoldfishCore(none));
+            Assert.Contains("database", ex.Message);
+        }
+    }
+}
