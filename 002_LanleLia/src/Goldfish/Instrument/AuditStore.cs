@@ -1288,9 +1288,10 @@ namespace LanleLia.Goldfish.Instrument
 			// The buffer is sized from the length captured in the constructor. If the file has
 			// grown since then, the extra bytes are not read.
 			buffer = new byte[this.fileSize];
-			// The file is read in 512-byte steps to match the buffer size given to the FileStream.
+			// The file is read in 512-byte steps to match the buffer size given to the FileStream;
+			// the last step reads what is left.
 			for (int readBytes = 0; readBytes < this.fileSize; readBytes += 512) {
-				fs.Read(buffer, readBytes, 512);
+				fs.Read(buffer, readBytes, (int)Math.Min(512, this.fileSize - readBytes));
 				// Sleep to prevent 100% CPU usage.
 				System.Threading.Thread.Sleep(10);
 			}
@@ -1345,10 +1346,10 @@ namespace LanleLia.Goldfish.Instrument
 		/// </summary>
 		public void Store(StoreProgressDelegate spd, ref bool cancel, DateTime? start, DateTime? end)
 		{
-			DBConnection connection = core.AuditStoreDatabase;
 			if (!dataLoaded) {
 				return;
 			}
+			DBConnection connection = core.AuditStoreDatabase;
 
 			// Store instrument
 			int instId = StoreInstrument(connection, start, end);
@@ -1363,7 +1364,7 @@ namespace LanleLia.Goldfish.Instrument
 			List<ASException> storedExList = LoadExceptions(connection, instId, true);
 
 			int currentStore = 0;
-			int totalStore = measurements.Count + calibrations.Count + shutdowns.Count + capabilitiesChange.Count + firmwareUpdate.Count + abnormalPackets.Count;
+			int totalStore = measurements.Count + calibrations.Count + shutdowns.Count + capabilitiesChange.Count + firmwareUpdate.Count + abnormalPackets.Count + exceptions.Count;
 			int foundIndex = 0;
 			try {
 				connection.Open();
@@ -1959,10 +1960,10 @@ namespace LanleLia.Goldfish.Instrument
 			DBReader reader = connection.ExecuteReader(command);
 			if (reader.Read()) {
 				instrumentId = reader.GetInt(0);
-				if (reader[1] != null) {
+				if (!(reader[1] is DBNull)) {
 					start = reader.GetDateTime(1);
 				}
-				if (reader[2] != null) {
+				if (!(reader[2] is DBNull)) {
 					end = reader.GetDateTime(2);
 				}
 			}
