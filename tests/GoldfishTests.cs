@@ -340,11 +340,31 @@ namespace LanleLia.Tests
         }
 
         [Fact]
-        public void NoValidDatabaseIsReportedAsACoreException()
+        public void ADatabaseThatCannotBeUsedStopsTheCoreAsTheClientExpects()
         {
             Settings none = new Settings(new DatabaseInfo(file + ".missing"), null, null, null, true);
             LanleLia.Squid.CoreException ex = Assert.Throws<LanleLia.Squid.CoreException>(() => new GoldfishCore(none));
             Assert.Contains("database", ex.Message);
+
+            // A damaged file asks to be packed first.
+            string damaged = file + ".damaged";
+            File.Copy(file, damaged);
+            try
+            {
+                using (FileStream stream = new FileStream(damaged, FileMode.Open, FileAccess.Write))
+                {
+                    stream.Seek(100, SeekOrigin.Begin);
+                    stream.Write(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF }, 0, 8);
+                }
+                Settings broken = new Settings(new DatabaseInfo(damaged), null, null, null, true);
+                Assert.Equal("PACK", Assert.Throws<DBException>(() => new GoldfishCore(broken)).Message);
+                Assert.Equal("PACK", Assert.Throws<DBException>(() => core.Reload(damaged)).Message);
+            }
+            finally
+            {
+                DBConnection.ClearAllPools();
+                File.Delete(damaged);
+            }
         }
     }
 }
