@@ -196,6 +196,51 @@ namespace LanleLia.Tests
         }
 
         [Fact]
+        public void TimeHistoriesArriveThroughTheStorageQueueAndAreFoundForTheMeasurement()
+        {
+            DateTime start = new DateTime(2024, 3, 4, 9, 0, 0);
+            core.StoreMeasurementsNow(new[] { Downloaded(1, start, 4, "Octave", 80f) });
+            GoldfishMeasurement measurement = core.LoadMeasurement(core.CurrentDownloadIdList[1]);
+
+            Measurement broadband = TimeHistory(measurement, "LAeq", "ushort*10", new byte[] { 0x20, 0x03, 0x2A, 0x03 });
+            Measurement octave = TimeHistory(measurement, "Leq", "octave", new byte[40]);
+            List<string> stored = new List<string>();
+            System.Threading.ManualResetEvent done = new System.Threading.ManualResetEvent(false);
+            core.StoringComplete += type => { lock (stored) { stored.Add(type); } done.Set(); };
+            int called = 0;
+            core.StoreTimeHistoryCalled += (sender, e) => called++;
+            core.StoreMeasurements(new[] { broadband, octave });
+            Assert.Equal(1, called);
+            Assert.True(done.WaitOne(10000));
+            Assert.Equal(new[] { "TimeHistory" }, stored);
+
+            double samplesPerSecond;
+            Assert.Equal(new[] { "LAeq" }, core.GetAvailableTimeHistory(measurement, out samplesPerSecond));
+            Assert.Equal(2.0, samplesPerSecond);
+            Assert.Equal(new[] { "Octave" }, core.GetAvailableOctaveTimeHistory(measurement));
+            float interval;
+            string parameterData;
+            Assert.Equal(40, core.GetOctaveTimeHistory(measurement, out interval, out parameterData).Length);
+            Assert.Equal(500f, interval);
+        }
+
+        private static Measurement TimeHistory(GoldfishMeasurement measurement, string name, string parameterData, byte[] data)
+        {
+            Measurement th = new Measurement();
+            th.TableName = "TimeHistory";
+            th.AddMeasurementValue("StartTime", measurement.StartTime);
+            th.AddMeasurementValue("EndTime", measurement.EndTime);
+            th.AddMeasurementValue("Instrument", measurement.Instrument);
+            th.AddMeasurementValue("Measurement", measurement.Id);
+            th.AddMeasurementValue("Name", name);
+            th.AddMeasurementValue("Units", "dB");
+            th.AddMeasurementValue("StorageRate", 500f);
+            th.AddMeasurementValue("Data", data);
+            th.ParameterData = parameterData;
+            return th;
+        }
+
+        [Fact]
         public void TreeQueriesFindMeasurementsByOrganisationInstrumentGroupAndText()
         {
             int person = Insert("INSERT INTO Person (Identifier, FirstNames, LastName) VALUES ('P1', 'Bo', 'Ek')");

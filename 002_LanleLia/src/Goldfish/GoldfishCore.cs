@@ -1277,7 +1277,7 @@ namespace LanleLia.Goldfish
                 try
                 {
                     DBConnection connection = MainDatabase;
-                    SquidData.Measurement.Store(connection, batch, this);
+                    SquidData.Measurement.Store(connection, batch, this, true);
                     connection.Dispose();
                 }
                 catch (Exception ex)
