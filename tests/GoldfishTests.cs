@@ -246,6 +246,23 @@ namespace LanleLia.Tests
         }
 
         [Fact]
+        public void AudioSnippetsOfAMeasurementComeInTimeOrderWithTheirThumbnails()
+        {
+            DateTime t = new DateTime(2024, 7, 1, 10, 0, 0);
+            int id = Insert("INSERT INTO Measurement (Name, StartTime, EndTime, Instrument) VALUES ('A', @T, @T, 'S1')", "@T", t);
+            MemoryStream thumbnail = new MemoryStream();
+            new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(thumbnail, new LanleLia.Goldfish.Audio.AudioThumbnail { value = new[] { 0, 50, 100 } });
+            string sql = "INSERT INTO Audio (Measurement, StartTime, EndTime, Filename, Thumbnail) VALUES (@M, @S, @E, @F, @T)";
+            Insert(sql, "@M", id, "@S", t.AddSeconds(30), "@E", t.AddSeconds(40), "@F", "b.wav", "@T", null);
+            Insert(sql, "@M", id, "@S", t, "@E", t.AddSeconds(10), "@F", "a.wav", "@T", thumbnail.ToArray());
+
+            AudioSnippet[] snippets = core.GetAudioSnippets(core.LoadMeasurement(id));
+            Assert.Equal(new[] { "a.wav", "b.wav" }, snippets.Select(s => s.FileName));
+            Assert.Equal(new[] { 0, 50, 100 }, snippets[0].ThumbnailValues);
+            Assert.Equal(TimeSpan.FromSeconds(10), snippets[1].Duration);
+        }
+
+        [Fact]
         public void TreeQueriesFindMeasurementsByOrganisationInstrumentGroupAndText()
         {
             int person = Insert("INSERT INTO Person (Identifier, FirstNames, LastName) VALUES ('P1', 'Bo', 'Ek')");
@@ -275,6 +292,18 @@ namespace LanleLia.Tests
             Assert.Same(p, core.LoadMeasurementsUngrouped("A1")[0].Person);
             Assert.Equal("Morning", Assert.Single(core.LoadMeasurementsSearch("FORK")).Name);
             Assert.Equal(new[] { "A1", "B2" }, core.AllInstruments.Select(i => i.serial));
+
+            // Registering gives an instrument its type; removing records keeps the measurements.
+            core.AddInstrument("A1", "RC:110", null);
+            Assert.Equal("RC:110 A1", core.LoadMeasurementsUngrouped("A1")[0].GetInstrumentWithType(core.AllInstrumentsDict));
+            core.CopyAndBackupGroup(group);
+            Assert.StartsWith(grouped + ";A1;", File.ReadAllText(GoldfishCore.MAIN_PATH + "groups" + Path.DirectorySeparatorChar + group.LinkFile));
+            core.RemoveGroup(group);
+            core.RemovePerson(p);
+            Assert.Empty(core.Groups);
+            Assert.Empty(core.People);
+            Assert.Equal(2, core.LoadMeasurementsUngrouped("A1").Length);
+            Assert.Null(core.LoadMeasurementsUngrouped("A1")[0].Person);
         }
 
         [Fact]
@@ -390,6 +419,42 @@ namespace LanleLia.Tests
         }
 
         [Fact]
+        public void ADatabaseThatCannotBeUsedStopsTheCoreAsTheClientExpects()
+        {
+            Settings none = new Settings(new DatabaseInfo(file + ".missing"), null, null, null, true);
+            LanleLia.Squid.CoreException ex = Assert.Throws<LanleLia.Squid.CoreException>(() => new GoldfishCore(none));
+            Assert.Contains("database", ex.Message);
+
+            // A damaged file asks to be packed first.
+            string damaged = file + ".damaged";
+            File.Copy(file, damaged);
+            try
+            {
+                using (FileStream stream = new FileStream(damaged, FileMode.Open, FileAccess.Write))
+                {
+                    stream.Seek(100, SeekOrigin.Begin);
+                    stream.Write(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF }, 0, 8);
+                }
+                Settings broken = new Settings(new DatabaseInfo(damaged), null, null, null, true);
+                Assert.Equal("PACK", Assert.Throws<DBException>(() => new GoldfishCore(broken)).Message);
+                Assert.Equal("PACK", Assert.Throws<DBException>(() => core.Reload(damaged)).Message);
+            }
+            finally
+            {
+                DBConnection.ClearAllPools();
+                File.Delete(damaged);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The comms service's instrument search through the plug-ins in the plugins folder beside
+    /// the program, which the plug-in tests share.
+    /// </summary>
+    [Collection("Plugins")]
+    public class CommsApiTests
+    {
+        [Fact]
         public void TheCommsServiceFindsADoseBadgeReaderThroughThePlugins()
         {
             // A simulated reader behind the USB stand-in: it answers the ID request with its
@@ -459,34 +524,6 @@ namespace LanleLia.Tests
                 {
                     File.Delete(Path.Combine(plugins, dll));
                 }
-            }
-        }
-
-        [Fact]
-        public void ADatabaseThatCannotBeUsedStopsTheCoreAsTheClientExpects()
-        {
-            Settings none = new Settings(new DatabaseInfo(file + ".missing"), null, null, null, true);
-            LanleLia.Squid.CoreException ex = Assert.Throws<LanleLia.Squid.CoreException>(() => new GoldfishCore(none));
-            Assert.Contains("database", ex.Message);
-
-            // A damaged file asks to be packed first.
-            string damaged = file + ".damaged";
-            File.Copy(file, damaged);
-            try
-            {
-                using (FileStream stream = new FileStream(damaged, FileMode.Open, FileAccess.Write))
-                {
-                    stream.Seek(100, SeekOrigin.Begin);
-                    stream.Write(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF }, 0, 8);
-                }
-                Settings broken = new Settings(new DatabaseInfo(damaged), null, null, null, true);
-                Assert.Equal("PACK", Assert.Throws<DBException>(() => new GoldfishCore(broken)).Message);
-                Assert.Equal("PACK", Assert.Throws<DBException>(() => core.Reload(damaged)).Message);
-            }
-            finally
-            {
-                DBConnection.ClearAllPools();
-                File.Delete(damaged);
             }
         }
     }

@@ -538,7 +538,7 @@ namespace LanleLia.Goldfish
                 File.Copy(file, file + ".bak", true);
             }
             StringBuilder links = new StringBuilder();
-            foreach (GroupedMeasurement m in LoadMeasurements(group))
+            foreach (GoldfishMeasurement m in ReadMeasurements(Command(MEASUREMENT_COLUMNS + NOT_DELETED + IN_GROUP, "@Group", group.Id)))
             {
                 links.AppendLine(m.Id + ";" + m.Instrument + ";" + m.StartTime.ToString("o"));
             }
