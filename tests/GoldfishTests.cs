@@ -263,6 +263,31 @@ namespace LanleLia.Tests
         }
 
         [Fact]
+        public void ImportedCalibrationsAreFoundByTime()
+        {
+            string csv = file + ".csv";
+            File.WriteAllLines(csv, new[] { "Recal;Serial;Level;Offset;Date;Time;Position;Notes",
+                "2025-03-01;CAL01;94.0;0.3;2024-03-01;10:30:00;Lab;checked", "2025-04-01;CAL01;94.0;0.1;2024-04-01;09:00:00;;" });
+            try
+            {
+                DeafDefier.ImportCalibrations(core, csv, true);
+            }
+            finally
+            {
+                File.Delete(csv);
+            }
+
+            Calibration c = Assert.Single(core.LoadCalibrations(new DateTime(2024, 2, 28), new DateTime(2024, 3, 2)));
+            Assert.Equal(new DateTime(2024, 3, 1, 10, 30, 0), c.Time);
+            Assert.Equal("CAL01", c.Instrument);
+            Assert.Equal(94.0f, c.Level);
+            Assert.Equal(0.3f, c.Offset, 3);
+            Assert.Equal("Lab", c.Place.Name);
+            Assert.Equal(2, core.LoadCalibrations(new DateTime(2024, 1, 1), new DateTime(2024, 12, 31)).Length);
+            Assert.Equal("Unknown", core.AllInstrumentsDict["CAL01"].type);
+        }
+
+        [Fact]
         public void TreeQueriesFindMeasurementsByOrganisationInstrumentGroupAndText()
         {
             int person = Insert("INSERT INTO Person (Identifier, FirstNames, LastName) VALUES ('P1', 'Bo', 'Ek')");
