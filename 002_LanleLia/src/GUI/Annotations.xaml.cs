@@ -30,6 +30,9 @@ namespace LanleLia.GUI
 		{
 			InitializeComponent();
 			this.graph = graph;
+			// The level annotations are kept in formstate.xml beside the program's other window
+			// settings.
+			this.formState = new FormStateStore("Annotations", LanleLia.Goldfish.GoldfishCore.MAIN_PATH);
 			this.Icon = BitmapFrame.Create(new Uri(ImageManager.GetPath("window")));
 			this.Title = LanleLia.Squid.Languages.Language.Annotations;
 			this.lblDescription.Text = LanleLia.Squid.Languages.Language.LevelAnnotationsDescription;

@@ -406,9 +406,9 @@ namespace LanleLia.GUI
                             exportDataRowIndex = exportDataRowIndex + drawingCount;
                         }
                     }
-                    // The tail is padded up to exportData.Count - 1, not Count. This leaves the
-                    // last row's cell for the series unpadded here.
-                    for (int exportDataRowIndexBlit = exportDataRowIndex; exportDataRowIndexBlit < exportData.Count - 1; exportDataRowIndexBlit++)
+                    // The tail is padded up to the last row, so every row has this series' cell
+                    // before the Status column is added.
+                    for (int exportDataRowIndexBlit = exportDataRowIndex; exportDataRowIndexBlit < exportData.Count; exportDataRowIndexBlit++)
                     {
                         exportData[exportDataRowIndexBlit].Add("");
                         progressCurrentValue++;

@@ -996,8 +996,9 @@ namespace LanleLia.GUI
                     Rectangle rect = new Rectangle(left, this.GraphAreaTop, right - left + 1, this.GraphAreaHeight);
 
                     Brush brush;
-                    // An empty marker colour uses the shared translucent slate brush.
-                    if (((Color)mark.Colour).IsEmpty)
+                    // A marker made without a colour (all four channels 0) uses the shared
+                    // translucent slate brush.
+                    if (mark.Colour == default(Colour))
                     {
                         brush = markerBrush;
                     }
@@ -1473,7 +1474,7 @@ namespace LanleLia.GUI
             }
             catch (InvalidOperationException e)
             {
-                ErrorLogger.Exception("InvalidOperationException", e);
+                ErrorLogger.Exception(e, "InvalidOperationException");
                 throw new DataModifiedException();
             }
         }
@@ -1624,7 +1625,7 @@ namespace LanleLia.GUI
                     }
                     catch (ArgumentException e)
                     {
-                        ErrorLogger.Exception("Graph.Info", e);
+                        ErrorLogger.Exception(e, "Graph.Info");
                     }
                 }
             }
@@ -1668,7 +1669,7 @@ namespace LanleLia.GUI
             }
             catch (ArgumentException e)
             {
-                ErrorLogger.Exception("Graph.Info", e);
+                ErrorLogger.Exception(e, "Graph.Info");
                 return null;
             }
 
@@ -1707,7 +1708,7 @@ namespace LanleLia.GUI
                         value = block.ApproxValues[index];
                         isMaximum = (block.CurrentApproximation == GraphApproximationType.Max);
                         isApproximate = true;
-                        endTime = time.AddSeconds(block.SampleRate * block.ApproxCombineCount);
+                        endTime = time.AddSeconds(block.SampleRateRatio * block.ApproxCombineCount);
                     }
                     else
                     {
@@ -1893,9 +1894,9 @@ namespace LanleLia.GUI
                             }
                         }
 
-                        // Leq series are combined by duration-weighted Leq, and max series by the
-                        // largest period value. Both run after the TWA step.
-                        if (th.SupportedRecalculation == GraphRecalculationType.Leq)
+                        // Otherwise Leq series are combined by duration-weighted Leq, and max
+                        // series by the largest period value.
+                        else if (th.SupportedRecalculation == GraphRecalculationType.Leq)
                         {
                             List<Tuple<float, float>> samples = new List<Tuple<float, float>>();
                             for (int i = 0; i < enumerated.Count; i++)
@@ -2169,7 +2170,7 @@ namespace LanleLia.GUI
             }
             catch (ArgumentOutOfRangeException e)
             {
-                ErrorLogger.Exception("Zooming before loaded", e);
+                ErrorLogger.Exception(e, "Zooming before loaded");
                 return;
             }
 
@@ -2403,8 +2404,9 @@ namespace LanleLia.GUI
 
         public void Export(string fileName, int width, int height, string title, bool events, bool flights, bool triggers, bool audio, bool markers)
         {
-            // The export switches marker tops off and restores the other flags and size
-            // afterwards. Marker tops end up on whatever they were before.
+            // The export switches marker tops off and restores them, the other flags and the
+            // size afterwards.
+            bool su0 = this.ShowMarkerTops;
             this.ShowMarkerTops = false;
             bool su1 = this.ShowEventMarkers;
             bool su2 = this.ShowFlightMarkers;
@@ -2447,7 +2449,7 @@ namespace LanleLia.GUI
                 Width = width;
             }
             this.DrawTo(fileName, format);
-            this.ShowMarkerTops = true;
+            this.ShowMarkerTops = su0;
             this.ShowEventMarkers = su1;
             this.ShowFlightMarkers = su2;
             this.ShowTriggerMarkers = su3;

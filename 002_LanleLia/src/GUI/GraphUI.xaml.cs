@@ -14,14 +14,9 @@ using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using Microsoft.Win32;
 using LanleLia.Data;
-using LanleLia.Data.Export;
 using LanleLia.Extra;
-using LanleLia.Extra.Audio;
 using LanleLia.GUI.Drawing;
-using LanleLia.GUI.Drawing.Multimedia;
-using LanleLia.GUILibrary.Behaviours;
 using LanleLia.Squid.Resources;
-using LanleLia.GUILibrary.Settings;
 using LanleLia.GUILibrary.Utils.Export;
 using LanleLia.Squid.Data;
 using LanleLia.Squid.Languages;
@@ -139,6 +134,7 @@ namespace LanleLia.GUI
                 this.menuRemove.Icon = new Image { Width = 16, Source = new BitmapImage( new Uri( ImageManager.GetPath( "remove_mark" ) ) ) };
                 this.menuMarkList.Header = LanleLia.Squid.Languages.Language.MarkersList;
                 this.mnuViewSettings.Header = LanleLia.Squid.Languages.Language.ViewSettings + "…";
+                this.menuAnnotations.Header = LanleLia.Squid.Languages.Language.Annotations + "…";
                 this.menuGotoOctave.Header = LanleLia.Squid.Languages.Language.GotoFreqView;
                 this.menuSave.Header = LanleLia.Squid.Languages.Language.SaveImage;
                 this.menuSave.Icon = new Image { Width = 16, Source = new BitmapImage( new Uri( ImageManager.GetPath( "saveimagetofile" ) ) ) };
@@ -1476,6 +1472,8 @@ namespace LanleLia.GUI
 
         private void menuSave_Click( object sender, RoutedEventArgs e )
         {
+            LanleLia.Squid.GUI.SaveImage window = new LanleLia.Squid.GUI.SaveImage( graph, APMode );
+            window.ShowDialog();
         }
 
         private void menuViewSettings_Click( object sender, RoutedEventArgs e )

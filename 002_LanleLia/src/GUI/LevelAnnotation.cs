@@ -2,7 +2,6 @@ using LanleLia.Data;
 using System;
 using Telerik.Windows.Controls;
 using System.Windows;
-using LanleLia.GUI.Interfaces;
 
 namespace LanleLia.GUI {
 	public class LevelAnnotation : Annotation {

@@ -72,7 +72,7 @@ namespace LanleLia.GUI
 
             // The colour is copied only when the marker already has a name and a description and a
             // non-transparent colour. Otherwise the picker keeps its default colour.
-            if (marker.Name != null && marker.Description != null && marker.Colour != System.Drawing.Color.Transparent)
+            if (marker.Name != null && marker.Description != null && marker.Colour != (Colour)System.Drawing.Color.Transparent)
             {
                 Colour c = (Colour)marker.Colour;
                 this.colourPicker.Colour = c;

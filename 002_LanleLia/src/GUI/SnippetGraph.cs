@@ -385,7 +385,9 @@ namespace LanleLia.GUI {
 							endPos - startPos + 1, this.GraphAreaHeight);
 
 						Brush brush;
-						if(((Color)marker.Colour).IsEmpty) {
+						// A marker made without a colour (all four channels 0) uses the translucent
+						// slate brush.
+						if(marker.Colour == default(Colour)) {
 							brush = this.markerBrush;
 						} else {
 							brush = this.GetMarkerBrush((Color)marker.Colour);

@@ -6,9 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Shapes;
 using System.Windows.Media;
 
-using Localisation;
 using LanleLia.Squid.Languages;
-using LanleLia.Running;
 using LanleLia.Audio;
 using LanleLia.Data;
 
