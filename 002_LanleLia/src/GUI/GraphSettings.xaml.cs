@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Windows;
-using LanleLia.Squid.Languages;
 
 namespace LanleLia.GUI
 {
@@ -19,18 +18,18 @@ namespace LanleLia.GUI
             InitializeComponent();
             this.graphUI = graphUI;
 
-            this.Title = Language.ViewSettings;
-            this.chkEventMarkers.Content = Language.ShowEventMarkers;
-            this.chkUserMarkers.Content = Language.ShowUserMarkers;
-            this.chkFlightMarkers.Content = Language.ShowFlightMarkers;
-            this.chkTriggerMarkers.Content = Language.ShowTriggerMarkers;
-            this.chkAudioMarkers.Content = Language.ShowAudioMarkers;
-            this.chkElapsedTime.Content = Language.ElapsedTime;
-            this.grpAxis.Header = Language.SetLevelAxisLimits;
-            this.lblMin.Content = Language.Min;
-            this.lblMax.Content = Language.Max;
-            this.btnOK.Content = Language.OK;
-            this.btnCancel.Content = Language.Cancel;
+            this.Title = LanleLia.Squid.Languages.Language.ViewSettings;
+            this.chkEventMarkers.Content = LanleLia.Squid.Languages.Language.ShowEventMarkers;
+            this.chkUserMarkers.Content = LanleLia.Squid.Languages.Language.ShowUserMarkers;
+            this.chkFlightMarkers.Content = LanleLia.Squid.Languages.Language.ShowFlightMarkers;
+            this.chkTriggerMarkers.Content = LanleLia.Squid.Languages.Language.ShowTriggerMarkers;
+            this.chkAudioMarkers.Content = LanleLia.Squid.Languages.Language.ShowAudioMarkers;
+            this.chkElapsedTime.Content = LanleLia.Squid.Languages.Language.ElapsedTime;
+            this.grpAxis.Header = LanleLia.Squid.Languages.Language.SetLevelAxisLimits;
+            this.lblMin.Content = LanleLia.Squid.Languages.Language.Min;
+            this.lblMax.Content = LanleLia.Squid.Languages.Language.Max;
+            this.btnOK.Content = LanleLia.Squid.Languages.Language.OK;
+            this.btnCancel.Content = LanleLia.Squid.Languages.Language.Cancel;
 
             this.chkEventMarkers.IsChecked = graphUI.ShowEventMarkers;
             this.chkUserMarkers.IsChecked = graphUI.ShowUserMarkers;
