@@ -92,7 +92,7 @@ namespace LanleLia.Squid.GUI {
             }
             else {
                 if ((height < 5)) {
-                    width = 50;
+                    height = 5;
                 }
             }
             if ((width > 5000)) {
@@ -115,11 +115,15 @@ namespace LanleLia.Squid.GUI {
             // ShowDialog returns a nullable bool that is false when the user cancels, so nothing
             // is written then.
             if (saveImageDialog.ShowDialog().Value) {
+                // The chosen size and marker kinds go to the export; the kinds the dialog does
+                // not offer in this mode keep the graph's own setting.
                 if (aP) {
-                    graph.DrawTo(saveImageDialog.FileName, System.Drawing.Imaging.ImageFormat.Png);
+                    graph.Export(saveImageDialog.FileName, width, height, null, graph.ShowEventMarkers, graph.ShowFlightMarkers,
+                        checkBox1.IsChecked == true, checkBox3.IsChecked == true, checkBox2.IsChecked == true);
                 }
                 else {
-                    graph.DrawTo(saveImageDialog.FileName, System.Drawing.Imaging.ImageFormat.Png);
+                    graph.Export(saveImageDialog.FileName, width, height, null, checkBox1.IsChecked == true, checkBox3.IsChecked == true,
+                        graph.ShowTriggerMarkers, graph.ShowAudioMarkers, checkBox2.IsChecked == true);
                 }
             }
             // Closes whether or not a file was saved.
