@@ -223,6 +223,8 @@ namespace LanleLia.Tests
                 int previous = -1;
                 double x80 = strip.GraphAreaLeft + strip.TimeToPosition(START, START.AddSeconds(80));
                 Assert.Equal(1, strip.FindNearestSnippet(new System.Windows.Point(x80, 10), -1, ref previous));
+                // A click there jumps to that time, to within one pixel.
+                Assert.InRange((strip.GetJumpTime(new System.Windows.Point(x80, 10)) - START.AddSeconds(80)).TotalSeconds, -strip.SamplesPerPixel, strip.SamplesPerPixel);
                 Assert.Equal(new[] { first }, strip.GetSnippetsFromDate(START.AddSeconds(5), START.AddSeconds(30)));
                 Assert.Equal(new[] { 0 }, strip.GetAvailableSnippetsIndexFromDate(START, START.AddSeconds(100)));
             }

@@ -815,7 +815,8 @@ namespace LanleLia.GUI {
 			return selectedSnippet;
 		}
 		public DateTime GetJumpTime(System.Windows.Point point) {
-			return this.PositionToTime(this.ViewStartTime, (int)point.X);
+			// The point is in control coordinates, so the plot area's left edge is taken off.
+			return this.PositionToTime(this.ViewStartTime, (int)point.X - this.GraphAreaLeft);
 		}
 
 		/// <summary>
