@@ -12,6 +12,7 @@ using LanleLia.Squid;
 using LanleLia.Squid.Data;
 using LanleLia.Squid.Instrument;
 using LanleLia.Squid.Languages;
+using Language = LanleLia.Squid.Languages.Language;
 using LanleLia.Squid.Resources;
 
 namespace LanleLia.Goldfish.Instrument {

@@ -8,6 +8,7 @@ using System.Windows.Controls;
 
 using LanleLia.Squid.Report;
 using LanleLia.Squid.Languages;
+using Language = LanleLia.Squid.Languages.Language;
 using LanleLia.Squid.Data;
 using LanleLia.Squid.Data.Calculation;
 using LanleLia.Squid.Database;
@@ -422,7 +423,7 @@ namespace LanleLia.Goldfish
             }
 
             // On dose badges, peak quantities are drawn as dots rather than steps.
-            if (measurement.Type == GoldfishMeasurementType.doseBadge)
+            if (measurement.Type == GoldfishMeasurementType.DoseBadge)
             {
                 if (dataType == "LCPeak" || dataType == "LLinPeak")
                 {
