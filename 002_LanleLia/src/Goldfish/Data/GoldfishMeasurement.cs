@@ -332,21 +332,21 @@ namespace LanleLia.Goldfish.Data
         }
 
         /// <summary>
-        /// The tree icon: audio, octave or plain measurement.
+        /// The tree icon: octave, dose badge or plain measurement.
         /// </summary>
         public string ImagePath
         {
             get
             {
-                if ((Type & GoldfishMeasurementType.Audio) == GoldfishMeasurementType.Audio)
+                if ((Type & GoldfishMeasurementType.Octave) == GoldfishMeasurementType.Octave || Type == GoldfishMeasurementType.THIRD_OCTAVE)
                 {
-                    return ImageManager.GetPath("measurement_audio");
+                    return ImageManager.GetPath("octaves");
                 }
-                if ((Type & GoldfishMeasurementType.Octave) == GoldfishMeasurementType.Octave)
+                if (Type == GoldfishMeasurementType.DoseBadge)
                 {
-                    return ImageManager.GetPath("measurement_octave");
+                    return ImageManager.GetPath("dosebadge");
                 }
-                return ImageManager.GetPath("measurement");
+                return ImageManager.GetPath("measure");
             }
         }
 
