@@ -227,6 +227,14 @@ namespace LanleLia.Tests
             string parameterData;
             Assert.Equal(40, core.GetOctaveTimeHistory(measurement, out interval, out parameterData).Length);
             Assert.Equal(500f, interval);
+
+            // Markers stored with the measurement: a pause the meter marked, one an import made.
+            Insert("INSERT INTO THAudioMarker (Measurement, StartTime, EndTime, Type, Name) VALUES (@M, @S, @E, 'Data:Pause', 'P')", "@M", measurement.Id, "@S", start, "@E", start.AddSeconds(1));
+            Insert("INSERT INTO TimeHistoryMarker (Measurement, StartTime, EndTime, Type, Label) VALUES (@M, @S, @E, 'LeqFile', 'L')", "@M", measurement.Id, "@S", start, "@E", start.AddSeconds(2));
+            List<LanleLia.Data.Marker> markers = measurement.GetTHAudioMarkers(core, false);
+            Assert.Equal(LanleLia.Data.Marker.SubType.Pause, markers.Single(m => m.Name == "P").MarkerSubType);
+            Assert.Equal(LanleLia.Data.Marker.Type.Other, markers.Single(m => m.Name == "L").MarkerType);
+            Assert.Same(markers, measurement.GetTHAudioMarkers(core, false));
         }
 
         private static Measurement TimeHistory(GoldfishMeasurement measurement, string name, string parameterData, byte[] data)
