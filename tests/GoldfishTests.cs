@@ -452,6 +452,47 @@ namespace LanleLia.Tests
         }
 
         [Fact]
+        public void SettingsWrittenToSettingsXmlOpenTheSameDatabase()
+        {
+            Settings settings = new Settings(new DatabaseInfo(file), null, "audio", "triggers", true);
+            settings.Language = "de-DE";
+            System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(Settings));
+            StringWriter xml = new StringWriter();
+            serializer.Serialize(xml, settings);
+            Settings read = (Settings)serializer.Deserialize(new StringReader(xml.ToString()));
+
+            Assert.Equal(file, Assert.Single(read.Databases).Path);
+            Assert.True(read.Databases[0].Enabled);
+            Assert.Equal("de-DE", read.Language);
+            Assert.Null(read.AudioDevice);
+            GoldfishCore again = new GoldfishCore(read);
+            try
+            {
+                Assert.Equal(0, again.CurrentDatabase);
+                Assert.EndsWith("audio" + Path.DirectorySeparatorChar, again.AudioPath);
+            }
+            finally
+            {
+                again.Dispose();
+            }
+        }
+
+        [Fact]
+        public void OverloadFlagsInOctaveLevelsBecomeMarkers()
+        {
+            // 345.3 is 89.3 dB with the overload flag (+256).
+            IList<float> levels = new List<float> { 80f, 345.3f, 346f, 70f, 400f };
+            DateTime start = new DateTime(2024, 1, 1, 12, 0, 0);
+            List<LanleLia.Data.Marker> markers = GoldfishCore.CheckOverload(ref levels, start, 1.0);
+
+            Assert.Equal(new[] { 80f, 89.3f, 90f, 70f, 144f }, levels.Select(l => (float)Math.Round(l, 1)));
+            Assert.Equal(2, markers.Count);
+            Assert.Equal(start.AddSeconds(1), markers[0].Start);
+            Assert.Equal(start.AddSeconds(2), markers[0].End);
+            Assert.Equal(start.AddSeconds(4), markers[1].Start);
+        }
+
+        [Fact]
         public void ADatabaseThatCannotBeUsedStopsTheCoreAsTheClientExpects()
         {
             Settings none = new Settings(new DatabaseInfo(file + ".missing"), null, null, null, true);
