@@ -1233,8 +1233,11 @@ namespace LanleLia.Goldfish
                 }
                 try
                 {
+                    LinkToDownload(batch);
                     DBConnection connection = MainDatabase;
-                    SquidData.Measurement.Store(connection, batch, this);
+                    // Stored as StoreMeasurementsNow stores: the rows name their instrument by
+                    // serial, not by a database id.
+                    SquidData.Measurement.Store(connection, batch, this, true);
                     connection.Dispose();
                 }
                 catch (Exception ex)
@@ -1245,6 +1248,45 @@ namespace LanleLia.Goldfish
                 if (handler != null)
                 {
                     handler(batch.Length > 0 ? batch[0].TableName : "");
+                }
+            }
+        }
+
+        /// <summary>
+        /// What arrives for a stored download (time history, markers, audio) names its measurement
+        /// by sequence number, or not at all. Each row gets the instrument and the database id of
+        /// the downloaded measurement it belongs to (the one with that sequence number, else the
+        /// one starting within 5 seconds of it), by which the time-history queries and the
+        /// exports find it.
+        /// </summary>
+        private void LinkToDownload(SquidData.Measurement[] batch)
+        {
+            foreach (SquidData.Measurement row in batch)
+            {
+                object sequence = row.GetMeasurementValue("Measurement");
+                object start = row.GetMeasurementValue("StartTime");
+                if (row.GetMeasurementValue("Instrument") != null || (sequence == null && !(start is DateTime)))
+                {
+                    continue;
+                }
+                foreach (SquidData.Measurement listed in currentDownload)
+                {
+                    object listedSequence = listed.GetMeasurementValue("SequenceNum");
+                    object listedStart = listed.GetMeasurementValue("StartTime");
+                    bool match = sequence != null
+                        ? listedSequence != null && Convert.ToInt32(listedSequence) == Convert.ToInt32(sequence)
+                        : listedStart is DateTime && Math.Abs(((DateTime)listedStart - (DateTime)start).TotalSeconds) < 5;
+                    int id;
+                    if (match && listedSequence != null && currentDownloadIdList.TryGetValue(Convert.ToInt32(listedSequence), out id))
+                    {
+                        row.AddMeasurementValue("Instrument", listed.GetMeasurementValue("Instrument"));
+                        row.SetMeasurementValue("Measurement", id);
+                        if (sequence == null)
+                        {
+                            row.AddMeasurementValue("Measurement", id);
+                        }
+                        break;
+                    }
                 }
             }
         }
