@@ -1,9 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using LanleLia.Data;
+using LanleLia.Goldfish;
+using LanleLia.Goldfish.Data;
 using LanleLia.Squid.Database;
 using Xunit;
+using Measurement = LanleLia.Squid.Data.Measurement;
 
 namespace LanleLia.Tests
 {
@@ -14,6 +20,13 @@ namespace LanleLia.Tests
     public class DatabaseTests : IDisposable
     {
         private readonly string file = Path.Combine(Path.GetTempPath(), "lanlelia-db-" + Guid.NewGuid().ToString("N") + ".piapd");
+        private GoldfishCore core;
+
+        static DatabaseTests()
+        {
+            // GoldfishCore.MAIN_PATH lies under the user's application-data folder; point that at a temporary one.
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "lanlelia-db-home"));
+        }
 
         public DatabaseTests()
         {
@@ -27,6 +40,10 @@ namespace LanleLia.Tests
 
         public void Dispose()
         {
+            if (core != null)
+            {
+                core.Dispose();
+            }
             DBConnection.ClearAllPools();
             foreach (string f in new[] { file, file + ".bak" })
             {
@@ -159,6 +176,124 @@ namespace LanleLia.Tests
             DBException error = Assert.Throws<DBException>(() => damaged.Open());
             Assert.Equal("PACK", error.Message);
             damaged.Dispose();
+        }
+
+        /// <summary>
+        /// The core the client starts on the database file, as Splash does.
+        /// </summary>
+        private GoldfishCore OpenCore(string database)
+        {
+            core = new GoldfishCore(new Settings(new DatabaseInfo(database), null, null, null, true));
+            return core;
+        }
+
+        /// <summary>
+        /// A measurement as the CR:100 driver lists it for download (NoiseSystem.Actual).
+        /// </summary>
+        private static Measurement Listed(int sequence, DateTime start)
+        {
+            Measurement m = new Measurement();
+            m.TableName = "Measurement";
+            m.AddMeasurementValue("StartTime", start);
+            m.AddMeasurementValue("EndTime", start.AddSeconds(4));
+            m.AddMeasurementValue("Type", "Basic");
+            m.AddMeasurementValue("Instrument", "012345");
+            m.AddMeasurementValue("SequenceNum", sequence);
+            m.AddValue(new LanleLia.Squid.Data.AcousticValue("LAeq", 85.0, "dB"));
+            return m;
+        }
+
+        private static Measurement TimeHistory(string name, DateTime start, byte[] data, string parameterData)
+        {
+            Measurement m = new Measurement();
+            m.TableName = "TimeHistory";
+            m.AddMeasurementValue("StartTime", start);
+            m.AddMeasurementValue("EndTime", start.AddSeconds(data.Length / 2));
+            m.AddMeasurementValue("Data", data);
+            m.AddMeasurementValue("Name", name);
+            m.AddMeasurementValue("Units", "dB");
+            m.AddMeasurementValue("StorageRate", 1000f);
+            m.ParameterData = parameterData;
+            return m;
+        }
+
+        private static byte[] UShorts(params int[] values)
+        {
+            return values.SelectMany(v => BitConverter.GetBytes((ushort)v)).ToArray();
+        }
+
+        [Fact]
+        public void ClientStartsOnTheStarterDatabaseTheBuildMakes()
+        {
+            // The client build makes data.piapd with the sqlite3 command; Splash copies it on first run.
+            string starter = file + ".starter";
+            Process sqlite = Process.Start(new ProcessStartInfo("sqlite3", "\"" + starter + "\"") { RedirectStandardInput = true, UseShellExecute = false });
+            sqlite.StandardInput.Write(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Database", "schema.sql")));
+            sqlite.StandardInput.Close();
+            sqlite.WaitForExit();
+            File.Copy(starter, file, true);
+            File.Delete(starter);
+
+            OpenCore(file);
+            Assert.Equal("SharedFolder", core.MainDatabase.GetInfo("AudioStorage"));
+            int place = core.FindCreatePlace("Hall");
+            Assert.Equal(place, core.FindCreatePlace("Hall"));
+            Assert.Equal("Hall", Assert.Single(core.Places).Name);
+        }
+
+        [Fact]
+        public void DownloadedTimeHistoryIsStoredThroughTheQueueAndReadBack()
+        {
+            OpenCore(file);
+            DateTime start = new DateTime(2024, 3, 4, 9, 0, 0);
+            Measurement[] listed = { Listed(1, start), Listed(2, start.AddHours(1)) };
+            core.StoreMeasurements(listed);
+            core.StoreMeasurementsNow(listed);
+
+            // Two-byte Leq: ((b1 & 0x1F) << 6 | b2) / 10 - 10, bit 5 of b1 flags an overload.
+            byte[] leq = { 14, 54, 14 | 0x20, 4, 14, 54 };
+            Measurement[] history = {
+                TimeHistory("LAF", start.AddSeconds(1), UShorts(8050, 25600 + 9025, 7000), "ushort*100"),
+                TimeHistory("LAeq", start, leq, "Leq"),
+                TimeHistory("LAS", start.AddHours(1), UShorts(13530, 7550), "ushort[+50*100];NoOL") };
+            // The RC:110 names its measurement by sequence number; the CR:100 rows carry neither.
+            history[2].AddMeasurementValue("Measurement", 2);
+            ManualResetEventSlim stored = new ManualResetEventSlim();
+            core.StoringComplete += type => stored.Set();
+            core.StoreMeasurements(history);
+            Assert.True(stored.Wait(10000));
+
+            GoldfishMeasurement first = core.LoadMeasurement(core.CurrentDownloadIdList[1]);
+            double rate;
+            List<Marker> markers = new List<Marker>();
+            IList<float> laf = core.GetTimeHistory(first, "LAF", out rate, markers)[0].Item2;
+            Assert.Equal(new[] { 80.5f, 90.25f, 70f }, laf);
+            Assert.Equal(1, rate);
+            // The row starts a second after the measurement; its second sample is overloaded.
+            Marker overload = Assert.Single(markers);
+            Assert.Equal(start.AddSeconds(2), overload.Start);
+            Assert.Equal(start.AddSeconds(2), overload.End);
+
+            markers.Clear();
+            Assert.Equal(new[] { 85f, 80f, 85f }, core.GetTimeHistory(first, "LAeq", out rate, markers)[0].Item2);
+            Assert.Equal(start.AddSeconds(1), Assert.Single(markers).Start);
+
+            GoldfishMeasurement second = core.LoadMeasurement(core.CurrentDownloadIdList[2]);
+            Assert.Equal(new[] { 85.3f, 25.5f }, core.GetTimeHistory(second, "LAS", out rate, markers)[0].Item2);
+        }
+
+        [Fact]
+        public void MeasurementIndexListsEachDayOfTheYearOnce()
+        {
+            OpenCore(file);
+            DateTime day = new DateTime(2024, 12, 31, 9, 0, 0);
+            core.StoreMeasurementsNow(new[] { Listed(1, day), Listed(2, day.AddHours(2)), Listed(3, day.AddDays(-30)) });
+            core.StoreMeasurementsNow(new[] { Listed(4, day.AddHours(4)), Listed(5, day.AddDays(2)) });
+
+            // Downloaded rows name their instrument by serial, so they are indexed under no instrument id.
+            DateTime[] days = core.GetMeasurementIndex(-1, "Measurement", 2024);
+            Assert.Equal(new[] { day.Date.AddDays(-30), day.Date }, days.OrderBy(d => d));
+            Assert.Equal(new[] { day.Date.AddDays(2) }, core.GetMeasurementIndex(-1, "Measurement", 2025));
         }
     }
 }
