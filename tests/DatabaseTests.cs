@@ -256,6 +256,8 @@ namespace LanleLia.Tests
                 TimeHistory("LAF", start.AddSeconds(1), UShorts(8050, 25600 + 9025, 7000), "ushort*100"),
                 TimeHistory("LAeq", start, leq, "Leq"),
                 TimeHistory("LAS", start.AddHours(1), UShorts(13530, 7550), "ushort[+50*100];NoOL") };
+            // A row without a storage rate is read at one sample a second.
+            history[1].SetMeasurementValue("StorageRate", null);
             // The RC:110 names its measurement by sequence number; the CR:100 rows carry neither.
             history[2].AddMeasurementValue("Measurement", 2);
             ManualResetEventSlim stored = new ManualResetEventSlim();
@@ -276,6 +278,7 @@ namespace LanleLia.Tests
 
             markers.Clear();
             Assert.Equal(new[] { 85f, 80f, 85f }, core.GetTimeHistory(first, "LAeq", out rate, markers)[0].Item2);
+            Assert.Equal(1, rate);
             Assert.Equal(start.AddSeconds(1), Assert.Single(markers).Start);
 
             GoldfishMeasurement second = core.LoadMeasurement(core.CurrentDownloadIdList[2]);

@@ -104,7 +104,17 @@ namespace VistaDB.Provider
         public override DateTime GetDateTime(int ordinal) { return reader.GetDateTime(ordinal); }
         public override decimal GetDecimal(int ordinal) { return reader.GetDecimal(ordinal); }
         public override double GetDouble(int ordinal) { return Convert.ToDouble(reader.GetValue(ordinal), CultureInfo.InvariantCulture); }
-        public override float GetFloat(int ordinal) { return Convert.ToSingle(reader.GetValue(ordinal), CultureInfo.InvariantCulture); }
+        /// <summary>
+        /// A NULL throws NullReferenceException, which the callers catch to take their default.
+        /// </summary>
+        public override float GetFloat(int ordinal)
+        {
+            if (reader.IsDBNull(ordinal))
+            {
+                throw new NullReferenceException("The value at ordinal " + ordinal + " is NULL.");
+            }
+            return Convert.ToSingle(reader.GetValue(ordinal), CultureInfo.InvariantCulture);
+        }
         public override Guid GetGuid(int ordinal) { return reader.GetGuid(ordinal); }
         public override short GetInt16(int ordinal) { return reader.GetInt16(ordinal); }
         public override int GetInt32(int ordinal) { return reader.GetInt32(ordinal); }
