@@ -1255,9 +1255,8 @@ namespace LanleLia.Goldfish
         /// <summary>
         /// What arrives for a stored download (time history, markers, audio) names its measurement
         /// by sequence number, or not at all. Each row gets the instrument and the database id of
-        /// the downloaded measurement it belongs to (the one with that sequence number, else the
-        /// one starting within 5 seconds of it), by which the time-history queries and the
-        /// exports find it.
+        /// the downloaded measurement it belongs to, by which the time-history queries, the audio
+        /// snippets and the exports find it.
         /// </summary>
         private void LinkToDownload(SquidData.Measurement[] batch)
         {
@@ -1265,30 +1264,53 @@ namespace LanleLia.Goldfish
             {
                 object sequence = row.GetMeasurementValue("Measurement");
                 object start = row.GetMeasurementValue("StartTime");
-                if (row.GetMeasurementValue("Instrument") != null || (sequence == null && !(start is DateTime)))
+                SquidData.Measurement listed = row.GetMeasurementValue("Instrument") == null ? FindListed(sequence, start) : null;
+                object listedSequence = listed == null ? null : listed.GetMeasurementValue("SequenceNum");
+                int id;
+                if (listedSequence != null && currentDownloadIdList.TryGetValue(Convert.ToInt32(listedSequence), out id))
                 {
-                    continue;
-                }
-                foreach (SquidData.Measurement listed in currentDownload)
-                {
-                    object listedSequence = listed.GetMeasurementValue("SequenceNum");
-                    object listedStart = listed.GetMeasurementValue("StartTime");
-                    bool match = sequence != null
-                        ? listedSequence != null && Convert.ToInt32(listedSequence) == Convert.ToInt32(sequence)
-                        : listedStart is DateTime && Math.Abs(((DateTime)listedStart - (DateTime)start).TotalSeconds) < 5;
-                    int id;
-                    if (match && listedSequence != null && currentDownloadIdList.TryGetValue(Convert.ToInt32(listedSequence), out id))
+                    row.AddMeasurementValue("Instrument", listed.GetMeasurementValue("Instrument"));
+                    row.SetMeasurementValue("Measurement", id);
+                    if (sequence == null)
                     {
-                        row.AddMeasurementValue("Instrument", listed.GetMeasurementValue("Instrument"));
-                        row.SetMeasurementValue("Measurement", id);
-                        if (sequence == null)
-                        {
-                            row.AddMeasurementValue("Measurement", id);
-                        }
-                        break;
+                        row.AddMeasurementValue("Measurement", id);
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// The downloaded measurement with that sequence number; without one, the measurement
+        /// starting within 5 seconds of the given start, else the one running at that time.
+        /// </summary>
+        private SquidData.Measurement FindListed(object sequence, object start)
+        {
+            SquidData.Measurement running = null;
+            foreach (SquidData.Measurement listed in currentDownload)
+            {
+                object listedSequence = listed.GetMeasurementValue("SequenceNum");
+                object listedStart = listed.GetMeasurementValue("StartTime");
+                object listedEnd = listed.GetMeasurementValue("EndTime");
+                if (sequence != null)
+                {
+                    if (listedSequence != null && Convert.ToInt32(listedSequence) == Convert.ToInt32(sequence))
+                    {
+                        return listed;
+                    }
+                }
+                else if (start is DateTime && listedStart is DateTime)
+                {
+                    if (Math.Abs(((DateTime)start - (DateTime)listedStart).TotalSeconds) < 5)
+                    {
+                        return listed;
+                    }
+                    if (running == null && listedEnd is DateTime && (DateTime)start > (DateTime)listedStart && (DateTime)start < (DateTime)listedEnd)
+                    {
+                        running = listed;
+                    }
+                }
+            }
+            return running;
         }
 
         public override void Dispose(bool disposing)
