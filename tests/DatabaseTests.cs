@@ -195,7 +195,7 @@ namespace LanleLia.Tests
             Measurement m = new Measurement();
             m.TableName = "Measurement";
             m.AddMeasurementValue("StartTime", start);
-            m.AddMeasurementValue("EndTime", start.AddSeconds(4));
+            m.AddMeasurementValue("EndTime", start.AddMinutes(1));
             m.AddMeasurementValue("Type", "Basic");
             m.AddMeasurementValue("Instrument", "012345");
             m.AddMeasurementValue("SequenceNum", sequence);
@@ -208,7 +208,7 @@ namespace LanleLia.Tests
             Measurement m = new Measurement();
             m.TableName = "TimeHistory";
             m.AddMeasurementValue("StartTime", start);
-            m.AddMeasurementValue("EndTime", start.AddSeconds(data.Length / 2));
+            m.AddMeasurementValue("EndTime", start.AddMinutes(1));
             m.AddMeasurementValue("Data", data);
             m.AddMeasurementValue("Name", name);
             m.AddMeasurementValue("Units", "dB");
@@ -260,9 +260,16 @@ namespace LanleLia.Tests
             history[1].SetMeasurementValue("StorageRate", null);
             // The RC:110 names its measurement by sequence number; the CR:100 rows carry neither.
             history[2].AddMeasurementValue("Measurement", 2);
-            ManualResetEventSlim stored = new ManualResetEventSlim();
-            core.StoringComplete += type => stored.Set();
+            // Audio recorded during the first measurement.
+            Measurement audio = new Measurement();
+            audio.TableName = "Audio";
+            audio.AddMeasurementValue("StartTime", start.AddSeconds(30));
+            audio.AddMeasurementValue("EndTime", start.AddSeconds(40));
+            audio.AddMeasurementValue("FileName", "a.wav");
+            CountdownEvent stored = new CountdownEvent(2);
+            core.StoringComplete += type => stored.Signal();
             core.StoreMeasurements(history);
+            core.StoreMeasurements(new[] { audio });
             Assert.True(stored.Wait(10000));
 
             GoldfishMeasurement first = core.LoadMeasurement(core.CurrentDownloadIdList[1]);
@@ -280,6 +287,8 @@ namespace LanleLia.Tests
             Assert.Equal(new[] { 85f, 80f, 85f }, core.GetTimeHistory(first, "LAeq", out rate, markers)[0].Item2);
             Assert.Equal(1, rate);
             Assert.Equal(start.AddSeconds(1), Assert.Single(markers).Start);
+
+            Assert.Equal("a.wav", Assert.Single(core.GetAudioSnippets(first)).FileName);
 
             GoldfishMeasurement second = core.LoadMeasurement(core.CurrentDownloadIdList[2]);
             Assert.Equal(new[] { 85.3f, 25.5f }, core.GetTimeHistory(second, "LAS", out rate, markers)[0].Item2);
