@@ -63,14 +63,6 @@ namespace LanleLia.ErrorReporter
         }
 
         /// <summary>
-        /// Logs an exception as an error under the given category (category first).
-        /// </summary>
-        public static void Exception(string category, Exception ex)
-        {
-            Exception(ex, category);
-        }
-
-        /// <summary>
         /// Logs one message sent to or received from an instrument.
         /// </summary>
         public static void LogComms(string message)
