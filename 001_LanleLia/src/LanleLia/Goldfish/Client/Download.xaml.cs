@@ -140,7 +140,7 @@ namespace LanleLia.Goldfish.Client
 				{
 					switch (this.Type)
 					{
-						case GoldfishMeasurementType.OCTAVE:
+						case GoldfishMeasurementType.Octave:
 						case GoldfishMeasurementType.SOFT_TIMED_OCT:
 							return LanleLia.Squid.Languages.Language._11Octave;
 						case GoldfishMeasurementType.THIRD_OCTAVE:
@@ -181,7 +181,7 @@ namespace LanleLia.Goldfish.Client
 			{
 				get
 				{
-					return (this.Type & GoldfishMeasurementType.AUDIO) == GoldfishMeasurementType.AUDIO;
+					return (this.Type & GoldfishMeasurementType.Audio) == GoldfishMeasurementType.Audio;
 				}
 			}
 
@@ -952,7 +952,7 @@ namespace LanleLia.Goldfish.Client
 						this.selectedMeasurements.Add(m);
 						this.selectedMeasurementNumbers.Add(item.Id);
 
-						if ((item.Type & GoldfishMeasurementType.AUDIO) == GoldfishMeasurementType.AUDIO || item.HasVoiceTag)
+						if ((item.Type & GoldfishMeasurementType.Audio) == GoldfishMeasurementType.Audio || item.HasVoiceTag)
 						{
 							downloadingAudio = true;
 						}
@@ -976,7 +976,7 @@ namespace LanleLia.Goldfish.Client
 					this.selectedMeasurements.Add(m);
 					this.selectedMeasurementNumbers.Add(doubleClickMeasurement.Id);
 
-					if ((doubleClickMeasurement.Type & GoldfishMeasurementType.AUDIO) == GoldfishMeasurementType.AUDIO || doubleClickMeasurement.HasVoiceTag)
+					if ((doubleClickMeasurement.Type & GoldfishMeasurementType.Audio) == GoldfishMeasurementType.Audio || doubleClickMeasurement.HasVoiceTag)
 					{
 						downloadingAudio = true;
 					}
