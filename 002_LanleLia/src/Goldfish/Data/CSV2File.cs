@@ -472,11 +472,11 @@ namespace LanleLia.Goldfish.Data
 
 
         /// <summary>
-        /// The callback-based overload is not supported; only DoImport(Action) imports.
+        /// The IDataImport form: the same import as DoImport(Action).
         /// </summary>
         public void DoImport(LanleLia.Data.ImportExport.ImportExportCallback callback)
         {
-            throw new NotSupportedException();
+            DoImport(new Action(callback));
         }
     }
 }

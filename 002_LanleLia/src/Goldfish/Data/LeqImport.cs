@@ -49,9 +49,10 @@ namespace LanleLia.Goldfish.Data
             tHistory.ParameterData = "ushort*10";
             tHistory.QuickStore(connection, true);
             // Markers are stored after the time history, and each one is linked to the same
-            // measurement.
+            // measurement, so they go to the measurement's marker table.
             foreach (Measurement m in markers)
             {
+                m.TableName = "THAudioMarker";
                 m.AddMeasurementValue("Measurement", measurementId);
                 m.QuickStore(connection);
             }

@@ -230,6 +230,14 @@ namespace LanleLia.Goldfish.Data {
                     
                 } catch (UnauthorizedAccessException) {
                     
+                } catch (FormatException) {
+                    // not an APMF file, or a value that does not parse
+                } catch (XmlException) {
+                } catch (KeyNotFoundException) {
+                    // a value row whose measurement is not in the file
+                } catch (DBException) {
+                } finally {
+                    connection.Close();
                 }
 
                 // callback also when the import failed
@@ -706,7 +714,7 @@ namespace LanleLia.Goldfish.Data {
                 switch (xml.NodeType) {
                     case XmlNodeType.Element:
                         name = xml.Name;
-                        if (name != "Measurement" && !xml.IsEmptyElement) {
+                        if (name != "Measurement" && name != "ID" && !xml.IsEmptyElement) {
                             columns += name + ",";
                             values += "@" + name + ",";
                         }
@@ -714,6 +722,8 @@ namespace LanleLia.Goldfish.Data {
                     case XmlNodeType.Text:
                         if (name == "Measurement") {
                             id = xml.ReadContentAsInt();
+                        } else if (name == "ID") {
+                            // the target database gives the row a new id
                         } else if (name == "Data") {
                             MTPFile.ReadBinary(xml, cmd, name);
                         } else if (name == "Exclude") {
@@ -741,6 +751,7 @@ namespace LanleLia.Goldfish.Data {
             }
         }
         private void ReadAudio(XmlReader xml, Dictionary<int, int> measLookup, out string waveFile, out long waveLength) {
+            // ignore unique id and measurement id
             xml.Read();
 
             string table = xml.Name;
@@ -759,7 +770,7 @@ namespace LanleLia.Goldfish.Data {
                     case XmlNodeType.Element:
                         name = xml.Name;
 
-                        if (name == "Measurement") {
+                        if (name == "Measurement" || name == "ID") {
                             // skip
                         } else if (name == "Filename") {
                             if (xml.AttributeCount == 1) {
@@ -785,6 +796,8 @@ namespace LanleLia.Goldfish.Data {
                     case XmlNodeType.Text:
                         if (name == "Measurement") {
                             id = xml.ReadContentAsInt();
+                        } else if (name == "ID") {
+                            // the target database gives the row a new id
                         } else if (name == "Filename") {
                             waveFile = xml.ReadContentAsString();
                             cmd.AddParameter("@" + name, waveFile);
@@ -983,7 +996,7 @@ namespace LanleLia.Goldfish.Data {
                         for (int i = 0; i < reader.ColumnCount; i++) {
                             xml.WriteStartElement(reader.GetName(i));
                             object item = reader[i];
-                            if (item != null) {
+                            if (item != null && !(item is DBNull)) {
                                 xml.WriteValue(item);
                             }
                             xml.WriteEndElement();
@@ -1027,7 +1040,7 @@ namespace LanleLia.Goldfish.Data {
                         string columnName = reader.GetName(i);
                         xml.WriteStartElement(reader.GetName(i));
                         object item = reader[i];
-                        if (item != null) {
+                        if (item != null && !(item is DBNull)) {
                             xml.WriteValue(item);
                         }
                         xml.WriteEndElement();
@@ -1166,7 +1179,7 @@ namespace LanleLia.Goldfish.Data {
                                     }
                                 }
 
-                                if (item != null) {
+                                if (item != null && !(item is DBNull)) {
                                     xml.WriteValue(item);
                                 }
                                 xml.WriteEndElement();
@@ -1199,7 +1212,7 @@ namespace LanleLia.Goldfish.Data {
                             MTPFile.WriteBinary(xml, reader, i);
                         } else {
                             object item = reader[i];
-                            if (item != null) {
+                            if (item != null && !(item is DBNull)) {
                                 xml.WriteValue(item);
                             }
                         }
@@ -1229,7 +1242,7 @@ namespace LanleLia.Goldfish.Data {
                             MTPFile.WriteBinary(xml, reader, i);
                         } else {
                             object item = reader[i];
-                            if (item != null) {
+                            if (item != null && !(item is DBNull)) {
                                 xml.WriteValue(item);
                             }
                         }

@@ -417,9 +417,7 @@ namespace LanleLia.Goldfish.Data.ImportExport
                                                         {
                                                             TableName = "Calibration"
                                                         };
-		                        // Parsed with the current culture, unlike Cal2Time, which uses the
-		                        // internal culture.
-		                        cal1.AddMeasurementValue("Time", DateTime.Parse(row.Cal1Time));
+		                        cal1.AddMeasurementValue("Time", DateTime.Parse(row.Cal1Time, Converter.INTERNAL_CULTURE));
 		                        cal1.AddMeasurementValue("Instrument", row.badge);
 
 								cal1.AddMeasurementValue("LastFactoryCal", lastCal.Date);
