@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using LanleLia.Extra;
 using LanleLia.Squid.Data;
-using LanleLia.Squid.Database;
 using LanleLia.Squid.Data.Calculation;
 using Marker = LanleLia.Data.Marker;
 
@@ -30,7 +29,7 @@ namespace LanleLia.Goldfish.Data.ImportExport
 
         public static void StoreDoseBadgeMeasurements(GoldfishCore core, List<DoseBadgeMeasurement> measurements)
         {
-            DBConnection database = core.MainDatabase;
+            LanleLia.Squid.Database.DBConnection database = core.MainDatabase;
 
             List<Measurement> tempList = new List<Measurement>();
 
