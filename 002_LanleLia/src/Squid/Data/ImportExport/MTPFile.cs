@@ -678,6 +678,8 @@ namespace LanleLia.Squid.Data.ImportExport {
 		}
 
 		public static void WriteBinary(XmlWriter xml, DBReader reader, int column) {
+			// a NULL column is written as an empty element, which the readers leave out
+			if(reader[column] is DBNull) { return; }
 			byte[] segment = new byte[1024 * 1024];
 			int read = 0;
 			long start = 0;
