@@ -41,6 +41,10 @@ namespace LanleLia.Tests
             // the download's dates are day first whatever the user's culture
             CultureInfo culture = Thread.CurrentThread.CurrentCulture;
             Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
+            // the converter stand-in beside the running program (here the test host), as the client has it
+            string converter = Path.Combine(System.Windows.Forms.Application.StartupPath, "doseBadgeConverter.exe");
+            bool made = !File.Exists(converter);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "doseBadgeConverter.exe"), converter, true);
             try
             {
                 string db = NewDatabase("badge");
@@ -52,6 +56,10 @@ namespace LanleLia.Tests
             finally
             {
                 Thread.CurrentThread.CurrentCulture = culture;
+                if (made)
+                {
+                    File.Delete(converter);
+                }
             }
 
             string file = Path.Combine(folder, "badge.piapd");
