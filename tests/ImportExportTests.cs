@@ -332,12 +332,13 @@ namespace LanleLia.Tests
                 {
                     return;
                 }
-                string display = ":" + (90 + Process.GetCurrentProcess().Id % 900);
-                xvfb = Process.Start(new ProcessStartInfo("Xvfb", display + " -nolisten tcp") { UseShellExecute = false, RedirectStandardError = true });
-                xvfb.BeginErrorReadLine();
+                int test = Process.GetCurrentProcess().Id;
+                string display = ":" + (90 + test % 900);
+                // the server is stopped once this test run has ended
+                string watch = "Xvfb " + display + " -nolisten tcp 2>/dev/null & x=$!; while kill -0 " + test + " 2>/dev/null; do sleep 1; done; kill $x";
+                xvfb = Process.Start(new ProcessStartInfo("sh", "-c '" + watch + "'") { UseShellExecute = false });
                 Thread.Sleep(1500);
                 Environment.SetEnvironmentVariable("DISPLAY", display);
-                AppDomain.CurrentDomain.ProcessExit += delegate { try { xvfb.Kill(); } catch (InvalidOperationException) { } };
             }
         }
     }
