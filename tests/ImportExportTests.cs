@@ -198,28 +198,58 @@ namespace LanleLia.Tests
             Assert.Single(Rows(dbB, "SELECT Serial FROM Instrument WHERE Serial = 'G001'"));
         }
 
+        /// <summary>
+        /// An .apmf package as the exporter writes it: gzip of the XML's length, the XML, then audio.
+        /// </summary>
+        private string Package(string name, string rows)
+        {
+            string file = Path.Combine(folder, name);
+            byte[] xml = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?>" + rows);
+            using (GZipStream gz = new GZipStream(File.Create(file), CompressionMode.Compress))
+            {
+                gz.Write(BitConverter.GetBytes((long)xml.Length), 0, 8);
+                gz.Write(xml, 0, xml.Length);
+            }
+            return file;
+        }
+
+        [Fact]
+        public void ApmfRowWithAColumnTheTableLacksIsLeftOutAndTheRestImported()
+        {
+            string db = NewDatabase("b");
+            string package = Package("columns.apmf", "<AnalyzerPlusAPMF><Measurement><ID>3</ID><Name>Hand made</Name><StartTime>2020-03-15T10:00:00</StartTime>"
+                + "<EndTime>2020-03-15T11:00:00</EndTime><Instrument>G001</Instrument><Type>Basic</Type></Measurement>"
+                + "<MeasurementValue><Name>LAFMax</Name><Value>99.1</Value><Colour>red</Colour><Measurement>3</Measurement></MeasurementValue>"
+                + "<MeasurementValue><ID>12</ID><Name>LAeq</Name><Value>84.2</Value><Units>dB</Units><Measurement>3</Measurement></MeasurementValue></AnalyzerPlusAPMF>");
+            MTP2File import = new MTP2File();
+            import.SetupImport(Properties("Database", new DBConnection(db), "FileName", package, "AudioPath", folder + Path.DirectorySeparatorChar));
+            Wait(import.DoImport);
+
+            int id = Convert.ToInt32(Rows(db, "SELECT ID FROM Measurement WHERE Name = 'Hand made'").Single()["ID"]);
+            Dictionary<string, object> value = Rows(db, "SELECT * FROM MeasurementValue").Single();
+            Assert.Equal("LAeq", value["Name"]);
+            Assert.Equal(id, Convert.ToInt32(value["Measurement"]));
+            Assert.NotEqual(12, Convert.ToInt32(value["ID"]));
+        }
+
         [Fact]
         public void CorruptApmfImportsNothingAndStillCallsBack()
         {
             string dbB = NewDatabase("b");
             string notGzip = Path.Combine(folder, "noise.apmf");
             File.WriteAllBytes(notGzip, Encoding.ASCII.GetBytes("this is not a package"));
-            // a gzip package whose XML is not an APMF document
-            string otherXml = Path.Combine(folder, "other.apmf");
-            byte[] xml = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><NoiseHubMTP><Measurement><ID>1</ID><Name>X</Name></Measurement></NoiseHubMTP>");
-            using (GZipStream gz = new GZipStream(File.Create(otherXml), CompressionMode.Compress))
-            {
-                gz.Write(BitConverter.GetBytes((long)xml.Length), 0, 8);
-                gz.Write(xml, 0, xml.Length);
-            }
+            // a package of another kind, and one whose value row names a measurement it lacks
+            string otherXml = Package("other.apmf", "<NoiseHubMTP><Measurement><ID>1</ID><Name>X</Name></Measurement></NoiseHubMTP>");
+            string orphan = Package("orphan.apmf", "<AnalyzerPlusAPMF><MeasurementValue><Name>LAeq</Name><Value>84.2</Value><Measurement>9</Measurement></MeasurementValue></AnalyzerPlusAPMF>");
 
-            foreach (string package in new[] { notGzip, otherXml })
+            foreach (string package in new[] { notGzip, otherXml, orphan })
             {
                 MTP2File import = new MTP2File();
                 import.SetupImport(Properties("Database", new DBConnection(dbB), "FileName", package, "AudioPath", folder + Path.DirectorySeparatorChar));
                 Wait(import.DoImport);
             }
             Assert.Empty(Rows(dbB, "SELECT ID FROM Measurement"));
+            Assert.Empty(Rows(dbB, "SELECT ID FROM MeasurementValue"));
         }
 
         [Fact]
