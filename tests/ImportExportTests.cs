@@ -23,10 +23,11 @@ namespace LanleLia.Tests
     /// The import and export jobs: .apmf packages, dBLink downloads, .leq level histories beside a
     /// meter's semicolon export, and CSV files of people, on databases made from the schema.
     /// </summary>
-    public partial class ImportExportTests : IDisposable
+    public class ImportExportTests : IDisposable
     {
         private static readonly string DATA = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ImportExport");
         private readonly string folder = Path.Combine(Path.GetTempPath(), "lanlelia-io-" + Guid.NewGuid().ToString("N"));
+        private readonly List<GoldfishCore> cores = new List<GoldfishCore>();
 
         public ImportExportTests()
         {
@@ -35,7 +36,10 @@ namespace LanleLia.Tests
 
         public void Dispose()
         {
-            DisposeCores();
+            foreach (GoldfishCore core in cores)
+            {
+                core.Dispose();
+            }
             DBConnection.ClearAllPools();
             Directory.Delete(folder, true);
         }
@@ -50,7 +54,14 @@ namespace LanleLia.Tests
             return file;
         }
 
-        partial void DisposeCores();
+        private GoldfishCore NewCore(string database, string audioPath)
+        {
+            DatabaseInfo info = new DatabaseInfo();
+            info.Path = database;
+            GoldfishCore core = new GoldfishCore(new Settings(info, null, audioPath, null, false));
+            cores.Add(core);
+            return core;
+        }
 
         private static int Execute(string database, string sql, params object[] parameters)
         {
@@ -159,17 +170,11 @@ namespace LanleLia.Tests
             byte[] audio = Encoding.ASCII.GetBytes("RIFF-not-really-a-wave");
             File.WriteAllBytes(audioA + "rec1.wav", audio);
 
-            // the measurement as the core hands it to the Export window
-            GoldfishMeasurement measurement = new GoldfishMeasurement();
-            measurement.Id = 7;
-            measurement.Name = "Test";
-            measurement.Instrument = "G001";
-            measurement.Person = new Person(person, "E001", "Anna", "Smith", "Workshop", "", null);
-            measurement.LoadDetails(new DBConnection(dbA, true));
+            GoldfishCore coreA = NewCore(dbA, audioA);
             string package = Path.Combine(folder, "Export.apmf");
             MTP2File export = new MTP2File();
-            export.SetupExport(Properties("Database", new DBConnection(dbA, true), "Measurements", new GoldfishMeasurement[] { measurement },
-                "FileName", package, "IncludeOrg", (bool?)true, "IncludeAudio", (bool?)true, "AudioPath", audioA));
+            export.SetupExport(Properties("Database", coreA.MainDatabaseReadOnly, "Measurements", new GoldfishMeasurement[] { coreA.LoadMeasurement(7) },
+                "FileName", package, "IncludeOrg", (bool?)true, "IncludeAudio", (bool?)true, "AudioPath", coreA.AudioPath));
             Wait(export.DoExport);
             Assert.Equal(100, export.Progress);
 
@@ -253,19 +258,73 @@ namespace LanleLia.Tests
         }
 
         [Fact]
-        public void LeqFileGoesOntoItsMeasurement()
+        public void DbLinkDownloadIsConvertedAndStoredWithCalibrationAndTimeHistory()
+        {
+            // the download's dates are day first whatever the user's culture
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
+            // the converter stand-in beside the running program (here the test host), as the client has it
+            string converter = Path.Combine(System.Windows.Forms.Application.StartupPath, "doseBadgeConverter.exe");
+            bool made = !File.Exists(converter);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "doseBadgeConverter.exe"), converter, true);
+            try
+            {
+                string db = NewDatabase("badge");
+                GoldfishCore core = NewCore(db, folder);
+                string xml = Path.Combine(folder, "dbOutput.xml");
+                DBLink.Convert(Path.Combine(DATA, "download.crdbm"), xml);
+                Assert.Null(DBLink.Import(core, xml, true));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+                if (made)
+                {
+                    File.Delete(converter);
+                }
+            }
+
+            string file = Path.Combine(folder, "badge.piapd");
+            Dictionary<string, object> m = Rows(file, "SELECT * FROM Measurement").Single();
+            int id = Convert.ToInt32(m["ID"]);
+            Assert.Equal("doseBadge", m["Type"]);
+            Assert.Equal(new DateTime(2020, 3, 15, 9, 0, 0), (DateTime)m["EndTime"]);
+            Assert.Equal("B100", m["Instrument"]);
+            Assert.Equal("84.2", Rows(file, "SELECT Value FROM MeasurementValue WHERE Measurement = @M AND Name = 'LAeq'", "@M", id).Single()["Value"]);
+
+            Dictionary<string, object> cal = Rows(file, "SELECT * FROM Calibration").Single();
+            Assert.Equal(new DateTime(2020, 3, 15, 7, 50, 0), (DateTime)cal["Time"]);
+            Assert.Equal(Convert.ToInt32(cal["ID"]), Convert.ToInt32(m["CalibrationBefore"]));
+            Assert.Equal("-0.2", Rows(file, "SELECT Value FROM CalibrationValue WHERE Name = 'Offset'").Single()["Value"]);
+
+            Dictionary<string, object> th = Rows(file, "SELECT * FROM TimeHistory WHERE Measurement = @M", "@M", id).Single();
+            Assert.Equal("LAeq", th["Name"]);
+            Assert.Equal(60000.0, Convert.ToDouble(th["StorageRate"]));
+            Assert.StartsWith("ushort[+50*100];NoOL;N=", (string)th["ParameterData"]);
+            Assert.Equal(Samples(13425, 13450, 13500, 13375), (byte[])th["Data"]);
+            Dictionary<string, object> overload = Rows(file, "SELECT * FROM THAudioMarker WHERE Measurement = @M", "@M", id).Single();
+            Assert.Equal(LanleLia.Squid.Languages.Language.Overload, overload["Label"]);
+            Assert.Equal(new DateTime(2020, 3, 15, 8, 2, 0), (DateTime)overload["StartTime"]);
+            Assert.Equal(new DateTime(2020, 3, 15, 8, 3, 0), (DateTime)overload["EndTime"]);
+            Assert.Equal(2, Rows(file, "SELECT Serial FROM Instrument WHERE Serial IN ('B100', 'R200')").Count);
+        }
+        [Fact]
+        public void LeqFileBesideAMeterExportGoesOntoItsMeasurement()
         {
             string db = NewDatabase("leq");
-            int id = Execute(db, "INSERT INTO Measurement (Name, Type, Instrument) VALUES ('Meter', 'Basic', 'DD1')");
-            // as DeafDefier hands each level history of a meter export on: an open connection
-            DBConnection connection = new DBConnection(db);
-            connection.Open();
-            LeqImport import = new LeqImport();
-            import.SetupImport(Properties("Instrument", -1, "FileName", Path.Combine(DATA, "level.leq"), "Database", connection, "MeasurementId", id));
-            import.DoImport();
-            connection.Close();
-            connection.Dispose();
+            GoldfishCore core = NewCore(db, folder);
+            string[] cells = { "2020-03-15", "10:00:00", "00:00:04", "70.1", "85.1", "90.2", "101.3", "91.0", "", "", "88.0", "10", "86.0", "50",
+                "84.0", "90", "83.0", "95", "82.0", "99", "80.0", "", "Fast", "A", "FALSE", "30-130 dB", "2021-03-15", "DD1", "DeafDefier", "", "", "Press shop", "quiet" };
+            string csv = Path.Combine(folder, "export.csv");
+            File.WriteAllLines(csv, new[] { "header", string.Join(";", cells) });
+            // DeafDefier looks for the level history beside the export, named by the start time
+            File.Copy(Path.Combine(DATA, "level.leq"), Path.Combine(folder, "150320 100000.leq"));
 
+            DeafDefier.ImportBroadband(core, csv, true);
+
+            Dictionary<string, object> m = Rows(db, "SELECT * FROM Measurement WHERE Instrument = 'DD1'").Single();
+            int id = Convert.ToInt32(m["ID"]);
+            Assert.Equal("Press shop", Rows(db, "SELECT Name FROM Place WHERE ID = @P", "@P", Convert.ToInt32(m["Place"])).Single()["Name"]);
             Dictionary<string, object> th = Rows(db, "SELECT * FROM TimeHistory WHERE Measurement = @M", "@M", id).Single();
             Assert.Equal("LAeq", th["Name"]);
             Assert.Equal("dBA", th["Units"]);

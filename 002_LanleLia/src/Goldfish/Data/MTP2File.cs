@@ -1101,6 +1101,8 @@ namespace LanleLia.Goldfish.Data {
         private void WriteCalibrations(XmlWriter xml) {
             List<int> alreadyUsedIds = new List<int>();
             foreach (GoldfishMeasurement meas in measurements) {
+                // the calibration links come with the details, loaded here unless they are already
+                meas.LoadDetails(connection.Copy(true));
                 if (meas.CalibrationBefore != 0 && !alreadyUsedIds.Contains(meas.CalibrationBefore)) {
                     alreadyUsedIds.Add(meas.CalibrationBefore);
                 }
