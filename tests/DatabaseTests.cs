@@ -217,6 +217,34 @@ namespace LanleLia.Tests
             return m;
         }
 
+        /// <summary>
+        /// The time histories that arrive for the two measurements of the download.
+        /// </summary>
+        private static Measurement[] Arrivals(DateTime start)
+        {
+            // Two-byte Leq: ((b1 & 0x1F) << 6 | b2) / 10 - 10, bit 5 of b1 flags an overload.
+            byte[] leq = { 14, 54, 14 | 0x20, 4, 14, 54 };
+            Measurement[] history = {
+                TimeHistory("LAF", start.AddSeconds(1), UShorts(8050, 25600 + 9025, 7000), "ushort*100"),
+                TimeHistory("LAeq", start, leq, "Leq"),
+                TimeHistory("LAS", start.AddHours(1), UShorts(13530, 7550), "ushort[+50*100];NoOL") };
+            // A row without a storage rate is read at one sample a second.
+            history[1].SetMeasurementValue("StorageRate", null);
+            // The RC:110 names its measurement by sequence number; the CR:100 rows carry neither.
+            history[2].AddMeasurementValue("Measurement", 2);
+            return history;
+        }
+
+        private static Measurement Audio(DateTime start)
+        {
+            Measurement audio = new Measurement();
+            audio.TableName = "Audio";
+            audio.AddMeasurementValue("StartTime", start);
+            audio.AddMeasurementValue("EndTime", start.AddSeconds(10));
+            audio.AddMeasurementValue("FileName", "a.wav");
+            return audio;
+        }
+
         private static byte[] UShorts(params int[] values)
         {
             return values.SelectMany(v => BitConverter.GetBytes((ushort)v)).ToArray();
@@ -250,29 +278,21 @@ namespace LanleLia.Tests
             core.StoreMeasurements(listed);
             core.StoreMeasurementsNow(listed);
 
-            // Two-byte Leq: ((b1 & 0x1F) << 6 | b2) / 10 - 10, bit 5 of b1 flags an overload.
-            byte[] leq = { 14, 54, 14 | 0x20, 4, 14, 54 };
-            Measurement[] history = {
-                TimeHistory("LAF", start.AddSeconds(1), UShorts(8050, 25600 + 9025, 7000), "ushort*100"),
-                TimeHistory("LAeq", start, leq, "Leq"),
-                TimeHistory("LAS", start.AddHours(1), UShorts(13530, 7550), "ushort[+50*100];NoOL") };
-            // A row without a storage rate is read at one sample a second.
-            history[1].SetMeasurementValue("StorageRate", null);
-            // The RC:110 names its measurement by sequence number; the CR:100 rows carry neither.
-            history[2].AddMeasurementValue("Measurement", 2);
-            // Audio recorded during the first measurement.
-            Measurement audio = new Measurement();
-            audio.TableName = "Audio";
-            audio.AddMeasurementValue("StartTime", start.AddSeconds(30));
-            audio.AddMeasurementValue("EndTime", start.AddSeconds(40));
-            audio.AddMeasurementValue("FileName", "a.wav");
             CountdownEvent stored = new CountdownEvent(2);
             core.StoringComplete += type => stored.Signal();
-            core.StoreMeasurements(history);
-            core.StoreMeasurements(new[] { audio });
+            core.StoreMeasurements(Arrivals(start));
+            core.StoreMeasurements(new[] { Audio(start.AddSeconds(30)) });
+            Assert.True(stored.Wait(10000));
+            int firstId = core.CurrentDownloadIdList[1], secondId = core.CurrentDownloadIdList[2];
+
+            // Downloaded again: the measurements and what arrives for them are kept out as stored before.
+            stored.Reset(3);
+            core.StoreMeasurementsNow(new[] { Listed(1, start), Listed(2, start.AddHours(1)) });
+            core.StoreMeasurements(Arrivals(start));
+            core.StoreMeasurements(new[] { Audio(start.AddSeconds(30)) });
             Assert.True(stored.Wait(10000));
 
-            GoldfishMeasurement first = core.LoadMeasurement(core.CurrentDownloadIdList[1]);
+            GoldfishMeasurement first = core.LoadMeasurement(firstId);
             double rate;
             List<Marker> markers = new List<Marker>();
             IList<float> laf = core.GetTimeHistory(first, "LAF", out rate, markers)[0].Item2;
@@ -288,9 +308,10 @@ namespace LanleLia.Tests
             Assert.Equal(1, rate);
             Assert.Equal(start.AddSeconds(1), Assert.Single(markers).Start);
 
+            // Audio recorded during the first measurement belongs to it.
             Assert.Equal("a.wav", Assert.Single(core.GetAudioSnippets(first)).FileName);
 
-            GoldfishMeasurement second = core.LoadMeasurement(core.CurrentDownloadIdList[2]);
+            GoldfishMeasurement second = core.LoadMeasurement(secondId);
             Assert.Equal(new[] { 85.3f, 25.5f }, core.GetTimeHistory(second, "LAS", out rate, markers)[0].Item2);
         }
 

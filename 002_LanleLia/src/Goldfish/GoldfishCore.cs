@@ -1313,8 +1313,10 @@ namespace LanleLia.Goldfish
                 if (listedSequence != null && currentDownloadIdList.TryGetValue(Convert.ToInt32(listedSequence), out id))
                 {
                     row.AddMeasurementValue("Instrument", listed.GetMeasurementValue("Instrument"));
-                    row.SetMeasurementValue("Measurement", id);
-                    if (sequence == null)
+                    // A measurement kept out as stored before (id 0) leaves its rows to the
+                    // duplicate check, which then compares them by instrument, time and name.
+                    row.SetMeasurementValue("Measurement", id == 0 ? null : (object)id);
+                    if (sequence == null && id != 0)
                     {
                         row.AddMeasurementValue("Measurement", id);
                     }
