@@ -14,6 +14,8 @@ using LanleLia.Squid.Extra;
 
 namespace LanleLia.Squid.Report
 {
+    using Instrument = LanleLia.Squid.Data.Instrument;
+
     public partial class SelectReport : Form
     {
         private Goldfish.GoldfishCore core;
@@ -37,6 +39,8 @@ namespace LanleLia.Squid.Report
 
             this.core = core;
             temporaryFiles = new List<string>();
+            formState = new FormStateStore("SelectReport", Goldfish.GoldfishCore.MAIN_PATH);
+            variablesState = new FormStateStore("SelectReportVariables", Goldfish.GoldfishCore.MAIN_PATH);
 
             btnDisplay.Text = Language.Preview;
             btnDisplay.Image = ImageManager.LoadImage("report", new Size(24, 24));
