@@ -921,9 +921,10 @@ namespace LanleLia.Goldfish
 
         /// <summary>
         /// Opens a group element and leaves it open, so the caller must append the closing
-        /// &lt;/group&gt;. The name and attribute values are inserted without escaping.
+        /// &lt;/group&gt;. The name and attribute values are inserted without escaping; a group
+        /// without a name gets an empty one.
         /// </summary>
-        private static void CreateGroupElement(Dictionary<string, string> attributes, StringBuilder data, string name)
+        private void CreateGroupElement(Dictionary<string, string> attributes, StringBuilder data, string name = "")
         {
             data.Append("<group ");
             if (attributes.ContainsKey("x"))
@@ -952,7 +953,7 @@ namespace LanleLia.Goldfish
         /// Opens a section element and leaves it open. The name attribute is left out when the name
         /// is null or empty.
         /// </summary>
-        private static void CreateSectionElement(Dictionary<string, string> attributes, StringBuilder data, string name)
+        private static void CreateSectionElement(Dictionary<string, string> attributes, StringBuilder data, string name = null)
         {
             data.Append("<section ");
             if (attributes.ContainsKey("width"))

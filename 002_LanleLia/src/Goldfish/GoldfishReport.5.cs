@@ -423,7 +423,7 @@ namespace LanleLia.Goldfish
             }
 
             // On dose badges, peak quantities are drawn as dots rather than steps.
-            if (measurement.Type == GoldfishMeasurementType.doseBadge)
+            if (measurement.Type == GoldfishMeasurementType.DoseBadge)
             {
                 if (dataType == "LCPeak" || dataType == "LLinPeak")
                 {

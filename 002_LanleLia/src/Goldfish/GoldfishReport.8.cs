@@ -571,17 +571,16 @@ namespace LanleLia.Goldfish {
 		}
 		
 		/// <summary>
-		/// Returns true only when the value was found. A missing value makes ToSingle throw a
-		/// NullReferenceException, and a 0 bar is then added with the same label so band positions
-		/// stay aligned.
+		/// Returns true only when the value was found. A missing value (ToSingle gives NaN) adds a
+		/// 0 bar with the same label so band positions stay aligned.
 		/// </summary>
 		private bool AddBarValue(Bar bar, GoldfishMeasurement meas, string lookupName, string displayName) {
-			try {
-				bar.Add(ValueHelper.ToSingle(meas.GetValue(lookupName)), displayName);
+			var value = ValueHelper.ToSingle(meas.GetValue(lookupName));
+			if (!float.IsNaN(value)) {
+				bar.Add(value, displayName);
 				return true;
-			} catch (NullReferenceException) {
-				bar.Add(0, displayName);
 			}
+			bar.Add(0, displayName);
 			return false;
 		}
 	}

@@ -307,6 +307,50 @@ namespace LanleLia.Goldfish
 		{
 			timeHistStart = start;
 			timeHistEnd = end;
+			// the range the zoomed values (CropTimeHistory) and the marker list cover
+			StartDate = start;
+			EndDate = end;
+		}
+
+		/// <summary>
+		/// The measurement's time history starts with the measurement.
+		/// </summary>
+		protected override DateTime TimeHistoryStart
+		{
+			get { return measurement != null ? measurement.StartTime : base.TimeHistoryStart; }
+		}
+
+		/// <summary>
+		/// Finds the runs of the measurement's LAFMax history above 115 dB: the time each starts and
+		/// its highest level.
+		/// </summary>
+		private void FindLAFMaxExceedences()
+		{
+			exceedences = new List<LAFMaxExceedence>();
+			double rate;
+			var history = Core.GetTimeHistory(measurement, "LAFMax", out rate, new List<Marker>());
+			foreach (var block in history)
+			{
+				int start = -1;
+				double max = 0;
+				for (int i = 0; i <= block.Item2.Count; i++)
+				{
+					if (i < block.Item2.Count && block.Item2[i] > 115)
+					{
+						if (start < 0)
+						{
+							start = i;
+							max = block.Item2[i];
+						}
+						max = Math.Max(max, block.Item2[i]);
+					}
+					else if (start >= 0)
+					{
+						exceedences.Add(new LAFMaxExceedence(block.Item1.AddSeconds(start / rate), max));
+						start = -1;
+					}
+				}
+			}
 		}
 
 		protected override void LoadData()
@@ -319,6 +363,7 @@ namespace LanleLia.Goldfish
 			if (dataSource == "GoldfishMeasurement" && measurement != null)
 			{
 				hasData = true;
+				FindLAFMaxExceedences();
 			}
 			else if (dataSource == "Group" && measurements != null)
 			{
@@ -478,7 +523,7 @@ namespace LanleLia.Goldfish
 		/// </summary>
 		/// <param name="source">I.e. TimeHistory.</param>
 		/// <param name="parameters">The parameters to pass to the graph function.</param>
-		public string GenerateGraph(string source, string[] parameters, string[] filter, int width, int height)
+		public override string GenerateGraph(string source, string[] parameters, string[] filter, int width, int height)
 		{
 			Steema.TeeChart.TChart graph = null;
 
@@ -505,7 +550,7 @@ namespace LanleLia.Goldfish
 				case "DefenderResult": graph = DrawDefenderResult(width, height); break;
 				case "MeasurementList": graph = DrawMeasurementList(parameters, width, height); break;
 				case "QRCode": return GetQRCode();
-				default: return GenerateGraph(source, parameters, filter, width, height);
+				default: return base.GenerateGraph(source, parameters, filter, width, height);
 			}
 			// The image count makes each file name unique within the report's temporary path. The
 			// name is returned even when no graph was drawn.
