@@ -4,9 +4,6 @@ using System.Text;
 using System.Collections.Generic;
 using LanleLia.Betta.Data.Calculation;
 using LanleLia.Extra;
-using LanleLia.Goldfish.Instrument.DownloadControlD2;
-using LanleLia.Goldfish.Instrument.DownloadControlD3;
-using LanleLia.Goldfish.Instrument.RemoteControl;
 using LanleLia.Goldfish.Stream;
 using LanleLia.Squid;
 using LanleLia.Squid.Communication;
@@ -14,6 +11,7 @@ using LanleLia.Squid.Data;
 using LanleLia.Squid.Data.Calculation;
 using LanleLia.Squid.Instrument;
 using LanleLia.Squid.Languages;
+using Language = LanleLia.Squid.Languages.Language;
 using LanleLia.ErrorReporter;
 using LanleLia.Audio;
 

@@ -6,9 +6,9 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Windows.Controls;
 
-using LanleLia.Visualization;
 using LanleLia.Squid.Report;
 using LanleLia.Squid.Languages;
+using Language = LanleLia.Squid.Languages.Language;
 using LanleLia.Squid.Data;
 using LanleLia.Squid.Data.Calculation;
 using LanleLia.Squid.Database;
