@@ -35,6 +35,19 @@ namespace LanleLia.Squid.Report
 
         #endregion
 
+        /// <summary>
+        /// A template's variable: its type ("Boolean", "Text", "Number", else one of Range's
+        /// ';'-separated choices), its value and that range.
+        /// </summary>
+        public class VariableData
+        {
+            public string Type { get; set; }
+
+            public string Value { get; set; }
+
+            public string Range { get; set; }
+        }
+
         #region Fields
 
         protected Core core;
