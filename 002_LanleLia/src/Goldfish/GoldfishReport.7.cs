@@ -788,7 +788,7 @@ namespace LanleLia.Goldfish
                     var audioMarkers = measurement.GetTHAudioMarkers((GoldfishCore)core, false);
                     // Only audio markers that fall within the measurement's start and end times
                     // count. The "Total" title appears only if at least one of them remains.
-                    var reportMarkers = this.FilterMarkers(audioMarkers, measurement.StartTime, measurement.EndTime);
+                    var reportMarkers = FilterMarkers(audioMarkers, measurement.StartTime, measurement.EndTime);
 
                     if (reportMarkers.Count > 0)
                         return Language.Total;

@@ -327,7 +327,7 @@ namespace LanleLia.Goldfish
 		{
 			exceedences = new List<LAFMaxExceedence>();
 			double rate;
-			var history = Core.GetTimeHistory(measurement, "LAFMax", out rate, new List<Marker>());
+			var history = Core.GetTimeHistory(measurement, "LAFMax", out rate, new List<LanleLia.Data.Marker>());
 			foreach (var block in history)
 			{
 				int start = -1;

@@ -420,6 +420,11 @@ namespace LanleLia.Goldfish.Data
             return null;
         }
 
+        /// <summary>
+        /// The named level as a number; NaN when the measurement has none of that name.
+        /// </summary>
+        public double this[string name] { get { return ValueHelper.ToSingle(GetValue(name)); } }
+
         public float LAeq { get { return ValueHelper.ToSingle(GetValue("LAeq")); } }
 
         public float LCeq { get { return ValueHelper.ToSingle(GetValue("LCeq")); } }
