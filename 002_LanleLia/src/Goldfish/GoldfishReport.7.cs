@@ -64,7 +64,7 @@ namespace LanleLia.Goldfish
                         DateTime res = DateTime.MinValue;
                         foreach (var m in measurements)
                         {
-                            if (m.Time > res)
+                            if (m.EndTime > res)
                                 res = m.EndTime;
                         }
                         return res.ToString();
