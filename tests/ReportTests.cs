@@ -68,6 +68,7 @@ namespace LanleLia.Tests
             }
             DBConnection settings = new DBConnection(SettingsFile);
             settings.Open();
+            settings.Execute(new DBCommand("DELETE FROM Defender WHERE Manufacturer = '" + DEFENDER + "'"));
             settings.Execute(new DBCommand("INSERT INTO Defender (Manufacturer, Name, Type, Approval, Notes, APV31, APV63, APV125, APV250, APV500, APV1000, APV2000, APV4000, APV8000, APV16000) VALUES ('" + DEFENDER + "', 'Plug', 'Plug', 'EN 352', '', 20, 20, 20, 20, 20, 20, 20, 20, 20, 20)"));
             settings.Close();
             settings.Dispose();
