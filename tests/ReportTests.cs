@@ -68,13 +68,20 @@ namespace LanleLia.Tests
             }
             DBConnection settings = new DBConnection(SettingsFile);
             settings.Open();
-            settings.Execute(new DBCommand("DELETE FROM Defender WHERE Manufacturer = '" + DEFENDER + "'"));
-            settings.Execute(new DBCommand("INSERT INTO Defender (Manufacturer, Name, Type, Approval, Notes, APV31, APV63, APV125, APV250, APV500, APV1000, APV2000, APV4000, APV8000, APV16000) VALUES ('" + DEFENDER + "', 'Plug', 'Plug', 'EN 352', '', 20, 20, 20, 20, 20, 20, 20, 20, 20, 20)"));
+            settings.Execute(ForDefender("DELETE FROM Defender WHERE Manufacturer = @Manufacturer"));
+            settings.Execute(ForDefender("INSERT INTO Defender (Manufacturer, Name, Type, Approval, Notes, APV31, APV63, APV125, APV250, APV500, APV1000, APV2000, APV4000, APV8000, APV16000) VALUES (@Manufacturer, 'Plug', 'Plug', 'EN 352', '', 20, 20, 20, 20, 20, 20, 20, 20, 20, 20)"));
             settings.Close();
             settings.Dispose();
 
             string folder = Path.Combine(Path.GetTempPath(), "lanlelia-report-audio");
             Core = new GoldfishCore(new Settings(new DatabaseInfo { Path = DataFile }, null, folder, folder, false));
+        }
+
+        private static DBCommand ForDefender(string sql)
+        {
+            DBCommand command = new DBCommand(sql);
+            command.AddParameter("@Manufacturer", DEFENDER);
+            return command;
         }
 
         private static int AddMeasurement(DBConnection data, string name, DateTime start, DateTime end, Dictionary<string, string> values)
@@ -106,7 +113,7 @@ namespace LanleLia.Tests
         {
             DBConnection settings = new DBConnection(SettingsFile);
             settings.Open();
-            settings.Execute(new DBCommand("DELETE FROM Defender WHERE Manufacturer = '" + DEFENDER + "'"));
+            settings.Execute(ForDefender("DELETE FROM Defender WHERE Manufacturer = @Manufacturer"));
             settings.Close();
             settings.Dispose();
             Core.Dispose();
