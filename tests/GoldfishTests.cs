@@ -227,6 +227,14 @@ namespace LanleLia.Tests
             string parameterData;
             Assert.Equal(40, core.GetOctaveTimeHistory(measurement, out interval, out parameterData).Length);
             Assert.Equal(500f, interval);
+
+            // Markers stored with the measurement: a pause the meter marked, one an import made.
+            Insert("INSERT INTO THAudioMarker (Measurement, StartTime, EndTime, Type, Name) VALUES (@M, @S, @E, 'Data:Pause', 'P')", "@M", measurement.Id, "@S", start, "@E", start.AddSeconds(1));
+            Insert("INSERT INTO TimeHistoryMarker (Measurement, StartTime, EndTime, Type, Label) VALUES (@M, @S, @E, 'LeqFile', 'L')", "@M", measurement.Id, "@S", start, "@E", start.AddSeconds(2));
+            List<LanleLia.Data.Marker> markers = measurement.GetTHAudioMarkers(core, false);
+            Assert.Equal(LanleLia.Data.Marker.SubType.Pause, markers.Single(m => m.Name == "P").MarkerSubType);
+            Assert.Equal(LanleLia.Data.Marker.Type.Other, markers.Single(m => m.Name == "L").MarkerType);
+            Assert.Same(markers, measurement.GetTHAudioMarkers(core, false));
         }
 
         private static Measurement TimeHistory(GoldfishMeasurement measurement, string name, string parameterData, byte[] data)
@@ -243,6 +251,48 @@ namespace LanleLia.Tests
             th.AddMeasurementValue("Data", data);
             th.ParameterData = parameterData;
             return th;
+        }
+
+        [Fact]
+        public void AudioSnippetsOfAMeasurementComeInTimeOrderWithTheirThumbnails()
+        {
+            DateTime t = new DateTime(2024, 7, 1, 10, 0, 0);
+            int id = Insert("INSERT INTO Measurement (Name, StartTime, EndTime, Instrument) VALUES ('A', @T, @T, 'S1')", "@T", t);
+            MemoryStream thumbnail = new MemoryStream();
+            new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(thumbnail, new LanleLia.Goldfish.Audio.AudioThumbnail { value = new[] { 0, 50, 100 } });
+            string sql = "INSERT INTO Audio (Measurement, StartTime, EndTime, Filename, Thumbnail) VALUES (@M, @S, @E, @F, @T)";
+            Insert(sql, "@M", id, "@S", t.AddSeconds(30), "@E", t.AddSeconds(40), "@F", "b.wav", "@T", null);
+            Insert(sql, "@M", id, "@S", t, "@E", t.AddSeconds(10), "@F", "a.wav", "@T", thumbnail.ToArray());
+
+            AudioSnippet[] snippets = core.GetAudioSnippets(core.LoadMeasurement(id));
+            Assert.Equal(new[] { "a.wav", "b.wav" }, snippets.Select(s => s.FileName));
+            Assert.Equal(new[] { 0, 50, 100 }, snippets[0].ThumbnailValues);
+            Assert.Equal(TimeSpan.FromSeconds(10), snippets[1].Duration);
+        }
+
+        [Fact]
+        public void ImportedCalibrationsAreFoundByTime()
+        {
+            string csv = file + ".csv";
+            File.WriteAllLines(csv, new[] { "Recal;Serial;Level;Offset;Date;Time;Position;Notes",
+                "2025-03-01;CAL01;94.0;0.3;2024-03-01;10:30:00;Lab;checked", "2025-04-01;CAL01;94.0;0.1;2024-04-01;09:00:00;;" });
+            try
+            {
+                DeafDefier.ImportCalibrations(core, csv, true);
+            }
+            finally
+            {
+                File.Delete(csv);
+            }
+
+            Calibration c = Assert.Single(core.LoadCalibrations(new DateTime(2024, 2, 28), new DateTime(2024, 3, 2)));
+            Assert.Equal(new DateTime(2024, 3, 1, 10, 30, 0), c.Time);
+            Assert.Equal("CAL01", c.Instrument);
+            Assert.Equal(94.0f, c.Level);
+            Assert.Equal(0.3f, c.Offset, 3);
+            Assert.Equal("Lab", c.Place.Name);
+            Assert.Equal(2, core.LoadCalibrations(new DateTime(2024, 1, 1), new DateTime(2024, 12, 31)).Length);
+            Assert.Equal("Unknown", core.AllInstrumentsDict["CAL01"].type);
         }
 
         [Fact]
@@ -275,6 +325,18 @@ namespace LanleLia.Tests
             Assert.Same(p, core.LoadMeasurementsUngrouped("A1")[0].Person);
             Assert.Equal("Morning", Assert.Single(core.LoadMeasurementsSearch("FORK")).Name);
             Assert.Equal(new[] { "A1", "B2" }, core.AllInstruments.Select(i => i.serial));
+
+            // Registering gives an instrument its type; removing records keeps the measurements.
+            core.AddInstrument("A1", "RC:110", null);
+            Assert.Equal("RC:110 A1", core.LoadMeasurementsUngrouped("A1")[0].GetInstrumentWithType(core.AllInstrumentsDict));
+            core.CopyAndBackupGroup(group);
+            Assert.StartsWith(grouped + ";A1;", File.ReadAllText(GoldfishCore.MAIN_PATH + "groups" + Path.DirectorySeparatorChar + group.LinkFile));
+            core.RemoveGroup(group);
+            core.RemovePerson(p);
+            Assert.Empty(core.Groups);
+            Assert.Empty(core.People);
+            Assert.Equal(2, core.LoadMeasurementsUngrouped("A1").Length);
+            Assert.Null(core.LoadMeasurementsUngrouped("A1")[0].Person);
         }
 
         [Fact]
@@ -390,6 +452,42 @@ namespace LanleLia.Tests
         }
 
         [Fact]
+        public void ADatabaseThatCannotBeUsedStopsTheCoreAsTheClientExpects()
+        {
+            Settings none = new Settings(new DatabaseInfo(file + ".missing"), null, null, null, true);
+            LanleLia.Squid.CoreException ex = Assert.Throws<LanleLia.Squid.CoreException>(() => new GoldfishCore(none));
+            Assert.Contains("database", ex.Message);
+
+            // A damaged file asks to be packed first.
+            string damaged = file + ".damaged";
+            File.Copy(file, damaged);
+            try
+            {
+                using (FileStream stream = new FileStream(damaged, FileMode.Open, FileAccess.Write))
+                {
+                    stream.Seek(100, SeekOrigin.Begin);
+                    stream.Write(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF }, 0, 8);
+                }
+                Settings broken = new Settings(new DatabaseInfo(damaged), null, null, null, true);
+                Assert.Equal("PACK", Assert.Throws<DBException>(() => new GoldfishCore(broken)).Message);
+                Assert.Equal("PACK", Assert.Throws<DBException>(() => core.Reload(damaged)).Message);
+            }
+            finally
+            {
+                DBConnection.ClearAllPools();
+                File.Delete(damaged);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The comms service's instrument search through the plug-ins in the plugins folder beside
+    /// the program, which the plug-in tests share.
+    /// </summary>
+    [Collection("Plugins")]
+    public class CommsApiTests
+    {
+        [Fact]
         public void TheCommsServiceFindsADoseBadgeReaderThroughThePlugins()
         {
             // A simulated reader behind the USB stand-in: it answers the ID request with its
@@ -459,34 +557,6 @@ namespace LanleLia.Tests
                 {
                     File.Delete(Path.Combine(plugins, dll));
                 }
-            }
-        }
-
-        [Fact]
-        public void ADatabaseThatCannotBeUsedStopsTheCoreAsTheClientExpects()
-        {
-            Settings none = new Settings(new DatabaseInfo(file + ".missing"), null, null, null, true);
-            LanleLia.Squid.CoreException ex = Assert.Throws<LanleLia.Squid.CoreException>(() => new GoldfishCore(none));
-            Assert.Contains("database", ex.Message);
-
-            // A damaged file asks to be packed first.
-            string damaged = file + ".damaged";
-            File.Copy(file, damaged);
-            try
-            {
-                using (FileStream stream = new FileStream(damaged, FileMode.Open, FileAccess.Write))
-                {
-                    stream.Seek(100, SeekOrigin.Begin);
-                    stream.Write(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF }, 0, 8);
-                }
-                Settings broken = new Settings(new DatabaseInfo(damaged), null, null, null, true);
-                Assert.Equal("PACK", Assert.Throws<DBException>(() => new GoldfishCore(broken)).Message);
-                Assert.Equal("PACK", Assert.Throws<DBException>(() => core.Reload(damaged)).Message);
-            }
-            finally
-            {
-                DBConnection.ClearAllPools();
-                File.Delete(damaged);
             }
         }
     }
