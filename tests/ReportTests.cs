@@ -20,11 +20,6 @@ namespace LanleLia.Tests
     public class ReportFixture : IDisposable
     {
         public const string DEFENDER = "Report test maker";
-        /// <summary>
-        /// GoldfishCore does not start under Mono yet: its GoldfishPluginLoader holds a field of the WPF
-        /// InstrumentSettings type, which Mono cannot load (the tests pass when no plug-ins are loaded).
-        /// </summary>
-        public const string WAITS = "waits for GoldfishCore to start under Mono";
         public readonly string DataFile = Path.Combine(Path.GetTempPath(), "lanlelia-report-" + Guid.NewGuid().ToString("N") + ".piapd");
         public readonly string SettingsFile = GoldfishCore.MAIN_PATH + GoldfishCore.SETTINGS_DB_FILE;
         public readonly GoldfishCore Core;
@@ -223,7 +218,7 @@ namespace LanleLia.Tests
             return null;
         }
 
-        [Fact(Skip = ReportFixture.WAITS)]
+        [Fact]
         public void MeasurementSummaryShowsTheStoredValuesAndTheOctaveChart()
         {
             GoldfishReport report = new GoldfishReport(Path.Combine(Report.REPORTS_DIR, "Summary.xml"), fixture.Core);
@@ -255,7 +250,7 @@ namespace LanleLia.Tests
             Assert.DoesNotContain("NaN", html);
         }
 
-        [Fact(Skip = ReportFixture.WAITS)]
+        [Fact]
         public void ExposureReportTotalsTheGroupsMeasurementsAndTheActionLevels()
         {
             GoldfishMeasurement[] measurements = { fixture.Core.LoadMeasurement(fixture.PressId), fixture.Core.LoadMeasurement(fixture.SawId) };
@@ -296,7 +291,7 @@ namespace LanleLia.Tests
             Assert.Equal(LanleLia.Squid.Languages.Language.No, Row(doc, LanleLia.Squid.Languages.Language.LegalPeakLimit)[2]);
         }
 
-        [Fact(Skip = ReportFixture.WAITS)]
+        [Fact]
         public void HearingDefenderReportGivesTheAssumedLevelBehindTheSelectedProtector()
         {
             GoldfishReport report = new GoldfishReport(Path.Combine(Report.REPORTS_DIR, "Hearing Defender.xml"), fixture.Core);
@@ -322,7 +317,7 @@ namespace LanleLia.Tests
             Assert.Single(doc.SelectNodes("//image").Cast<XmlNode>().Where(n => n.InnerText.Contains("_image")));
         }
 
-        [Fact(Skip = ReportFixture.WAITS)]
+        [Fact]
         public void AValueTheMeasurementLacksFallsToTheBaseReport()
         {
             string template = Path.Combine(Path.GetTempPath(), "lanlelia-template-" + Guid.NewGuid().ToString("N") + ".xml");
