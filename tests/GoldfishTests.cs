@@ -23,6 +23,7 @@ namespace LanleLia.Tests
     /// the shipped schema, the settings database in GoldfishCore.MAIN_PATH (a temporary folder
     /// here) and the plugins folder beside the program.
     /// </summary>
+    [Collection("GoldfishCore")]
     public class GoldfishTests : IDisposable
     {
         private static readonly string home = Path.Combine(Path.GetTempPath(), "lanlelia-goldfish-" + Guid.NewGuid().ToString("N"));

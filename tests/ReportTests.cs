@@ -27,6 +27,12 @@ namespace LanleLia.Tests
 
         public ReportFixture()
         {
+            // MAIN_PATH lies under the user's application-data folder; point that at a temporary one
+            // unless another test already has.
+            if (Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") == null)
+            {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "lanlelia-report-" + Guid.NewGuid().ToString("N")));
+            }
             string schema = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Database", "schema.sql"));
             File.WriteAllBytes(DataFile, new byte[0]);
             DBConnection data = new DBConnection(DataFile);
@@ -144,9 +150,11 @@ namespace LanleLia.Tests
     }
 
     /// <summary>
-    /// Reports made as the client makes them: a template of Report.REPORTS_DIR, GoldfishReport on the
+    /// Reports made as the client makes them (in one collection with the other GoldfishCore tests,
+    /// which share the settings database in MAIN_PATH): a template of Report.REPORTS_DIR, GoldfishReport on the
     /// core, Generate, and the XML (and HTML through Report.xslt) it writes.
     /// </summary>
+    [Collection("GoldfishCore")]
     public class ReportTests : IClassFixture<ReportFixture>, IDisposable
     {
         private readonly ReportFixture fixture;
