@@ -59,7 +59,7 @@ namespace LanleLia.Tests
 
             // The settings database the core opens in MAIN_PATH, made from the schema when the
             // program has not made it yet; one hearing protector of 20 dB in every band.
-            if (!File.Exists(SettingsFile))
+            if (!File.Exists(SettingsFile) || new FileInfo(SettingsFile).Length == 0)
             {
                 Directory.CreateDirectory(GoldfishCore.MAIN_PATH);
                 File.WriteAllBytes(SettingsFile, new byte[0]);
