@@ -464,6 +464,19 @@ namespace LanleLia.Squid.Instrument
             set { autoStoreInstrument = value; }
         }
 
+        /// <summary>
+        /// Gives a busy instrument the given time before it is asked again; returns early once the
+        /// instrument is disconnected.
+        /// </summary>
+        public void BusyWait(int milliseconds)
+        {
+            DateTime until = DateTime.Now.AddMilliseconds(milliseconds);
+            while (IsConnected && DateTime.Now < until)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+        }
+
         public event EventHandler Disconnected;
 
         /// <summary>
