@@ -39,7 +39,7 @@ namespace LanleLia.Goldfish.Instrument
                     // During a file transfer a harmless identity query keeps the network link
                     // active; send failures are ignored because the next pass detects a dropped
                     // link.
-                    if (fileTransfer != FileTransferState.None)
+                    if (fileTransfer == FileTransferState.InProgress)
                     {
                         try
                         {

@@ -409,7 +409,8 @@ namespace LanleLia.Goldfish.Instrument
 					{
 						ErrorLogger.Exception(ex, "download aborted");
 						System.Threading.Thread.Sleep(1000);
-						statusMessage = Language.DownloadAborted + ": " + ex.Message;
+						// The message is the bare key the download window recognises; the error itself is logged.
+						statusMessage = Language.DownloadAborted;
 						InvokeStatusChanged(this);
 					}
 				}

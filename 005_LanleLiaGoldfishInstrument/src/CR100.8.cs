@@ -52,6 +52,8 @@ namespace LanleLia.Goldfish.Instrument
             {
                 for (int i = 0; i < leqPeakSequences.Count; i++)
                 {
+                    // A measurement without files of this kind has an empty list.
+                    if (leqPeakSequences[i].Count == 0) continue;
                     int end = leqPeakSequences[i].Count - 1;
                     using (LEQPeakStream stream = new LEQPeakStream(leqPeakSequences[i][end], FileAccess.Read))
                     {
@@ -67,6 +69,8 @@ namespace LanleLia.Goldfish.Instrument
             {
                 for (int i = 0; i < leqSequences.Count; i++)
                 {
+                    // A measurement without files of this kind has an empty list.
+                    if (leqSequences[i].Count == 0) continue;
                     int end = leqSequences[i].Count - 1;
                     using (LEQStream stream = new LEQStream(leqSequences[i][end], FileAccess.Read))
                     {
@@ -82,6 +86,8 @@ namespace LanleLia.Goldfish.Instrument
             {
                 for (int i = 0; i < peakSequences.Count; i++)
                 {
+                    // A measurement without files of this kind has an empty list.
+                    if (peakSequences[i].Count == 0) continue;
                     int end = peakSequences[i].Count - 1;
                     using (PeakStream stream = new PeakStream(peakSequences[i][end], FileAccess.Read))
                     {
@@ -97,6 +103,8 @@ namespace LanleLia.Goldfish.Instrument
             {
                 for (int i = 0; i < octaveSequences.Count; i++)
                 {
+                    // A measurement without files of this kind has an empty list.
+                    if (octaveSequences[i].Count == 0) continue;
                     int end = octaveSequences[i].Count - 1;
                     using (OctaveStream stream = new OctaveStream(octaveSequences[i][end], FileAccess.Read))
                     {
@@ -564,12 +572,11 @@ namespace LanleLia.Goldfish.Instrument
             }
             set
             {
-                // Resume sends the same start command as Start. Timeouts are ignored and
-                // currentStatus is not changed here.
+                // Running sends the start command, Stopped the stop command. Timeouts are ignored
+                // and currentStatus is not changed here: the meter's replies change it.
                 switch (value)
                 {
-                    case Status.Started:
-                    case Status.Resumed:
+                    case Status.Running:
                         try
                         {
                             connection.Send("MEASURE START\r\n");

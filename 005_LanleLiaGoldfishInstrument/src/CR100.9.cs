@@ -236,9 +236,10 @@ namespace LanleLia.Goldfish.Instrument
                         bool categoryMatch = false;
                         foreach (LiveDataType type in SupportedLiveDataTypes)
                         {
-                            // The comparison ignores case, but the stored name takes the casing of
-                            // the supported type.
-                            if ((type.category == LiveDataCategory.BAND || type.category == LiveDataCategory.OVERALL) && rawName.ToUpperInvariant() == type.type.ToUpperInvariant())
+                            // Overall channels (the Sequence and Seconds types; bands came as OCT
+                            // above) are matched ignoring case, and the stored name takes the
+                            // casing of the supported type.
+                            if ((type.category == LiveDataCategory.Sequence || type.category == LiveDataCategory.Seconds) && rawName.ToUpperInvariant() == type.type.ToUpperInvariant())
                             {
                                 name = type.type;
                                 categoryMatch = true;
@@ -292,16 +293,16 @@ namespace LanleLia.Goldfish.Instrument
                         if (decoration.Length >= 3)
                         {
                             if (decoration[2] == 'T')
-                                currentStatus = Status.RUNNING;
+                                currentStatus = Status.Running;
                             else
-                                currentStatus = Status.STOPPED;
+                                currentStatus = Status.Stopped;
                         }
                         else
                         {
                             if (val > 0)
-                                currentStatus = Status.RUNNING;
+                                currentStatus = Status.Running;
                             else
-                                currentStatus = Status.STOPPED;
+                                currentStatus = Status.Stopped;
                         }
                         _runDuration = val;
                     }
@@ -327,11 +328,11 @@ namespace LanleLia.Goldfish.Instrument
             data = data.Remove(0, 8);
             if (data.StartsWith("STOPPED"))
             {
-                currentStatus = Status.STOPPED;
+                currentStatus = Status.Stopped;
             }
             else if (data.StartsWith("RUNNING"))
             {
-                currentStatus = Status.RUNNING;
+                currentStatus = Status.Running;
             }
         }
 

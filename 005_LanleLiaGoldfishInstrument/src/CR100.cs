@@ -21,7 +21,8 @@ namespace LanleLia.Goldfish.Instrument
 {
 	public partial class CR100 : SLM
 	{
-		public static readonly string CACHE_PATH;
+		public static readonly string CACHE_PATH = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) +
+			Path.DirectorySeparatorChar + "Contoso Acoustics" + Path.DirectorySeparatorChar + "Nova" + Path.DirectorySeparatorChar;
 
         private string statusMessage;
         private Thread downloadProcessingThread;
@@ -836,7 +837,8 @@ namespace LanleLia.Goldfish.Instrument
                 }
                 catch (IOException) { }
             }
-            return new MemoryState(largest, least, fileUsed, fileUsage);
+            // The fullest partition decides what is free.
+            return new MemoryState(100f - largest, least, fileUsed, fileUsage);
         }
 
         private static void CheckPartitionSizes(ref float maxUsage, ref TimeSpan minRemain, float usage, ref TimeSpan remain)
@@ -853,7 +855,7 @@ namespace LanleLia.Goldfish.Instrument
                 throw new IOException();
             string searchPattern = "*.wav";
             if (folder != "Record") searchPattern = "*.dat";
-            string path = this.connection.GetConnInfo().DeviceName + folder + "\\";
+            string path = this.connection.GetConnInfo().DeviceName + folder + Path.DirectorySeparatorChar;
             Int32 used = Directory.GetFiles(path, searchPattern).Length;
             Int32 total = Directory.GetFiles(path).Length;
             percentUsed = ((float)used / (float)total) * 100f;

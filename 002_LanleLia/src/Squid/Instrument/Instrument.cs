@@ -39,7 +39,7 @@ namespace LanleLia.Squid.Instrument
         /// <summary>
         /// What a live value is: a running level, a band level, an overall value and so on.
         /// </summary>
-        public enum LiveDataCategory { Sequence, Seconds, Octave, Millesconds, BAND, OVERALL };
+        public enum LiveDataCategory { Sequence, Seconds, Octave, Millesconds };
 
         /// <summary>
         /// One kind of live value an instrument can send, such as "LAF" in category Sequence.
