@@ -43,6 +43,7 @@ namespace LanleLia.Goldfish
         private string project = "";
         private Measurement[] timeHistory;
         private bool writeMemoryOK;
+        private int uniqueIdentifier;
         private static readonly string ESC = new string(new char[] { '\x001b' });
 
         public RC110() : this(null, null)
@@ -274,10 +275,11 @@ namespace LanleLia.Goldfish
         {
             get
             {
-                return 0;
+                return this.uniqueIdentifier;
             }
             set
             {
+                this.uniqueIdentifier = value;
             }
         }
 

@@ -105,8 +105,10 @@ namespace LanleLia.Goldfish.Instrument {
 			cmbIntExchangeA.ItemsSource = Enum.GetNames(typeof(LanleLia.Squid.Data.Calculation.ExchangeRate));
 			cmbIntExchangeA.SelectedIndex = 0;
 
+			// The reader's codes: 01 no time weighting, 02 slow (IntegratorHelper.FromRC110 reads them
+			// back), written as the entry's place plus one.
+			cmbIntTWA.Items.Add(LanleLia.Squid.Data.Calculation.TimeWeighting.None.ToString());
 			cmbIntTWA.Items.Add(LanleLia.Squid.Data.Calculation.TimeWeighting.Slow.ToString());
-			cmbIntTWA.Items.Add(LanleLia.Squid.Data.Calculation.TimeWeighting.Impulse.ToString());
 			cmbIntTWA.SelectedIndex = 0;
 
 			cmbIntCritTimeA.Items.Add(string.Format(LanleLia.Squid.Languages.Language.XHours, 8));
@@ -136,7 +138,7 @@ namespace LanleLia.Goldfish.Instrument {
 			// The Custom entry must stay the sixth item (index 5). The load path overwrites its
 			// fields when the instrument holds a non-preset integrator, and the selection handler
 			// enables the user group only at that index.
-			cmbQuickSetting.Items.Add(new Integrator(LanleLia.Squid.Languages.Language.Custom, LanleLia.Squid.Data.Calculation.ExchangeRate.Three, LanleLia.Squid.Data.Calculation.TimeWeighting.Slow, -1, -1, 0, LanleLia.Squid.Data.Calculation.FrequencyWeighting.A));
+			cmbQuickSetting.Items.Add(new Integrator(LanleLia.Squid.Languages.Language.Custom, LanleLia.Squid.Data.Calculation.ExchangeRate.Q3, LanleLia.Squid.Data.Calculation.TimeWeighting.Slow, -1, -1, 0, LanleLia.Squid.Data.Calculation.FrequencyWeighting.A));
 			cmbQuickSetting.SelectedIndex = 0;
 
 			cmbPeak.Items.Add("C");
@@ -418,14 +420,15 @@ namespace LanleLia.Goldfish.Instrument {
 
 				if (storageBlock.Length > 0) {
 					try {
-						if (storageBlock.Substring(0, 2) == "02") {
-							cmbPeak.SelectedIndex = 1;
-						}
-						else {
-							cmbPeak.SelectedIndex = 0;
-						}
+						// The code is the entry's place plus one, as SaveToInstrument writes it; an
+						// unknown code selects the first entry.
+						int code = int.Parse(storageBlock.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
+						cmbPeak.SelectedIndex = (code >= 1 && code <= cmbPeak.Items.Count) ? code - 1 : 0;
 					}
 					catch (ArgumentException) {
+					}
+					catch (FormatException) {
+						cmbPeak.SelectedIndex = 0;
 					}
 
 					StorageChanged = false;
@@ -580,7 +583,7 @@ namespace LanleLia.Goldfish.Instrument {
 						worker.ReportProgress(1);
 
 
-						InterfaceChanged = false;
+						IntegratingChanged = false;
 					}
 					#endregion
 
