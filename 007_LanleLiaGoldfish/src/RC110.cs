@@ -155,9 +155,13 @@ namespace LanleLia.Goldfish
         {
         }
 
+        /// <summary>
+        /// The reader has no live levels (SupportedLiveDataTypes is empty), so there is nothing to
+        /// switch; the instrument search turns live data on for every instrument it connects.
+        /// </summary>
         public override void EnableLiveData(bool boolean)
         {
-            throw new NotImplementedException();
+            // Nothing to switch on or off.
         }
 
         public void StartFastLiveData(IList<string> types)
