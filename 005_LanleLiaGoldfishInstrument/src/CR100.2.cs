@@ -102,7 +102,7 @@ namespace LanleLia.Goldfish.Instrument
                 if (connectionPlugin.Type == "USB2")
                 {
                     foreach (string dev in connectionPlugin.ListDevices())
-                        list.Add(Create(connectionPlugin.Create(new ConnectionInfo(dev)), core));
+                        list.Add((SLM)Create(connectionPlugin.Create(new ConnectionInfo(dev)), core));
                 }
             }
             

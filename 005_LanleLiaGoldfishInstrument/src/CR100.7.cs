@@ -346,11 +346,11 @@ namespace LanleLia.Goldfish.Instrument
                                 // starting new ones.
                                 if (GFWaveStream.CheckFlag(f, FileReadingFlag.OverloadMark) && overload == null)
                                 {
-                                    overload = new Marker(tempTime, tempTime, Language.Overload, Marker.Type.Warning, Marker.SubType.Overload);
+                                    overload = new Marker(tempTime, tempTime, Language.Overload, Marker.Type.Data, Marker.SubType.Overload);
                                 }
                                 if (GFWaveStream.CheckFlag(f, FileReadingFlag.PauseResumeMark) && pause == null)
                                 {
-                                    pause = new Marker(tempTime, tempTime, Language.Pause, Marker.Type.Warning, Marker.SubType.Pause);
+                                    pause = new Marker(tempTime, tempTime, Language.Pause, Marker.Type.Data, Marker.SubType.Pause);
                                 }
                                 // The LEX8h warning and stopped marks feed one marker. A sample
                                 // with either flag keeps it open, and only a sample with neither
@@ -359,28 +359,28 @@ namespace LanleLia.Goldfish.Instrument
                                 {
                                     if (lex8hWarning == null)
                                     {
-                                        lex8hWarning = new Marker(tempTime, tempTime, "", Marker.Type.LEX8h, Marker.SubType.None);
+                                        lex8hWarning = new Marker(tempTime, tempTime, "", Marker.Type.Other, Marker.SubType.None);
                                     }
                                 }
                                 if (GFWaveStream.CheckFlag(f, FileReadingFlag.UserInputMark1) && userType1 == null)
                                 {
-                                    userType1 = new Marker(tempTime, tempTime, userTypes[0], Marker.Type.UserEvent, Marker.SubType.None);
+                                    userType1 = new Marker(tempTime, tempTime, userTypes[0], Marker.Type.User, Marker.SubType.None);
                                 }
                                 if (GFWaveStream.CheckFlag(f, FileReadingFlag.UserInputMark2) && userType2 == null)
                                 {
-                                    userType2 = new Marker(tempTime, tempTime, userTypes[1], Marker.Type.UserEvent, Marker.SubType.None);
+                                    userType2 = new Marker(tempTime, tempTime, userTypes[1], Marker.Type.User, Marker.SubType.None);
                                 }
                                 if (GFWaveStream.CheckFlag(f, FileReadingFlag.UserInputMark3) && userType3 == null)
                                 {
-                                    userType3 = new Marker(tempTime, tempTime, userTypes[2], Marker.Type.UserEvent, Marker.SubType.None);
+                                    userType3 = new Marker(tempTime, tempTime, userTypes[2], Marker.Type.User, Marker.SubType.None);
                                 }
                                 if (GFWaveStream.CheckFlag(f, FileReadingFlag.UserInputMark4) && userType4 == null)
                                 {
-                                    userType4 = new Marker(tempTime, tempTime, userTypes[3], Marker.Type.UserEvent, Marker.SubType.None);
+                                    userType4 = new Marker(tempTime, tempTime, userTypes[3], Marker.Type.User, Marker.SubType.None);
                                 }
                                 if (GFWaveStream.CheckFlag(f, FileReadingFlag.UserInputMark5) && userType5 == null)
                                 {
-                                    userType5 = new Marker(tempTime, tempTime, userTypes[4], Marker.Type.UserEvent, Marker.SubType.None);
+                                    userType5 = new Marker(tempTime, tempTime, userTypes[4], Marker.Type.User, Marker.SubType.None);
                                 }
                                 // The user pause mark does not create a marker itself. It only
                                 // sets the flag passed to AddMarker with the pause marker.

@@ -144,15 +144,15 @@ namespace LanleLia.Goldfish.Instrument
                     if (markers.Count > 0)
                     {
                         Marker previous = markers[markers.Count - 1];
-                        if (previous.MarkerType == Marker.Type.NOTE && previous.MarkerSubType == Marker.SubType.USER_INFORMATION && backEraseStart < previous.End)
+                        if (previous.MarkerType == Marker.Type.User && backEraseStart < previous.End)
                         {
                             backEraseStart = previous.End;
                         }
                     }
                     // The back-erase note is added before the marker it belongs to, so the list
                     // stays ordered by start time.
-                    markers.Add(new Marker(backEraseStart, marker.Start, LanleLia.Squid.Languages.Language.BackErase, Marker.Type.NOTE,
-                        Marker.SubType.BACK_ERASE));
+                    markers.Add(new Marker(backEraseStart, marker.Start, LanleLia.Squid.Languages.Language.BackErase, Marker.Type.Data,
+                        Marker.SubType.BackErase));
                     backErase = false;
                 }
                 markers.Add(marker);

@@ -75,16 +75,20 @@ namespace LanleLia.Goldfish.Instrument
                 else if (vBatt > 4000)
                     level = (vBatt - 4000) * 10 / 200;
                 
-                BatteryState.PowerSource source = BatteryState.PowerSource.INTERNAL;
+                BatteryState.PowerSource source = BatteryState.PowerSource.InternalBattery;
+                bool charging = false;
                 // External input at or above 11000 mV counts as external power. Otherwise, input
                 // above the battery voltage means the battery is charging.
                 if (vIn >= 11000)
-                    source = BatteryState.PowerSource.EXTERNAL;
+                    source = BatteryState.PowerSource.ExternalPower;
                 else if (vIn > vBatt)
-                    source = BatteryState.PowerSource.CHARGING;
+                {
+                    source = BatteryState.PowerSource.ExternalPower;
+                    charging = true;
+                }
 
                 // vIn is in millivolts and is passed on in volts, so 12345 becomes 12.345.
-                return new BatteryState(level, (float) vIn / 1000.0f, false, source);
+                return new BatteryState(level, (float) vIn / 1000.0f, charging, source);
             }
         }
 

@@ -35,6 +35,7 @@ namespace LanleLia.Data
         /// </summary>
         public enum SubType
         {
+            None = 0,
             Overload = 1,
             Pause = 2,
             BackErase = 3,

@@ -81,7 +81,13 @@ namespace LanleLia.Squid.Instrument
             catch (NotSupportedException) { }
         }
 
-        public abstract void ClearMemory();
+        /// <summary>
+        /// Meters that clear their memory by command override this.
+        /// </summary>
+        public virtual void ClearMemory()
+        {
+            throw new NotSupportedException();
+        }
         public abstract SLM[] ListInstruments(Core core, Connection[] connectionPlugins);
 
         public abstract void ListMeasurements();
@@ -92,7 +98,14 @@ namespace LanleLia.Squid.Instrument
 
         public abstract bool GetMeasurement(int measurementNumber, DateTime startTime, DateTime endTime, string type);
 
-        public abstract void MeasurementStatus();
+        /// <summary>
+        /// Meters that report their measurement status on request override this (see
+        /// SupportsMeasurementStatus).
+        /// </summary>
+        public virtual void MeasurementStatus()
+        {
+            throw new NotSupportedException();
+        }
         public abstract bool SupportsMeasurementStatus { get; }
 
         public event EventHandler<EventArgs> memoryChanged;
@@ -435,10 +448,37 @@ namespace LanleLia.Squid.Instrument
         }
 
         public abstract Status CurrentStatus { get; set; }
-        public abstract string CurrentPerson { get; set; }
-        public abstract string CurrentPlace { get; set; }
-        public abstract string CurrentProject { get; set; }
-        public abstract int UpgradePercentage { get; set; }
+        /// <summary>
+        /// The person, place and project the meter is measuring for. A meter that keeps none has
+        /// none ("") and cannot be given one.
+        /// </summary>
+        public virtual string CurrentPerson
+        {
+            get { return ""; }
+            set { throw new NotSupportedException(); }
+        }
+
+        public virtual string CurrentPlace
+        {
+            get { return ""; }
+            set { throw new NotSupportedException(); }
+        }
+
+        public virtual string CurrentProject
+        {
+            get { return ""; }
+            set { throw new NotSupportedException(); }
+        }
+
+        /// <summary>
+        /// How far a firmware upgrade run through CustomCommand has come; meters that upgrade that
+        /// way override it.
+        /// </summary>
+        public virtual int UpgradePercentage
+        {
+            get { throw new NotSupportedException(); }
+            set { throw new NotSupportedException(); }
+        }
         public abstract Version FirmwareVersion { get; }
         public abstract bool FirstRun { get; }
         public abstract MemoryState Memory { get; }
