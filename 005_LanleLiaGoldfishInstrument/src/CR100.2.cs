@@ -39,7 +39,7 @@ namespace LanleLia.Goldfish.Instrument
                     // During a file transfer a harmless identity query keeps the network link
                     // active; send failures are ignored because the next pass detects a dropped
                     // link.
-                    if (fileTransfer != FileTransferState.None)
+                    if (fileTransfer == FileTransferState.InProgress)
                     {
                         try
                         {
@@ -102,7 +102,7 @@ namespace LanleLia.Goldfish.Instrument
                 if (connectionPlugin.Type == "USB2")
                 {
                     foreach (string dev in connectionPlugin.ListDevices())
-                        list.Add(Create(connectionPlugin.Create(new ConnectionInfo(dev)), core));
+                        list.Add((SLM)Create(connectionPlugin.Create(new ConnectionInfo(dev)), core));
                 }
             }
             

@@ -43,6 +43,7 @@ namespace LanleLia.Goldfish
         private string project = "";
         private Measurement[] timeHistory;
         private bool writeMemoryOK;
+        private int uniqueIdentifier;
         private static readonly string ESC = new string(new char[] { '\x001b' });
 
         public RC110() : this(null, null)
@@ -154,9 +155,13 @@ namespace LanleLia.Goldfish
         {
         }
 
+        /// <summary>
+        /// The reader has no live levels (SupportedLiveDataTypes is empty), so there is nothing to
+        /// switch; the instrument search turns live data on for every instrument it connects.
+        /// </summary>
         public override void EnableLiveData(bool boolean)
         {
-            throw new NotImplementedException();
+            // Nothing to switch on or off.
         }
 
         public void StartFastLiveData(IList<string> types)
@@ -274,10 +279,11 @@ namespace LanleLia.Goldfish
         {
             get
             {
-                return 0;
+                return this.uniqueIdentifier;
             }
             set
             {
+                this.uniqueIdentifier = value;
             }
         }
 
