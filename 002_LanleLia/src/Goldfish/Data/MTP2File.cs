@@ -32,24 +32,7 @@ namespace LanleLia.Goldfish.Data {
         }
         #endregion        
         
-        #region measurement class
-        public class MeasurementPreview {
-            private string measName;
-            private DateTime start;
-            private DateTime end;
-            private string instrument;
-            public string Name { get { return measName; } set { measName = value; } }
-            public DateTime Start { get { return start; } set { start = value; } }
-            public DateTime End { get { return end; } set { end = value; } }
-            public string Instrument { get { return instrument; } set { instrument = value; } }
 
-            public TimeSpan Duration {
-                get { return end - start; }
-            }
-            public MeasurementPreview() {
-            }
-        }
-        #endregion
         
         #region IDataImport Members
         public string Name {
@@ -244,8 +227,8 @@ namespace LanleLia.Goldfish.Data {
                 callback();
             }));
         }
-        public List<MTP2File.MeasurementPreview> ReadPreviewInfo() {
-            List<MTP2File.MeasurementPreview> measurements = new List<MTP2File.MeasurementPreview>();
+        public List<MeasurementPreview> ReadPreviewInfo() {
+            List<MeasurementPreview> measurements = new List<MeasurementPreview>();
             try {
                 // decompress from gzip to temp file
                 string tempFile = Path.GetTempFileName();

@@ -7,42 +7,6 @@ using LanleLia.Squid.Communication;
 
 namespace LanleLia.Squid.Data
 {
-    /// <summary>
-    /// One measured quantity that a time-history chart can plot, with flags for what the data
-    /// offers and what the user has chosen to show.
-    /// </summary>
-    internal class TimeHistoryGraphDataType
-    {
-        public string DataType { get; set; }
-        public string DisplayName { get; set; }
-        public Color Colour { get; set; }
-        public bool HasTimeHistory { get; set; }
-        public bool HasOverall { get; set; }
-        public bool ShowTimeHistory { get; set; }
-        public bool ShowOverall { get; set; }
-        public bool IsApproximate { get; set; }
-
-        public TimeHistoryGraphDataType(string type, string display, bool timeHist, bool overall)
-        {
-            DataType = type;
-            DisplayName = display;
-            HasTimeHistory = timeHist;
-            HasOverall = overall;
-            // New entries always start black, so any other colour has to be assigned after
-            // construction.
-            Colour = Colors.Black;
-        }
-
-        /// <summary>
-        /// The raw type string doubles as the display name, for quantities that need no friendlier
-        /// label.
-        /// </summary>
-        public TimeHistoryGraphDataType(string type, bool timeHist, bool overall)
-            : this(type, type, timeHist, overall)
-        {
-        }
-    }
-
     [Serializable]
     public class Instrument
     {

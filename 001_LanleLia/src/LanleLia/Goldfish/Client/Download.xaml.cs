@@ -282,7 +282,7 @@ namespace LanleLia.Goldfish.Client
 			core.StoringComplete += new GoldfishCore.StoringCompleteHandler(core_StoringComplete);
 			core.StorageStatusChangedEvent += new Core.StorageStatusChangedEventHandler(client_StorageStatusChangedEvent);
 
-			instrument.StatusChanged += new Instrument.StatusChangedEventHandler(instrument_StatusChanged);
+			instrument.StatusChanged += new LanleLia.Squid.Instrument.Instrument.StatusChangedEventHandler(instrument_StatusChanged);
 			instrument.Disconnected += new EventHandler(instrument_Disconnected);
 
 			this.btnDownload.IsEnabled = false;
@@ -340,11 +340,11 @@ namespace LanleLia.Goldfish.Client
 
 		#region "Event Handlers"
 
-		private void instrument_StatusChanged(Instrument sender)
+		private void instrument_StatusChanged(LanleLia.Squid.Instrument.Instrument sender)
 		{
 			if (!this.CheckAccess())
 			{
-				Instrument.StatusChangedEventHandler inst = new Instrument.StatusChangedEventHandler(instrument_StatusChanged);
+				LanleLia.Squid.Instrument.Instrument.StatusChangedEventHandler inst = new LanleLia.Squid.Instrument.Instrument.StatusChangedEventHandler(instrument_StatusChanged);
 				this.Dispatcher.Invoke(inst, sender);
 			}
 			else
@@ -493,7 +493,7 @@ namespace LanleLia.Goldfish.Client
 
                         // RC:110 lists are ordered by sequence number; other meters are ordered by
                         // start time.
-                        if (((Instrument)instrument).Type != "RC:110")
+                        if (((LanleLia.Squid.Instrument.Instrument)instrument).Type != "RC:110")
                         {
                             this.gmList.Sort((GoldfishMeasurementDownload meas1, GoldfishMeasurementDownload meas2) =>
                             {
@@ -565,10 +565,10 @@ namespace LanleLia.Goldfish.Client
 			{
 				if (i.SerialNumber == instrument.SerialNumber)
 				{
-					instrument.StatusChanged -= new Instrument.StatusChangedEventHandler(instrument_StatusChanged);
+					instrument.StatusChanged -= new LanleLia.Squid.Instrument.Instrument.StatusChangedEventHandler(instrument_StatusChanged);
 					instrument.Disconnected -= new EventHandler(instrument_Disconnected);
 					instrument = i;
-					instrument.StatusChanged += new Instrument.StatusChangedEventHandler(instrument_StatusChanged);
+					instrument.StatusChanged += new LanleLia.Squid.Instrument.Instrument.StatusChangedEventHandler(instrument_StatusChanged);
 					instrument.Disconnected += new EventHandler(instrument_Disconnected);
 					break;
 				}
@@ -576,7 +576,7 @@ namespace LanleLia.Goldfish.Client
 
 			// The audio pass is a second request that starts only after time history has been
 			// stored. RC:110 meters never get one.
-			if (this.downloadingAudio && ((Instrument)instrument).Type != "RC:110")
+			if (this.downloadingAudio && ((LanleLia.Squid.Instrument.Instrument)instrument).Type != "RC:110")
 			{
 				instrument.GetMeasurements(selectedMeasurementNumbers.ToArray(), "Audio");
 				downloadFinishType = "Audio";
@@ -903,10 +903,10 @@ namespace LanleLia.Goldfish.Client
 			{
 				if (i.SerialNumber == instrument.SerialNumber)
 				{
-					instrument.StatusChanged -= new Instrument.StatusChangedEventHandler(instrument_StatusChanged);
+					instrument.StatusChanged -= new LanleLia.Squid.Instrument.Instrument.StatusChangedEventHandler(instrument_StatusChanged);
 					instrument.Disconnected -= new EventHandler(instrument_Disconnected);
 					instrument = i;
-					instrument.StatusChanged += new Instrument.StatusChangedEventHandler(instrument_StatusChanged);
+					instrument.StatusChanged += new LanleLia.Squid.Instrument.Instrument.StatusChangedEventHandler(instrument_StatusChanged);
 					instrument.Disconnected += new EventHandler(instrument_Disconnected);
 					break;
 				}
@@ -1203,7 +1203,7 @@ namespace LanleLia.Goldfish.Client
 			core.StoringComplete -= new GoldfishCore.StoringCompleteHandler(core_StoringComplete);
 			core.StorageStatusChangedEvent -= new Core.StorageStatusChangedEventHandler(client_StorageStatusChangedEvent);
 
-			instrument.StatusChanged -= new Instrument.StatusChangedEventHandler(instrument_StatusChanged);
+			instrument.StatusChanged -= new LanleLia.Squid.Instrument.Instrument.StatusChangedEventHandler(instrument_StatusChanged);
 			instrument.Disconnected -= new EventHandler(instrument_Disconnected);
 
 			if (TaskbarManager.IsPlatformSupported)

@@ -66,17 +66,7 @@ namespace LanleLia.Goldfish.Client
 
         private FormStateStore customImageState;
 
-        public class ReportData
-        {
-            public List<string> temporaryFiles { get; set; }
-            public string customLogo { get; set; }
-            public bool generatingNow { get; set; }
-            public bool readyToUse { get; set; }
-            public string reportTemp { get; set; }
-            public string reportSaveFile { get; set; }
-            public LanleLia.Squid.Report.ViewReport preview { get; set; }
-        }
-        private ReportData reportData;
+        private MeasurementControl.ReportData reportData;
         
         #region tabSummary
         private ObservableCollection<DateValueSeriesItem> summaryGraphData;
@@ -134,7 +124,7 @@ namespace LanleLia.Goldfish.Client
             availableTimeHistory = new List<string>();
 
             reportWD = new ReportWizardData();
-            reportData = new ReportData();
+            reportData = new MeasurementControl.ReportData();
             reportData.temporaryFiles = new List<string>();
 
             Gibraltar.Agent.Log.Information("Groups", "Groups Opened", "");

@@ -17,7 +17,7 @@ using System.ComponentModel;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using System.Windows.Documents;
-using LanleLia.Goldfish.Data.MTP2File;
+
 
 namespace LanleLia.Goldfish.Client
 {

@@ -14,7 +14,6 @@ using LanleLia.GUILibrary;
 using LanleLia.Squid.Resources;
 using System.Threading;
 using LanleLia.Squid.Languages;
-using APErrorReport;
 using System.Windows.Threading;
 
 namespace LanleLia.Goldfish.Client

@@ -16,7 +16,6 @@ using LanleLia.Squid.Data;
 using LanleLia.Squid.Database;
 using LanleLia.Squid.Languages;
 using Language = LanleLia.Squid.Languages.Language;
-using LanleLia.Squid.Math;
 using LanleLia.Squid.Report;
 using LanleLia.Squid.Resources;
 using Telerik.Windows.Controls;

@@ -28,7 +28,7 @@ namespace LanleLia.Goldfish.Client
         /// Flags read by the report wizard; each one only switches its section of the report on or
         /// off, and any that is never set stays false.
         /// </summary>
-        public class ReportWizardData
+        public partial class ReportWizardData
         {
             public bool enableDayNight;
             public bool enableTotalMeasurements;
