@@ -158,9 +158,7 @@ namespace Analyzer.Utils
                 }
                 waveOut.DesiredLatency = 500;
                 this.wavePlayer = waveOut;
-                // This removes a handler that was never added to the new player, so
-                // PlaybackStopped is not handled after SetDetails.
-                this.wavePlayer.PlaybackStopped -= new EventHandler<StoppedEventArgs>(this.WavePlayer_PlaybackStopped);
+                this.wavePlayer.PlaybackStopped += new EventHandler<StoppedEventArgs>(this.WavePlayer_PlaybackStopped);
             }
             catch (Exception exp)
             {

@@ -439,7 +439,7 @@ namespace LanleLia.Squid.Instrument
         { }
 
 
-        public enum Status { Running, Stopped, Paused };
+        public enum Status { Running, Stopped, Paused, Idle, Busy, OFF };
         public abstract void MeasurementRestart();
 
         public abstract bool SupportsMeasurementRestart

@@ -6,6 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 
@@ -279,18 +280,18 @@ namespace LanleLia.Goldfish.Client
                 int custom = 3;
                 switch (integrator.exchangeRate)
                 {
-                    case ExchangeRate.DB4:
+                    case ExchangeRate.Q4:
                         {
                             custom = 4;
                             break;
                         }
-                    case ExchangeRate.DB5:
+                    case ExchangeRate.Q5:
                         {
                             custom = 5;
                             break;
                         }
                 }
-                if (integrator.exchangeRate != ExchangeRate.DB3 || integrator.timeWeighting != TimeWeighting.F) // Ignore the default integrator
+                if (integrator.exchangeRate != ExchangeRate.Q3 || integrator.timeWeighting != TimeWeighting.Fast) // Ignore the default integrator
                 {
                     exponential = 2;
                     multiply = custom;
@@ -316,7 +317,7 @@ namespace LanleLia.Goldfish.Client
                 {
                     this.previewCreationTimer.Start();
                     if (this.Parent is GUILibrary.ClosableTabItem)
-                        ((GUILibrary.ClosableTabItem)this.Parent).AddHandler(TabItem.UnselectedEvent, new RoutedEventHandler(ParentTab_Unselected), true);
+                        ((GUILibrary.ClosableTabItem)this.Parent).AddHandler(Selector.UnselectedEvent, new RoutedEventHandler(ParentTab_Unselected), true);
                 }
         }
 
@@ -1374,7 +1375,7 @@ namespace LanleLia.Goldfish.Client
         internal void Close()
         {
             if (this.Parent is GUILibrary.ClosableTabItem)
-                ((GUILibrary.ClosableTabItem)this.Parent).RemoveHandler(TabItem.UnselectedEvent, new RoutedEventHandler(ParentTab_Unselected));
+                ((GUILibrary.ClosableTabItem)this.Parent).RemoveHandler(Selector.UnselectedEvent, new RoutedEventHandler(ParentTab_Unselected));
         }
     }
 }

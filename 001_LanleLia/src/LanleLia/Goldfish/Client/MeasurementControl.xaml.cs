@@ -438,7 +438,7 @@ namespace LanleLia.Goldfish.Client
                                 // The exceedance is computed here against a fixed 115 dB
                                 // threshold. Its label is a literal string, not a Language
                                 // resource.
-                                ValueDisplayHelper(pnlSummary1, GetExceedance(measurement, 115), "115dB(A) Exceedance");
+                                ValueDisplayHelper(pnlSummary1, GetExceedance(measurement, 115), "115dB(A) Exceedance", null);
                             }
                             else
                             {
@@ -457,7 +457,7 @@ namespace LanleLia.Goldfish.Client
                                 ValueDisplayHelper(pnlSummary1, "CalcExposure");
                                 ValueDisplayHelper(pnlSummary1, "CalcEstExposure");
                                 ValueDisplayHelper(pnlSummary1, "ULT");
-                                ValueDisplayHelper(pnlSummary1, GetExceedance(measurement, 115), "115dB(A) Exceedance");
+                                ValueDisplayHelper(pnlSummary1, GetExceedance(measurement, 115), "115dB(A) Exceedance", null);
                             }
                             ValueDisplayHelper(pnlSummary1, "LASMax");
 
@@ -1090,7 +1090,7 @@ namespace LanleLia.Goldfish.Client
 
                         // This shifts the snippet graph to the measurement span before it is drawn
                         // to the image.
-                        this.snippetGraph.Shift(((MeasurementBase)measurement).StartTime, ((MeasurementBase)measurement).EndTime);
+                        this.snippetGraph.Shift(((MeasurementBase)measurement).StartTime, ((MeasurementBase)measurement).EndTime, false);
                         imgAudioSnippets.Source = this.snippetGraph.DrawBitmapSource();
                     }
 
