@@ -476,6 +476,9 @@ namespace LanleLia.Goldfish.Client
 
                 RefreshOctaveTimeHistory((int)scrlOctaveTime.SelectionStart, (int)scrlOctaveTime.SelectionEnd);
                 bdrChartOctave.Margin = new Thickness(0, 0, 0, 30);
+                // The overall view collapses the rows of the playback controls; they come back here.
+                gridOctaveContent.RowDefinitions[1].Height = GridLength.Auto;
+                gridOctaveContent.RowDefinitions[2].Height = GridLength.Auto;
                 btnOctavePlay.Visibility = System.Windows.Visibility.Visible;
                 scrlOctaveTime.Visibility = System.Windows.Visibility.Visible;
                 timeTickBar.Visibility = System.Windows.Visibility.Visible;
