@@ -1301,5 +1301,19 @@ namespace LanleLia.Goldfish
             base.Dispose(disposing);
         }
         #endregion
+
+        /// <summary>
+        /// The code printed in a report's footer that leads back to the measurement it shows:
+        /// the instrument's serial, the measurement's database id and its start time.
+        /// </summary>
+        public string GetTrackingCode(GoldfishMeasurement measurement)
+        {
+            if (measurement == null)
+            {
+                return "";
+            }
+            return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}-{1}-{2:yyyyMMddHHmmss}",
+                measurement.Instrument, measurement.Id, measurement.StartTime);
+        }
     }
 }
