@@ -1267,9 +1267,8 @@ namespace LanleLia.Goldfish.Client
 		}
 
 		/// <summary>
-		/// This returns null when the meter has no current person or does not support one. When no
-		/// name matches, the blank entry is first, so if nothing matches, p ends as the last item
-		/// in the list and that is returned.
+		/// This returns null when the meter has no current person or does not support one, and when
+		/// no person of that name exists or could be created.
 		/// </summary>
 		private Person GetPersonFromInstrument()
 		{
@@ -1313,7 +1312,7 @@ namespace LanleLia.Goldfish.Client
 				return null;
 			}
 
-			return p;
+			return personFound ? p : null;
 		}
 
 		private Place GetPlaceFromInstrument()
@@ -1357,7 +1356,7 @@ namespace LanleLia.Goldfish.Client
 				return null;
 			}
 
-			return p;
+			return placeFound ? p : null;
 		}
 
 		private Project GetProjectFromInstrument()
@@ -1401,7 +1400,7 @@ namespace LanleLia.Goldfish.Client
 				return null;
 			}
 
-			return p;
+			return placeFound ? p : null;
 		}
 
 		private GoldfishMeasurementDownload doubleClickMeasurement;

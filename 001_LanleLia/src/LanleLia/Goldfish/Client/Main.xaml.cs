@@ -257,6 +257,9 @@ namespace LanleLia.Goldfish.Client {
                 this.formState.State["Height"] = this.Height.ToString();
             }
 
+            this.formState.State["Show2DecimalPlaces"] = this.Show2DecimalPlaces.ToString();
+            this.formState.State["TreeWidth2"] = ((int)gridMain.ColumnDefinitions[0].ActualWidth).ToString();
+
             this.formState.Save();
             }
             catch (NullReferenceException) {
@@ -629,7 +632,8 @@ namespace LanleLia.Goldfish.Client {
             glossary.ShowDialog();
         }
         private void mnuExit_Click(object sender, RoutedEventArgs e) {
-            Environment.Exit(1);
+            // Closing runs Window_Closing (saves the session, disposes the core) and Window_Closed (exits).
+            this.Close();
         }
 
         #endregion Menus
@@ -1707,7 +1711,16 @@ namespace LanleLia.Goldfish.Client {
                         ((MenuItem)contextMenu.Items[4]).IsEnabled = (openable|groupOpenable) ? true : false; // When you select multiple and 1 or more is a measurement or group enable remove
                     ((MenuItem)contextMenu.Items[5]).IsEnabled = true;
                     ((MenuItem)contextMenu.Items[6]).IsEnabled = true;
-                    ((MenuItem)contextMenu.Items[7]).IsEnabled = false;
+                    // Measurements shown under a group can be taken out of it.
+                    bool grouped = openable;
+                    foreach (object item in this.treeView.SelectedItems)
+                    {
+                        if (grouped && ((GoldfishMeasurement)item).Group == null)
+                        {
+                            grouped = false;
+                        }
+                    }
+                    ((MenuItem)contextMenu.Items[7]).IsEnabled = grouped;
                     return;
                 }
                 //if Only ONE item is selected
@@ -1721,7 +1734,7 @@ namespace LanleLia.Goldfish.Client {
                         ((MenuItem)contextMenu.Items[4]).IsEnabled = true;
                         ((MenuItem)contextMenu.Items[5]).IsEnabled = true;
                         ((MenuItem)contextMenu.Items[6]).IsEnabled = true;
-                        ((MenuItem)contextMenu.Items[7]).IsEnabled = false;
+                        ((MenuItem)contextMenu.Items[7]).IsEnabled = ((GoldfishMeasurement)this.treeView.SelectedItem).Group != null;
                         if (core.Groups.Length == 0) {
                             ((MenuItem)contextMenu.Items[6]).IsEnabled = false;
                         }

@@ -436,6 +436,17 @@ namespace LanleLia.Goldfish.Client
                 }
             }
 
+            // The hearing protector chosen on the Hearing Defenders tab is stored with the measurement.
+            if (defSelector != null)
+            {
+                try
+                {
+                    defSelector.Close();
+                }
+                catch (DBException)
+                { }
+            }
+
             if (previewCreationTimer != null)
             {
                 previewCreationTimer.Stop();
