@@ -453,6 +453,7 @@ namespace LanleLia.Goldfish.Client {
         private void mnuGettingStarted_Click(object sender, RoutedEventArgs e) {
 
             openMeasurements.Clear();
+            openGroups.Clear();
             tabControl.Items.Clear();
             GoldfishMeasurement tutorialMeasurement = core.LoadMeasurement("PN1126", new DateTime(2010, 01, 27, 21, 54, 59));
             if (tutorialMeasurement != null){
@@ -1035,6 +1036,11 @@ namespace LanleLia.Goldfish.Client {
                     this.OpenMeasurement((GoldfishMeasurement)items[i], true, false);
                     Application.Current.MainWindow.Dispatcher.Invoke(DispatcherPriority.Background, new ThreadStart(delegate { }));
                 
+                }
+                else if (items[i] is Group)
+                {
+                    // The menu offers "Open Groups" when only groups are selected.
+                    this.OpenGroup((Group)items[i]);
                 }
             }
 
@@ -1741,7 +1747,7 @@ namespace LanleLia.Goldfish.Client {
                         else {
                             ((MenuItem)contextMenu.Items[6]).IsEnabled = true;
                         }
-                        if (this.comboSortBy.SelectionBoxItem.Equals("Group")){
+                        if (this.comboSortBy.SelectionBoxItem.Equals(Languages.Language.Group)){
                             ((MenuItem)contextMenu.Items[6]).IsEnabled = true;
                         }
                         return;
