@@ -426,7 +426,7 @@ namespace LanleLia.Goldfish.Client
                         }
                         combineLeq = Convert.ToSingle(Math.Round(CombineLeq(results), 2));
                         
-                        ValueDisplayHelper(pnlSummary1, "Total LAeq", combineLeq, "db", 220);
+                        ValueDisplayHelper(pnlSummary1, "Total LAeq", combineLeq, "dB", 220);
 
                         AddtoDictionary(noiseAtWorkArray);
                         CalculateHighestValues(highestValueArray);
@@ -454,19 +454,19 @@ namespace LanleLia.Goldfish.Client
                         float combineLeq = 0;
                         combineLeq = Convert.ToSingle(Math.Round(CombineLeq(results), 2));
 
-                        ValueDisplayHelper(pnlSummary1, "Total LAeq", combineLeq, "db", 220);
+                        ValueDisplayHelper(pnlSummary1, "Total LAeq", combineLeq, "dB", 220);
 
                         if(sameIntegrator1) 
                         {
                             float combineLavg1 = 0;
                             combineLavg1 = Convert.ToSingle(Math.Round(CombineLeq(lavg1List), 2));
-                            ValueDisplayHelper(pnlSummary1, "Total Lavg1", combineLavg1, "db", 220);
+                            ValueDisplayHelper(pnlSummary1, "Total Lavg1", combineLavg1, "dB", 220);
                         }
                         if (sameIntegrator2)
                         {
                             float combineLavg2 = 0;
                             combineLavg2 = Convert.ToSingle(Math.Round(CombineLeq(lavg2List), 2));
-                            ValueDisplayHelper(pnlSummary1, "Total Lavg2", combineLavg2, "db", 220);
+                            ValueDisplayHelper(pnlSummary1, "Total Lavg2", combineLavg2, "dB", 220);
                         }
 
                         AddtoDictionary(noiseAtWorkArray);
