@@ -692,17 +692,17 @@ namespace LanleLia.Goldfish.Client
                 // items.
                 if (previousTab == tabSummary || reportWD.quickReport == LanleLia.Squid.Languages.Language.Report_Summary || selectedReport == LanleLia.Squid.Languages.Language.Report_Summary)
                 {
-                    if (cmbView.SelectedItem == LanleLia.Squid.Languages.Language.NoiseAtWorkUK)
+                    if ((string)cmbView.SelectedItem == LanleLia.Squid.Languages.Language.NoiseAtWorkUK)
                     {
                         types.Add(Tuple.Create("TimeHistory", "LAeq"));
                         types.Add(Tuple.Create("TimeHistory", "LCPeak"));
                     }
-                    else if (cmbView.SelectedItem == LanleLia.Squid.Languages.Language.NoiseAtWorkEU)
+                    else if ((string)cmbView.SelectedItem == LanleLia.Squid.Languages.Language.NoiseAtWorkEU)
                     {
                         types.Add(Tuple.Create("TimeHistory", "LAeq"));
                         types.Add(Tuple.Create("TimeHistory", "LCPeak"));
                     }
-                    else if (cmbView.SelectedItem == LanleLia.Squid.Languages.Language.NoiseAtWorkDose)
+                    else if ((string)cmbView.SelectedItem == LanleLia.Squid.Languages.Language.NoiseAtWorkDose)
                     {
                         types.Add(Tuple.Create("TimeHistory", "LAeq"));
                         types.Add(Tuple.Create("TimeHistory", "LCPeak"));
@@ -711,7 +711,7 @@ namespace LanleLia.Goldfish.Client
                         types.Add(Tuple.Create("TimeHistory", "Lavg"));
                         types.Add(Tuple.Create("TimeHistory", "Lavg2"));
                     }
-                    else if (cmbView.SelectedItem == LanleLia.Squid.Languages.Language.Environmental)
+                    else if ((string)cmbView.SelectedItem == LanleLia.Squid.Languages.Language.Environmental)
                     {
                         types.Add(Tuple.Create("TimeHistory", "LAeq"));
                         types.Add(Tuple.Create("TimeHistory", "LAF"));
