@@ -23,6 +23,7 @@ namespace Analyzer
         {
             var urlUpdateCheck = "http://updates.example/updates/software/AnalyzerPlusSetup.exe";
             var localFileAnalyzerPlusInstaller = Path.Combine(Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Northwind Meters"), "Updates"), "AnalyzerPlusInstaller.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(localFileAnalyzerPlusInstaller));
 
             try
             {
