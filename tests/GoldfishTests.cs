@@ -2,6 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using LanleLia.Data;
 using LanleLia.Goldfish;
 using LanleLia.Goldfish.Data;
@@ -10,6 +14,7 @@ using LanleLia.Squid.Data.Calculation;
 using LanleLia.Squid.Database;
 using Xunit;
 using Measurement = LanleLia.Squid.Data.Measurement;
+using SquidSLM = LanleLia.Squid.Instrument.SLM;
 
 namespace LanleLia.Tests
 {
@@ -196,6 +201,51 @@ namespace LanleLia.Tests
         }
 
         [Fact]
+        public void TimeHistoriesArriveThroughTheStorageQueueAndAreFoundForTheMeasurement()
+        {
+            DateTime start = new DateTime(2024, 3, 4, 9, 0, 0);
+            core.StoreMeasurementsNow(new[] { Downloaded(1, start, 4, "Octave", 80f) });
+            GoldfishMeasurement measurement = core.LoadMeasurement(core.CurrentDownloadIdList[1]);
+
+            Measurement broadband = TimeHistory(measurement, "LAeq", "ushort*10", new byte[] { 0x20, 0x03, 0x2A, 0x03 });
+            Measurement octave = TimeHistory(measurement, "Leq", "octave", new byte[40]);
+            List<string> stored = new List<string>();
+            ManualResetEvent done = new ManualResetEvent(false);
+            core.StoringComplete += type => { lock (stored) { stored.Add(type); } done.Set(); };
+            int called = 0;
+            core.StoreTimeHistoryCalled += (sender, e) => called++;
+            core.StoreMeasurements(new[] { broadband, octave });
+            Assert.Equal(1, called);
+            Assert.True(done.WaitOne(10000));
+            Assert.Equal(new[] { "TimeHistory" }, stored);
+
+            double samplesPerSecond;
+            Assert.Equal(new[] { "LAeq" }, core.GetAvailableTimeHistory(measurement, out samplesPerSecond));
+            Assert.Equal(2.0, samplesPerSecond);
+            Assert.Equal(new[] { "Octave" }, core.GetAvailableOctaveTimeHistory(measurement));
+            float interval;
+            string parameterData;
+            Assert.Equal(40, core.GetOctaveTimeHistory(measurement, out interval, out parameterData).Length);
+            Assert.Equal(500f, interval);
+        }
+
+        private static Measurement TimeHistory(GoldfishMeasurement measurement, string name, string parameterData, byte[] data)
+        {
+            Measurement th = new Measurement();
+            th.TableName = "TimeHistory";
+            th.AddMeasurementValue("StartTime", measurement.StartTime);
+            th.AddMeasurementValue("EndTime", measurement.EndTime);
+            th.AddMeasurementValue("Instrument", measurement.Instrument);
+            th.AddMeasurementValue("Measurement", measurement.Id);
+            th.AddMeasurementValue("Name", name);
+            th.AddMeasurementValue("Units", "dB");
+            th.AddMeasurementValue("StorageRate", 500f);
+            th.AddMeasurementValue("Data", data);
+            th.ParameterData = parameterData;
+            return th;
+        }
+
+        [Fact]
         public void TreeQueriesFindMeasurementsByOrganisationInstrumentGroupAndText()
         {
             int person = Insert("INSERT INTO Person (Identifier, FirstNames, LastName) VALUES ('P1', 'Bo', 'Ek')");
@@ -337,6 +387,79 @@ namespace LanleLia.Tests
             Assert.Equal(5, band);
             flat[5] = 51f;
             Assert.Equal(50, GoldfishMeasurement.FindNC(out band, flat), 1);
+        }
+
+        [Fact]
+        public void TheCommsServiceFindsADoseBadgeReaderThroughThePlugins()
+        {
+            // A simulated reader behind the USB stand-in: it answers the ID request with its
+            // type and serial number.
+            TcpListener device = new TcpListener(IPAddress.Loopback, 0);
+            device.Start();
+            Thread answer = new Thread(() =>
+            {
+                try
+                {
+                    using (TcpClient client = device.AcceptTcpClient())
+                    {
+                        NetworkStream stream = client.GetStream();
+                        byte[] buffer = new byte[256];
+                        string received = "";
+                        int read;
+                        while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
+                        {
+                            received += Encoding.ASCII.GetString(buffer, 0, read);
+                            if (received.Contains("[000ID\n"))
+                            {
+                                received = "";
+                                byte[] reply = Encoding.ASCII.GetBytes("[0000^G22-R  12345\r\n");
+                                stream.Write(reply, 0, reply.Length);
+                            }
+                        }
+                    }
+                }
+                catch (Exception)
+                {
+                    // The listener is stopped at the end of the test.
+                }
+            });
+            answer.IsBackground = true;
+            answer.Start();
+            Environment.SetEnvironmentVariable("FTD2XX_NET_DEVICES", "DOSE READER@" + ((IPEndPoint)device.LocalEndpoint).Port);
+
+            string plugins = Path.Combine(System.Windows.Forms.Application.StartupPath, "plugins");
+            Directory.CreateDirectory(plugins);
+            string[] copies = new[] { "LanleLia.Squid.Communication.dll", "LanleLia.Goldfish.dll" };
+            foreach (string dll in copies)
+            {
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, dll), Path.Combine(plugins, dll), true);
+            }
+            CommsAPI comms = null;
+            try
+            {
+                comms = new CommsAPI();
+                DateTime until = DateTime.Now.AddSeconds(20);
+                while (comms.ConnectedInstrumentsList.Length == 0 && DateTime.Now < until)
+                {
+                    Thread.Sleep(100);
+                }
+                SquidSLM found = Assert.Single(comms.ConnectedInstrumentsList);
+                Assert.Equal("12345", found.SerialNumber);
+                Assert.Equal(LanleLia.Squid.NoiseSystem.CommsAPI, found.CurrentNoiseSystem);
+            }
+            finally
+            {
+                if (comms != null)
+                {
+                    comms.Stop();
+                }
+                device.Stop();
+                Environment.SetEnvironmentVariable("FTD2XX_NET_DEVICES", null);
+                foreach (string dll in copies)
+                {
+                    File.Delete(Path.Combine(plugins, dll));
+                }
+            }
         }
 
         [Fact]
