@@ -9,6 +9,7 @@ namespace LanleLia.Tests
     /// <summary>
     /// Plug-in discovery: PluginLoader scans the plugins folder beside the program.
     /// </summary>
+    [Collection("Plugins")]
     public class SquidPluginTests
     {
         [Fact]

@@ -278,7 +278,7 @@ namespace LanleLia.Tests
 
         // ---- helpers --------------------------------------------------------------------------
 
-        private static List<KeyValuePair<string, byte[]>> StandardSettings()
+        internal static List<KeyValuePair<string, byte[]>> StandardSettings()
         {
             GuiFChunk gui = new GuiFChunk();
             gui.language = LanleLia.Goldfish.Stream.Language.English;
@@ -318,7 +318,7 @@ namespace LanleLia.Tests
         /// A "SET " file as the instrument writes it, ending in the "chka" chunk whose value is
         /// the sum of every 32-bit word before it.
         /// </summary>
-        private static byte[] BuildSettingsFile(List<KeyValuePair<string, byte[]>> chunks, bool withChecksum)
+        internal static byte[] BuildSettingsFile(List<KeyValuePair<string, byte[]>> chunks, bool withChecksum)
         {
             List<byte[]> parts = new List<byte[]>();
             parts.Add(Encoding.ASCII.GetBytes("SET "));
@@ -378,7 +378,7 @@ namespace LanleLia.Tests
             return Concat(Encoding.ASCII.GetBytes("RIFF"), BitConverter.GetBytes((uint)body.Length), body);
         }
 
-        private static byte[] Record(float[] values, uint? flags)
+        internal static byte[] Record(float[] values, uint? flags)
         {
             List<byte> record = new List<byte>();
             foreach (float value in values)
@@ -402,7 +402,7 @@ namespace LanleLia.Tests
             return lists;
         }
 
-        private static byte[] Chunk(string name, byte[] body)
+        internal static byte[] Chunk(string name, byte[] body)
         {
             byte[] padded = new byte[body.Length + (body.Length & 1)];
             body.CopyTo(padded, 0);
@@ -416,7 +416,7 @@ namespace LanleLia.Tests
             return part;
         }
 
-        private static byte[] Concat(params byte[][] parts)
+        internal static byte[] Concat(params byte[][] parts)
         {
             MemoryStream all = new MemoryStream();
             foreach (byte[] part in parts)
