@@ -167,16 +167,24 @@ namespace LanleLia.Tests
             Assert.Equal("12345", cr100.SerialNumber);
             Assert.Equal("CR:171A", cr100.SubType);
 
+            // Rows keyed by the instrument's record, as a core storing by instrument keeps them.
+            cr100.CurrentNoiseSystem = NoiseSystem.Predictor;
             cr100.ListMeasurements();
             WaitFor(() => Count("Measurement") == 1, "the measurement list");
-            Assert.Equal(2, Count("Calibration"));
+            using (DBReader r = Query("SELECT Instrument, StartTime FROM Measurement"))
+            {
+                Assert.True(r.Read());
+                Assert.Equal("1", r.GetString(0));
+                Assert.Equal(new DateTime(2020, 9, 13, 12, 26, 40), DateTime.Parse(r.GetString(1), CultureInfo.InvariantCulture));
+            }
 
             cr100.GetMeasurements(new int[] { 7 }, "TimeHistory");
             WaitFor(() => Count("TimeHistory") > 0, "the time history");
-            using (DBReader r = Query("SELECT StartTime FROM TimeHistory WHERE Name = 'LAF'"))
+            using (DBReader r = Query("SELECT Instrument, StartTime FROM TimeHistory WHERE Name = 'LAF'"))
             {
                 Assert.True(r.Read());
-                Assert.Equal(new DateTime(2020, 9, 13, 12, 26, 40), DateTime.Parse(r.GetString(0), CultureInfo.InvariantCulture));
+                Assert.Equal("1", r.GetString(0));
+                Assert.Equal(new DateTime(2020, 9, 13, 12, 26, 40), DateTime.Parse(r.GetString(1), CultureInfo.InvariantCulture));
             }
         }
 

@@ -122,10 +122,7 @@ namespace LanleLia.Goldfish.Instrument
                     Log.Information("Nova", "Nova Measurement Numbers", "Measurements on Nova: "+loadedMeasurements.Length);
                     core.StoreMeasurements(loadedMeasurements);
                     if (loadedMeasurements.Length == 0)
-                        System.Windows.Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, (System.Action)delegate
-                        {
-                            MessageBox.Show(Application.Current.MainWindow, "No measurements on device", "Contoso Nova", MessageBoxButton.OK, MessageBoxImage.Asterisk);
-                        });
+                        ShowNoMeasurements();
                 }));
                 return;
             }
@@ -151,6 +148,18 @@ namespace LanleLia.Goldfish.Instrument
                 }));
                 return;
             }
+        }
+
+        /// <summary>
+        /// Tells the user on the UI thread that the drive holds no measurements. Kept apart from
+        /// the listing so that the listing itself needs no window.
+        /// </summary>
+        private static void ShowNoMeasurements()
+        {
+            System.Windows.Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, (System.Action)delegate
+            {
+                MessageBox.Show(Application.Current.MainWindow, "No measurements on device", "Contoso Nova", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+            });
         }
 
         public override void ListMoreMeasurements()

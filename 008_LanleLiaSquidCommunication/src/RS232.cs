@@ -7,7 +7,7 @@ namespace LanleLia.Squid.Communication
     /// <summary>
     /// RS232 connection: a serial port with the settings of the connection info.
     /// </summary>
-    internal class RS232 : StreamConnection
+    internal class RS232 : TCPIP
     {
         #region Members
         private SerialPort port;

@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 
 namespace LanleLia.Squid.Communication
 {
@@ -15,7 +14,7 @@ namespace LanleLia.Squid.Communication
     /// USB connection to a meter that shows up as a drive ("USB2"): files are read from the drive,
     /// commands go over its command channel.
     /// </summary>
-    internal class USB2 : StreamConnection
+    internal class USB2 : TCPIP
     {
         /// <summary>
         /// Environment setting listing the meter drives ("folder@port;...").
@@ -24,7 +23,6 @@ namespace LanleLia.Squid.Communication
 
         #region Members
         protected string deviceName;
-        private TcpClient client;
         #endregion Members
 
         #region Constructor
@@ -68,30 +66,8 @@ namespace LanleLia.Squid.Communication
             {
                 throw new CommunicationException("DeviceNotFound");
             }
-            try
-            {
-                client = new TcpClient();
-                client.NoDelay = true;
-                client.Connect(IPAddress.Loopback, port);
-            }
-            catch (SocketException ex)
-            {
-                client = null;
-                throw new CommunicationException("UnableToOpenPort", ex);
-            }
+            client = Open(IPAddress.Loopback.ToString(), port);
             return Open(client.GetStream());
-        }
-
-        /// <summary>
-        /// Closes the command channel.
-        /// </summary>
-        public override void Disconnect()
-        {
-            base.Disconnect();
-            if (client != null)
-            {
-                client.Close();
-            }
         }
 
         /// <summary>
