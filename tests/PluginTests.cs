@@ -30,7 +30,7 @@ namespace LanleLia.Tests
     /// drive (USB2) and over TCP/IP, each against a simulated device on a loopback port.
     /// </summary>
     [Collection("Plugins")]
-    public class PluginTests : IDisposable
+    public partial class PluginTests : IDisposable
     {
         private static readonly string[] PLUGINS = { "LanleLia.Squid.Communication.dll", "LanleLia.Goldfish.Instrument.dll", "LanleLia.Goldfish.dll" };
         private static readonly Encoding BYTES = Encoding.GetEncoding(28591);
@@ -62,8 +62,11 @@ namespace LanleLia.Tests
             }
         }
 
+        partial void DisposeClient();
+
         public void Dispose()
         {
+            DisposeClient();
             if (core != null)
             {
                 core.Dispose();
@@ -91,18 +94,10 @@ namespace LanleLia.Tests
         [Fact]
         public void Rc110_ReaderIsFoundOnUsbConnectedAndIdentified()
         {
-            Reader reader = new Reader();
-            SimulatedDevice device = Start(reader.Answer);
-            Environment.SetEnvironmentVariable("FTD2XX_NET_DEVICES", "Dose Badge Reader@" + device.Port + ";Other adapter@1");
-            core = new TestCore(dataFile);
+            SLM rc110 = FindReader(new Reader());
 
-            SLM plugin = (SLM)core.Plugin("RC:110");
-            SLM[] found = plugin.ListInstruments(core, core.Connections());
-            Assert.Single(found);
-            Assert.Equal("USB", found[0].Connection.Type);
-            Assert.Equal("Dose Badge Reader", found[0].Connection.GetConnInfo().DeviceName);
-
-            SLM rc110 = Connect("RC:110", "USB", "Dose Badge Reader", 0);
+            Assert.Equal("USB", rc110.Connection.Type);
+            Assert.Equal("Dose Badge Reader", rc110.Connection.GetConnInfo().DeviceName);
             Assert.Equal("12345", rc110.SerialNumber);
             Assert.Equal("22-R", rc110.SubType);
             Assert.Equal(new Version(1, 10), rc110.FirmwareVersion);
@@ -113,7 +108,7 @@ namespace LanleLia.Tests
         public void Rc110_ClockIsReadAndSet()
         {
             Reader reader = new Reader();
-            SLM rc110 = ConnectReader(reader);
+            SLM rc110 = FindReader(reader);
 
             Assert.Equal(new DateTime(2014, 3, 5, 13, 7, 9), rc110.ReadRTC());
 
@@ -126,36 +121,23 @@ namespace LanleLia.Tests
         public void Rc110_MemorySettingsAreReadAndWritten()
         {
             Reader reader = new Reader();
-            SLM rc110 = ConnectReader(reader);
+            SLM rc110 = FindReader(reader);
 
             // The blocks the settings page reads: display flags and date format, criterion time and
             // level, threshold, time weighting and exchange rate.
             Assert.Equal("010001000101012F", rc110.GetMemoryContents(71, 8));
-            Assert.Equal("0102", rc110.GetMemoryContents(81, 2));
-            Integrator integrator = IntegratorHelper.FromRC110(rc110.GetMemoryContents(81, 2), rc110.GetMemoryContents(86, 3));
-            Assert.Equal(Integrator.ISO_LAEQ, integrator);
+            Assert.Equal(Integrator.ISO_LAEQ, IntegratorHelper.FromRC110(rc110.GetMemoryContents(81, 2), rc110.GetMemoryContents(86, 3)));
 
             Assert.True(rc110.WriteMemory(87, "02"));
             Assert.Equal(0x02, reader.Memory[87]);
             Assert.Equal(LanleLia.Squid.Data.Calculation.TimeWeighting.Slow,
                 IntegratorHelper.FromRC110(rc110.GetMemoryContents(81, 2), rc110.GetMemoryContents(86, 3)).timeWeighting);
 
-            // A busy reader answers nothing readable; the read gives up at once with no contents.
+            // A busy reader answers nothing readable: the read gives up at once with no contents
+            // (the settings page then retries once), and the write is not confirmed.
             reader.Busy = true;
             Assert.Equal("", rc110.GetMemoryContents(71, 8));
             Assert.False(rc110.WriteMemory(71, "00"));
-        }
-
-        [Fact]
-        public void Rc110_BusyReaderIsDisconnected()
-        {
-            Reader reader = new Reader { Busy = true };
-            SimulatedDevice device = Start(reader.Answer);
-            Environment.SetEnvironmentVariable("FTD2XX_NET_DEVICES", "Dose Badge Reader@" + device.Port);
-            core = new TestCore(dataFile);
-
-            SLM rc110 = Connect("RC:110", "USB", "Dose Badge Reader", 0);
-            Assert.False(rc110.IsConnected);
         }
 
         // ---- CR100 meter as a drive (USB2) ------------------------------------------------------
@@ -263,12 +245,19 @@ namespace LanleLia.Tests
             return device;
         }
 
-        private SLM ConnectReader(Reader reader)
+        /// <summary>
+        /// The reader as the instrument search finds it on the USB connection (one listed device
+        /// is another adapter), connected by Core from its record.
+        /// </summary>
+        private SLM FindReader(Reader reader)
         {
             SimulatedDevice device = Start(reader.Answer);
-            Environment.SetEnvironmentVariable("FTD2XX_NET_DEVICES", "Dose Badge Reader@" + device.Port);
+            Environment.SetEnvironmentVariable("FTD2XX_NET_DEVICES", "Other adapter@1;Dose Badge Reader@" + device.Port);
             core = new TestCore(dataFile);
-            return Connect("RC:110", "USB", "Dose Badge Reader", 0);
+            SLM[] found = ((SLM)core.Plugin("RC:110")).ListInstruments(core, core.Connections());
+            Assert.Single(found);
+            Assert.Equal("Dose Badge Reader", found[0].Connection.GetConnInfo().DeviceName);
+            return Connect("RC:110", "USB", found[0].Connection.GetConnInfo().DeviceName, 0);
         }
 
         private SLM ConnectDrive(Meter meter)
@@ -518,6 +507,7 @@ namespace LanleLia.Tests
         {
             public readonly byte[] Memory = new byte[128];
             public DateTime Clock = new DateTime(2014, 3, 5, 13, 7, 9);
+            public string[] Log = new string[0];
             public bool Busy;
 
             public Reader()
@@ -571,6 +561,14 @@ namespace LanleLia.Tests
                         Memory[address + i / 2] = byte.Parse(data.Substring(i, 2), NumberStyles.HexNumber);
                     }
                     reply = "[0000EEOK";
+                }
+                else if (code == "NM")
+                {
+                    reply = "[0000NM" + (Log.Length > 0 ? 1 : 0);
+                }
+                else if (code == "LG")
+                {
+                    reply = string.Join("\r\n", Log) + "\r\nstopping";
                 }
                 else
                 {

@@ -120,7 +120,19 @@ namespace LanleLia.Squid
                         // added from it stay in the lists, but its name is not recorded.
                         var asm = System.Reflection.Assembly.LoadFrom(file);
 
-                        foreach (var type in asm.GetTypes())
+                        // A type that cannot load (a settings page where WPF is missing, as under
+                        // Mono) leaves the file's other types usable.
+                        System.Type[] types;
+                        try
+                        {
+                            types = asm.GetTypes();
+                        }
+                        catch (System.Reflection.ReflectionTypeLoadException ex)
+                        {
+                            types = System.Array.FindAll(ex.Types, t => t != null);
+                        }
+
+                        foreach (var type in types)
                         {
 
                             // try to load instrument plugins
