@@ -182,7 +182,7 @@ namespace LanleLia.Tests
             Execute(dbB, "INSERT INTO Measurement (Name, Type) VALUES ('Already there', 'Basic')");
             MTP2File import = new MTP2File();
             import.SetupImport(Properties("Database", new DBConnection(dbB), "FileName", package, "AudioPath", audioB));
-            MTP2File.MeasurementPreview preview = import.ReadPreviewInfo().Single();
+            LanleLia.Data.ImportExport.MeasurementPreview preview = import.ReadPreviewInfo().Single();
             Assert.Equal("Test", preview.Name);
             Assert.Equal(TimeSpan.FromHours(1), preview.Duration);
             Wait(import.DoImport);

@@ -167,7 +167,7 @@ namespace LanleLia.Goldfish.Data.ImportExport
             int thDeltaT = int.Parse(thParts[2].Substring(8, 2), Converter.INTERNAL_CULTURE);
 
             // Tokens five and six are joined and parsed as a start date and time of the form
-            // date:dd/MM/yyyy followed by time:HH:mm.
+            // date:dDDmMMyYYYY followed by time:hHHnMM, e.g. "date:d15m03y2020" "time:h09n30".
             DateTime startTime = DateTime.ParseExact((thParts[4] + thParts[5]), @"\da\te:\ddd\mMM\yyyyy\ti\me:\hHHnmm", null);
 
             List<Marker> thList = new List<Marker>();
@@ -291,7 +291,7 @@ namespace LanleLia.Goldfish.Data.ImportExport
                 m.AddMeasurementValue("StartTime", thMarker.Start);
                 m.AddMeasurementValue("EndTime", thMarker.End);
                 m.AddMeasurementValue("Type", thMarker.StoredTypeString);
-                m.AddMeasurementValue("Label", thMarker.ID);
+                m.AddMeasurementValue("Label", thMarker.Name);
                 m.AddMeasurementValue("Exclude", thMarker.Exclude);
 
                 timeHistory.Add(m);
@@ -322,7 +322,7 @@ namespace LanleLia.Goldfish.Data.ImportExport
             th.AddMeasurementValue("StorageRate", thDeltaT * 1000);
 
             if (integrator != null)
-                th.ParameterData = "ushort[+50*100];NoOL" + integrator.ToDBParamData();
+                th.ParameterData = "ushort[+50*100];NoOL;" + integrator.ToDBParamData();
             else
                 th.ParameterData = "ushort[+50*100];NoOL";
 
@@ -393,7 +393,7 @@ namespace LanleLia.Goldfish.Data.ImportExport
                 twaTh.AddMeasurementValue("StorageRate", thDeltaT * 1000);
 
                 if (integrator != null)
-                    twaTh.ParameterData = "ushort[+50*100];NoOL" + integrator.ToDBParamData();
+                    twaTh.ParameterData = "ushort[+50*100];NoOL;" + integrator.ToDBParamData();
                 else
                     twaTh.ParameterData = "ushort[+50*100];NoOL";
 
