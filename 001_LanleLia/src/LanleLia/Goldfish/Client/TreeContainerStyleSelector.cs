@@ -72,15 +72,19 @@ namespace LanleLia.Goldfish.Client {
         }
 
         /// <summary>
-        /// String items are instrument keys. The icon comes from the instrument's type, with colons
-        /// removed before prefix matching. Unknown keys, unmatched prefixes or a null dictionary
-        /// all fall back to the "instruments" image.
+        /// Items are instruments, or their keys in the dictionary. The icon comes from the
+        /// instrument's type, with colons removed before prefix matching. Unknown keys, unmatched
+        /// prefixes or a null dictionary all fall back to the "instruments" image.
         /// </summary>
         public override Style SelectStyle(object item, System.Windows.DependencyObject container) {
-            if (item != null && item is String) {
+            if (item is GoldfishInstrument || item is String) {
                 String key = "instruments";
-                if (instruments != null && instruments.ContainsKey((String)item)) {
-                    String type = instruments[(String)item].type.Replace(":", "");
+                GoldfishInstrument instrument = item as GoldfishInstrument;
+                if (instrument == null && instruments != null && instruments.ContainsKey((String)item)) {
+                    instrument = instruments[(String)item];
+                }
+                if (instrument != null) {
+                    String type = instrument.type.Replace(":", "");
                     // The CR15 to CR19 prefixes are tested before CR1 could match anything. Since
                     // CR11 is tested after CR8, "CR11..." never reaches the CR8 branch.
                     if (type.StartsWith("CR15") || type.StartsWith("CR16") || type.StartsWith("CR17") || type.StartsWith("CR18") || type.StartsWith("CR19")) {
