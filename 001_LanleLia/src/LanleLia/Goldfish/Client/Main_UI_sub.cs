@@ -262,6 +262,12 @@ namespace LanleLia.Goldfish.Client
 
         void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            // A start-up that failed shows no half-loaded main window: the error goes on to
+            // Program.Main, which logs it and offers the error report.
+            if (e.Error != null)
+            {
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.Error).Throw();
+            }
             mainWindow.Show();
             Close();
         }
