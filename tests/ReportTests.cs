@@ -20,11 +20,6 @@ namespace LanleLia.Tests
     public class ReportFixture : IDisposable
     {
         public const string DEFENDER = "Report test maker";
-        /// <summary>
-        /// GoldfishCore does not start under Mono yet: its GoldfishPluginLoader holds a field of the WPF
-        /// InstrumentSettings type, which Mono cannot load (the tests pass when no plug-ins are loaded).
-        /// </summary>
-        public const string WAITS = "waits for GoldfishCore to start under Mono";
         public readonly string DataFile = Path.Combine(Path.GetTempPath(), "lanlelia-report-" + Guid.NewGuid().ToString("N") + ".piapd");
         public readonly string SettingsFile = GoldfishCore.MAIN_PATH + GoldfishCore.SETTINGS_DB_FILE;
         public readonly GoldfishCore Core;
@@ -32,6 +27,12 @@ namespace LanleLia.Tests
 
         public ReportFixture()
         {
+            // MAIN_PATH lies under the user's application-data folder; point that at a temporary one
+            // unless another test already has.
+            if (Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") == null)
+            {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "lanlelia-report-" + Guid.NewGuid().ToString("N")));
+            }
             string schema = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Database", "schema.sql"));
             File.WriteAllBytes(DataFile, new byte[0]);
             DBConnection data = new DBConnection(DataFile);
@@ -68,12 +69,20 @@ namespace LanleLia.Tests
             }
             DBConnection settings = new DBConnection(SettingsFile);
             settings.Open();
-            settings.Execute(new DBCommand("INSERT INTO Defender (Manufacturer, Name, Type, Approval, Notes, APV31, APV63, APV125, APV250, APV500, APV1000, APV2000, APV4000, APV8000, APV16000) VALUES ('" + DEFENDER + "', 'Plug', 'Plug', 'EN 352', '', 20, 20, 20, 20, 20, 20, 20, 20, 20, 20)"));
+            settings.Execute(ForDefender("DELETE FROM Defender WHERE Manufacturer = @Manufacturer"));
+            settings.Execute(ForDefender("INSERT INTO Defender (Manufacturer, Name, Type, Approval, Notes, APV31, APV63, APV125, APV250, APV500, APV1000, APV2000, APV4000, APV8000, APV16000) VALUES (@Manufacturer, 'Plug', 'Plug', 'EN 352', '', 20, 20, 20, 20, 20, 20, 20, 20, 20, 20)"));
             settings.Close();
             settings.Dispose();
 
             string folder = Path.Combine(Path.GetTempPath(), "lanlelia-report-audio");
             Core = new GoldfishCore(new Settings(new DatabaseInfo { Path = DataFile }, null, folder, folder, false));
+        }
+
+        private static DBCommand ForDefender(string sql)
+        {
+            DBCommand command = new DBCommand(sql);
+            command.AddParameter("@Manufacturer", DEFENDER);
+            return command;
         }
 
         private static int AddMeasurement(DBConnection data, string name, DateTime start, DateTime end, Dictionary<string, string> values)
@@ -105,7 +114,7 @@ namespace LanleLia.Tests
         {
             DBConnection settings = new DBConnection(SettingsFile);
             settings.Open();
-            settings.Execute(new DBCommand("DELETE FROM Defender WHERE Manufacturer = '" + DEFENDER + "'"));
+            settings.Execute(ForDefender("DELETE FROM Defender WHERE Manufacturer = @Manufacturer"));
             settings.Close();
             settings.Dispose();
             Core.Dispose();
@@ -141,9 +150,11 @@ namespace LanleLia.Tests
     }
 
     /// <summary>
-    /// Reports made as the client makes them: a template of Report.REPORTS_DIR, GoldfishReport on the
+    /// Reports made as the client makes them (in one collection with the other GoldfishCore tests,
+    /// which share the settings database in MAIN_PATH): a template of Report.REPORTS_DIR, GoldfishReport on the
     /// core, Generate, and the XML (and HTML through Report.xslt) it writes.
     /// </summary>
+    [Collection("GoldfishCore")]
     public class ReportTests : IClassFixture<ReportFixture>, IDisposable
     {
         private readonly ReportFixture fixture;
@@ -215,7 +226,7 @@ namespace LanleLia.Tests
             return null;
         }
 
-        [Fact(Skip = ReportFixture.WAITS)]
+        [Fact]
         public void MeasurementSummaryShowsTheStoredValuesAndTheOctaveChart()
         {
             GoldfishReport report = new GoldfishReport(Path.Combine(Report.REPORTS_DIR, "Summary.xml"), fixture.Core);
@@ -247,7 +258,7 @@ namespace LanleLia.Tests
             Assert.DoesNotContain("NaN", html);
         }
 
-        [Fact(Skip = ReportFixture.WAITS)]
+        [Fact]
         public void ExposureReportTotalsTheGroupsMeasurementsAndTheActionLevels()
         {
             GoldfishMeasurement[] measurements = { fixture.Core.LoadMeasurement(fixture.PressId), fixture.Core.LoadMeasurement(fixture.SawId) };
@@ -288,7 +299,7 @@ namespace LanleLia.Tests
             Assert.Equal(LanleLia.Squid.Languages.Language.No, Row(doc, LanleLia.Squid.Languages.Language.LegalPeakLimit)[2]);
         }
 
-        [Fact(Skip = ReportFixture.WAITS)]
+        [Fact]
         public void HearingDefenderReportGivesTheAssumedLevelBehindTheSelectedProtector()
         {
             GoldfishReport report = new GoldfishReport(Path.Combine(Report.REPORTS_DIR, "Hearing Defender.xml"), fixture.Core);
@@ -314,7 +325,7 @@ namespace LanleLia.Tests
             Assert.Single(doc.SelectNodes("//image").Cast<XmlNode>().Where(n => n.InnerText.Contains("_image")));
         }
 
-        [Fact(Skip = ReportFixture.WAITS)]
+        [Fact]
         public void AValueTheMeasurementLacksFallsToTheBaseReport()
         {
             string template = Path.Combine(Path.GetTempPath(), "lanlelia-template-" + Guid.NewGuid().ToString("N") + ".xml");
