@@ -10,6 +10,8 @@ using System.Threading;
 using LanleLia.Goldfish.Stream;
 using LanleLia.Audio;
 using LanleLia.Betta.Data.Calculation;
+using LanleLia.Data;
+using LanleLia.Goldfish;
 using LanleLia.Squid;
 using LanleLia.Squid.Communication;
 using LanleLia.Squid.Data.Calculation;
@@ -30,7 +32,7 @@ namespace LanleLia.Tests
     /// drive (USB2) and over TCP/IP, each against a simulated device on a loopback port.
     /// </summary>
     [Collection("Plugins")]
-    public partial class PluginTests : IDisposable
+    public class PluginTests : IDisposable
     {
         private static readonly string[] PLUGINS = { "LanleLia.Squid.Communication.dll", "LanleLia.Goldfish.Instrument.dll", "LanleLia.Goldfish.dll" };
         private static readonly Encoding BYTES = Encoding.GetEncoding(28591);
@@ -41,6 +43,7 @@ namespace LanleLia.Tests
         private readonly string dataFile;
         private readonly List<SimulatedDevice> devices = new List<SimulatedDevice>();
         private TestCore core;
+        private ClientCore client;
 
         public PluginTests()
         {
@@ -62,11 +65,12 @@ namespace LanleLia.Tests
             }
         }
 
-        partial void DisposeClient();
-
         public void Dispose()
         {
-            DisposeClient();
+            if (client != null)
+            {
+                client.Dispose();
+            }
             if (core != null)
             {
                 core.Dispose();
@@ -102,6 +106,41 @@ namespace LanleLia.Tests
             Assert.Equal("22-R", rc110.SubType);
             Assert.Equal(new Version(1, 10), rc110.FirmwareVersion);
             Assert.True(rc110.IsConnected);
+        }
+
+        [Fact]
+        public void Rc110_MeasurementsAreDownloadedConvertedAndHandedOn()
+        {
+            // The converter stand-in beside the running program (here the test host), as the
+            // client has it.
+            string converter = Path.Combine(System.Windows.Forms.Application.StartupPath, "doseBadgeConverter.exe");
+            bool made = !File.Exists(converter);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "doseBadgeConverter.exe"), converter, true);
+            try
+            {
+                Reader reader = new Reader();
+                reader.Log = File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ImportExport", "download.crdbm"));
+                SLM rc110 = ConnectReader(reader);
+
+                rc110.ListMeasurements();
+                WaitFor(() => client.Handed("Measurement") != null, "the measurement list");
+                LanleLia.Squid.Data.Measurement measurement = client.Handed("Measurement");
+                Assert.Equal("B100", measurement.GetMeasurementValue("Instrument"));
+                Assert.Equal(1, measurement.GetMeasurementValue("SequenceNum"));
+                // The reader's calibrations are stored as they are read.
+                Assert.Equal(1, Count("Calibration"));
+
+                rc110.GetMeasurements(new int[] { 1 }, "TimeHistory");
+                WaitFor(() => client.Handed("TimeHistory") != null, "the time history");
+                Assert.Equal(1, client.Handed("TimeHistory").GetMeasurementValue("Measurement"));
+            }
+            finally
+            {
+                if (made)
+                {
+                    File.Delete(converter);
+                }
+            }
         }
 
         [Fact]
@@ -260,6 +299,20 @@ namespace LanleLia.Tests
             return Connect("RC:110", "USB", found[0].Connection.GetConnInfo().DeviceName, 0);
         }
 
+        /// <summary>
+        /// The reader connected by the client's core from its record.
+        /// </summary>
+        private SLM ConnectReader(Reader reader)
+        {
+            SimulatedDevice device = Start(reader.Answer);
+            Environment.SetEnvironmentVariable("FTD2XX_NET_DEVICES", "Dose Badge Reader@" + device.Port);
+            client = new ClientCore(dataFile);
+            AddRecord("RC:110", "USB", "Dose Badge Reader", 0);
+            client.Reload();
+            client.Connect(1);
+            return Connected(client, 1);
+        }
+
         private SLM ConnectDrive(Meter meter)
         {
             meter.LayOutDrive(Path.Combine(folder, "NOVA"));
@@ -282,6 +335,14 @@ namespace LanleLia.Tests
         /// </summary>
         private SLM Connect(string type, string connectionType, string deviceName, int port)
         {
+            AddRecord(type, connectionType, deviceName, port);
+            core.Reload();
+            core.Connect(1);
+            return Connected(core, 1);
+        }
+
+        private void AddRecord(string type, string connectionType, string deviceName, int port)
+        {
             DBConnection connection = new DBConnection(dataFile);
             connection.Open();
             DBCommand instrument = new DBCommand("INSERT INTO Instrument (Serial, Type, IDChar, Name, [Group]) VALUES ('', @Type, '', @Type, '')");
@@ -294,10 +355,22 @@ namespace LanleLia.Tests
             connection.Execute(link);
             connection.Close();
             connection.Dispose();
+        }
 
-            core.Reload();
-            core.Connect(1);
-            return core.Connected(1);
+        /// <summary>
+        /// The instrument Core connected for the record (Core keeps its list to itself).
+        /// </summary>
+        private static SLM Connected(Core core, int id)
+        {
+            FieldInfo field = typeof(Core).GetField("connectedInstruments", BindingFlags.NonPublic | BindingFlags.Instance);
+            foreach (Instrument instrument in (IEnumerable<Instrument>)field.GetValue(core))
+            {
+                if (instrument.UniqueIdentifier == id)
+                {
+                    return (SLM)instrument;
+                }
+            }
+            return null;
         }
 
         private int Count(string table)
@@ -382,21 +455,44 @@ namespace LanleLia.Tests
             {
                 return loader.ConnectionPlugins;
             }
+        }
+
+        /// <summary>
+        /// The client's core (GoldfishCore) with the instrument and connection plug-ins and the
+        /// stored instruments; what the instruments hand it to store is kept here to be looked at.
+        /// </summary>
+        private sealed class ClientCore : GoldfishCore
+        {
+            private readonly List<LanleLia.Squid.Data.Measurement> handed = new List<LanleLia.Squid.Data.Measurement>();
+
+            public ClientCore(string dataFile)
+                : base(new Settings(new DatabaseInfo { Path = dataFile }, null, null, null, false))
+            {
+                LoadPlugins(new LanleLia.Squid.PluginLoader(LanleLia.Squid.NoiseSystem.AnalyzerPlus));
+            }
+
+            public void Reload()
+            {
+                LoadInstruments();
+            }
+
+            public override void StoreMeasurements(LanleLia.Squid.Data.Measurement[] measurements)
+            {
+                lock (handed)
+                {
+                    handed.AddRange(measurements);
+                }
+            }
 
             /// <summary>
-            /// The instrument Core connected for the record (Core keeps its list to itself).
+            /// The first row handed on for the table, or null.
             /// </summary>
-            public SLM Connected(int id)
+            public LanleLia.Squid.Data.Measurement Handed(string table)
             {
-                FieldInfo field = typeof(Core).GetField("connectedInstruments", BindingFlags.NonPublic | BindingFlags.Instance);
-                foreach (Instrument instrument in (IEnumerable<Instrument>)field.GetValue(this))
+                lock (handed)
                 {
-                    if (instrument.UniqueIdentifier == id)
-                    {
-                        return (SLM)instrument;
-                    }
+                    return handed.Find(m => m.TableName == table);
                 }
-                return null;
             }
         }
 
