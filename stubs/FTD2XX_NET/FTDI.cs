@@ -171,17 +171,20 @@ namespace FTD2XX_NET
         public FT_STATUS Read(byte[] dataBuffer, uint numBytesToRead, ref uint numBytesRead)
         {
             numBytesRead = 0;
-            if (!IsOpen)
+            // The device may be closed from another thread while a read waits.
+            TcpClient open = client;
+            NetworkStream from = stream;
+            if (open == null || from == null || !open.Connected)
             {
                 return FT_STATUS.FT_INVALID_HANDLE;
             }
             try
             {
-                if (!client.Client.Poll(readTimeout * 1000, SelectMode.SelectRead))
+                if (!open.Client.Poll(readTimeout * 1000, SelectMode.SelectRead))
                 {
                     return FT_STATUS.FT_OK;
                 }
-                int read = stream.Read(dataBuffer, 0, (int)Math.Min(numBytesToRead, (uint)dataBuffer.Length));
+                int read = from.Read(dataBuffer, 0, (int)Math.Min(numBytesToRead, (uint)dataBuffer.Length));
                 if (read == 0)
                 {
                     return FT_STATUS.FT_IO_ERROR;
@@ -194,6 +197,10 @@ namespace FTD2XX_NET
                 return FT_STATUS.FT_IO_ERROR;
             }
             catch (SocketException)
+            {
+                return FT_STATUS.FT_IO_ERROR;
+            }
+            catch (ObjectDisposedException)
             {
                 return FT_STATUS.FT_IO_ERROR;
             }
