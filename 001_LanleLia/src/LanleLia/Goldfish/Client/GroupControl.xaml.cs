@@ -150,6 +150,8 @@ namespace LanleLia.Goldfish.Client
 
             formState = new FormStateStore("OpenGroups", LanleLia.Goldfish.GoldfishCore.MAIN_PATH);
             customImageState = new FormStateStore("ReportControl", LanleLia.Goldfish.GoldfishCore.MAIN_PATH);
+            formState.Load();
+            customImageState.Load();
 
             if (formState.State.ContainsKey("SummaryView"))
             {
@@ -753,7 +755,6 @@ namespace LanleLia.Goldfish.Client
                 //Storing current logo path
                 reportData.customLogo = openFileDialog.FileName;
                 //storing custom logo path for next time
-                customImageState.State.Clear();
                 customImageState.State["CustomLogoSource"] = openFileDialog.FileName;
                 customImageState.Save();
                 try
