@@ -6,6 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 
@@ -66,17 +67,7 @@ namespace LanleLia.Goldfish.Client
 
         private FormStateStore customImageState;
 
-        public class ReportData
-        {
-            public List<string> temporaryFiles { get; set; }
-            public string customLogo { get; set; }
-            public bool generatingNow { get; set; }
-            public bool readyToUse { get; set; }
-            public string reportTemp { get; set; }
-            public string reportSaveFile { get; set; }
-            public LanleLia.Squid.Report.ViewReport preview { get; set; }
-        }
-        private ReportData reportData;
+        private MeasurementControl.ReportData reportData;
         
         #region tabSummary
         private ObservableCollection<DateValueSeriesItem> summaryGraphData;
@@ -134,7 +125,7 @@ namespace LanleLia.Goldfish.Client
             availableTimeHistory = new List<string>();
 
             reportWD = new ReportWizardData();
-            reportData = new ReportData();
+            reportData = new MeasurementControl.ReportData();
             reportData.temporaryFiles = new List<string>();
 
             Gibraltar.Agent.Log.Information("Groups", "Groups Opened", "");
@@ -159,6 +150,8 @@ namespace LanleLia.Goldfish.Client
 
             formState = new FormStateStore("OpenGroups", LanleLia.Goldfish.GoldfishCore.MAIN_PATH);
             customImageState = new FormStateStore("ReportControl", LanleLia.Goldfish.GoldfishCore.MAIN_PATH);
+            formState.Load();
+            customImageState.Load();
 
             if (formState.State.ContainsKey("SummaryView"))
             {
@@ -289,18 +282,18 @@ namespace LanleLia.Goldfish.Client
                 int custom = 3;
                 switch (integrator.exchangeRate)
                 {
-                    case ExchangeRate.DB4:
+                    case ExchangeRate.Q4:
                         {
                             custom = 4;
                             break;
                         }
-                    case ExchangeRate.DB5:
+                    case ExchangeRate.Q5:
                         {
                             custom = 5;
                             break;
                         }
                 }
-                if (integrator.exchangeRate != ExchangeRate.DB3 || integrator.timeWeighting != TimeWeighting.F) // Ignore the default integrator
+                if (integrator.exchangeRate != ExchangeRate.Q3 || integrator.timeWeighting != TimeWeighting.Fast) // Ignore the default integrator
                 {
                     exponential = 2;
                     multiply = custom;
@@ -326,7 +319,7 @@ namespace LanleLia.Goldfish.Client
                 {
                     this.previewCreationTimer.Start();
                     if (this.Parent is GUILibrary.ClosableTabItem)
-                        ((GUILibrary.ClosableTabItem)this.Parent).AddHandler(TabItem.UnselectedEvent, new RoutedEventHandler(ParentTab_Unselected), true);
+                        ((GUILibrary.ClosableTabItem)this.Parent).AddHandler(Selector.UnselectedEvent, new RoutedEventHandler(ParentTab_Unselected), true);
                 }
         }
 
@@ -435,7 +428,7 @@ namespace LanleLia.Goldfish.Client
                         }
                         combineLeq = Convert.ToSingle(Math.Round(CombineLeq(results), 2));
                         
-                        ValueDisplayHelper(pnlSummary1, "Total LAeq", combineLeq, "db", 220);
+                        ValueDisplayHelper(pnlSummary1, "Total LAeq", combineLeq, "dB", 220);
 
                         AddtoDictionary(noiseAtWorkArray);
                         CalculateHighestValues(highestValueArray);
@@ -463,19 +456,19 @@ namespace LanleLia.Goldfish.Client
                         float combineLeq = 0;
                         combineLeq = Convert.ToSingle(Math.Round(CombineLeq(results), 2));
 
-                        ValueDisplayHelper(pnlSummary1, "Total LAeq", combineLeq, "db", 220);
+                        ValueDisplayHelper(pnlSummary1, "Total LAeq", combineLeq, "dB", 220);
 
                         if(sameIntegrator1) 
                         {
                             float combineLavg1 = 0;
                             combineLavg1 = Convert.ToSingle(Math.Round(CombineLeq(lavg1List), 2));
-                            ValueDisplayHelper(pnlSummary1, "Total Lavg1", combineLavg1, "db", 220);
+                            ValueDisplayHelper(pnlSummary1, "Total Lavg1", combineLavg1, "dB", 220);
                         }
                         if (sameIntegrator2)
                         {
                             float combineLavg2 = 0;
                             combineLavg2 = Convert.ToSingle(Math.Round(CombineLeq(lavg2List), 2));
-                            ValueDisplayHelper(pnlSummary1, "Total Lavg2", combineLavg2, "db", 220);
+                            ValueDisplayHelper(pnlSummary1, "Total Lavg2", combineLavg2, "dB", 220);
                         }
 
                         AddtoDictionary(noiseAtWorkArray);
@@ -762,7 +755,6 @@ namespace LanleLia.Goldfish.Client
                 //Storing current logo path
                 reportData.customLogo = openFileDialog.FileName;
                 //storing custom logo path for next time
-                customImageState.State.Clear();
                 customImageState.State["CustomLogoSource"] = openFileDialog.FileName;
                 customImageState.Save();
                 try
@@ -1384,7 +1376,7 @@ namespace LanleLia.Goldfish.Client
         internal void Close()
         {
             if (this.Parent is GUILibrary.ClosableTabItem)
-                ((GUILibrary.ClosableTabItem)this.Parent).RemoveHandler(TabItem.UnselectedEvent, new RoutedEventHandler(ParentTab_Unselected));
+                ((GUILibrary.ClosableTabItem)this.Parent).RemoveHandler(Selector.UnselectedEvent, new RoutedEventHandler(ParentTab_Unselected));
         }
     }
 }

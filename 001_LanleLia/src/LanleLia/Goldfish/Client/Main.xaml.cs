@@ -257,6 +257,9 @@ namespace LanleLia.Goldfish.Client {
                 this.formState.State["Height"] = this.Height.ToString();
             }
 
+            this.formState.State["Show2DecimalPlaces"] = this.Show2DecimalPlaces.ToString();
+            this.formState.State["TreeWidth2"] = ((int)gridMain.ColumnDefinitions[0].ActualWidth).ToString();
+
             this.formState.Save();
             }
             catch (NullReferenceException) {
@@ -450,6 +453,7 @@ namespace LanleLia.Goldfish.Client {
         private void mnuGettingStarted_Click(object sender, RoutedEventArgs e) {
 
             openMeasurements.Clear();
+            openGroups.Clear();
             tabControl.Items.Clear();
             GoldfishMeasurement tutorialMeasurement = core.LoadMeasurement("PN1126", new DateTime(2010, 01, 27, 21, 54, 59));
             if (tutorialMeasurement != null){
@@ -629,7 +633,8 @@ namespace LanleLia.Goldfish.Client {
             glossary.ShowDialog();
         }
         private void mnuExit_Click(object sender, RoutedEventArgs e) {
-            Environment.Exit(1);
+            // Closing runs Window_Closing (saves the session, disposes the core) and Window_Closed (exits).
+            this.Close();
         }
 
         #endregion Menus
@@ -1031,6 +1036,11 @@ namespace LanleLia.Goldfish.Client {
                     this.OpenMeasurement((GoldfishMeasurement)items[i], true, false);
                     Application.Current.MainWindow.Dispatcher.Invoke(DispatcherPriority.Background, new ThreadStart(delegate { }));
                 
+                }
+                else if (items[i] is Group)
+                {
+                    // The menu offers "Open Groups" when only groups are selected.
+                    this.OpenGroup((Group)items[i]);
                 }
             }
 
@@ -1707,7 +1717,16 @@ namespace LanleLia.Goldfish.Client {
                         ((MenuItem)contextMenu.Items[4]).IsEnabled = (openable|groupOpenable) ? true : false; // When you select multiple and 1 or more is a measurement or group enable remove
                     ((MenuItem)contextMenu.Items[5]).IsEnabled = true;
                     ((MenuItem)contextMenu.Items[6]).IsEnabled = true;
-                    ((MenuItem)contextMenu.Items[7]).IsEnabled = false;
+                    // Measurements shown under a group can be taken out of it.
+                    bool grouped = openable;
+                    foreach (object item in this.treeView.SelectedItems)
+                    {
+                        if (grouped && ((GoldfishMeasurement)item).Group == null)
+                        {
+                            grouped = false;
+                        }
+                    }
+                    ((MenuItem)contextMenu.Items[7]).IsEnabled = grouped;
                     return;
                 }
                 //if Only ONE item is selected
@@ -1721,14 +1740,14 @@ namespace LanleLia.Goldfish.Client {
                         ((MenuItem)contextMenu.Items[4]).IsEnabled = true;
                         ((MenuItem)contextMenu.Items[5]).IsEnabled = true;
                         ((MenuItem)contextMenu.Items[6]).IsEnabled = true;
-                        ((MenuItem)contextMenu.Items[7]).IsEnabled = false;
+                        ((MenuItem)contextMenu.Items[7]).IsEnabled = ((GoldfishMeasurement)this.treeView.SelectedItem).Group != null;
                         if (core.Groups.Length == 0) {
                             ((MenuItem)contextMenu.Items[6]).IsEnabled = false;
                         }
                         else {
                             ((MenuItem)contextMenu.Items[6]).IsEnabled = true;
                         }
-                        if (this.comboSortBy.SelectionBoxItem.Equals("Group")){
+                        if (this.comboSortBy.SelectionBoxItem.Equals(Languages.Language.Group)){
                             ((MenuItem)contextMenu.Items[6]).IsEnabled = true;
                         }
                         return;
