@@ -75,16 +75,20 @@ namespace LanleLia.Goldfish.Instrument
                 else if (vBatt > 4000)
                     level = (vBatt - 4000) * 10 / 200;
                 
-                BatteryState.PowerSource source = BatteryState.PowerSource.INTERNAL;
+                BatteryState.PowerSource source = BatteryState.PowerSource.InternalBattery;
+                bool charging = false;
                 // External input at or above 11000 mV counts as external power. Otherwise, input
                 // above the battery voltage means the battery is charging.
                 if (vIn >= 11000)
-                    source = BatteryState.PowerSource.EXTERNAL;
+                    source = BatteryState.PowerSource.ExternalPower;
                 else if (vIn > vBatt)
-                    source = BatteryState.PowerSource.CHARGING;
+                {
+                    source = BatteryState.PowerSource.ExternalPower;
+                    charging = true;
+                }
 
                 // vIn is in millivolts and is passed on in volts, so 12345 becomes 12.345.
-                return new BatteryState(level, (float) vIn / 1000.0f, false, source);
+                return new BatteryState(level, (float) vIn / 1000.0f, charging, source);
             }
         }
 
@@ -236,9 +240,10 @@ namespace LanleLia.Goldfish.Instrument
                         bool categoryMatch = false;
                         foreach (LiveDataType type in SupportedLiveDataTypes)
                         {
-                            // The comparison ignores case, but the stored name takes the casing of
-                            // the supported type.
-                            if ((type.category == LiveDataCategory.BAND || type.category == LiveDataCategory.OVERALL) && rawName.ToUpperInvariant() == type.type.ToUpperInvariant())
+                            // Overall channels (the Sequence and Seconds types; bands came as OCT
+                            // above) are matched ignoring case, and the stored name takes the
+                            // casing of the supported type.
+                            if ((type.category == LiveDataCategory.Sequence || type.category == LiveDataCategory.Seconds) && rawName.ToUpperInvariant() == type.type.ToUpperInvariant())
                             {
                                 name = type.type;
                                 categoryMatch = true;
@@ -292,16 +297,16 @@ namespace LanleLia.Goldfish.Instrument
                         if (decoration.Length >= 3)
                         {
                             if (decoration[2] == 'T')
-                                currentStatus = Status.RUNNING;
+                                currentStatus = Status.Running;
                             else
-                                currentStatus = Status.STOPPED;
+                                currentStatus = Status.Stopped;
                         }
                         else
                         {
                             if (val > 0)
-                                currentStatus = Status.RUNNING;
+                                currentStatus = Status.Running;
                             else
-                                currentStatus = Status.STOPPED;
+                                currentStatus = Status.Stopped;
                         }
                         _runDuration = val;
                     }
@@ -327,11 +332,11 @@ namespace LanleLia.Goldfish.Instrument
             data = data.Remove(0, 8);
             if (data.StartsWith("STOPPED"))
             {
-                currentStatus = Status.STOPPED;
+                currentStatus = Status.Stopped;
             }
             else if (data.StartsWith("RUNNING"))
             {
-                currentStatus = Status.RUNNING;
+                currentStatus = Status.Running;
             }
         }
 
