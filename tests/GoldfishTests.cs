@@ -23,6 +23,7 @@ namespace LanleLia.Tests
     /// the shipped schema, the settings database in GoldfishCore.MAIN_PATH (a temporary folder
     /// here) and the plugins folder beside the program.
     /// </summary>
+    [Collection("GoldfishCore")]
     public class GoldfishTests : IDisposable
     {
         private static readonly string home = Path.Combine(Path.GetTempPath(), "lanlelia-goldfish-" + Guid.NewGuid().ToString("N"));
@@ -227,6 +228,14 @@ namespace LanleLia.Tests
             string parameterData;
             Assert.Equal(40, core.GetOctaveTimeHistory(measurement, out interval, out parameterData).Length);
             Assert.Equal(500f, interval);
+
+            // Markers stored with the measurement: a pause the meter marked, one an import made.
+            Insert("INSERT INTO THAudioMarker (Measurement, StartTime, EndTime, Type, Name) VALUES (@M, @S, @E, 'Data:Pause', 'P')", "@M", measurement.Id, "@S", start, "@E", start.AddSeconds(1));
+            Insert("INSERT INTO TimeHistoryMarker (Measurement, StartTime, EndTime, Type, Label) VALUES (@M, @S, @E, 'LeqFile', 'L')", "@M", measurement.Id, "@S", start, "@E", start.AddSeconds(2));
+            List<LanleLia.Data.Marker> markers = measurement.GetTHAudioMarkers(core, false);
+            Assert.Equal(LanleLia.Data.Marker.SubType.Pause, markers.Single(m => m.Name == "P").MarkerSubType);
+            Assert.Equal(LanleLia.Data.Marker.Type.Other, markers.Single(m => m.Name == "L").MarkerType);
+            Assert.Same(markers, measurement.GetTHAudioMarkers(core, false));
         }
 
         private static Measurement TimeHistory(GoldfishMeasurement measurement, string name, string parameterData, byte[] data)

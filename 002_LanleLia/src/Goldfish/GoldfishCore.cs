@@ -1276,7 +1276,10 @@ namespace LanleLia.Goldfish
                 }
                 try
                 {
+                    LinkToDownload(batch);
                     DBConnection connection = MainDatabase;
+                    // Stored as StoreMeasurementsNow stores: the rows name their instrument by
+                    // serial, not by a database id.
                     SquidData.Measurement.Store(connection, batch, this, true);
                     connection.Dispose();
                 }
@@ -1290,6 +1293,69 @@ namespace LanleLia.Goldfish
                     handler(batch.Length > 0 ? batch[0].TableName : "");
                 }
             }
+        }
+
+        /// <summary>
+        /// What arrives for a stored download (time history, markers, audio) names its measurement
+        /// by sequence number, or not at all. Each row gets the instrument and the database id of
+        /// the downloaded measurement it belongs to, by which the time-history queries, the audio
+        /// snippets and the exports find it.
+        /// </summary>
+        private void LinkToDownload(SquidData.Measurement[] batch)
+        {
+            foreach (SquidData.Measurement row in batch)
+            {
+                object sequence = row.GetMeasurementValue("Measurement");
+                object start = row.GetMeasurementValue("StartTime");
+                SquidData.Measurement listed = row.GetMeasurementValue("Instrument") == null ? FindListed(sequence, start) : null;
+                object listedSequence = listed == null ? null : listed.GetMeasurementValue("SequenceNum");
+                int id;
+                if (listedSequence != null && currentDownloadIdList.TryGetValue(Convert.ToInt32(listedSequence), out id))
+                {
+                    row.AddMeasurementValue("Instrument", listed.GetMeasurementValue("Instrument"));
+                    // A measurement kept out as stored before (id 0) leaves its rows to the
+                    // duplicate check, which then compares them by instrument, time and name.
+                    row.SetMeasurementValue("Measurement", id == 0 ? null : (object)id);
+                    if (sequence == null && id != 0)
+                    {
+                        row.AddMeasurementValue("Measurement", id);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// The downloaded measurement with that sequence number; without one, the measurement
+        /// starting within 5 seconds of the given start, else the one running at that time.
+        /// </summary>
+        private SquidData.Measurement FindListed(object sequence, object start)
+        {
+            SquidData.Measurement running = null;
+            foreach (SquidData.Measurement listed in currentDownload)
+            {
+                object listedSequence = listed.GetMeasurementValue("SequenceNum");
+                object listedStart = listed.GetMeasurementValue("StartTime");
+                object listedEnd = listed.GetMeasurementValue("EndTime");
+                if (sequence != null)
+                {
+                    if (listedSequence != null && Convert.ToInt32(listedSequence) == Convert.ToInt32(sequence))
+                    {
+                        return listed;
+                    }
+                }
+                else if (start is DateTime && listedStart is DateTime)
+                {
+                    if (Math.Abs(((DateTime)start - (DateTime)listedStart).TotalSeconds) < 5)
+                    {
+                        return listed;
+                    }
+                    if (running == null && listedEnd is DateTime && (DateTime)start > (DateTime)listedStart && (DateTime)start < (DateTime)listedEnd)
+                    {
+                        running = listed;
+                    }
+                }
+            }
+            return running;
         }
 
         public override void Dispose(bool disposing)

@@ -64,7 +64,7 @@ namespace LanleLia.Goldfish
                         DateTime res = DateTime.MinValue;
                         foreach (var m in measurements)
                         {
-                            if (m.Time > res)
+                            if (m.EndTime > res)
                                 res = m.EndTime;
                         }
                         return res.ToString();
@@ -788,7 +788,7 @@ namespace LanleLia.Goldfish
                     var audioMarkers = measurement.GetTHAudioMarkers((GoldfishCore)core, false);
                     // Only audio markers that fall within the measurement's start and end times
                     // count. The "Total" title appears only if at least one of them remains.
-                    var reportMarkers = this.FilterMarkers(audioMarkers, measurement.StartTime, measurement.EndTime);
+                    var reportMarkers = FilterMarkers(audioMarkers, measurement.StartTime, measurement.EndTime);
 
                     if (reportMarkers.Count > 0)
                         return Language.Total;
