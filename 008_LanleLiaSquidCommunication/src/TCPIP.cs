@@ -21,6 +21,7 @@ namespace LanleLia.Squid.Communication
         #region Members
         protected Stream stream;
         private volatile bool linkLost;
+        private System.Threading.Thread receiving;
         protected TcpClient client;
         #endregion Members
 
@@ -117,6 +118,13 @@ namespace LanleLia.Squid.Communication
                     //swallow since a link that is already gone cannot be closed
                 }
             }
+            // The closed stream ends the receive loop; it is let finish before the base stops the
+            // threads, so it is not aborted inside a socket call.
+            System.Threading.Thread reader = receiving;
+            if (reader != null && reader != System.Threading.Thread.CurrentThread)
+            {
+                reader.Join(1000);
+            }
             base.Disconnect();
         }
 
@@ -175,6 +183,7 @@ namespace LanleLia.Squid.Communication
         /// </summary>
         protected override void Receive()
         {
+            receiving = System.Threading.Thread.CurrentThread;
             StringBuilder line = new StringBuilder();
             byte[] input = new byte[BLOCK_SIZE];
             while (base.IsConnected)
