@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using LanleLia.Data;
 using LanleLia.Goldfish;
@@ -11,6 +14,7 @@ using LanleLia.Squid.Data.Calculation;
 using LanleLia.Squid.Database;
 using Xunit;
 using Measurement = LanleLia.Squid.Data.Measurement;
+using SquidSLM = LanleLia.Squid.Instrument.SLM;
 
 namespace LanleLia.Tests
 {
@@ -514,6 +518,87 @@ namespace LanleLia.Tests
             {
                 DBConnection.ClearAllPools();
                 File.Delete(damaged);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The comms service's instrument search through the plug-ins in the plugins folder beside
+    /// the program, which the plug-in tests share.
+    /// </summary>
+    [Collection("Plugins")]
+    public class CommsApiTests
+    {
+        [Fact]
+        public void TheCommsServiceFindsADoseBadgeReaderThroughThePlugins()
+        {
+            // A simulated reader behind the USB stand-in: it answers the ID request with its
+            // type and serial number.
+            TcpListener device = new TcpListener(IPAddress.Loopback, 0);
+            device.Start();
+            Thread answer = new Thread(() =>
+            {
+                try
+                {
+                    using (TcpClient client = device.AcceptTcpClient())
+                    {
+                        NetworkStream stream = client.GetStream();
+                        byte[] buffer = new byte[256];
+                        string received = "";
+                        int read;
+                        while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
+                        {
+                            received += Encoding.ASCII.GetString(buffer, 0, read);
+                            if (received.Contains("[000ID\n"))
+                            {
+                                received = "";
+                                byte[] reply = Encoding.ASCII.GetBytes("[0000^G22-R  12345\r\n");
+                                stream.Write(reply, 0, reply.Length);
+                            }
+                        }
+                    }
+                }
+                catch (Exception)
+                {
+                    // The listener is stopped at the end of the test.
+                }
+            });
+            answer.IsBackground = true;
+            answer.Start();
+            Environment.SetEnvironmentVariable("FTD2XX_NET_DEVICES", "DOSE READER@" + ((IPEndPoint)device.LocalEndpoint).Port);
+
+            string plugins = Path.Combine(System.Windows.Forms.Application.StartupPath, "plugins");
+            Directory.CreateDirectory(plugins);
+            string[] copies = new[] { "LanleLia.Squid.Communication.dll", "LanleLia.Goldfish.dll" };
+            foreach (string dll in copies)
+            {
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, dll), Path.Combine(plugins, dll), true);
+            }
+            CommsAPI comms = null;
+            try
+            {
+                comms = new CommsAPI();
+                DateTime until = DateTime.Now.AddSeconds(20);
+                while (comms.ConnectedInstrumentsList.Length == 0 && DateTime.Now < until)
+                {
+                    Thread.Sleep(100);
+                }
+                SquidSLM found = Assert.Single(comms.ConnectedInstrumentsList);
+                Assert.Equal("12345", found.SerialNumber);
+                Assert.Equal(LanleLia.Squid.NoiseSystem.CommsAPI, found.CurrentNoiseSystem);
+            }
+            finally
+            {
+                if (comms != null)
+                {
+                    comms.Stop();
+                }
+                device.Stop();
+                Environment.SetEnvironmentVariable("FTD2XX_NET_DEVICES", null);
+                foreach (string dll in copies)
+                {
+                    File.Delete(Path.Combine(plugins, dll));
+                }
             }
         }
     }
