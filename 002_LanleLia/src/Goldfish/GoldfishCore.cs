@@ -1158,6 +1158,24 @@ namespace LanleLia.Goldfish
         }
 
         /// <summary>
+        /// Not in this build: no file holds the AFP library wizard that this opens. Its one caller, the CR100
+        /// settings page's btnAFPLibrary_Click, is wired to no button, so no job reaches it.
+        /// </summary>
+        public void ShowAFPLibrary(SLM instrument)
+        {
+            throw new NotSupportedException("The AFP library is not part of this build.");
+        }
+
+        /// <summary>
+        /// Not in this build: no file holds the cloud service that this updates. Its one caller, the CR100
+        /// settings page's button2_Click, is wired to no button, so no job reaches it.
+        /// </summary>
+        public void UpdateOptimusCloud()
+        {
+            throw new NotSupportedException("The cloud update is not part of this build.");
+        }
+
+        /// <summary>
         /// Also drops the instrument from the search's list, so the next search can add it again.
         /// </summary>
         public override void Disconnect(SLM instrument)
