@@ -230,10 +230,11 @@ namespace LanleLia.Tests
             Assert.Equal(500f, interval);
 
             // Markers stored with the measurement: a pause the meter marked, one an import made.
-            Insert("INSERT INTO THAudioMarker (Measurement, StartTime, EndTime, Type, Name) VALUES (@M, @S, @E, 'Data:Pause', 'P')", "@M", measurement.Id, "@S", start, "@E", start.AddSeconds(1));
+            Insert("INSERT INTO THAudioMarker (Measurement, StartTime, EndTime, Type, Name, Exclude) VALUES (@M, @S, @E, 'Data:Pause', 'P', 1)", "@M", measurement.Id, "@S", start, "@E", start.AddSeconds(1));
             Insert("INSERT INTO TimeHistoryMarker (Measurement, StartTime, EndTime, Type, Label) VALUES (@M, @S, @E, 'LeqFile', 'L')", "@M", measurement.Id, "@S", start, "@E", start.AddSeconds(2));
             List<LanleLia.Data.Marker> markers = measurement.GetTHAudioMarkers(core, false);
             Assert.Equal(LanleLia.Data.Marker.SubType.Pause, markers.Single(m => m.Name == "P").MarkerSubType);
+            Assert.True(markers.Single(m => m.Name == "P").Exclude);
             Assert.Equal(LanleLia.Data.Marker.Type.Other, markers.Single(m => m.Name == "L").MarkerType);
             Assert.Same(markers, measurement.GetTHAudioMarkers(core, false));
         }
@@ -396,6 +397,11 @@ namespace LanleLia.Tests
             Assert.Equal(Math.Round(10 * Math.Log10((Math.Pow(10, 9) + Math.Pow(10, 8)) / 2), 2), daily, 2);
             double weekly = ExposureMeasurementItem.TotalExposure(false, new[] { first });
             Assert.Equal(Math.Round(86.99 - 10 * Math.Log10(5), 2), weekly, 1);
+
+            // The exposure slider sets the duration in seconds.
+            first.DurationSeconds = 7200;
+            Assert.Equal(TimeSpan.FromHours(2), first.Duration);
+            Assert.Equal(83.98, first.Lex, 2);
         }
 
         [Fact]

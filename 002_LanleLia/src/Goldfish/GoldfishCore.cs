@@ -784,6 +784,15 @@ namespace LanleLia.Goldfish
             DBCommand command = Command("UPDATE Measurement SET Deleted = @Deleted WHERE ID = @ID", "@ID", measurement.Id);
             command.AddParameter("@Deleted", delete);
             Execute(command);
+            // New arrays, so a tree showing the old ones under its people, places, projects or
+            // groups is filled again without the measurement.
+            lock (cacheLock)
+            {
+                people = (Person[])people.Clone();
+                places = (Place[])places.Clone();
+                projects = (Project[])projects.Clone();
+                groups = (Group[])groups.Clone();
+            }
         }
 
         public void SetPreviewImage(GoldfishMeasurement measurement, byte[] image)
@@ -806,7 +815,9 @@ namespace LanleLia.Goldfish
                 connection.Open();
                 foreach (string table in new string[] { "THAudioMarker", "TimeHistoryMarker" })
                 {
-                    DBReader r = connection.ExecuteReader(Command("SELECT ID, StartTime, EndTime, Type, Name, Label FROM " + table + " WHERE Measurement = @ID", "@ID", measurement.Id));
+                    // Only the user's markers (THAudioMarker) keep an Exclude flag.
+                    string exclude = table == "THAudioMarker" ? "Exclude" : "0";
+                    DBReader r = connection.ExecuteReader(Command("SELECT ID, StartTime, EndTime, Type, Name, Label, " + exclude + " FROM " + table + " WHERE Measurement = @ID", "@ID", measurement.Id));
                     while (r.Read())
                     {
                         markers.Add(ReadMarker(r));
@@ -865,6 +876,7 @@ namespace LanleLia.Goldfish
                 marker.MarkerType = Marker.Type.Other;
             }
             marker.Name = r.GetString(4) ?? r.GetString(5);
+            marker.Exclude = !(r[6] is DBNull) && Convert.ToBoolean(r[6]);
             return marker;
         }
 

@@ -82,6 +82,15 @@ namespace LanleLia.Goldfish.Data
             set { End = value.TotalSeconds + Start; }
         }
 
+        /// <summary>
+        /// The duration in seconds, as the exposure sliders set it.
+        /// </summary>
+        public double DurationSeconds
+        {
+            get { return End - Start; }
+            set { End = value + Start; }
+        }
+
         public double Start
         {
             get { return start; }
@@ -105,6 +114,7 @@ namespace LanleLia.Goldfish.Data
                 
                 InvokePropertyChanged("Start");
                 InvokePropertyChanged("Duration");
+                InvokePropertyChanged("DurationSeconds");
                 InvokePropertyChanged("Lex");
                 InvokePropertyChanged("FracExposure");
             }
@@ -130,6 +140,7 @@ namespace LanleLia.Goldfish.Data
                 
                 InvokePropertyChanged("End");
                 InvokePropertyChanged("Duration");
+                InvokePropertyChanged("DurationSeconds");
                 InvokePropertyChanged("Lex");
                 InvokePropertyChanged("FracExposure");
             }

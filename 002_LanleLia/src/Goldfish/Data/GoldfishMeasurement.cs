@@ -272,6 +272,11 @@ namespace LanleLia.Goldfish.Data
 
         public DateTime Time { get { return StartTime; } }
 
+        /// <summary>
+        /// The start, as the recycle bin's Date column shows it.
+        /// </summary>
+        public DateTime Date { get { return StartTime; } }
+
         public TimeSpan TimeOfDay { get { return StartTime.TimeOfDay; } }
 
         public TimeSpan Duration { get { return EndTime - StartTime; } }
@@ -354,6 +359,11 @@ namespace LanleLia.Goldfish.Data
         {
             return Name;
         }
+
+        /// <summary>
+        /// The search results' tree header: the name, as the tree shows a measurement elsewhere.
+        /// </summary>
+        public string Description { get { return ToString(); } }
 
         /// <summary>
         /// The same stored measurement: same id, instrument and start time.

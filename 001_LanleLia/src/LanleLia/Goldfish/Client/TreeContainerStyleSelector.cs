@@ -84,7 +84,7 @@ namespace LanleLia.Goldfish.Client {
                     instrument = instruments[(String)item];
                 }
                 if (instrument != null) {
-                    String type = instrument.type.Replace(":", "");
+                    String type = (instrument.type ?? "").Replace(":", "");
                     // The CR15 to CR19 prefixes are tested before CR1 could match anything. Since
                     // CR11 is tested after CR8, "CR11..." never reaches the CR8 branch.
                     if (type.StartsWith("CR15") || type.StartsWith("CR16") || type.StartsWith("CR17") || type.StartsWith("CR18") || type.StartsWith("CR19")) {
