@@ -25,9 +25,9 @@ namespace LanleLia.Goldfish.Instrument {
 		/// from. When fileCount is 0, progress is neither advanced nor reported.
 		/// </summary>
 		private int ProcessAudioFiles(List<Measurement> measurements, int fileCount, ref int progress, int sequenceNumber, List<string> voiceTag, List<List<string>> audioSnippets) {
-			// Voice tags are only stored for the Actual noise system; for any other system the
+			// Voice tags are only stored for the BKK2250 noise system; for any other system the
 			// voice-tag files are ignored.
-			if (voiceTag.Count > 0 && this.CurrentNoiseSystem == NoiseSystem.Actual) {
+			if (voiceTag.Count > 0 && this.CurrentNoiseSystem == NoiseSystem.BKK2250) {
 				// The temporary file name is built from the sequence number, so two calls with the
 				// same sequence number use the same path.
 				string voiceTagPath = core.AudioPath + sequenceNumber.ToString() + ".vt";
@@ -93,11 +93,11 @@ namespace LanleLia.Goldfish.Instrument {
 					Measurement measurement = new Measurement();
 					measurement.TableName = "Audio";
 
-					// Actual records are keyed by sequence number. Predictor records are keyed by the
+					// BKK2250 records are keyed by sequence number. NVX records are keyed by the
 					// instrument's database ID instead.
-					if (CurrentNoiseSystem == NoiseSystem.Actual) {
+					if (CurrentNoiseSystem == NoiseSystem.BKK2250) {
 						measurement.AddMeasurementValue("Measurement", sequenceNumber);
-					} else if (CurrentNoiseSystem == NoiseSystem.Predictor) {
+					} else if (CurrentNoiseSystem == NoiseSystem.NVX) {
 						measurement.InstrumentID = instrumentDatabaseID;
 					}
 

@@ -168,13 +168,13 @@ namespace LanleLia.Goldfish.Instrument
                         // Prepare measurement
                         Measurement tempMeas = new Measurement();
                         tempMeas.TableName = "TimeHistory";
-                        // Actual links rows by measurement number and Predictor by
+                        // SoundAdvisor links rows by measurement number and NoiseAccount by
                         // instrument database ID. Any other system gets neither link.
-                        if (CurrentNoiseSystem == NoiseSystem.Actual)
+                        if (CurrentNoiseSystem == NoiseSystem.SoundAdvisor)
                         {
                             tempMeas.AddMeasurementValue("Measurement", measurementNumber);
                         }
-                        else if (CurrentNoiseSystem == NoiseSystem.Predictor)
+                        else if (CurrentNoiseSystem == NoiseSystem.NoiseAccount)
                         {
                             tempMeas.InstrumentID = instrumentDatabaseID;
                         }
@@ -201,11 +201,11 @@ namespace LanleLia.Goldfish.Instrument
                         /// LAS
                         tempMeas = new Measurement();
                         tempMeas.TableName = "TimeHistory";
-                        if (CurrentNoiseSystem == NoiseSystem.Actual)
+                        if (CurrentNoiseSystem == NoiseSystem.SoundAdvisor)
                         {
                             tempMeas.AddMeasurementValue("Measurement", measurementNumber);
                         }
-                        else if (CurrentNoiseSystem == NoiseSystem.Predictor)
+                        else if (CurrentNoiseSystem == NoiseSystem.NoiseAccount)
                         {
                             tempMeas.InstrumentID = instrumentDatabaseID;
                         }
@@ -228,11 +228,11 @@ namespace LanleLia.Goldfish.Instrument
                         /// LCF
                         tempMeas = new Measurement();
                         tempMeas.TableName = "TimeHistory";
-                        if (CurrentNoiseSystem == NoiseSystem.Actual)
+                        if (CurrentNoiseSystem == NoiseSystem.SoundAdvisor)
                         {
                             tempMeas.AddMeasurementValue("Measurement", measurementNumber);
                         }
-                        else if (CurrentNoiseSystem == NoiseSystem.Predictor)
+                        else if (CurrentNoiseSystem == NoiseSystem.NoiseAccount)
                         {
                             tempMeas.InstrumentID = instrumentDatabaseID;
                         }
@@ -255,11 +255,11 @@ namespace LanleLia.Goldfish.Instrument
                         /// LCS
                         tempMeas = new Measurement();
                         tempMeas.TableName = "TimeHistory";
-                        if (CurrentNoiseSystem == NoiseSystem.Actual)
+                        if (CurrentNoiseSystem == NoiseSystem.SoundAdvisor)
                         {
                             tempMeas.AddMeasurementValue("Measurement", measurementNumber);
                         }
-                        else if (CurrentNoiseSystem == NoiseSystem.Predictor)
+                        else if (CurrentNoiseSystem == NoiseSystem.NoiseAccount)
                         {
                             tempMeas.InstrumentID = instrumentDatabaseID;
                         }
@@ -284,11 +284,11 @@ namespace LanleLia.Goldfish.Instrument
                             /// LCI
                             tempMeas = new Measurement();
                             tempMeas.TableName = "TimeHistory";
-                            if (CurrentNoiseSystem == NoiseSystem.Actual)
+                            if (CurrentNoiseSystem == NoiseSystem.SoundAdvisor)
                             {
                                 tempMeas.AddMeasurementValue("Measurement", measurementNumber);
                             }
-                            else if (CurrentNoiseSystem == NoiseSystem.Predictor)
+                            else if (CurrentNoiseSystem == NoiseSystem.NoiseAccount)
                             {
                                 tempMeas.InstrumentID = instrumentDatabaseID;
                             }
@@ -303,11 +303,11 @@ namespace LanleLia.Goldfish.Instrument
                             /// LAI
                             tempMeas = new Measurement();
                             tempMeas.TableName = "TimeHistory";
-                            if (CurrentNoiseSystem == NoiseSystem.Actual)
+                            if (CurrentNoiseSystem == NoiseSystem.SoundAdvisor)
                             {
                                 tempMeas.AddMeasurementValue("Measurement", measurementNumber);
                             }
-                            else if (CurrentNoiseSystem == NoiseSystem.Predictor)
+                            else if (CurrentNoiseSystem == NoiseSystem.NoiseAccount)
                             {
                                 tempMeas.InstrumentID = instrumentDatabaseID;
                             }
@@ -452,14 +452,14 @@ namespace LanleLia.Goldfish.Instrument
                             foreach (Marker marker in marks)
                             {
                                 tempMeas = new Measurement();
-                                // Actual and Predictor store markers in different tables.
+                                // SoundAdvisor and NoiseAccount store markers in different tables.
                                 // Any other system leaves TableName unset.
-                                if (CurrentNoiseSystem == NoiseSystem.Actual)
+                                if (CurrentNoiseSystem == NoiseSystem.SoundAdvisor)
                                 {
                                     tempMeas.TableName = "THAudioMarker";
                                     tempMeas.AddMeasurementValue("Measurement", measurementNumber);
                                 }
-                                else if (CurrentNoiseSystem == NoiseSystem.Predictor)
+                                else if (CurrentNoiseSystem == NoiseSystem.NoiseAccount)
                                 {
                                     tempMeas.TableName = "TimeHistoryMarker";
                                     tempMeas.InstrumentID = instrumentDatabaseID;
@@ -468,8 +468,8 @@ namespace LanleLia.Goldfish.Instrument
                                 tempMeas.AddMeasurementValue("EndTime", marker.End);
                                 tempMeas.AddMeasurementValue("Type", marker.StoredTypeString);
                                 tempMeas.AddMeasurementValue("Name", marker.Name);
-                                // Only Actual stores the Exclude value.
-                                if (CurrentNoiseSystem == NoiseSystem.Actual) tempMeas.AddMeasurementValue("Exclude", marker.Exclude);
+                                // Only SoundAdvisor stores the Exclude value.
+                                if (CurrentNoiseSystem == NoiseSystem.SoundAdvisor) tempMeas.AddMeasurementValue("Exclude", marker.Exclude);
 
                                 measurements.Add(tempMeas);
                             }
@@ -552,11 +552,11 @@ namespace LanleLia.Goldfish.Instrument
 
                         Measurement measurement = new Measurement();
                         measurement.TableName = "TimeHistory";
-                        if (CurrentNoiseSystem == NoiseSystem.Actual)
+                        if (CurrentNoiseSystem == NoiseSystem.SoundAdvisor)
                         {
                             measurement.AddMeasurementValue("Measurement", measurementNumber);
                         }
-                        else if (CurrentNoiseSystem == NoiseSystem.Predictor)
+                        else if (CurrentNoiseSystem == NoiseSystem.NoiseAccount)
                         {
                             measurement.InstrumentID = instrumentDatabaseID;
                         }
@@ -578,11 +578,11 @@ namespace LanleLia.Goldfish.Instrument
                         measurements.Add(measurement);
                         measurement = new Measurement();
                         measurement.TableName = "TimeHistory";
-                        if (CurrentNoiseSystem == NoiseSystem.Actual)
+                        if (CurrentNoiseSystem == NoiseSystem.SoundAdvisor)
                         {
                             measurement.AddMeasurementValue("Measurement", measurementNumber);
                         }
-                        else if (CurrentNoiseSystem == NoiseSystem.Predictor)
+                        else if (CurrentNoiseSystem == NoiseSystem.NoiseAccount)
                         {
                             measurement.InstrumentID = instrumentDatabaseID;
                         }
@@ -611,11 +611,11 @@ namespace LanleLia.Goldfish.Instrument
                             Integrator inte1 = IntegratorHelper.FromFileChunk(it2);
                             measurement = new Measurement();
                             measurement.TableName = "TimeHistory";
-                            if (CurrentNoiseSystem == NoiseSystem.Actual)
+                            if (CurrentNoiseSystem == NoiseSystem.SoundAdvisor)
                             {
                                 measurement.AddMeasurementValue("Measurement", measurementNumber);
                             }
-                            else if (CurrentNoiseSystem == NoiseSystem.Predictor)
+                            else if (CurrentNoiseSystem == NoiseSystem.NoiseAccount)
                             {
                                 measurement.InstrumentID = instrumentDatabaseID;
                             }
@@ -642,11 +642,11 @@ namespace LanleLia.Goldfish.Instrument
                             Integrator inte2 = IntegratorHelper.FromFileChunk(it3);
                             measurement = new Measurement();
                             measurement.TableName = "TimeHistory";
-                            if (CurrentNoiseSystem == NoiseSystem.Actual)
+                            if (CurrentNoiseSystem == NoiseSystem.SoundAdvisor)
                             {
                                 measurement.AddMeasurementValue("Measurement", measurementNumber);
                             }
-                            else if (CurrentNoiseSystem == NoiseSystem.Predictor)
+                            else if (CurrentNoiseSystem == NoiseSystem.NoiseAccount)
                             {
                                 measurement.InstrumentID = instrumentDatabaseID;
                             }
@@ -669,11 +669,11 @@ namespace LanleLia.Goldfish.Instrument
                         }
                         measurement = new Measurement();
                         measurement.TableName = "TimeHistory";
-                        if (CurrentNoiseSystem == NoiseSystem.Actual)
+                        if (CurrentNoiseSystem == NoiseSystem.SoundAdvisor)
                         {
                             measurement.AddMeasurementValue("Measurement", measurementNumber);
                         }
-                        else if (CurrentNoiseSystem == NoiseSystem.Predictor)
+                        else if (CurrentNoiseSystem == NoiseSystem.NoiseAccount)
                         {
                             measurement.InstrumentID = instrumentDatabaseID;
                         }
@@ -695,11 +695,11 @@ namespace LanleLia.Goldfish.Instrument
                         measurements.Add(measurement);
                         measurement = new Measurement();
                         measurement.TableName = "TimeHistory";
-                        if (CurrentNoiseSystem == NoiseSystem.Actual)
+                        if (CurrentNoiseSystem == NoiseSystem.SoundAdvisor)
                         {
                             measurement.AddMeasurementValue("Measurement", measurementNumber);
                         }
-                        else if (CurrentNoiseSystem == NoiseSystem.Predictor)
+                        else if (CurrentNoiseSystem == NoiseSystem.NoiseAccount)
                         {
                             measurement.InstrumentID = instrumentDatabaseID;
                         }
@@ -726,11 +726,11 @@ namespace LanleLia.Goldfish.Instrument
                         {
                             measurement = new Measurement();
                             measurement.TableName = "TimeHistory";
-                            if (CurrentNoiseSystem == NoiseSystem.Actual)
+                            if (CurrentNoiseSystem == NoiseSystem.SoundAdvisor)
                             {
                                 measurement.AddMeasurementValue("Measurement", measurementNumber);
                             }
-                            else if (CurrentNoiseSystem == NoiseSystem.Predictor)
+                            else if (CurrentNoiseSystem == NoiseSystem.NoiseAccount)
                             {
                                 measurement.InstrumentID = instrumentDatabaseID;
                             }
@@ -744,11 +744,11 @@ namespace LanleLia.Goldfish.Instrument
                             measurements.Add(measurement);
                             measurement = new Measurement();
                             measurement.TableName = "TimeHistory";
-                            if (CurrentNoiseSystem == NoiseSystem.Actual)
+                            if (CurrentNoiseSystem == NoiseSystem.SoundAdvisor)
                             {
                                 measurement.AddMeasurementValue("Measurement", measurementNumber);
                             }
-                            else if (CurrentNoiseSystem == NoiseSystem.Predictor)
+                            else if (CurrentNoiseSystem == NoiseSystem.NoiseAccount)
                             {
                                 measurement.InstrumentID = instrumentDatabaseID;
                             }
@@ -762,11 +762,11 @@ namespace LanleLia.Goldfish.Instrument
                             measurements.Add(measurement);
                             measurement = new Measurement();
                             measurement.TableName = "TimeHistory";
-                            if (CurrentNoiseSystem == NoiseSystem.Actual)
+                            if (CurrentNoiseSystem == NoiseSystem.SoundAdvisor)
                             {
                                 measurement.AddMeasurementValue("Measurement", measurementNumber);
                             }
-                            else if (CurrentNoiseSystem == NoiseSystem.Predictor)
+                            else if (CurrentNoiseSystem == NoiseSystem.NoiseAccount)
                             {
                                 measurement.InstrumentID = instrumentDatabaseID;
                             }
@@ -830,11 +830,11 @@ namespace LanleLia.Goldfish.Instrument
 
                             Measurement measurement = new Measurement();
                             measurement.TableName = "TimeHistory";
-                            if (CurrentNoiseSystem == NoiseSystem.Actual)
+                            if (CurrentNoiseSystem == NoiseSystem.SoundAdvisor)
                             {
                                 measurement.AddMeasurementValue("Measurement", measurementNumber);
                             }
-                            else if (CurrentNoiseSystem == NoiseSystem.Predictor)
+                            else if (CurrentNoiseSystem == NoiseSystem.NoiseAccount)
                             {
                                 measurement.InstrumentID = instrumentDatabaseID;
                             }
@@ -850,11 +850,11 @@ namespace LanleLia.Goldfish.Instrument
                             measurements.Add(measurement);
                             measurement = new Measurement();
                             measurement.TableName = "TimeHistory";
-                            if (CurrentNoiseSystem == NoiseSystem.Actual)
+                            if (CurrentNoiseSystem == NoiseSystem.SoundAdvisor)
                             {
                                 measurement.AddMeasurementValue("Measurement", measurementNumber);
                             }
-                            else if (CurrentNoiseSystem == NoiseSystem.Predictor)
+                            else if (CurrentNoiseSystem == NoiseSystem.NoiseAccount)
                             {
                                 measurement.InstrumentID = instrumentDatabaseID;
                             }
@@ -872,11 +872,11 @@ namespace LanleLia.Goldfish.Instrument
                                 Integrator inte1 = IntegratorHelper.FromFileChunk(it2);
                                 measurement = new Measurement();
                                 measurement.TableName = "TimeHistory";
-                                if (CurrentNoiseSystem == NoiseSystem.Actual)
+                                if (CurrentNoiseSystem == NoiseSystem.SoundAdvisor)
                                 {
                                     measurement.AddMeasurementValue("Measurement", measurementNumber);
                                 }
-                                else if (CurrentNoiseSystem == NoiseSystem.Predictor)
+                                else if (CurrentNoiseSystem == NoiseSystem.NoiseAccount)
                                 {
                                     measurement.InstrumentID = instrumentDatabaseID;
                                 }
@@ -894,11 +894,11 @@ namespace LanleLia.Goldfish.Instrument
                                 Integrator inte2 = IntegratorHelper.FromFileChunk(it3);
                                 measurement = new Measurement();
                                 measurement.TableName = "TimeHistory";
-                                if (CurrentNoiseSystem == NoiseSystem.Actual)
+                                if (CurrentNoiseSystem == NoiseSystem.SoundAdvisor)
                                 {
                                     measurement.AddMeasurementValue("Measurement", measurementNumber);
                                 }
-                                else if (CurrentNoiseSystem == NoiseSystem.Predictor)
+                                else if (CurrentNoiseSystem == NoiseSystem.NoiseAccount)
                                 {
                                     measurement.InstrumentID = instrumentDatabaseID;
                                 }
@@ -956,11 +956,11 @@ namespace LanleLia.Goldfish.Instrument
 
                             Measurement measurement = new Measurement();
                             measurement.TableName = "TimeHistory";
-                            if (CurrentNoiseSystem == NoiseSystem.Actual)
+                            if (CurrentNoiseSystem == NoiseSystem.SoundAdvisor)
                             {
                                 measurement.AddMeasurementValue("Measurement", measurementNumber);
                             }
-                            else if (CurrentNoiseSystem == NoiseSystem.Predictor)
+                            else if (CurrentNoiseSystem == NoiseSystem.NoiseAccount)
                             {
                                 measurement.InstrumentID = instrumentDatabaseID;
                             }
@@ -974,11 +974,11 @@ namespace LanleLia.Goldfish.Instrument
                             measurements.Add(measurement);
                             measurement = new Measurement();
                             measurement.TableName = "TimeHistory";
-                            if (CurrentNoiseSystem == NoiseSystem.Actual)
+                            if (CurrentNoiseSystem == NoiseSystem.SoundAdvisor)
                             {
                                 measurement.AddMeasurementValue("Measurement", measurementNumber);
                             }
-                            else if (CurrentNoiseSystem == NoiseSystem.Predictor)
+                            else if (CurrentNoiseSystem == NoiseSystem.NoiseAccount)
                             {
                                 measurement.InstrumentID = instrumentDatabaseID;
                             }
@@ -1083,11 +1083,11 @@ namespace LanleLia.Goldfish.Instrument
                         {
                             Measurement measurement = new Measurement();
                             measurement.TableName = "TimeHistory";
-                            if (CurrentNoiseSystem == NoiseSystem.Actual)
+                            if (CurrentNoiseSystem == NoiseSystem.SoundAdvisor)
                             {
                                 measurement.AddMeasurementValue("Measurement", measurementNumber);
                             }
-                            else if (CurrentNoiseSystem == NoiseSystem.Predictor)
+                            else if (CurrentNoiseSystem == NoiseSystem.NoiseAccount)
                             {
                                 measurement.InstrumentID = instrumentDatabaseID;
                             }
@@ -1115,11 +1115,11 @@ namespace LanleLia.Goldfish.Instrument
                         {
                             Measurement measurement = new Measurement();
                             measurement.TableName = "TimeHistory";
-                            if (CurrentNoiseSystem == NoiseSystem.Actual)
+                            if (CurrentNoiseSystem == NoiseSystem.SoundAdvisor)
                             {
                                 measurement.AddMeasurementValue("Measurement", measurementNumber);
                             }
-                            else if (CurrentNoiseSystem == NoiseSystem.Predictor)
+                            else if (CurrentNoiseSystem == NoiseSystem.NoiseAccount)
                             {
                                 measurement.InstrumentID = instrumentDatabaseID;
                             }

@@ -4,8 +4,7 @@ namespace VistaDB
 {
     public enum VistaDBDatabaseOpenMode
     {
-        NonexclusiveReadWrite,
-        NonexclusiveReadOnly
+        NonexclusiveReadWrite
     }
 
     /// <summary>ExportStructureAndData writes each table's definition with its rows.</summary>

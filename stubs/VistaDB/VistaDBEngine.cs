@@ -48,11 +48,11 @@ namespace VistaDB.DDA
             public int Progress { get; set; }
         }
 
-        internal static SqliteConnection OpenFile(string file, bool readOnly)
+        internal static SqliteConnection OpenFile(string file)
         {
             SqliteConnectionStringBuilder builder = new SqliteConnectionStringBuilder();
             builder.DataSource = file;
-            builder.Mode = readOnly ? SqliteOpenMode.ReadOnly : SqliteOpenMode.ReadWrite;
+            builder.Mode = SqliteOpenMode.ReadWrite;
             builder.Pooling = false;
             SqliteConnection connection = new SqliteConnection(builder.ToString());
             connection.Open();
@@ -71,7 +71,7 @@ namespace VistaDB.DDA
 
         public IVistaDBDatabase OpenDatabase(string file, VistaDBDatabaseOpenMode mode, string password)
         {
-            Database database = new Database(OpenFile(file, mode == VistaDBDatabaseOpenMode.NonexclusiveReadOnly));
+            Database database = new Database(OpenFile(file));
             opened.Add(database);
             return database;
         }
@@ -89,7 +89,7 @@ namespace VistaDB.DDA
             SqliteConnection.ClearAllPools();
             try
             {
-                using (SqliteConnection connection = OpenFile(file, false))
+                using (SqliteConnection connection = OpenFile(file))
                 {
                     List<string[]> objects = new List<string[]>();
                     using (SqliteCommand command = new SqliteCommand("SELECT type, name, sql FROM sqlite_master WHERE sql IS NOT NULL AND name NOT LIKE 'sqlite_%' ORDER BY type <> 'table'", connection))

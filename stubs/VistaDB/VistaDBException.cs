@@ -17,9 +17,6 @@ namespace VistaDB.Diagnostic
         public VistaDBException(int errorNumber, string message, Exception inner)
             : base("Error " + errorNumber + ": " + message, inner)
         {
-            ErrorId = errorNumber;
         }
-
-        public int ErrorId { get; private set; }
     }
 }

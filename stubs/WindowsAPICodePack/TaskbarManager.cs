@@ -1,5 +1,5 @@
 // Stand-in for the Windows API Code Pack's TaskbarManager (not served): a plain stand-in that
-// keeps the progress state and value the program sets, as the taskbar button would show them.
+// takes the progress state and value the program sets; there is no Windows taskbar to show them.
 using System;
 
 namespace Microsoft.WindowsAPICodePack.Taskbar
@@ -38,21 +38,14 @@ namespace Microsoft.WindowsAPICodePack.Taskbar
             get { return instance; }
         }
 
-        public TaskbarProgressBarState ProgressState { get; private set; }
-
-        public int ProgressValue { get; private set; }
-
-        public int ProgressMaximum { get; private set; }
-
         public void SetProgressState(TaskbarProgressBarState state)
         {
-            ProgressState = state;
+            // No Windows taskbar here: nothing shows the state.
         }
 
         public void SetProgressValue(int currentValue, int maximumValue)
         {
-            ProgressValue = currentValue;
-            ProgressMaximum = maximumValue;
+            // No Windows taskbar here: nothing shows the value.
         }
     }
 }

@@ -47,8 +47,6 @@ namespace LanleLia.Goldfish
 
         public string AudioPath { get { return audioPath; } set { audioPath = value; } }
 
-        public string TriggerTemplatePath { get { return triggerTemplatePath; } set { triggerTemplatePath = value; } }
-
         /// <summary>
         /// The wave-out device number for playback; null plays on the default device.
         /// </summary>

@@ -13,11 +13,12 @@ namespace LanleLia.Squid
         R398,
         Actual,
         Predictor,
-        BKK2250,
-        NVX,
+        // The CR:100 driver names the same two systems three ways (CR100.4, .5 and .7).
+        BKK2250 = Actual,
+        NVX = Predictor,
         Integrating,
-        NoiseAccount,
-        SoundAdvisor,
+        NoiseAccount = Predictor,
+        SoundAdvisor = Actual,
         Preline
     }
 }

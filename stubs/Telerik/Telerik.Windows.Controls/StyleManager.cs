@@ -36,11 +36,6 @@ namespace Telerik.Windows.Controls
         public static readonly DependencyProperty ThemeProperty =
             DependencyProperty.RegisterAttached("Theme", typeof(Theme), typeof(StyleManager), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.Inherits));
 
-        public static Theme GetTheme(DependencyObject element)
-        {
-            return (Theme)element.GetValue(ThemeProperty);
-        }
-
         public static void SetTheme(DependencyObject element, Theme value)
         {
             element.SetValue(ThemeProperty, value);

@@ -83,11 +83,6 @@ namespace LanleLia.Squid.Instrument
             get { return supportedMeasurementTypes; }
         }
 
-        public string[] SupportedConnectionTypes
-        {
-            get { return supportedConnectionTypes; }
-        }
-
         public virtual bool IsConnected
         {
             get { return connection != null && connection.IsConnected; }

@@ -326,32 +326,12 @@ namespace LanleLia.Squid.Report
         }
 
         /// <summary>
-        /// The text the report's QR code holds; none in the base.
-        /// </summary>
-        protected virtual string QRCodeText
-        {
-            get { return null; }
-        }
-
-        /// <summary>
-        /// Saves the QR code of QRCodeText as an image of the report and returns its path; an empty
-        /// path (no image) when there is no text.
+        /// The path of the report's QR code image: empty (no image), as no report gives the code a
+        /// text.
         /// </summary>
         protected string GetQRCode()
         {
-            string text = QRCodeText;
-            if (string.IsNullOrEmpty(text))
-            {
-                return "";
-            }
-            string fileName = reportTemp + "_image" + imageFiles.Count + ".png";
-            using (QRCoder.QRCodeGenerator generator = new QRCoder.QRCodeGenerator())
-            using (QRCoder.QRCodeData data = generator.CreateQrCode(text, QRCoder.QRCodeGenerator.ECCLevel.M))
-            {
-                File.WriteAllBytes(fileName, new QRCoder.PngByteQRCode(data).GetGraphic(4));
-            }
-            imageFiles.Add(fileName);
-            return fileName;
+            return "";
         }
 
         /// <summary>

@@ -15,7 +15,6 @@ using LanleLia.Squid;
 using LanleLia.Squid.Data;
 using LanleLia.Squid.Database;
 using LanleLia.Squid.Languages;
-using Language = LanleLia.Squid.Languages.Language;
 using LanleLia.Squid.Report;
 using LanleLia.Squid.Resources;
 using Telerik.Windows.Controls;
