@@ -195,7 +195,7 @@ namespace Telerik.Windows.Controls
             EventHandler<SelectionChangeEventArgs> handler = this.SelectionChanged;
             if (handler != null)
             {
-                handler(this, new SelectionChangeEventArgs(e.RemovedItems, e.AddedItems));
+                handler(this, new SelectionChangeEventArgs(e.RemovedItems));
             }
         }
 
@@ -353,19 +353,16 @@ namespace Telerik.Windows.Controls
     }
 
     /// <summary>
-    /// The rows removed from and added to a grid's selection.
+    /// The rows removed from a grid's selection.
     /// </summary>
     public class SelectionChangeEventArgs : EventArgs
     {
-        public SelectionChangeEventArgs(IList removedItems, IList addedItems)
+        public SelectionChangeEventArgs(IList removedItems)
         {
             this.RemovedItems = removedItems;
-            this.AddedItems = addedItems;
         }
 
         public IList RemovedItems { get; private set; }
-
-        public IList AddedItems { get; private set; }
     }
 
     /// <summary>

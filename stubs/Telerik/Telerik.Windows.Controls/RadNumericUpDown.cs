@@ -90,7 +90,7 @@ namespace Telerik.Windows.Controls
         {
             RadNumericUpDown box = (RadNumericUpDown)d;
             box.ShowValue();
-            box.RaiseEvent(new RadRangeBaseValueChangedEventArgs(ValueChangedEvent, box, (double?)e.OldValue, (double?)e.NewValue));
+            box.RaiseEvent(new RadRangeBaseValueChangedEventArgs(ValueChangedEvent, box, (double?)e.NewValue));
         }
 
         private void ShowValue()
@@ -137,18 +137,15 @@ namespace Telerik.Windows.Controls
     }
 
     /// <summary>
-    /// The old and new value of a <see cref="RadNumericUpDown"/>.
+    /// The new value of a <see cref="RadNumericUpDown"/>.
     /// </summary>
     public class RadRangeBaseValueChangedEventArgs : RadRoutedEventArgs
     {
-        public RadRangeBaseValueChangedEventArgs(RoutedEvent routedEvent, object source, double? oldValue, double? newValue)
+        public RadRangeBaseValueChangedEventArgs(RoutedEvent routedEvent, object source, double? newValue)
             : base(routedEvent, source)
         {
-            this.OldValue = oldValue;
             this.NewValue = newValue;
         }
-
-        public double? OldValue { get; private set; }
 
         public double? NewValue { get; private set; }
 
