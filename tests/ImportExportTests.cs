@@ -203,6 +203,33 @@ namespace LanleLia.Tests
             Assert.Single(Rows(dbB, "SELECT Serial FROM Instrument WHERE Serial = 'G001'"));
         }
 
+        [Fact]
+        public void ApmfSubProjectComesBackUnderItsParent()
+        {
+            string dbA = NewDatabase("a");
+            int parent = Execute(dbA, "INSERT INTO Project (Name) VALUES ('Site survey')");
+            int child = Execute(dbA, "INSERT INTO Project (Name, ParentProject) VALUES ('Phase A', @P)", "@P", parent);
+            Execute(dbA, "INSERT INTO Measurement (ID, Name, Type, StartTime, EndTime, Instrument, Project) VALUES (7, 'Test', 'Basic', @T, @T, 'G001', @P)",
+                "@T", new DateTime(2020, 3, 15, 10, 0, 0), "@P", child);
+            GoldfishCore coreA = NewCore(dbA, folder);
+            string package = Path.Combine(folder, "Export.apmf");
+            MTP2File export = new MTP2File();
+            export.SetupExport(Properties("Database", coreA.MainDatabaseReadOnly, "Measurements", new GoldfishMeasurement[] { coreA.LoadMeasurement(7) },
+                "FileName", package, "IncludeOrg", (bool?)true));
+            Wait(export.DoExport);
+
+            // the ids move on in the other database
+            string dbB = NewDatabase("b");
+            Execute(dbB, "INSERT INTO Project (Name) VALUES ('Other')");
+            MTP2File import = new MTP2File();
+            import.SetupImport(Properties("Database", new DBConnection(dbB), "FileName", package, "AudioPath", folder + Path.DirectorySeparatorChar));
+            Wait(import.DoImport);
+
+            Dictionary<string, object> phase = Rows(dbB, "SELECT * FROM Project WHERE Name = 'Phase A'").Single();
+            Assert.Equal("Site survey", Rows(dbB, "SELECT Name FROM Project WHERE ID = @P", "@P", Convert.ToInt32(phase["ParentProject"])).Single()["Name"]);
+            Assert.Equal(Convert.ToInt32(phase["ID"]), Convert.ToInt32(Rows(dbB, "SELECT Project FROM Measurement WHERE Name = 'Test'").Single()["Project"]));
+        }
+
         /// <summary>
         /// An .apmf package as the exporter writes it: gzip of the XML's length, the XML, then audio.
         /// </summary>

@@ -428,6 +428,10 @@ namespace LanleLia.Goldfish.Data {
                             MTPFile.ReadBinary(xml, cmd, name);
                         } else if (name == "Favourite") {
                             cmd.AddParameter("@" + name, xml.ReadContentAsBoolean());
+                        } else if (name == "ParentProject") {
+                            // the parent came earlier in the file: its id in this database
+                            int parent = xml.ReadContentAsInt();
+                            cmd.AddParameter("@" + name, idLookup.ContainsKey(parent) ? (object)idLookup[parent] : null);
                         } else {
                             cmd.AddParameter("@" + name, xml.ReadContentAsObject());
                         }
@@ -1064,7 +1068,7 @@ namespace LanleLia.Goldfish.Data {
             foreach (GoldfishMeasurement meas in measurements) {
                 if (meas.Project != null && !projects.Contains(meas.Project)) {
                     projects.Add(meas.Project);
-                    // also add parents
+                    // also add parents, each before its child so the import knows its new id
                     RecursiveAddProject(projects, meas.Project);
                 }
             }
@@ -1076,7 +1080,7 @@ namespace LanleLia.Goldfish.Data {
 
         private static void RecursiveAddProject(List<Project> projects, Project item) {
             if (item.Parent != null && !projects.Contains(item.Parent)) {
-                projects.Add(item.Parent);
+                projects.Insert(projects.IndexOf(item), item.Parent);
                 RecursiveAddProject(projects, item.Parent);
             }
         }
