@@ -13,6 +13,7 @@ using LanleLia.Data.ImportExport;
 using LanleLia.Goldfish;
 using LanleLia.Goldfish.Data;
 using LanleLia.Goldfish.Data.ImportExport;
+using LanleLia.Squid.Data.ImportExport;
 using LanleLia.Squid.Database;
 using LanleLia.Squid.GUI;
 using Xunit;
@@ -335,6 +336,30 @@ namespace LanleLia.Tests
             Assert.Equal(new DateTime(2020, 3, 15, 8, 3, 0), (DateTime)overload["EndTime"]);
             Assert.Equal(2, Rows(file, "SELECT Serial FROM Instrument WHERE Serial IN ('B100', 'R200')").Count);
         }
+
+        [Fact]
+        public void MtpExportWithNullColumnsIsCompleteAndImports()
+        {
+            string dbA = NewDatabase("a");
+            // no position for the instrument, no parameters for its alarm
+            int instrument = Execute(dbA, "INSERT INTO Instrument (Serial, Type, Name, Latitude) VALUES ('N001', 'NoiseHub', 'Gate', NULL)");
+            Execute(dbA, "INSERT INTO IConnection (Type, Instrument) VALUES ('TCP', @I)", "@I", instrument);
+            DateTime time = new DateTime(2020, 3, 15, 10, 0, 0);
+            Execute(dbA, "INSERT INTO Alarm (Instrument, [Time], ParameterData) VALUES (@I, @T, NULL)", "@I", instrument, "@T", time);
+            string package = Path.Combine(folder, "Export.mtp");
+            MTPFile export = new MTPFile();
+            export.SetupExport(Properties("Instrument", instrument, "FileName", package, "Start", time.AddHours(-1), "End", time.AddHours(1), "Database", new DBConnection(dbA)));
+            Wait(export.DoExport);
+
+            string dbB = NewDatabase("b");
+            MTPFile import = new MTPFile();
+            import.SetupImport(Properties("FileName", package, "Database", new DBConnection(dbB)));
+            Wait(import.DoImport);
+
+            int newId = Convert.ToInt32(Rows(dbB, "SELECT ID FROM Instrument WHERE Serial = 'N001'").Single()["ID"]);
+            Assert.Equal(time, (DateTime)Rows(dbB, "SELECT [Time] FROM Alarm WHERE Instrument = @I", "@I", newId).Single()["Time"]);
+        }
+
         [Fact]
         public void LeqFileBesideAMeterExportGoesOntoItsMeasurement()
         {

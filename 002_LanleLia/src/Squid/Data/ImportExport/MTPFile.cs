@@ -503,7 +503,7 @@ namespace LanleLia.Squid.Data.ImportExport {
 					for(int i = 0; i < instrumentReader.ColumnCount; i++) {
 						xml.WriteStartElement(instrumentReader.GetName(i));
 						object value = instrumentReader[i];
-						if(value != null) { xml.WriteValue(value); }
+						if(value != null && !(value is DBNull)) { xml.WriteValue(value); }
 						xml.WriteEndElement();
 					}
 					xml.WriteEndElement();
@@ -556,7 +556,7 @@ namespace LanleLia.Squid.Data.ImportExport {
 						}
 						xml.WriteStartElement(names[i]);
 						object value = alarms[i];
-						if(value != null) { try { xml.WriteValue(value); } catch(ArgumentException) { } }
+						if(value != null && !(value is DBNull)) { try { xml.WriteValue(value); } catch(ArgumentException) { } }
 						xml.WriteEndElement();
 					}
 					xml.WriteEndElement();
