@@ -369,7 +369,8 @@ namespace LanleLia.Tests
                 "84.0", "90", "83.0", "95", "82.0", "99", "80.0", "", "Fast", "A", "FALSE", "30-130 dB", "2021-03-15", "DD1", "DeafDefier", "", "", "Press shop", "quiet" };
             string csv = Path.Combine(folder, "export.csv");
             File.WriteAllLines(csv, new[] { "header", string.Join(";", cells) });
-            // DeafDefier looks for the level history beside the export, named by the start time
+            // DeafDefier looks for the level history beside the export, named by the start time:
+            // 2 levels a second, offset 5, the third level the raw no-value 1946
             File.Copy(Path.Combine(DATA, "level.leq"), Path.Combine(folder, "150320 100000.leq"));
 
             DeafDefier.ImportBroadband(core, csv, true);
@@ -382,12 +383,12 @@ namespace LanleLia.Tests
             Assert.Equal("dBA", th["Units"]);
             Assert.Equal("ushort*10", th["ParameterData"]);
             Assert.Equal(new DateTime(2020, 3, 15, 10, 0, 0), (DateTime)th["StartTime"]);
-            Assert.Equal(new DateTime(2020, 3, 15, 10, 0, 4), (DateTime)th["EndTime"]);
-            Assert.Equal(Samples(850, 852, 851, 853), (byte[])th["Data"]);
+            Assert.Equal(new DateTime(2020, 3, 15, 10, 0, 2), (DateTime)th["EndTime"]);
+            Assert.Equal(Samples(850, 852, 852, 853), (byte[])th["Data"]);
             Dictionary<string, object> marker = Rows(db, "SELECT * FROM THAudioMarker WHERE Measurement = @M", "@M", id).Single();
             Assert.Equal("Code 3", marker["Label"]);
-            Assert.Equal(new DateTime(2020, 3, 15, 10, 0, 1), (DateTime)marker["StartTime"]);
-            Assert.Equal(new DateTime(2020, 3, 15, 10, 0, 3), (DateTime)marker["EndTime"]);
+            Assert.Equal(new DateTime(2020, 3, 15, 10, 0, 0, 500), (DateTime)marker["StartTime"]);
+            Assert.Equal(new DateTime(2020, 3, 15, 10, 0, 1, 500), (DateTime)marker["EndTime"]);
             Assert.Empty(Rows(db, "SELECT ID FROM TimeHistoryMarker"));
         }
 

@@ -228,7 +228,7 @@ namespace LanleLia.Squid.Data.ImportExport {
                 }
                 // Raw values 1946 and 1947 are not stored as levels; each takes the previous
                 // stored value instead, or 0 at the first sample.
-                if (value == 1947 || value == 1946) {
+                if (code2 == 1947 || code2 == 1946) {
                     value = p > 0 ? timeHistoryValues[p - 1] : (ushort)0;
                 }
                 timeHistoryValues[p] = value;
@@ -241,14 +241,13 @@ namespace LanleLia.Squid.Data.ImportExport {
                         // measurement start
                         lastMarker.TableName = "TimeHistoryMarker";
                         lastMarker.InstrumentID = instrument;
-                        // Marker times use the sample index as a number of seconds, and
-                        // leqDuration is not applied.
-                        lastMarker.AddMeasurementValue("StartTime", file.Time.AddSeconds(p));
+                        // Marker times are the sample index times the period, 1/leqDuration s.
+                        lastMarker.AddMeasurementValue("StartTime", file.Time.AddSeconds(p * (1 / file.leqDuration)));
                         lastMarker.AddMeasurementValue("Type", "LeqFile");
                         currentCode = code3;
                     } else if ((currentCode > 0 && currentCode < 15) && (code3 == 0 || code3 == 15)) {
                         // measurement end
-                        lastMarker.AddMeasurementValue("EndTime", file.Time.AddSeconds(p));
+                        lastMarker.AddMeasurementValue("EndTime", file.Time.AddSeconds(p * (1 / file.leqDuration)));
                         lastMarker.AddMeasurementValue("Label", GetLabel(file, currentCode));
                         markers.Add(lastMarker);
                         lastMarker = new Measurement();
@@ -257,11 +256,11 @@ namespace LanleLia.Squid.Data.ImportExport {
                 }
             }
 
-            // A period still open at the end of the data is closed at leqCount seconds. That is
+            // A period still open at the end of the data is closed at leqCount samples. That is
             // the header count, not the number of samples read, so it can lie past the data when
             // the file was short.
             if (currentCode > 0 && currentCode < 15) {
-                lastMarker.AddMeasurementValue("EndTime", file.Time.AddSeconds(file.leqCount));
+                lastMarker.AddMeasurementValue("EndTime", file.Time.AddSeconds(file.leqCount * (1 / file.leqDuration)));
                 lastMarker.AddMeasurementValue("Label", GetLabel(file, currentCode));
                 markers.Add(lastMarker);
             }
