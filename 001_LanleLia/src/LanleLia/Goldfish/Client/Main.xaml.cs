@@ -1526,6 +1526,8 @@ namespace LanleLia.Goldfish.Client {
 
             if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK) {
                 
+                // the last download's output goes first, so a failed conversion imports nothing
+                File.Delete(Path.GetTempPath() + "\\dbOutput.xml");
                 DBLink.Convert(dlg.FileName, Path.GetTempPath() + "\\dbOutput.xml");
 
                 // Import Converted XML File
