@@ -13,6 +13,7 @@ using LanleLia.Data.ImportExport;
 using LanleLia.Goldfish;
 using LanleLia.Goldfish.Data;
 using LanleLia.Goldfish.Data.ImportExport;
+using LanleLia.Squid.Data.ImportExport;
 using LanleLia.Squid.Database;
 using LanleLia.Squid.GUI;
 using Xunit;
@@ -203,6 +204,33 @@ namespace LanleLia.Tests
             Assert.Single(Rows(dbB, "SELECT Serial FROM Instrument WHERE Serial = 'G001'"));
         }
 
+        [Fact]
+        public void ApmfSubProjectComesBackUnderItsParent()
+        {
+            string dbA = NewDatabase("a");
+            int parent = Execute(dbA, "INSERT INTO Project (Name) VALUES ('Site survey')");
+            int child = Execute(dbA, "INSERT INTO Project (Name, ParentProject) VALUES ('Phase A', @P)", "@P", parent);
+            Execute(dbA, "INSERT INTO Measurement (ID, Name, Type, StartTime, EndTime, Instrument, Project) VALUES (7, 'Test', 'Basic', @T, @T, 'G001', @P)",
+                "@T", new DateTime(2020, 3, 15, 10, 0, 0), "@P", child);
+            GoldfishCore coreA = NewCore(dbA, folder);
+            string package = Path.Combine(folder, "Export.apmf");
+            MTP2File export = new MTP2File();
+            export.SetupExport(Properties("Database", coreA.MainDatabaseReadOnly, "Measurements", new GoldfishMeasurement[] { coreA.LoadMeasurement(7) },
+                "FileName", package, "IncludeOrg", (bool?)true));
+            Wait(export.DoExport);
+
+            // the ids move on in the other database
+            string dbB = NewDatabase("b");
+            Execute(dbB, "INSERT INTO Project (Name) VALUES ('Other')");
+            MTP2File import = new MTP2File();
+            import.SetupImport(Properties("Database", new DBConnection(dbB), "FileName", package, "AudioPath", folder + Path.DirectorySeparatorChar));
+            Wait(import.DoImport);
+
+            Dictionary<string, object> phase = Rows(dbB, "SELECT * FROM Project WHERE Name = 'Phase A'").Single();
+            Assert.Equal("Site survey", Rows(dbB, "SELECT Name FROM Project WHERE ID = @P", "@P", Convert.ToInt32(phase["ParentProject"])).Single()["Name"]);
+            Assert.Equal(Convert.ToInt32(phase["ID"]), Convert.ToInt32(Rows(dbB, "SELECT Project FROM Measurement WHERE Name = 'Test'").Single()["Project"]));
+        }
+
         /// <summary>
         /// An .apmf package as the exporter writes it: gzip of the XML's length, the XML, then audio.
         /// </summary>
@@ -308,6 +336,30 @@ namespace LanleLia.Tests
             Assert.Equal(new DateTime(2020, 3, 15, 8, 3, 0), (DateTime)overload["EndTime"]);
             Assert.Equal(2, Rows(file, "SELECT Serial FROM Instrument WHERE Serial IN ('B100', 'R200')").Count);
         }
+
+        [Fact]
+        public void MtpExportWithNullColumnsIsCompleteAndImports()
+        {
+            string dbA = NewDatabase("a");
+            // no position for the instrument, no parameters for its alarm
+            int instrument = Execute(dbA, "INSERT INTO Instrument (Serial, Type, Name, Latitude) VALUES ('N001', 'NoiseHub', 'Gate', NULL)");
+            Execute(dbA, "INSERT INTO IConnection (Type, Instrument) VALUES ('TCP', @I)", "@I", instrument);
+            DateTime time = new DateTime(2020, 3, 15, 10, 0, 0);
+            Execute(dbA, "INSERT INTO Alarm (Instrument, [Time], ParameterData) VALUES (@I, @T, NULL)", "@I", instrument, "@T", time);
+            string package = Path.Combine(folder, "Export.mtp");
+            MTPFile export = new MTPFile();
+            export.SetupExport(Properties("Instrument", instrument, "FileName", package, "Start", time.AddHours(-1), "End", time.AddHours(1), "Database", new DBConnection(dbA)));
+            Wait(export.DoExport);
+
+            string dbB = NewDatabase("b");
+            MTPFile import = new MTPFile();
+            import.SetupImport(Properties("FileName", package, "Database", new DBConnection(dbB)));
+            Wait(import.DoImport);
+
+            int newId = Convert.ToInt32(Rows(dbB, "SELECT ID FROM Instrument WHERE Serial = 'N001'").Single()["ID"]);
+            Assert.Equal(time, (DateTime)Rows(dbB, "SELECT [Time] FROM Alarm WHERE Instrument = @I", "@I", newId).Single()["Time"]);
+        }
+
         [Fact]
         public void LeqFileBesideAMeterExportGoesOntoItsMeasurement()
         {
@@ -317,7 +369,8 @@ namespace LanleLia.Tests
                 "84.0", "90", "83.0", "95", "82.0", "99", "80.0", "", "Fast", "A", "FALSE", "30-130 dB", "2021-03-15", "DD1", "DeafDefier", "", "", "Press shop", "quiet" };
             string csv = Path.Combine(folder, "export.csv");
             File.WriteAllLines(csv, new[] { "header", string.Join(";", cells) });
-            // DeafDefier looks for the level history beside the export, named by the start time
+            // DeafDefier looks for the level history beside the export, named by the start time:
+            // 2 levels a second, offset 5, the third level the raw no-value 1946
             File.Copy(Path.Combine(DATA, "level.leq"), Path.Combine(folder, "150320 100000.leq"));
 
             DeafDefier.ImportBroadband(core, csv, true);
@@ -330,12 +383,12 @@ namespace LanleLia.Tests
             Assert.Equal("dBA", th["Units"]);
             Assert.Equal("ushort*10", th["ParameterData"]);
             Assert.Equal(new DateTime(2020, 3, 15, 10, 0, 0), (DateTime)th["StartTime"]);
-            Assert.Equal(new DateTime(2020, 3, 15, 10, 0, 4), (DateTime)th["EndTime"]);
-            Assert.Equal(Samples(850, 852, 851, 853), (byte[])th["Data"]);
+            Assert.Equal(new DateTime(2020, 3, 15, 10, 0, 2), (DateTime)th["EndTime"]);
+            Assert.Equal(Samples(850, 852, 852, 853), (byte[])th["Data"]);
             Dictionary<string, object> marker = Rows(db, "SELECT * FROM THAudioMarker WHERE Measurement = @M", "@M", id).Single();
             Assert.Equal("Code 3", marker["Label"]);
-            Assert.Equal(new DateTime(2020, 3, 15, 10, 0, 1), (DateTime)marker["StartTime"]);
-            Assert.Equal(new DateTime(2020, 3, 15, 10, 0, 3), (DateTime)marker["EndTime"]);
+            Assert.Equal(new DateTime(2020, 3, 15, 10, 0, 0, 500), (DateTime)marker["StartTime"]);
+            Assert.Equal(new DateTime(2020, 3, 15, 10, 0, 1, 500), (DateTime)marker["EndTime"]);
             Assert.Empty(Rows(db, "SELECT ID FROM TimeHistoryMarker"));
         }
 
