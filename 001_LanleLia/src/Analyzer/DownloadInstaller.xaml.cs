@@ -21,16 +21,16 @@ namespace Analyzer
 
         private void Download()
         {
-            var urlUpdateCheck = "http://updates.example/updates/software/AnalyzerPlusSetup.exe";
+            var urlUpdateCheck = LanleLia.AutoUpdate.UpdateChecker.ServerAddress + "AnalyzerPlusSetup.exe";
             var localFileAnalyzerPlusInstaller = Path.Combine(Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Northwind Meters"), "Updates"), "AnalyzerPlusInstaller.exe");
             Directory.CreateDirectory(Path.GetDirectoryName(localFileAnalyzerPlusInstaller));
 
             try
             {
                 //First checking if the file exists
-                var request = (HttpWebRequest)WebRequest.Create(urlUpdateCheck);
+                var request = WebRequest.Create(urlUpdateCheck);
                 request.Method = "HEAD";
-                var response = (HttpWebResponse)request.GetResponse();
+                var response = request.GetResponse();
                 response.Close();
             }
             catch (Exception e)

@@ -71,7 +71,7 @@ namespace LanleLia.Goldfish.Client {
     public partial class Main : Window {
 
         internal static readonly string LINK_PATH;
-        private const string SAMPLE_DATA = "http://updates.example/updates/software/APSampleData.apmf";
+        private static readonly string SAMPLE_DATA = UpdateChecker.ServerAddress + "APSampleData.apmf";
 
 
         private GoldfishCore core;
@@ -1500,7 +1500,7 @@ namespace LanleLia.Goldfish.Client {
             ((ProgressPopup)e.UserState).Close();
             ((WebClient)sender).Dispose();
             if (e.Cancelled || e.Error != null) {
-                MessageBox.Show(Languages.Language.SampleDownloadError + "\nhttp://updates.example/updates/software/APSampleData.apmf", Languages.Language.AnalyzerPlus, MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show(Languages.Language.SampleDownloadError + "\n" + Main.SAMPLE_DATA, Languages.Language.AnalyzerPlus, MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 return;
             }
 
@@ -2271,7 +2271,7 @@ namespace LanleLia.Goldfish.Client {
         /// <returns>True if the user wants to install the updated version</returns>
         public static bool CheckForUpdates() {
             try {
-                string remotePath = "http://updates.example/updates/software/AnaylzerPlusVersion.pi";
+                string remotePath = UpdateChecker.ServerAddress + "AnaylzerPlusVersion.pi";
                 string localDir = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Example Acoustics"), "Updates");
                 string localInstallerName = Path.Combine(Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Example Acoustics"), "Updates"), "AnalyzerPlusInstaller.exe");
                 string localFilePath = Path.Combine(Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Example Acoustics"), "Updates"), "VersionCheckFile.PI");
@@ -2281,9 +2281,9 @@ namespace LanleLia.Goldfish.Client {
 
                 //Check the server can be found/responds
                 try {
-                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(remotePath);
+                    WebRequest request = WebRequest.Create(remotePath);
                     request.Method = "HEAD";
-                    HttpWebResponse responce = (HttpWebResponse)request.GetResponse();
+                    WebResponse responce = request.GetResponse();
                     responce.Close();
                 }catch (System.Net.WebException e) {
                     ErrorLogger.Exception(e);
