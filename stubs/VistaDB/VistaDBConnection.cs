@@ -57,7 +57,8 @@ namespace VistaDB.Provider
         }
 
         /// <summary>
-        /// Opens the file and reads its schema, so a damaged file fails here with error 50.
+        /// Opens the file and reads its schema, so a damaged database fails here with error 50; a
+        /// file that is not a database at all fails as any other open does.
         /// </summary>
         public override void Open()
         {
@@ -72,8 +73,8 @@ namespace VistaDB.Provider
             catch (SqliteException e)
             {
                 base.Close();
-                // SQLITE_CORRUPT (11) and SQLITE_NOTADB (26)
-                if (e.SqliteErrorCode == 11 || e.SqliteErrorCode == 26)
+                // SQLITE_CORRUPT (11); SQLITE_NOTADB (26) is no database, which packing cannot mend
+                if (e.SqliteErrorCode == 11)
                 {
                     throw new VistaDBException(VistaDBException.DatabaseNeedsPacking, "the database file is damaged and must be packed", e);
                 }
