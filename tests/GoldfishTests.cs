@@ -520,6 +520,39 @@ namespace LanleLia.Tests
                 File.Delete(damaged);
             }
         }
+
+        /// <summary>
+        /// Choosing another database: a file that is no database fails the open without asking
+        /// for a pack (File → Open), and Select Database onto one that must be packed makes it
+        /// the current database, which the client then packs.
+        /// </summary>
+        [Fact]
+        public void ChosenDatabaseThatCannotBeOpenedIsReportedAsTheClientExpects()
+        {
+            string notDatabase = file + ".txt";
+            string damaged = file + ".damaged";
+            File.WriteAllText(notDatabase, "These are notes, not a database: LAeq 84.2 dB, LCPeak 121.0 dB, twelve workers.");
+            File.Copy(file, damaged);
+            try
+            {
+                Assert.NotEqual("PACK", Assert.Throws<DBException>(() => core.Reload(notDatabase)).Message);
+
+                using (FileStream stream = new FileStream(damaged, FileMode.Open, FileAccess.Write))
+                {
+                    stream.Seek(100, SeekOrigin.Begin);
+                    stream.Write(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF }, 0, 8);
+                }
+                core.Settings.Databases = new[] { new DatabaseInfo(file) { Enabled = false }, new DatabaseInfo(damaged) };
+                Assert.Equal("PACK", Assert.Throws<DBException>(() => core.Reload()).Message);
+                Assert.Equal(damaged, core.Settings.Databases[core.CurrentDatabase].Path);
+            }
+            finally
+            {
+                DBConnection.ClearAllPools();
+                File.Delete(notDatabase);
+                File.Delete(damaged);
+            }
+        }
     }
 
     /// <summary>

@@ -188,11 +188,24 @@ namespace LanleLia.Goldfish
         public float? SpeakerCalibration { get { return settings.SpeakerCalibration; } }
 
         /// <summary>
-        /// Opens the databases of the settings again (after they changed or were packed).
+        /// Opens the databases of the settings again (after they changed or were packed). When the
+        /// database found must be packed first, it is the current one as "PACK" is thrown, so the
+        /// caller packs that file.
         /// </summary>
         public void Reload()
         {
-            currentDatabase = FindDatabase(settings);
+            try
+            {
+                currentDatabase = FindDatabase(settings);
+            }
+            catch (DBException e)
+            {
+                if (e.Message == "PACK")
+                {
+                    currentDatabase = Array.FindIndex(settings.Databases, d => d != null && d.Enabled && d.Path != null && File.Exists(d.Path));
+                }
+                throw;
+            }
             ReopenMain(settings.Databases[currentDatabase].Path);
         }
 
