@@ -221,7 +221,13 @@ namespace LanleLia.Goldfish.Client {
             ErrorLogger.UploadIfHasErrors();
             this.timer.Stop();
 
+            // Each open tab's control saves what it holds (markers, hearing protector), as closing its tab does.
             foreach(TabItem item in this.tabControl.Items) {
+                if(item.Content is MeasurementControl) {
+                    ((MeasurementControl)item.Content).Close();
+                } else if(item.Content is GroupControl) {
+                    ((GroupControl)item.Content).Close();
+                }
             }
 
             // Dispose of the core
