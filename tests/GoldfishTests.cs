@@ -223,11 +223,11 @@ namespace LanleLia.Tests
             double samplesPerSecond;
             Assert.Equal(new[] { "LAeq" }, core.GetAvailableTimeHistory(measurement, out samplesPerSecond));
             Assert.Equal(2.0, samplesPerSecond);
-            Assert.Equal(new[] { "Octave" }, core.GetAvailableOctaveTimeHistory(measurement));
-            float interval;
+            Assert.Equal(new[] { "octave" }, core.GetAvailableOctaveTimeHistory(measurement));
+            float octaveSamplesPerSecond;
             string parameterData;
-            Assert.Equal(40, core.GetOctaveTimeHistory(measurement, out interval, out parameterData).Length);
-            Assert.Equal(500f, interval);
+            Assert.Equal(40, core.GetOctaveTimeHistory(measurement, out octaveSamplesPerSecond, out parameterData).Length);
+            Assert.Equal(2f, octaveSamplesPerSecond);
 
             // Markers stored with the measurement: a pause the meter marked, one an import made.
             Insert("INSERT INTO THAudioMarker (Measurement, StartTime, EndTime, Type, Name) VALUES (@M, @S, @E, 'Data:Pause', 'P')", "@M", measurement.Id, "@S", start, "@E", start.AddSeconds(1));
@@ -236,6 +236,34 @@ namespace LanleLia.Tests
             Assert.Equal(LanleLia.Data.Marker.SubType.Pause, markers.Single(m => m.Name == "P").MarkerSubType);
             Assert.Equal(LanleLia.Data.Marker.Type.Other, markers.Single(m => m.Name == "L").MarkerType);
             Assert.Same(markers, measurement.GetTHAudioMarkers(core, false));
+        }
+
+        [Fact]
+        public void StoredOctaveBandsReachTheTimeHistoryGraphOverTheMeasurementsDuration()
+        {
+            DateTime start = new DateTime(2024, 3, 5, 9, 0, 0);
+            core.StoreMeasurementsNow(new[] { Downloaded(1, start, 60, "Octave", 80f) });
+            GoldfishMeasurement measurement = core.LoadMeasurement(core.CurrentDownloadIdList[1]);
+            // 60 s of ten bands every 500 ms, 1 kHz (band 5) at 72.5 dB.
+            byte[] bands = new byte[120 * 10 * 2];
+            for (int i = 0; i < 120; i++)
+            {
+                BitConverter.GetBytes((ushort)7250).CopyTo(bands, (i * 10 + 5) * 2);
+            }
+            ManualResetEvent done = new ManualResetEvent(false);
+            core.StoringComplete += type => done.Set();
+            core.StoreMeasurements(new[] { TimeHistory(measurement, "Leq", "octave;ushort*100", bands), TimeHistory(measurement, "LZeq", "thirdoctave;ushort*100", new byte[72]) });
+            Assert.True(done.WaitOne(10000));
+
+            // As MeasurementControl lists the band types ("thirdoctave" tested first) and graphs a band.
+            Assert.Equal(new[] { "octave", "thirdoctave" }, core.GetAvailableOctaveTimeHistory(measurement));
+            float samplesPerSecond;
+            string parameterData;
+            byte[] data = core.GetOctaveTimeHistory(measurement, out samplesPerSecond, out parameterData);
+            IList<float> levels = OctaveTHHelper.ReadLevels(OctaveHelper.GetBandNumber_Display("1kHz"), data, parameterData, false);
+            Assert.Equal(2f, samplesPerSecond);
+            Assert.All(levels, level => Assert.Equal(72.5f, level));
+            Assert.Equal(measurement.EndTime, new LanleLia.GUI.TimeHistoryBlock(measurement.StartTime, samplesPerSecond, levels).EndTime);
         }
 
         private static Measurement TimeHistory(GoldfishMeasurement measurement, string name, string parameterData, byte[] data)

@@ -1005,7 +1005,8 @@ namespace LanleLia.Goldfish
         }
 
         /// <summary>
-        /// "Octave" and "ThirdOctave" when such time histories are stored for the measurement.
+        /// "octave" and "thirdoctave" when such time histories are stored for the measurement (the
+        /// names the time-history view tests, "thirdoctave" first).
         /// </summary>
         public IEnumerable<string> GetAvailableOctaveTimeHistory(GoldfishMeasurement measurement)
         {
@@ -1014,23 +1015,23 @@ namespace LanleLia.Goldfish
             string parameterData;
             if (GetOctaveTimeHistory(measurement, out rate, out parameterData) != null)
             {
-                found.Add("Octave");
+                found.Add("octave");
             }
             if (GetThirdOctaveTimeHistory(measurement, out rate, out parameterData) != null)
             {
-                found.Add("ThirdOctave");
+                found.Add("thirdoctave");
             }
             return found;
         }
 
         /// <summary>
-        /// The stored octave time history (10 bands a sample), or null; storageInterval is the
-        /// milliseconds between samples.
+        /// The stored octave time history (10 bands a sample), or null; samplesPerSecond from the
+        /// stored milliseconds between samples, as the graphs, reports and calculations use it.
         /// </summary>
-        public byte[] GetOctaveTimeHistory(GoldfishMeasurement measurement, out float storageInterval, out string parameterData)
+        public byte[] GetOctaveTimeHistory(GoldfishMeasurement measurement, out float samplesPerSecond, out string parameterData)
         {
             byte[] data = null;
-            storageInterval = 1000f;
+            samplesPerSecond = 1f;
             parameterData = "octave";
             DBConnection connection = MainDatabaseReadOnly;
             try
@@ -1048,7 +1049,7 @@ namespace LanleLia.Goldfish
                     float rate = GoldfishMeasurement.ToFloat(r[2]);
                     if (rate > 0)
                     {
-                        storageInterval = rate;
+                        samplesPerSecond = 1000f / rate;
                     }
                 }
                 Close(r);

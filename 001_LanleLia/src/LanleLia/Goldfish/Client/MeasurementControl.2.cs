@@ -375,7 +375,10 @@ namespace LanleLia.Goldfish.Client
             // third-octave one.
             if ((bool)e.Argument)
             {
-                oData = core.GetOctaveTimeHistory(measurement, out octaveStorageInterval, out octaveParameterData);
+                // The octave history comes with samples per second; this list steps in milliseconds.
+                float samplesPerSecond;
+                oData = core.GetOctaveTimeHistory(measurement, out samplesPerSecond, out octaveParameterData);
+                octaveStorageInterval = 1000f / samplesPerSecond;
                 columns = GoldfishMeasurement.GetOctaveBands_Storage().Length;
             }
             else
