@@ -229,6 +229,8 @@ namespace LanleLia.Goldfish
         /// </summary>
         public void QuickReload()
         {
+            // The base's list too: Core.AvailableInstruments, Connect and Restart read it.
+            LoadInstruments();
             List<Person> newPeople = new List<Person>();
             List<Place> newPlaces = new List<Place>();
             List<Project> newProjects = new List<Project>();
