@@ -370,6 +370,7 @@ namespace LanleLia.Goldfish.Client
                             reportData.preview = new ViewReport(reportWD.report.Core, reportWD.report, reportData.reportTemp);
                             reportData.preview.FooterProductName = "Contoso AnalyzerPlus";
                             reportData.preview.FooterTrackingCode = reportWD.report.Core.GetTrackingCode(reportWD.report.Measurement);
+                            reportData.preview.Show();
                         }
                         // This sleep runs on the UI thread and blocks the window for two seconds
                         // after a successful generation.
