@@ -835,6 +835,10 @@ namespace LanleLia.Goldfish.Client
             reportWD.report.ShowPerson = chkShowPerson.IsChecked.Value;
             reportWD.report.ShowPlace = chkShowPlace.IsChecked.Value;
             reportWD.report.ShowProject = chkShowProject.IsChecked.Value;
+            if (chkCustomLogo.IsChecked.Value)
+            {
+                reportWD.report.CustomLogo = reportData.customLogo;
+            }
 
             reportData.readyToUse = false;
             btnPreview.IsEnabled = reportData.readyToUse;
