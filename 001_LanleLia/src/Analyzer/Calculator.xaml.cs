@@ -122,7 +122,7 @@ namespace Analyzer
                 }
                 else
                 {
-                    result = medium - ((high - medium) / 8 * (measurement.LCeq - measurement.LAeq - 2));
+                    result = medium - ((high - medium) / 4 * (measurement.LCeq - measurement.LAeq - 2));
                 }
                 calculatedHML.Text = (measurement.LAeq - result).ToString("##.##") + " dB";
                 calculatedHMLPlus.Text = (measurement.LAeq - result + 4).ToString("##.##") + " dB";
