@@ -757,6 +757,11 @@ namespace LanleLia.Goldfish.Client
             details.ShowDialog();
         }
 
+        private void btnPicture_Click(object sender, RoutedEventArgs e)
+        {
+            new MeasurementPicture(core, measurement).ShowDialog();
+        }
+
         private void editDetails()
         {
             EditMeasurementDetails details = new EditMeasurementDetails(core, measurement);

@@ -167,6 +167,7 @@ namespace LanleLia.Goldfish.Client {
             btnVoiceTag.Content = Lang.PlayAudioNote;
             btnCalInfo.Content = Lang.CalibrationInformation;
             btnDetails.Content = Lang.Details;
+            btnPicture.Content = Lang.Picture;
             txtSummary.Text = Lang.SummaryTab;
             txtTimeHistory.Text = Lang.TimeHistory;
             txtOctave1.Text = Lang.Octave;
