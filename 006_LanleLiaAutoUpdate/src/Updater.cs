@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Serialization;
 
@@ -18,7 +19,7 @@ namespace LanleLia.AutoUpdate
     /// version of its file, the actions run in this order: remove deletes a file of the install folder,
     /// add puts the CUP's file under the same name into the install folder, copy puts the CUP's file of
     /// the same file name at the path given (where the path differs from the file name), execute runs
-    /// a file of the install folder and waits for it.
+    /// a file of the install folder and waits for it. Versions compare with missing parts counted as 0.
     /// </remarks>
     public static class Updater
     {
@@ -61,7 +62,8 @@ namespace LanleLia.AutoUpdate
 
         /// <summary>
         /// Installs the update CUPs of the product waiting in the given folder, oldest version first.
-        /// A CUP that fails stays for the next run, and so do the ones after it.
+        /// A CUP that fails stays for the next run, and so do the ones after it; a CUP none of whose
+        /// files applies stays too.
         /// </summary>
         /// <param name="updatePath">The folder holding the CUPs and install.xml.</param>
         /// <param name="service">True when run as a service: nothing is shown.</param>
@@ -100,9 +102,11 @@ namespace LanleLia.AutoUpdate
             {
                 try
                 {
-                    Install(cup, install.installPath, pending);
-                    File.Delete(cup);
-                    installed = true;
+                    if (Install(cup, install.installPath, pending))
+                    {
+                        File.Delete(cup);
+                        installed = true;
+                    }
                 }
                 catch (IOException)
                 {
@@ -176,7 +180,11 @@ namespace LanleLia.AutoUpdate
             {
                 try
                 {
-                    p.WaitForExit();
+                    // WaitForExit does not wait for a process this tool did not start (Mono): poll.
+                    while (!p.HasExited)
+                    {
+                        Thread.Sleep(500);
+                    }
                 }
                 catch (InvalidOperationException)
                 {
@@ -293,9 +301,11 @@ namespace LanleLia.AutoUpdate
         }
 
         /// <summary>
-        /// Extracts one CUP and applies the actions of its files to the install folder.
+        /// Extracts one CUP and applies the actions of its files to the install folder; the product
+        /// version of the CUP is recorded only where a file of it applied.
         /// </summary>
-        private static void Install(string cup, string installPath, List<string> pending)
+        /// <returns>True, if a file of the CUP applied.</returns>
+        private static bool Install(string cup, string installPath, List<string> pending)
         {
             string temp = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(cup)) + Path.DirectorySeparatorChar;
             if (Directory.Exists(temp))
@@ -311,14 +321,16 @@ namespace LanleLia.AutoUpdate
                 info = (UpdateInfo)xml.Deserialize(reader);
             }
 
+            bool applied = false;
             foreach (UpdateFile file in info.files ?? new UpdateFile[0])
             {
                 UpdateFileActions actions = file.actions;
                 if (actions == null
-                    || (!string.IsNullOrEmpty(file.fromVersion) && InstalledVersion(installPath, file.name) != new Version(file.fromVersion)))
+                    || (!string.IsNullOrEmpty(file.fromVersion) && !SameVersion(InstalledVersion(installPath, file.name), new Version(file.fromVersion))))
                 {
                     continue;
                 }
+                applied = true;
 
                 foreach (string remove in actions.removeFiles ?? new string[0])
                 {
@@ -341,11 +353,21 @@ namespace LanleLia.AutoUpdate
                 }
             }
 
-            if (File.Exists(temp + VERSION_FILE))
+            if (applied && File.Exists(temp + VERSION_FILE))
             {
                 File.Copy(temp + VERSION_FILE, installPath + VERSION_FILE, true);
             }
             Directory.Delete(temp, true);
+            return applied;
+        }
+
+        /// <summary>
+        /// Compares two versions with their missing parts counted as 0 ("1.0" is 1.0.0.0).
+        /// </summary>
+        private static bool SameVersion(Version a, Version b)
+        {
+            return a.Major == b.Major && a.Minor == b.Minor
+                && Math.Max(a.Build, 0) == Math.Max(b.Build, 0) && Math.Max(a.Revision, 0) == Math.Max(b.Revision, 0);
         }
 
         /// <summary>
