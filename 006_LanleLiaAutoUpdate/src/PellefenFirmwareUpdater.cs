@@ -87,7 +87,7 @@ namespace LanleLia.AutoUpdate
                 string[] lines = index.Split('\n');
                 foreach (string l in lines)
                 {
-                    string[] p = l.Split(',');
+                    string[] p = l.Trim().Split(','); // without the '\r' of an index written on Windows
                     if (p.Length < 3)
                         break;
 

@@ -84,7 +84,7 @@ namespace LanleLia.AutoUpdate
                 web.BaseAddress = server;
                 foreach (string line in web.DownloadString(INDEX_FILE).Split('\n'))
                 {
-                    string[] fileInfo = line.Split(',');
+                    string[] fileInfo = line.Trim().Split(','); // without the '\r' of an index written on Windows
                     if (fileInfo.Length < 3)
                     {
                         break;
