@@ -6,6 +6,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Reflection.Emit;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -133,6 +135,25 @@ namespace LanleLia.Tests
         }
 
         [Fact]
+        public void FirmwareCupWithEmptyBoardAndMinimumVersionBoxesIsReadBySelectFirmware()
+        {
+            // SelectFirmware loops over both lists: each is there, and the pack fits no board.
+            update up = new update() { info = new updateInfo() { InstrumentType = "CR17X", Version = "2.5" } };
+            string output = Folder("server");
+            string pack = CupCreatorFirmware.Create(Folder("firmware"), "CR171", up, output);
+
+            string tempPath = output + "CR171_2.5" + Path.DirectorySeparatorChar;
+            GzCompression.Extract(tempPath, pack);
+            update read;
+            using (StreamReader sr = new StreamReader(tempPath + "update.xml"))
+            {
+                read = (update)new XmlSerializer(typeof(update)).Deserialize(sr);
+            }
+            Assert.DoesNotContain("B", read.info.BoardRevision);
+            Assert.All(read.info.MinVersion, v => Assert.Null(v.target));
+        }
+
+        [Fact]
         public void InstallUpdatesAppliesTheActionsOfAnApplicableCup()
         {
             string updates = Folder("updates");
@@ -141,6 +162,29 @@ namespace LanleLia.Tests
             Write(install + "old.txt", "old");
             Write(install + "keep.txt", "keep");
             WriteInstallInfo(updates, install);
+
+            // 1.2 waits alone: its rows, from 1.1 and from 0.0 for zero.dll (not there yet, so at the
+            // product's 1.0), apply to nothing: the CUP stays and 1.0 stays recorded.
+            string source = Folder("source");
+            Write(source + "d.txt", "new d");
+            Write(source + "z.txt", "new z");
+            CupCreator.Create(source, "Prod", "1.2", new UpdateInfo()
+            {
+                files = new[]
+                {
+                    new UpdateFile() { name = "d.txt", fromVersion = "1.1", actions = new UpdateFileActions() { addFiles = new[] { "d.txt" } } },
+                    new UpdateFile() { name = "zero.dll", fromVersion = "0.0", actions = new UpdateFileActions() { addFiles = new[] { "z.txt" } } },
+                },
+            }, updates);
+            Assert.False(Updater.InstallUpdates(updates, true));
+            Assert.Equal("1.0", File.ReadAllText(install + ".version"));
+            Assert.True(File.Exists(updates + "Prod_1.2.cup"));
+
+            // zero.dll: an assembly whose file version is 0.0.0.0.
+            AssemblyBuilder zero = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("zero"), AssemblyBuilderAccess.Save, install);
+            zero.DefineDynamicModule("zero", "zero.dll");
+            zero.DefineVersionInfoResource();
+            zero.Save("zero.dll");
             byte[] binary = { 1, 2, 3, 10, 10, 0 };
             MakeCup(updates, binary);
 
@@ -153,8 +197,12 @@ namespace LanleLia.Tests
             Assert.False(File.Exists(install + "old.txt"));
             // The entry from version 0.9 does not apply to 1.0.
             Assert.True(File.Exists(install + "keep.txt"));
-            Assert.Equal("1.1", File.ReadAllText(install + ".version"));
+            // Then 1.2: its row from 1.1 applies now, and its row from 0.0 to zero.dll.
+            Assert.Equal("new d", File.ReadAllText(install + "d.txt"));
+            Assert.Equal("new z", File.ReadAllText(install + "z.txt"));
+            Assert.Equal("1.2", File.ReadAllText(install + ".version"));
             Assert.False(File.Exists(updates + "Prod_1.1.cup"));
+            Assert.False(File.Exists(updates + "Prod_1.2.cup"));
             // Nothing is left to install.
             Assert.False(Updater.InstallUpdates(updates, true));
         }
@@ -185,7 +233,7 @@ namespace LanleLia.Tests
             Write(server + "index.txt", "SW,Prod_0.9.cup," + Md5("old") + "\n"
                 + "FW,CR171_2.4.1.cup," + Md5("fw") + "\n"
                 + "SW,Other_3.0.cup," + Md5("other") + "\n"
-                + "SW,Prod_1.1.cup," + Md5("good") + "\n"
+                + "SW,Prod_1.1.cup," + Md5("good") + "\r\n"
                 + "SW,Prod_1.2.cup," + Md5("as published") + "\n");
 
             using (FileServer http = new FileServer(server))
@@ -207,7 +255,7 @@ namespace LanleLia.Tests
             string server = Folder("server");
             Write(server + "T1_1.0.cup", "firmware one");
             Write(server + "T2_1.0.cup", "corrupt");
-            Write(server + "index.txt", "FW,T1_1.0.cup," + Md5("firmware one") + "\nFW,T2_1.0.cup," + Md5("as published") + "\nSW,Prod_1.1.cup,0\n");
+            Write(server + "index.txt", "FW,T1_1.0.cup," + Md5("firmware one") + "\r\nFW,T2_1.0.cup," + Md5("as published") + "\nSW,Prod_1.1.cup,0\n");
 
             string cache = PellefenFirmwareUpdater.FIRMWARE_PATH;
             Directory.CreateDirectory(cache);
