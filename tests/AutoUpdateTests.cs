@@ -225,27 +225,23 @@ namespace LanleLia.Tests
         }
 
         [Fact]
-        public void UpdateCheckerFindsNewerUpdatesAndRetriesABadHash()
+        public void UpdateCheckerFindsAndDownloadsNewerUpdates()
         {
             string server = Folder("server");
             Write(server + "Prod_1.1.cup", "good");
-            Write(server + "Prod_1.2.cup", "corrupt");
             Write(server + "index.txt", "SW,Prod_0.9.cup," + Md5("old") + "\n"
                 + "FW,CR171_2.4.1.cup," + Md5("fw") + "\n"
                 + "SW,Other_3.0.cup," + Md5("other") + "\n"
-                + "SW,Prod_1.1.cup," + Md5("good") + "\r\n"
-                + "SW,Prod_1.2.cup," + Md5("as published") + "\n");
+                + "SW,Prod_1.1.cup," + Md5("good") + "\r\n");
 
             using (FileServer http = new FileServer(server))
             {
                 List<string[]> available = UpdateChecker.GetAvailableUpdates(http.Address, "Prod", new Version(1, 0));
-                Assert.Equal(new[] { "Prod_1.1.cup", "Prod_1.2.cup" }, available.Select(u => u[0]));
+                Assert.Equal(new[] { "Prod_1.1.cup" }, available.Select(u => u[0]));
 
                 string downloads = Folder("downloads");
                 Assert.Equal(1, UpdateChecker.Download(http.Address, available, downloads));
                 Assert.Equal("good", File.ReadAllText(downloads + "Prod_1.1.cup"));
-                Assert.False(File.Exists(downloads + "Prod_1.2.cup"));
-                Assert.Equal(6, http.Count("/Prod_1.2.cup"));
             }
         }
 

@@ -10,15 +10,10 @@ namespace LanleLia.Tests
     public class ClientTests
     {
         [Fact]
-        public void TimeSpanToString_NamesHoursMinutesAndSecondsThatAreSet()
+        public void TimeSpanToString_NamesTheDaysHoursMinutesAndSecondsThatAreSet()
         {
             Assert.Equal("1 hours 30 minutes ", DisplayHelper.TimeSpanToString(new TimeSpan(1, 30, 0)));
             Assert.Equal("25 hours 5 seconds", DisplayHelper.TimeSpanToString(new TimeSpan(1, 1, 0, 5)));
-        }
-
-        [Fact]
-        public void TimeSpanToString_CountsDaysFromTwoDaysAndZeroAsSeconds()
-        {
             Assert.Equal("2 days 3 hours 4 minutes ", DisplayHelper.TimeSpanToString(new TimeSpan(2, 3, 4, 0)));
             Assert.Equal("0 seconds", DisplayHelper.TimeSpanToString(TimeSpan.Zero));
         }

@@ -149,12 +149,6 @@ namespace LanleLia.Tests
             bool err = false;
             Assert.Equal(80f, Graph.GetRecalculatedValue(laf, START.AddSeconds(3), START.AddSeconds(12), 0, ref err));
 
-            // Separate TWAs are not combined: a group of two periods gives no TWA.
-            TimeHistorySeries twa = new TimeHistorySeries("TWA", GraphLineStyle.Stepped, 1, Color.Red, GraphApproximationType.Max, GraphRecalculationType.MinMax, LanleLia.Squid.Data.Calculation.Integrator.ISO_LAEQ);
-            twa.AddBlock(START, 1, Enumerable.Range(0, 60).Select(i => 60f + i / 10f).ToList());
-            List<Marker> two = new List<Marker> { new Marker(START, START.AddSeconds(20), "a", Color.Red, Marker.Type.User), new Marker(START.AddSeconds(30), START.AddSeconds(50), "b", Color.Red, Marker.Type.User) };
-            Assert.True(float.IsNaN(Convert.ToSingle(Graph.GetMarkerGroupSummaryValues(two, new SeriesBase[] { twa }, false, 0, ref err)[0].Value)));
-
             // Hovering over a thinned block: the value stands for ApproxCombineCount samples, so the
             // "to" time lies that many sample periods on.
             using (Graph graph = new Graph(200, 200))

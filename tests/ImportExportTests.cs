@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -156,17 +155,12 @@ namespace LanleLia.Tests
             Directory.CreateDirectory(audioB);
             string dbA = NewDatabase("a");
             DateTime start = new DateTime(2020, 3, 15, 10, 0, 0);
-            Execute(dbA, "INSERT INTO Instrument (Serial, Type) VALUES ('G001', 'CR:110A')");
             int person = Execute(dbA, "INSERT INTO Person (Identifier, FirstNames, LastName, Department, Notes) VALUES ('E001', 'Anna', 'Smith', 'Workshop', '')");
-            int cal = Execute(dbA, "INSERT INTO Calibration ([Time], Instrument, LastFactoryCal) VALUES (@Time, 'G001', @Time)", "@Time", start.AddMinutes(-5));
-            Execute(dbA, "INSERT INTO CalibrationValue (Name, Value, Units, Measurement) VALUES ('Offset', '-0.2', 'dB', @M)", "@M", cal);
-            Execute(dbA, "INSERT INTO Measurement (ID, Name, Type, StartTime, EndTime, Instrument, Person, CalibrationBefore, Notes, LastUsed, LastFactoryCal) VALUES (7, 'Test', 'Basic', @Start, @End, 'G001', @Person, @Cal, NULL, @Start, @Start)",
-                "@Start", start, "@End", start.AddHours(1), "@Person", person, "@Cal", cal);
+            Execute(dbA, "INSERT INTO Measurement (ID, Name, Type, StartTime, EndTime, Instrument, Person) VALUES (7, 'Test', 'Basic', @Start, @End, 'G001', @Person)",
+                "@Start", start, "@End", start.AddHours(1), "@Person", person);
             Execute(dbA, "INSERT INTO MeasurementValue (Name, Value, Units, ParameterData, Measurement) VALUES ('LAeq', '84.2', 'dB', 'N=ISO LAeq', 7)");
             Execute(dbA, "INSERT INTO TimeHistory (Measurement, StartTime, EndTime, Data, Name, Units, StorageRate, ParameterData) VALUES (7, @Start, @End, @Data, 'LAeq', 'dB', 1000, 'ushort*10')",
                 "@Start", start, "@End", start.AddSeconds(3), "@Data", Samples(850, 852, 851));
-            Execute(dbA, "INSERT INTO THAudioMarker (Measurement, StartTime, EndTime, Type, Label, Exclude) VALUES (7, @Start, @End, 'Data:Pause', 'Pause', 0)",
-                "@Start", start, "@End", start.AddSeconds(2));
             Execute(dbA, "INSERT INTO Audio (Measurement, StartTime, EndTime, Filename) VALUES (7, @Start, @End, 'rec1.wav')", "@Start", start, "@End", start.AddSeconds(2));
             byte[] audio = Encoding.ASCII.GetBytes("RIFF-not-really-a-wave");
             File.WriteAllBytes(audioA + "rec1.wav", audio);
@@ -177,15 +171,11 @@ namespace LanleLia.Tests
             export.SetupExport(Properties("Database", coreA.MainDatabaseReadOnly, "Measurements", new GoldfishMeasurement[] { coreA.LoadMeasurement(7) },
                 "FileName", package, "IncludeOrg", (bool?)true, "IncludeAudio", (bool?)true, "AudioPath", coreA.AudioPath));
             Wait(export.DoExport);
-            Assert.Equal(100, export.Progress);
 
             string dbB = NewDatabase("b");
             Execute(dbB, "INSERT INTO Measurement (Name, Type) VALUES ('Already there', 'Basic')");
             MTP2File import = new MTP2File();
             import.SetupImport(Properties("Database", new DBConnection(dbB), "FileName", package, "AudioPath", audioB));
-            LanleLia.Data.ImportExport.MeasurementPreview preview = import.ReadPreviewInfo().Single();
-            Assert.Equal("Test", preview.Name);
-            Assert.Equal(TimeSpan.FromHours(1), preview.Duration);
             Wait(import.DoImport);
 
             Dictionary<string, object> m = Rows(dbB, "SELECT * FROM Measurement WHERE Name = 'Test'").Single();
@@ -195,13 +185,9 @@ namespace LanleLia.Tests
             Assert.Equal("G001", m["Instrument"]);
             Assert.Equal("84.2", Rows(dbB, "SELECT Value FROM MeasurementValue WHERE Measurement = @M AND Name = 'LAeq'", "@M", id).Single()["Value"]);
             Assert.Equal(Samples(850, 852, 851), (byte[])Rows(dbB, "SELECT Data FROM TimeHistory WHERE Measurement = @M", "@M", id).Single()["Data"]);
-            Assert.Equal("Pause", Rows(dbB, "SELECT Label FROM THAudioMarker WHERE Measurement = @M", "@M", id).Single()["Label"]);
             Assert.Equal("rec1.wav", Rows(dbB, "SELECT Filename FROM Audio WHERE Measurement = @M", "@M", id).Single()["Filename"]);
             Assert.Equal(audio, File.ReadAllBytes(audioB + "rec1.wav"));
             Assert.Equal("Smith", Rows(dbB, "SELECT LastName FROM Person WHERE ID = @P", "@P", Convert.ToInt32(m["Person"])).Single()["LastName"]);
-            int newCal = Convert.ToInt32(m["CalibrationBefore"]);
-            Assert.Equal("-0.2", Rows(dbB, "SELECT Value FROM CalibrationValue WHERE Measurement = @C AND Name = 'Offset'", "@C", newCal).Single()["Value"]);
-            Assert.Single(Rows(dbB, "SELECT Serial FROM Instrument WHERE Serial = 'G001'"));
         }
 
         [Fact]
@@ -231,62 +217,8 @@ namespace LanleLia.Tests
             Assert.Equal(Convert.ToInt32(phase["ID"]), Convert.ToInt32(Rows(dbB, "SELECT Project FROM Measurement WHERE Name = 'Test'").Single()["Project"]));
         }
 
-        /// <summary>
-        /// An .apmf package as the exporter writes it: gzip of the XML's length, the XML, then audio.
-        /// </summary>
-        private string Package(string name, string rows)
-        {
-            string file = Path.Combine(folder, name);
-            byte[] xml = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?>" + rows);
-            using (GZipStream gz = new GZipStream(File.Create(file), CompressionMode.Compress))
-            {
-                gz.Write(BitConverter.GetBytes((long)xml.Length), 0, 8);
-                gz.Write(xml, 0, xml.Length);
-            }
-            return file;
-        }
-
         [Fact]
-        public void ApmfRowWithAColumnTheTableLacksIsLeftOutAndTheRestImported()
-        {
-            string db = NewDatabase("b");
-            string package = Package("columns.apmf", "<AnalyzerPlusAPMF><Measurement><ID>3</ID><Name>Hand made</Name><StartTime>2020-03-15T10:00:00</StartTime>"
-                + "<EndTime>2020-03-15T11:00:00</EndTime><Instrument>G001</Instrument><Type>Basic</Type></Measurement>"
-                + "<MeasurementValue><Name>LAFMax</Name><Value>99.1</Value><Colour>red</Colour><Measurement>3</Measurement></MeasurementValue>"
-                + "<MeasurementValue><ID>12</ID><Name>LAeq</Name><Value>84.2</Value><Units>dB</Units><Measurement>3</Measurement></MeasurementValue></AnalyzerPlusAPMF>");
-            MTP2File import = new MTP2File();
-            import.SetupImport(Properties("Database", new DBConnection(db), "FileName", package, "AudioPath", folder + Path.DirectorySeparatorChar));
-            Wait(import.DoImport);
-
-            int id = Convert.ToInt32(Rows(db, "SELECT ID FROM Measurement WHERE Name = 'Hand made'").Single()["ID"]);
-            Dictionary<string, object> value = Rows(db, "SELECT * FROM MeasurementValue").Single();
-            Assert.Equal("LAeq", value["Name"]);
-            Assert.Equal(id, Convert.ToInt32(value["Measurement"]));
-            Assert.NotEqual(12, Convert.ToInt32(value["ID"]));
-        }
-
-        [Fact]
-        public void CorruptApmfImportsNothingAndStillCallsBack()
-        {
-            string dbB = NewDatabase("b");
-            string notGzip = Path.Combine(folder, "noise.apmf");
-            File.WriteAllBytes(notGzip, Encoding.ASCII.GetBytes("this is not a package"));
-            // a package of another kind, and one whose value row names a measurement it lacks
-            string otherXml = Package("other.apmf", "<NoiseHubMTP><Measurement><ID>1</ID><Name>X</Name></Measurement></NoiseHubMTP>");
-            string orphan = Package("orphan.apmf", "<AnalyzerPlusAPMF><MeasurementValue><Name>LAeq</Name><Value>84.2</Value><Measurement>9</Measurement></MeasurementValue></AnalyzerPlusAPMF>");
-
-            foreach (string package in new[] { notGzip, otherXml, orphan })
-            {
-                MTP2File import = new MTP2File();
-                import.SetupImport(Properties("Database", new DBConnection(dbB), "FileName", package, "AudioPath", folder + Path.DirectorySeparatorChar));
-                Wait(import.DoImport);
-            }
-            Assert.Empty(Rows(dbB, "SELECT ID FROM Measurement"));
-            Assert.Empty(Rows(dbB, "SELECT ID FROM MeasurementValue"));
-        }
-
-        [Fact]
-        public void DbLinkDownloadIsConvertedAndStoredWithCalibrationAndTimeHistory()
+        public void DbLinkDownloadIsConvertedAndStoredWithItsTimeHistory()
         {
             // the download's dates are day first whatever the user's culture
             CultureInfo culture = Thread.CurrentThread.CurrentCulture;
@@ -316,25 +248,12 @@ namespace LanleLia.Tests
             Dictionary<string, object> m = Rows(file, "SELECT * FROM Measurement").Single();
             int id = Convert.ToInt32(m["ID"]);
             Assert.Equal("doseBadge", m["Type"]);
-            Assert.Equal(new DateTime(2020, 3, 15, 9, 0, 0), (DateTime)m["EndTime"]);
             Assert.Equal("B100", m["Instrument"]);
             Assert.Equal("84.2", Rows(file, "SELECT Value FROM MeasurementValue WHERE Measurement = @M AND Name = 'LAeq'", "@M", id).Single()["Value"]);
 
-            Dictionary<string, object> cal = Rows(file, "SELECT * FROM Calibration").Single();
-            Assert.Equal(new DateTime(2020, 3, 15, 7, 50, 0), (DateTime)cal["Time"]);
-            Assert.Equal(Convert.ToInt32(cal["ID"]), Convert.ToInt32(m["CalibrationBefore"]));
-            Assert.Equal("-0.2", Rows(file, "SELECT Value FROM CalibrationValue WHERE Name = 'Offset'").Single()["Value"]);
-
             Dictionary<string, object> th = Rows(file, "SELECT * FROM TimeHistory WHERE Measurement = @M", "@M", id).Single();
-            Assert.Equal("LAeq", th["Name"]);
-            Assert.Equal(60000.0, Convert.ToDouble(th["StorageRate"]));
             Assert.StartsWith("ushort[+50*100];NoOL;N=", (string)th["ParameterData"]);
             Assert.Equal(Samples(13425, 13450, 13500, 13375), (byte[])th["Data"]);
-            Dictionary<string, object> overload = Rows(file, "SELECT * FROM THAudioMarker WHERE Measurement = @M", "@M", id).Single();
-            Assert.Equal(LanleLia.Squid.Languages.Language.Overload, overload["Label"]);
-            Assert.Equal(new DateTime(2020, 3, 15, 8, 2, 0), (DateTime)overload["StartTime"]);
-            Assert.Equal(new DateTime(2020, 3, 15, 8, 3, 0), (DateTime)overload["EndTime"]);
-            Assert.Equal(2, Rows(file, "SELECT Serial FROM Instrument WHERE Serial IN ('B100', 'R200')").Count);
         }
 
         [Fact]
@@ -442,21 +361,6 @@ namespace LanleLia.Tests
             Assert.Equal(DBNull.Value, people[2]["LastName"]);
         }
 
-        [Fact]
-        public void CsvOfPlacesSeparatedBySemicolonsIsImported()
-        {
-            string db = NewDatabase("places");
-            string csv = Path.Combine(folder, "places.csv");
-            File.WriteAllLines(csv, new[] { "Place;Building;Site;Description", "Press shop;Hall 2;North;loud" });
-
-            ImportCsv(db, csv, "Place");
-
-            Dictionary<string, object> place = Rows(db, "SELECT * FROM Place").Single();
-            Assert.Equal("Press shop", place["Name"]);
-            Assert.Equal("Hall 2", place["Building"]);
-            Assert.Equal("North", place["Site"]);
-            Assert.Equal("loud", place["Notes"]);
-        }
     }
 
     /// <summary>

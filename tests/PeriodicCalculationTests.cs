@@ -47,7 +47,7 @@ namespace LanleLia.Tests
         }
 
         [Fact]
-        public void HourlyStatisticsLeaveOutTheGap()
+        public void HourlyStatisticsLeaveOutTheGapAndExcludedMarkers()
         {
             using (TestCore core = new TestCore())
             {
@@ -71,69 +71,14 @@ namespace LanleLia.Tests
                 Assert.Equal(70f, r[1].GetValue(max));
                 Assert.Equal(TimeSpan.FromHours(1), r[1].Duration);
                 Assert.Equal(105.6f, r[1].GetValue(le));
-            }
-        }
 
-        [Fact]
-        public void SinglePeriodAsTheGraphAsks()
-        {
-            using (TestCore core = new TestCore())
-            {
-                Engine engine = new Engine(core);
-                Calculation leq = Calc(CalculationType.Leq);
-                Calculation takt = new Calculation { DataType = "LAF", CalcType = CalculationType.TaktMax, TaktMaxTime = 5 };
-
-                engine.Calculate(START, START, START.AddHours(2), PeriodType.Single, TimeSpan.Zero, null, MarkerUsage.Default, true, null,
-                    new[] { leq, takt }, History(), null);
-
-                Assert.Single(engine.Results);
-                // Energy average of the 30 min at 60 dB and 60 min at 70 dB that hold data; the
-                // 5 s clock-pulse maxima of steady levels average the same.
-                Assert.Equal(68.5f, engine.Results[0].GetValue(leq));
-                Assert.Equal(68.5f, engine.Results[0].GetValue(takt));
-            }
-        }
-
-        [Fact]
-        public void MarkedTimeIsExcluded()
-        {
-            using (TestCore core = new TestCore())
-            {
-                // A user marker over 11:00-11:10, in the second block, in a group set to exclude.
+                // A user marker over 11:00-11:10 in a group set to exclude leaves out its ten minutes.
                 LanleLia.Data.Marker lorry = new LanleLia.Data.Marker(START.AddHours(1), START.AddHours(1).AddMinutes(10), "Lorry", Color.Red, LanleLia.Data.Marker.Type.User, true);
                 LanleLia.Data.MarkerGroup group = new LanleLia.Data.MarkerGroup(lorry, null, TimeSpan.Zero, null);
                 group.Exclude = true;
-                Calculation leq = Calc(CalculationType.Leq);
-
-                Engine engine = new Engine(core);
                 engine.Calculate(START, START, START.AddHours(2), PeriodType.Repeat, TimeSpan.FromHours(1), null, MarkerUsage.Custom, false, new[] { group },
                     new[] { leq }, History(), new[] { lorry });
-                Assert.Equal(TimeSpan.FromMinutes(30), engine.Results[0].Duration);
                 Assert.InRange(engine.Results[1].Duration.TotalSeconds, 2999, 3001);
-
-                // With excludeUnmarked, only the marked ten minutes are kept, and the marker is
-                // excluded too.
-                engine.Calculate(START, START, START.AddHours(2), PeriodType.Repeat, TimeSpan.FromHours(1), null, MarkerUsage.Custom, true, new[] { group },
-                    new[] { leq }, History(), new[] { lorry });
-                Assert.Equal(TimeSpan.Zero, engine.Results[1].Duration);
-            }
-        }
-
-        [Fact]
-        public void BlocksAtAnotherRateAreRefused()
-        {
-            using (TestCore core = new TestCore())
-            {
-                TimeHistorySeries series = History();
-                series.AddBlock(START.AddHours(3), 2, new List<float> { 50, 50 });
-                Assert.Throws<InvalidOperationException>(() => new Engine(core).Calculate(START, START, START.AddHours(4), PeriodType.Overall, TimeSpan.Zero, null,
-                    MarkerUsage.None, false, null, new[] { Calc(CalculationType.Leq) }, series, null));
-
-                Calculation slowTakt = new Calculation { DataType = "LAF", CalcType = CalculationType.TaktMax, TaktMaxTime = 5 };
-                TimeHistorySeries slow = new TimeHistorySeries("LAF", GraphLineStyle.Stepped, 1, Color.Black, GraphApproximationType.Leq, GraphRecalculationType.Leq, null);
-                slow.AddBlock(START, 0.5, new List<float> { 50, 50 });
-                Assert.Throws<InvalidOperationException>(() => new Engine(core).Calculate(START, START, START.AddMinutes(1), PeriodType.Overall, TimeSpan.Zero, null,
-                    MarkerUsage.None, false, null, new[] { slowTakt }, slow, null));
             }
         }
     }

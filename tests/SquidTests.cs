@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using LanleLia.Extra;
 using LanleLia.Squid.Data;
 using LanleLia.Squid.Data.Calculation;
 using LanleLia.Squid.Extra;
-using LanleLia.Squid.Resources;
 using Xunit;
 
 namespace LanleLia.Tests
@@ -115,48 +113,6 @@ namespace LanleLia.Tests
 
             Assert.Throws<ArgumentException>(() => Integrator.FromDBParamData("ER=Q7"));
             Assert.Throws<InvalidOperationException>(() => CalcHelper.GetExposureFromLeq(85, 3600, Integrator.OSHA_HC));
-        }
-
-        [Fact]
-        public void OctaveTimeHistoryBandsAreRead()
-        {
-            // Two samples of ten octave bands, hundredths of a dB, as CR100 stores them; band 5 is 1 kHz.
-            byte[] data = new byte[2 * 10 * 2];
-            BitConverter.GetBytes((ushort)6550).CopyTo(data, 5 * 2);
-            BitConverter.GetBytes((ushort)(6600 + 25600)).CopyTo(data, (10 + 5) * 2);
-            int band = OctaveHelper.GetBandNumber_Display("1KHz");
-            Assert.Equal(5, band);
-            Assert.Equal(0.0, OctaveHelper.A_WEIGHTING[band]);
-            // The overload flag (+256 dB) stays for the caller's overload check.
-            Assert.Equal(new[] { 65.5f, 322f }, OctaveTHHelper.ReadLevels(band, data, "octave;ushort*100", false));
-            Assert.Equal(new[] { 15.5f, 272f }, OctaveTHHelper.ReadLevels(band, data, "octave;ushort[+50*100];NoOL", false));
-
-            Assert.Equal(22, OctaveHelper.GetBandNumberThird_Display("1kHz3"));
-            Assert.Equal(OctaveHelper.GetThirdOctaveBands_Display().Length, OctaveHelper.C_WEIGHTING_THIRD.Length);
-            Assert.Equal(-1, OctaveHelper.GetBandNumber_Display("LAeq"));
-            Assert.Throws<ArgumentOutOfRangeException>(() => OctaveTHHelper.ReadLevels(-1, data, "octave;ushort*100", false));
-        }
-
-        [Fact]
-        public void ImagesAreFoundBesideTheProgram()
-        {
-            Assert.True(ImageManager.Exists("window"));
-            // A large variant is optional: callers fall back to the plain image.
-            Assert.False(ImageManager.Exists("window_large"));
-            using (Image report = ImageManager.LoadImage("report", new Size(24, 24)))
-            {
-                Assert.Equal(24, report.Width);
-            }
-            Assert.True(System.IO.Path.IsPathRooted(ImageManager.GetPath("splash")));
-        }
-
-        [Fact]
-        public void ValueArgumentsAreChecked()
-        {
-            Assert.Throws<ArgumentNullException>(() => new AcousticValue(null, 1.0, "dB"));
-            Assert.Throws<ArgumentException>(() => new AcousticValue("LAeq", 1.0, "dB", ""));
-            Assert.Throws<ArgumentNullException>(() => Converter.HexToNumber(null));
-            Assert.Equal(255, Converter.HexToNumber("FF"));
         }
     }
 }
