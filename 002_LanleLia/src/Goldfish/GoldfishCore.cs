@@ -1203,22 +1203,44 @@ namespace LanleLia.Goldfish
         public Dictionary<int, string> CurrentDownloadExtraInfo { get { return currentDownloadExtraInfo; } }
 
         /// <summary>
-        /// A measurement list ("Measurement" rows) becomes the current download and is offered
-        /// through StoreMeasurementCalled; anything else is queued for the storage thread, after
-        /// telling the download window what arrived.
+        /// A measurement list (a batch with "Measurement" rows, which the instruments send among
+        /// their "Calibration" rows): its calibrations are queued for the storage thread at once,
+        /// and the rest becomes the current download, offered through StoreMeasurementCalled.
+        /// Anything else is queued for the storage thread, after telling the download window what
+        /// arrived.
         /// </summary>
         public override void StoreMeasurements(SquidData.Measurement[] measurements)
         {
-            string type = measurements.Length > 0 ? measurements[0].TableName : null;
-            if (type == "Measurement")
+            if (Array.Exists(measurements, m => m.TableName == "Measurement"))
             {
-                currentDownload = new List<SquidData.Measurement>(measurements);
+                // A calibration that the list repeats for several measurements is stored once.
+                List<SquidData.Measurement> calibrations = new List<SquidData.Measurement>();
+                foreach (SquidData.Measurement m in measurements)
+                {
+                    if (m.TableName == "Calibration" && !calibrations.Exists(c => Equals(c.GetMeasurementValue("Time"), m.GetMeasurementValue("Time")) && Equals(c.GetMeasurementValue("Instrument"), m.GetMeasurementValue("Instrument"))))
+                    {
+                        calibrations.Add(m);
+                    }
+                }
+                if (calibrations.Count > 0)
+                {
+                    lock (measurementStorageQueue)
+                    {
+                        measurementStorageQueue.Enqueue(calibrations.ToArray());
+                    }
+                }
+                currentDownload = new List<SquidData.Measurement>(Array.FindAll(measurements, m => m.TableName != "Calibration"));
                 Raise(StoreMeasurementCalled);
                 return;
             }
+            // The first row names what arrived; the RC110 gives a series' markers before it, so
+            // the time histories go first.
+            List<SquidData.Measurement> batch = new List<SquidData.Measurement>(Array.FindAll(measurements, m => m.TableName == "TimeHistory"));
+            batch.AddRange(Array.FindAll(measurements, m => m.TableName != "TimeHistory"));
+            string type = batch.Count > 0 ? batch[0].TableName : null;
             lock (measurementStorageQueue)
             {
-                measurementStorageQueue.Enqueue(measurements);
+                measurementStorageQueue.Enqueue(batch.ToArray());
             }
             if (type == "TimeHistory")
             {

@@ -24,6 +24,11 @@ namespace LanleLia.Goldfish.Data
         Loudness = 0x200,
         NoisePen = 0x400,
         DoseBadge = 0x800,
+        /// <summary>
+        /// The same kind under the name the instruments store it by ("doseBadge"), which the
+        /// download list parses as it is.
+        /// </summary>
+        doseBadge = DoseBadge,
         DoseAudit = 0x1000,
         DoseLogger = 0x2000
     }
