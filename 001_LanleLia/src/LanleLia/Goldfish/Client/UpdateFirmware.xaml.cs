@@ -448,6 +448,9 @@ namespace LanleLia.Goldfish.Client
 
                         try
                         {
+                            // The stage reads the replies itself, so the instrument's own parser
+                            // lets go of the connection until the stage is over.
+                            instrument.StopCommunication();
                             if (command == "RUNAPP1") //Special command to run old s/w version...
                             {
                                 Thread.Sleep(1000);
@@ -464,6 +467,7 @@ namespace LanleLia.Goldfish.Client
                             }
                         }
                         catch (Exception) { failed = true; return; }
+                        finally { instrument.StartCommunication(); }
                         break;
 
                     case ItemsChoiceType.format:
