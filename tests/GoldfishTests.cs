@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using LanleLia.Data;
 using LanleLia.Goldfish;
@@ -532,40 +529,9 @@ namespace LanleLia.Tests
         [Fact]
         public void TheCommsServiceFindsADoseBadgeReaderThroughThePlugins()
         {
-            // A simulated reader behind the USB stand-in: it answers the ID request with its
-            // type and serial number.
-            TcpListener device = new TcpListener(IPAddress.Loopback, 0);
-            device.Start();
-            Thread answer = new Thread(() =>
-            {
-                try
-                {
-                    using (TcpClient client = device.AcceptTcpClient())
-                    {
-                        NetworkStream stream = client.GetStream();
-                        byte[] buffer = new byte[256];
-                        string received = "";
-                        int read;
-                        while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
-                        {
-                            received += Encoding.ASCII.GetString(buffer, 0, read);
-                            if (received.Contains("[000ID\n"))
-                            {
-                                received = "";
-                                byte[] reply = Encoding.ASCII.GetBytes("[0000^G22-R  12345\r\n");
-                                stream.Write(reply, 0, reply.Length);
-                            }
-                        }
-                    }
-                }
-                catch (Exception)
-                {
-                    // The listener is stopped at the end of the test.
-                }
-            });
-            answer.IsBackground = true;
-            answer.Start();
-            Environment.SetEnvironmentVariable("FTD2XX_NET_DEVICES", "DOSE READER@" + ((IPEndPoint)device.LocalEndpoint).Port);
+            // The simulated reader behind the USB stand-in.
+            DeviceSimulator.SimulatedDevice device = new DeviceSimulator.SimulatedDevice(new DeviceSimulator.Reader().Answer, 0);
+            Environment.SetEnvironmentVariable("FTD2XX_NET_DEVICES", "DOSE READER@" + device.Port);
 
             string plugins = Path.Combine(System.Windows.Forms.Application.StartupPath, "plugins");
             Directory.CreateDirectory(plugins);
@@ -593,7 +559,7 @@ namespace LanleLia.Tests
                 {
                     comms.Stop();
                 }
-                device.Stop();
+                device.Dispose();
                 Environment.SetEnvironmentVariable("FTD2XX_NET_DEVICES", null);
                 foreach (string dll in copies)
                 {

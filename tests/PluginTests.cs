@@ -2,13 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
+using System.Linq;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using LanleLia.Goldfish.Stream;
-using LanleLia.Audio;
 using LanleLia.Betta.Data.Calculation;
 using LanleLia.Data;
 using LanleLia.Goldfish;
@@ -17,6 +14,7 @@ using LanleLia.Squid.Communication;
 using LanleLia.Squid.Data.Calculation;
 using LanleLia.Squid.Database;
 using LanleLia.Squid.Instrument;
+using DeviceSimulator;
 using Xunit;
 
 namespace LanleLia.Tests
@@ -35,7 +33,6 @@ namespace LanleLia.Tests
     public class PluginTests : IDisposable
     {
         private static readonly string[] PLUGINS = { "LanleLia.Squid.Communication.dll", "LanleLia.Goldfish.Instrument.dll", "LanleLia.Goldfish.dll" };
-        private static readonly Encoding BYTES = Encoding.GetEncoding(28591);
 
         private readonly string folder = Path.Combine(Path.GetTempPath(), "PluginTests-" + Guid.NewGuid().ToString("N"));
         private readonly string pluginDir = Path.Combine(System.Windows.Forms.Application.StartupPath, "plugins");
@@ -109,7 +106,7 @@ namespace LanleLia.Tests
         }
 
         [Fact]
-        public void Rc110_MeasurementsAreDownloadedConvertedAndHandedOn()
+        public void Rc110_ChosenMeasurementIsDownloadedConvertedAndStoredWithItsTimeHistory()
         {
             // The converter stand-in beside the running program (here the test host), as the
             // client has it.
@@ -118,21 +115,23 @@ namespace LanleLia.Tests
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "doseBadgeConverter.exe"), converter, true);
             try
             {
-                Reader reader = new Reader();
-                reader.Log = File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ImportExport", "download.crdbm"));
-                SLM rc110 = ConnectReader(reader);
+                SLM rc110 = ConnectClient("RC:110", "USB", "Dose Badge Reader", Start(new Reader().Answer));
 
-                rc110.ListMeasurements();
-                WaitFor(() => client.Handed("Measurement") != null, "the measurement list");
-                LanleLia.Squid.Data.Measurement measurement = client.Handed("Measurement");
-                Assert.Equal("B100", measurement.GetMeasurementValue("Instrument"));
-                Assert.Equal(1, measurement.GetMeasurementValue("SequenceNum"));
-                // The reader's calibrations are stored as they are read.
+                // The first, whose overload the reader marks before its time history.
+                Download(rc110, 1);
+                Assert.Equal(new[] { 1, 2 }, client.CurrentDownload.Select(m => (int)m.GetMeasurementValue("SequenceNum")));
+                // The reader's calibration, stored as it is read, is not stored again with the list.
                 Assert.Equal(1, Count("Calibration"));
-
-                rc110.GetMeasurements(new int[] { 1 }, "TimeHistory");
-                WaitFor(() => client.Handed("TimeHistory") != null, "the time history");
-                Assert.Equal(1, client.Handed("TimeHistory").GetMeasurementValue("Measurement"));
+                using (DBReader r = Query("SELECT ID, Instrument, Type FROM Measurement"))
+                {
+                    Assert.True(r.Read());
+                    Assert.Equal("B100", r.GetString(1));
+                    Assert.Equal("doseBadge", r.GetString(2));
+                    Assert.Equal(Count("TimeHistory"), Count("TimeHistory WHERE Measurement = " + r.GetInt(0)));
+                    Assert.Equal(1, Count("THAudioMarker WHERE Measurement = " + r.GetInt(0)));
+                    Assert.False(r.Read());
+                }
+                Assert.NotEqual(0, Count("TimeHistory"));
             }
             finally
             {
@@ -182,7 +181,7 @@ namespace LanleLia.Tests
         // ---- CR100 meter as a drive (USB2) ------------------------------------------------------
 
         [Fact]
-        public void Cr100Usb2_MeasurementIsListedAndItsTimeHistoryStored()
+        public void Cr100Usb2_MeasurementsAreListedAndATimeHistoryStored()
         {
             SLM cr100 = ConnectDrive(new Meter());
             Assert.Equal("12345", cr100.SerialNumber);
@@ -191,8 +190,8 @@ namespace LanleLia.Tests
             // Rows keyed by the instrument's record, as a core storing by instrument keeps them.
             cr100.CurrentNoiseSystem = NoiseSystem.Predictor;
             cr100.ListMeasurements();
-            WaitFor(() => Count("Measurement") == 1, "the measurement list");
-            using (DBReader r = Query("SELECT Instrument, StartTime FROM Measurement"))
+            WaitFor(() => Count("Measurement") == 2, "the measurement list");
+            using (DBReader r = Query("SELECT Instrument, StartTime FROM Measurement ORDER BY StartTime"))
             {
                 Assert.True(r.Read());
                 Assert.Equal("1", r.GetString(0));
@@ -207,6 +206,33 @@ namespace LanleLia.Tests
                 Assert.Equal("1", r.GetString(0));
                 Assert.Equal(new DateTime(2020, 9, 13, 12, 26, 40), DateTime.Parse(r.GetString(1), CultureInfo.InvariantCulture));
             }
+        }
+
+        [Fact]
+        public void Cr100Usb2_ChosenMeasurementIsDownloadedOnceWithItsTimeHistoryThroughTheClientCore()
+        {
+            Meter meter = LayOutDrive(new Meter());
+            SLM cr100 = ConnectClient("CR:100", "USB2", meter.Drive, null);
+            // As the client's instrument search connects it.
+            cr100.CurrentNoiseSystem = NoiseSystem.Actual;
+
+            Download(cr100, 8);
+            Assert.Equal(new[] { 7, 8 }, client.CurrentDownload.Select(m => (int)m.GetMeasurementValue("SequenceNum")).OrderBy(n => n));
+            // Listed and chosen again, it is not stored twice.
+            Download(cr100, 8);
+
+            using (DBReader r = Query("SELECT ID, Instrument, StartTime FROM Measurement"))
+            {
+                Assert.True(r.Read());
+                Assert.Equal("12345", r.GetString(1));
+                Assert.Equal(new DateTime(2020, 9, 13, 13, 26, 40), DateTime.Parse(r.GetString(2), CultureInfo.InvariantCulture));
+                // Its six level histories, linked to it.
+                Assert.Equal(6, Count("TimeHistory WHERE Measurement = " + r.GetInt(0)));
+                Assert.False(r.Read());
+            }
+            Assert.Equal(6, Count("TimeHistory"));
+            // The meter's calibration, which the list gives with each measurement, is stored once.
+            Assert.Equal(1, Count("Calibration"));
         }
 
         [Fact]
@@ -279,9 +305,38 @@ namespace LanleLia.Tests
 
         private SimulatedDevice Start(Action<string, Stream> answer)
         {
-            SimulatedDevice device = new SimulatedDevice(answer);
+            SimulatedDevice device = new SimulatedDevice(answer, 0);
             devices.Add(device);
             return device;
+        }
+
+        /// <summary>
+        /// What the Download window does: lists the instrument's measurements, and once the list
+        /// is offered and its calibrations are stored, stores the chosen measurement and has its
+        /// time history stored.
+        /// </summary>
+        private void Download(SLM instrument, int sequence)
+        {
+            int lists = 0;
+            List<string> stored = new List<string>();
+            EventHandler listed = delegate { lists++; };
+            GoldfishCore.StoringCompleteHandler complete = type => { lock (stored) { stored.Add(type); } };
+            Func<string, bool> done = type => { lock (stored) { return stored.Contains(type); } };
+            client.StoreMeasurementCalled += listed;
+            client.StoringComplete += complete;
+            try
+            {
+                instrument.ListMeasurements();
+                WaitFor(() => lists == 1 && done("Calibration"), "the measurement list");
+                client.StoreMeasurementsNow(new[] { client.CurrentDownload.Find(m => (int)m.GetMeasurementValue("SequenceNum") == sequence) });
+                instrument.GetMeasurements(new int[] { sequence }, "TimeHistory");
+                WaitFor(() => done("TimeHistory"), "the time history");
+            }
+            finally
+            {
+                client.StoreMeasurementCalled -= listed;
+                client.StoringComplete -= complete;
+            }
         }
 
         /// <summary>
@@ -300,24 +355,35 @@ namespace LanleLia.Tests
         }
 
         /// <summary>
-        /// The reader connected by the client's core from its record.
+        /// The instrument connected by the client's core from its record; a reader is listed on
+        /// the USB connection.
         /// </summary>
-        private SLM ConnectReader(Reader reader)
+        private SLM ConnectClient(string type, string connectionType, string deviceName, SimulatedDevice reader)
         {
-            SimulatedDevice device = Start(reader.Answer);
-            Environment.SetEnvironmentVariable("FTD2XX_NET_DEVICES", "Dose Badge Reader@" + device.Port);
+            if (reader != null)
+            {
+                Environment.SetEnvironmentVariable("FTD2XX_NET_DEVICES", deviceName + "@" + reader.Port);
+            }
             client = new ClientCore(dataFile);
-            AddRecord("RC:110", "USB", "Dose Badge Reader", 0);
+            AddRecord(type, connectionType, deviceName, 0);
             client.Reload();
             client.Connect(1);
             return Connected(client, 1);
         }
 
-        private SLM ConnectDrive(Meter meter)
+        /// <summary>
+        /// The meter's drive in the test folder, listed with its command link.
+        /// </summary>
+        private Meter LayOutDrive(Meter meter)
         {
             meter.LayOutDrive(Path.Combine(folder, "NOVA"));
-            SimulatedDevice device = Start(meter.Answer);
-            Environment.SetEnvironmentVariable("LANLELIA_USB2_DRIVES", meter.Drive + "@" + device.Port);
+            Environment.SetEnvironmentVariable("LANLELIA_USB2_DRIVES", meter.Drive + "@" + Start(meter.Answer).Port);
+            return meter;
+        }
+
+        private SLM ConnectDrive(Meter meter)
+        {
+            LayOutDrive(meter);
             core = new TestCore(dataFile);
             return Connect("CR:100", "USB2", meter.Drive, 0);
         }
@@ -398,27 +464,6 @@ namespace LanleLia.Tests
             Assert.True(done(), "timed out waiting for " + what);
         }
 
-        private static void Write(Stream stream, string text)
-        {
-            byte[] bytes = BYTES.GetBytes(text);
-            stream.Write(bytes, 0, bytes.Length);
-        }
-
-        private static string Hex(byte[] bytes, int start, int count)
-        {
-            return BitConverter.ToString(bytes, start, count).Replace("-", "");
-        }
-
-        private static uint Sum(byte[] data, int start, int count)
-        {
-            uint sum = 0;
-            for (int i = start; i < start + count; i += 4)
-            {
-                sum += BitConverter.ToUInt32(data, i);
-            }
-            return sum;
-        }
-
         /// <summary>
         /// Core as the programs make it: the database, the plug-ins from the plugins folder and the
         /// stored instruments.
@@ -459,12 +504,10 @@ namespace LanleLia.Tests
 
         /// <summary>
         /// The client's core (GoldfishCore) with the instrument and connection plug-ins and the
-        /// stored instruments; what the instruments hand it to store is kept here to be looked at.
+        /// stored instruments.
         /// </summary>
         private sealed class ClientCore : GoldfishCore
         {
-            private readonly List<LanleLia.Squid.Data.Measurement> handed = new List<LanleLia.Squid.Data.Measurement>();
-
             public ClientCore(string dataFile)
                 : base(new Settings(new DatabaseInfo { Path = dataFile }, null, null, null, false))
             {
@@ -474,312 +517,6 @@ namespace LanleLia.Tests
             public void Reload()
             {
                 LoadInstruments();
-            }
-
-            public override void StoreMeasurements(LanleLia.Squid.Data.Measurement[] measurements)
-            {
-                lock (handed)
-                {
-                    handed.AddRange(measurements);
-                }
-            }
-
-            /// <summary>
-            /// The first row handed on for the table, or null.
-            /// </summary>
-            public LanleLia.Squid.Data.Measurement Handed(string table)
-            {
-                lock (handed)
-                {
-                    return handed.Find(m => m.TableName == table);
-                }
-            }
-        }
-
-        /// <summary>
-        /// A device on a loopback port. Every line it is sent (ESC bytes dropped) goes to the
-        /// answer, which writes the reply; a FILE UPLOAD header goes there as soon as its "|[" has
-        /// come, and the answer reads the block that follows.
-        /// </summary>
-        private sealed class SimulatedDevice : IDisposable
-        {
-            private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            private readonly Action<string, Stream> answer;
-            private readonly List<TcpClient> links = new List<TcpClient>();
-
-            public SimulatedDevice(Action<string, Stream> answer)
-            {
-                this.answer = answer;
-                listener.Start();
-                Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                new Thread(Accept) { IsBackground = true }.Start();
-            }
-
-            public int Port { get; private set; }
-
-            private void Accept()
-            {
-                while (true)
-                {
-                    TcpClient link;
-                    try
-                    {
-                        link = listener.AcceptTcpClient();
-                    }
-                    catch (SocketException)
-                    {
-                        return;
-                    }
-                    catch (ObjectDisposedException)
-                    {
-                        return;
-                    }
-                    lock (links)
-                    {
-                        links.Add(link);
-                    }
-                    new Thread(() => Serve(link)) { IsBackground = true }.Start();
-                }
-            }
-
-            private void Serve(TcpClient link)
-            {
-                List<byte> line = new List<byte>();
-                try
-                {
-                    Stream stream = link.GetStream();
-                    int b;
-                    while ((b = stream.ReadByte()) >= 0)
-                    {
-                        if (b == 0x1B)
-                        {
-                            continue;
-                        }
-                        bool end = b == '\n';
-                        if (!end)
-                        {
-                            line.Add((byte)b);
-                        }
-                        string text = BYTES.GetString(line.ToArray());
-                        bool upload = text.StartsWith("FILE UPLOAD") && text.EndsWith("|[");
-                        if (end || upload)
-                        {
-                            line.Clear();
-                            lock (answer)
-                            {
-                                answer(upload ? text.Substring(0, text.Length - 2) : text.TrimEnd('\r'), stream);
-                            }
-                        }
-                    }
-                }
-                catch (IOException)
-                {
-                }
-                catch (ObjectDisposedException)
-                {
-                }
-            }
-
-            /// <summary>
-            /// Stops answering and drops every link, as a device that is switched off.
-            /// </summary>
-            public void Dispose()
-            {
-                listener.Stop();
-                lock (links)
-                {
-                    foreach (TcpClient link in links)
-                    {
-                        link.Close();
-                    }
-                }
-            }
-        }
-
-        /// <summary>
-        /// The RC110 reader: "[000" commands, "[0000" replies, a 128-byte memory and a clock.
-        /// </summary>
-        private sealed class Reader
-        {
-            public readonly byte[] Memory = new byte[128];
-            public DateTime Clock = new DateTime(2014, 3, 5, 13, 7, 9);
-            public string[] Log = new string[0];
-            public bool Busy;
-
-            public Reader()
-            {
-                // Dose, exposure, LAE and calibrations shown, day-first with "/"; 8 h at 85 dB, no
-                // threshold, no time weighting, Q3 (the ISO LAeq preset); C peak.
-                new byte[] { 1, 0, 1, 0, 1, 1, 1, 0x2F }.CopyTo(Memory, 71);
-                new byte[] { 1, 2 }.CopyTo(Memory, 81);
-                new byte[] { 1, 1, 1 }.CopyTo(Memory, 86);
-                Memory[91] = 1;
-            }
-
-            public void Answer(string line, Stream stream)
-            {
-                if (line.Length < 6 || !line.StartsWith("[000"))
-                {
-                    return;
-                }
-                string code = line.Substring(4, 2);
-                string payload = line.Substring(6);
-                string reply;
-                if (Busy)
-                {
-                    reply = "[0000" + code + "BUSY";
-                }
-                else if (code == "ID")
-                {
-                    reply = "[0000IDRC110 FW 1.10\r\n[0000^G22-R  12345";
-                }
-                else if (code == "CR")
-                {
-                    reply = "[0000CR" + Clock.ToString("ss mm HH 00 dd MM yy", CultureInfo.InvariantCulture);
-                }
-                else if (code == "CS")
-                {
-                    Clock = DateTime.ParseExact(payload, "ssmmHH00ddMMyy", CultureInfo.InvariantCulture);
-                    reply = "[0000CSOK";
-                }
-                else if (code == "DM")
-                {
-                    int start = int.Parse(payload.Substring(0, 4), NumberStyles.HexNumber);
-                    int end = int.Parse(payload.Substring(4, 4), NumberStyles.HexNumber);
-                    reply = "[0000DM" + payload.Substring(0, 4) + Hex(Memory, start, end - start);
-                }
-                else if (code == "EE")
-                {
-                    int address = int.Parse(payload.Substring(2, 4), NumberStyles.HexNumber);
-                    string data = payload.Substring(6);
-                    for (int i = 0; i + 1 < data.Length; i += 2)
-                    {
-                        Memory[address + i / 2] = byte.Parse(data.Substring(i, 2), NumberStyles.HexNumber);
-                    }
-                    reply = "[0000EEOK";
-                }
-                else if (code == "NM")
-                {
-                    reply = "[0000NM" + (Log.Length > 0 ? 1 : 0);
-                }
-                else if (code == "LG")
-                {
-                    reply = string.Join("\r\n", Log) + "\r\nstopping";
-                }
-                else
-                {
-                    return;
-                }
-                Write(stream, reply + "\r\n");
-            }
-        }
-
-        /// <summary>
-        /// The CR100 meter: a settings file and one measurement (sequence 7) on its drive, and the
-        /// text commands with the framed file transfer on its command link.
-        /// </summary>
-        private sealed class Meter
-        {
-            public byte[] Settings;
-            public string Drive;
-            public bool BadChecksum;
-            private DateTime clock = new DateTime(2019, 1, 2, 3, 4, 5);
-            private string openType;
-
-            public Meter()
-            {
-                List<KeyValuePair<string, byte[]>> chunks = StreamTests.StandardSettings();
-                CalAChunk cal = new CalAChunk();
-                cal.expectedCalLevel = 94;
-                chunks.Add(new KeyValuePair<string, byte[]>("cala", WaveStream.StructToBytes(cal)));
-                // The meter's settings file fills whole 2 KiB transfer blocks.
-                int size = StreamTests.BuildSettingsFile(chunks, true).Length;
-                chunks.Add(new KeyValuePair<string, byte[]>("pad ", new byte[2048 - size - 8]));
-                Settings = StreamTests.BuildSettingsFile(chunks, true);
-            }
-
-            public void LayOutDrive(string root)
-            {
-                Drive = root + Path.DirectorySeparatorChar;
-                Directory.CreateDirectory(Path.Combine(root, "SPL"));
-                File.WriteAllBytes(Path.Combine(root, "setting"), Settings);
-
-                CalAChunk cal = new CalAChunk();
-                cal.expectedCalLevel = 94;
-                SpOAChunk spo = new SpOAChunk();
-                spo.lAFMax = 88.5f;
-                SeqAChunk seq = new SeqAChunk();
-                seq.sequenceNumber = 7;
-                seq.startTime = 1600000000;
-                seq.duration = 2;
-                WaveStream.FormatChunk format = new WaveStream.FormatChunk();
-                format.formatTag = 3;
-                format.channels = 7;
-                format.bitsPerSample = 32;
-                RecAChunk rec = new RecAChunk();
-                rec.StorageInterval = 100;
-                byte[] body = StreamTests.Concat(BYTES.GetBytes("SPL "),
-                    StreamTests.Chunk("fmt ", WaveStream.StructToBytes(format)),
-                    StreamTests.Chunk("reca", WaveStream.StructToBytes(rec)),
-                    StreamTests.Chunk("seqa", WaveStream.StructToBytes(seq)),
-                    StreamTests.Chunk("cala", WaveStream.StructToBytes(cal)),
-                    StreamTests.Chunk("spoa", WaveStream.StructToBytes(spo)),
-                    StreamTests.Chunk("data", StreamTests.Concat(
-                        StreamTests.Record(new float[] { 70, 71, 72, 73, 74, 75 }, 0),
-                        StreamTests.Record(new float[] { 60, 61, 62, 63, 64, 65 }, 0))));
-                File.WriteAllBytes(Path.Combine(root, "SPL", "SPL(7 0).dat"),
-                    StreamTests.Concat(BYTES.GetBytes("RIFF"), BitConverter.GetBytes((uint)body.Length), body));
-            }
-
-            public void Answer(string line, Stream stream)
-            {
-                if (line == "IDN?")
-                {
-                    Write(stream, "IDN CR:171A 12345 2.5\r\n");
-                }
-                else if (line == "LIVE STOP")
-                {
-                    Write(stream, "LIVE STOPPED\r\n");
-                }
-                else if (line == "CLOCK?")
-                {
-                    Write(stream, "CLOCK " + clock.ToString("s", CultureInfo.InvariantCulture) + "\r\n");
-                }
-                else if (line.StartsWith("FILE OPEN"))
-                {
-                    string counter = line.Substring(9, 8);
-                    openType = line.Substring(17, 12).Trim();
-                    Write(stream, "FILE OPEN " + counter + (openType == "SETTING"
-                        ? "RDY " + openType.PadRight(12) + "00000000" + line.Substring(29, 16)
-                        : "NEG") + "\r\n");
-                }
-                else if (line.StartsWith("FILE DOWNLOAD"))
-                {
-                    string counter = line.Substring(13, 8);
-                    int block = int.Parse(line.Substring(21, 8), NumberStyles.HexNumber);
-                    int size = int.Parse(line.Substring(29, 8), NumberStyles.HexNumber);
-                    if (block * size >= Settings.Length)
-                    {
-                        Write(stream, "FILE DOWNLOAD " + counter + "EOF " + line.Substring(21, 16) + "00000000\r\n");
-                        return;
-                    }
-                    uint sum = Sum(Settings, block * size, size) + (BadChecksum ? 1u : 0u);
-                    Write(stream, "FILE DOWNLOAD " + counter + "RDY " + line.Substring(21, 16) + sum.ToString("X8") + "|[");
-                    stream.Write(Settings, block * size, size);
-                }
-                else if (line.StartsWith("FILE UPLOAD"))
-                {
-                    string counter = line.Substring(11, 8);
-                    int block = int.Parse(line.Substring(19, 8), NumberStyles.HexNumber);
-                    int size = int.Parse(line.Substring(27, 8), NumberStyles.HexNumber);
-                    byte[] data = new byte[size + 3];
-                    for (int read = 0; read < data.Length; )
-                    {
-                        read += stream.Read(data, read, data.Length - read);
-                    }
-                    Array.Copy(data, 0, Settings, block * size, size);
-                    Write(stream, "FILE UPLOAD " + counter + "RDY " + line.Substring(19, 16) + Sum(data, 0, size).ToString("X8") + "\r\n");
-                }
             }
         }
     }
