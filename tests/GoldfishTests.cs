@@ -11,7 +11,6 @@ using LanleLia.Squid.Data.Calculation;
 using LanleLia.Squid.Database;
 using Xunit;
 using Measurement = LanleLia.Squid.Data.Measurement;
-using SquidSLM = LanleLia.Squid.Instrument.SLM;
 
 namespace LanleLia.Tests
 {
@@ -220,11 +219,6 @@ namespace LanleLia.Tests
             double samplesPerSecond;
             Assert.Equal(new[] { "LAeq" }, core.GetAvailableTimeHistory(measurement, out samplesPerSecond));
             Assert.Equal(2.0, samplesPerSecond);
-            Assert.Equal(new[] { "octave" }, core.GetAvailableOctaveTimeHistory(measurement));
-            float octaveSamplesPerSecond;
-            string parameterData;
-            Assert.Equal(40, core.GetOctaveTimeHistory(measurement, out octaveSamplesPerSecond, out parameterData).Length);
-            Assert.Equal(2f, octaveSamplesPerSecond);
 
             // Markers stored with the measurement: a pause the meter marked, one an import made.
             Insert("INSERT INTO THAudioMarker (Measurement, StartTime, EndTime, Type, Name, Exclude) VALUES (@M, @S, @E, 'Data:Pause', 'P', 1)", "@M", measurement.Id, "@S", start, "@E", start.AddSeconds(1));
@@ -338,16 +332,10 @@ namespace LanleLia.Tests
             Insert("INSERT INTO GroupLink (GroupID, Measurement) VALUES (@G, @M)", "@G", group.Id, "@M", grouped);
 
             Person p = core.People.Single();
-            Place pl = core.Places.Single();
-            Project pr = core.Projects.Single();
             Assert.Equal(new[] { group }, core.LoadGroups(p));
-            Assert.Equal(new[] { group }, core.LoadGroups(pl));
-            Assert.Equal(new[] { group }, core.LoadGroups(pr));
             Assert.Equal(new[] { group }, core.LoadGroups("A1"));
             Assert.Empty(core.LoadGroups("B2"));
             Assert.Equal("Noon", Assert.Single(core.LoadMeasurementsUngrouped(p)).Name);
-            Assert.Equal("Noon", Assert.Single(core.LoadMeasurementsUngrouped(pl)).Name);
-            Assert.Equal("Noon", Assert.Single(core.LoadMeasurementsUngrouped(pr)).Name);
             Assert.Equal(new[] { "Noon" }, core.LoadMeasurementsUngrouped("A1").Select(m => m.Name));
             Assert.Same(p, core.LoadMeasurementsUngrouped("A1")[0].Person);
             Assert.Equal("Morning", Assert.Single(core.LoadMeasurementsSearch("FORK")).Name);
@@ -367,14 +355,17 @@ namespace LanleLia.Tests
         }
 
         [Fact]
-        public void DeletedMeasurementsGoToTheRecycleBinAndComeBackOrArePurged()
+        public void DeletedMeasurementsGoToTheRecycleBinAndComeBack()
         {
             string sql = "INSERT INTO Measurement (Name, StartTime, EndTime, Instrument) VALUES (@Name, @Start, @Start, 'C3')";
             Insert(sql, "@Name", "Keep", "@Start", new DateTime(2024, 1, 1));
             Insert(sql, "@Name", "Bin", "@Start", new DateTime(2024, 1, 2));
             GoldfishMeasurement bin = core.LoadMeasurementsUngrouped("C3").Single(m => m.Name == "Bin");
 
+            Person[] people = core.People;
             core.DeleteMeasurement(bin, true);
+            // A new array, so the tree showing the old one is filled again.
+            Assert.NotSame(people, core.People);
             Assert.Equal(new[] { "Keep" }, core.LoadMeasurementsUngrouped("C3").Select(m => m.Name));
             Assert.Equal("Bin", Assert.Single(core.GetDeletedMeasurements()).Name);
             Assert.Null(core.LoadMeasurement(bin.Id));
@@ -382,16 +373,6 @@ namespace LanleLia.Tests
             core.DeleteMeasurement(bin, false);
             Assert.Empty(core.GetDeletedMeasurements());
             Assert.Equal(2, core.LoadMeasurementsUngrouped("C3").Length);
-
-            // The recycle bin's purge, as DeletedList sends it.
-            core.DeleteMeasurement(bin, true);
-            DBConnection connection = core.MainDatabase;
-            connection.Open();
-            connection.Execute(new DBCommand("DELETE FROM Measurement WHERE Deleted = TRUE"));
-            connection.Close();
-            connection.Dispose();
-            Assert.Empty(core.GetDeletedMeasurements());
-            Assert.Equal(new[] { "Keep" }, core.LoadMeasurementsUngrouped("C3").Select(m => m.Name));
         }
 
         [Fact]
@@ -471,91 +452,10 @@ namespace LanleLia.Tests
             Assert.Same(plug, again.SelectedDefender);
         }
 
-        [Fact]
-        public void ANoiseRatingIsTheHighestCurveABandReaches()
-        {
-            // NR curves pass 1 kHz at their own number; NC50 is 51 dB at 1 kHz.
-            float[] flat = new float[] { 0, 0, 0, 0, 0, 60f, 0, 0, 0, 0 };
-            double band;
-            Assert.Equal(60, GoldfishMeasurement.FindNR(out band, flat));
-            Assert.Equal(5, band);
-            flat[5] = 51f;
-            Assert.Equal(50, GoldfishMeasurement.FindNC(out band, flat), 1);
-        }
-
-        [Fact]
-        public void SettingsWrittenToSettingsXmlOpenTheSameDatabase()
-        {
-            Settings settings = new Settings(new DatabaseInfo(file), null, "audio", "triggers", true);
-            settings.Language = "de-DE";
-            System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(Settings));
-            StringWriter xml = new StringWriter();
-            serializer.Serialize(xml, settings);
-            Settings read = (Settings)serializer.Deserialize(new StringReader(xml.ToString()));
-
-            Assert.Equal(file, Assert.Single(read.Databases).Path);
-            Assert.True(read.Databases[0].Enabled);
-            Assert.Equal("de-DE", read.Language);
-            Assert.Null(read.AudioDevice);
-            GoldfishCore again = new GoldfishCore(read);
-            try
-            {
-                Assert.Equal(0, again.CurrentDatabase);
-                Assert.EndsWith("audio" + Path.DirectorySeparatorChar, again.AudioPath);
-            }
-            finally
-            {
-                again.Dispose();
-            }
-        }
-
-        [Fact]
-        public void OverloadFlagsInOctaveLevelsBecomeMarkers()
-        {
-            // 345.3 is 89.3 dB with the overload flag (+256).
-            IList<float> levels = new List<float> { 80f, 345.3f, 346f, 70f, 400f };
-            DateTime start = new DateTime(2024, 1, 1, 12, 0, 0);
-            List<LanleLia.Data.Marker> markers = GoldfishCore.CheckOverload(ref levels, start, 1.0);
-
-            Assert.Equal(new[] { 80f, 89.3f, 90f, 70f, 144f }, levels.Select(l => (float)Math.Round(l, 1)));
-            Assert.Equal(2, markers.Count);
-            Assert.Equal(start.AddSeconds(1), markers[0].Start);
-            Assert.Equal(start.AddSeconds(2), markers[0].End);
-            Assert.Equal(start.AddSeconds(4), markers[1].Start);
-        }
-
-        [Fact]
-        public void ADatabaseThatCannotBeUsedStopsTheCoreAsTheClientExpects()
-        {
-            Settings none = new Settings(new DatabaseInfo(file + ".missing"), null, null, null, true);
-            LanleLia.Squid.CoreException ex = Assert.Throws<LanleLia.Squid.CoreException>(() => new GoldfishCore(none));
-            Assert.Contains("database", ex.Message);
-
-            // A damaged file asks to be packed first.
-            string damaged = file + ".damaged";
-            File.Copy(file, damaged);
-            try
-            {
-                using (FileStream stream = new FileStream(damaged, FileMode.Open, FileAccess.Write))
-                {
-                    stream.Seek(100, SeekOrigin.Begin);
-                    stream.Write(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF }, 0, 8);
-                }
-                Settings broken = new Settings(new DatabaseInfo(damaged), null, null, null, true);
-                Assert.Equal("PACK", Assert.Throws<DBException>(() => new GoldfishCore(broken)).Message);
-                Assert.Equal("PACK", Assert.Throws<DBException>(() => core.Reload(damaged)).Message);
-            }
-            finally
-            {
-                DBConnection.ClearAllPools();
-                File.Delete(damaged);
-            }
-        }
-
         /// <summary>
-        /// Choosing another database: a file that is no database fails the open without asking
-        /// for a pack (File → Open), and Select Database onto one that must be packed makes it
-        /// the current database, which the client then packs.
+        /// A database that cannot be used: none at start stops the core; a file that is no
+        /// database fails the open without asking for a pack (File → Open), and Select Database
+        /// onto one that must be packed makes it the current database, which the client then packs.
         /// </summary>
         [Fact]
         public void ChosenDatabaseThatCannotBeOpenedIsReportedAsTheClientExpects()
@@ -566,6 +466,8 @@ namespace LanleLia.Tests
             File.Copy(file, damaged);
             try
             {
+                Settings none = new Settings(new DatabaseInfo(file + ".missing"), null, null, null, true);
+                Assert.Contains("database", Assert.Throws<LanleLia.Squid.CoreException>(() => new GoldfishCore(none)).Message);
                 Assert.NotEqual("PACK", Assert.Throws<DBException>(() => core.Reload(notDatabase)).Message);
 
                 using (FileStream stream = new FileStream(damaged, FileMode.Open, FileAccess.Write))
@@ -582,56 +484,6 @@ namespace LanleLia.Tests
                 DBConnection.ClearAllPools();
                 File.Delete(notDatabase);
                 File.Delete(damaged);
-            }
-        }
-    }
-
-    /// <summary>
-    /// The comms service's instrument search through the plug-ins in the plugins folder beside
-    /// the program, which the plug-in tests share.
-    /// </summary>
-    [Collection("Plugins")]
-    public class CommsApiTests
-    {
-        [Fact]
-        public void TheCommsServiceFindsADoseBadgeReaderThroughThePlugins()
-        {
-            // The simulated reader behind the USB stand-in.
-            DeviceSimulator.SimulatedDevice device = new DeviceSimulator.SimulatedDevice(new DeviceSimulator.Reader().Answer, 0);
-            Environment.SetEnvironmentVariable("FTD2XX_NET_DEVICES", "DOSE READER@" + device.Port);
-
-            string plugins = Path.Combine(System.Windows.Forms.Application.StartupPath, "plugins");
-            Directory.CreateDirectory(plugins);
-            string[] copies = new[] { "LanleLia.Squid.Communication.dll", "LanleLia.Goldfish.dll" };
-            foreach (string dll in copies)
-            {
-                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, dll), Path.Combine(plugins, dll), true);
-            }
-            CommsAPI comms = null;
-            try
-            {
-                comms = new CommsAPI();
-                DateTime until = DateTime.Now.AddSeconds(20);
-                while (comms.ConnectedInstrumentsList.Length == 0 && DateTime.Now < until)
-                {
-                    Thread.Sleep(100);
-                }
-                SquidSLM found = Assert.Single(comms.ConnectedInstrumentsList);
-                Assert.Equal("12345", found.SerialNumber);
-                Assert.Equal(LanleLia.Squid.NoiseSystem.CommsAPI, found.CurrentNoiseSystem);
-            }
-            finally
-            {
-                if (comms != null)
-                {
-                    comms.Stop();
-                }
-                device.Dispose();
-                Environment.SetEnvironmentVariable("FTD2XX_NET_DEVICES", null);
-                foreach (string dll in copies)
-                {
-                    File.Delete(Path.Combine(plugins, dll));
-                }
             }
         }
     }

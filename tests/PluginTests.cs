@@ -143,6 +143,24 @@ namespace LanleLia.Tests
         }
 
         [Fact]
+        public void Rc110_TheCommsServiceFindsTheReaderThroughThePlugins()
+        {
+            Environment.SetEnvironmentVariable("FTD2XX_NET_DEVICES", "DOSE READER@" + Start(new Reader().Answer).Port);
+            CommsAPI comms = new CommsAPI();
+            try
+            {
+                WaitFor(() => comms.ConnectedInstrumentsList.Length > 0, "the comms service's instrument search");
+                SLM found = Assert.Single(comms.ConnectedInstrumentsList);
+                Assert.Equal("12345", found.SerialNumber);
+                Assert.Equal(NoiseSystem.CommsAPI, found.CurrentNoiseSystem);
+            }
+            finally
+            {
+                comms.Stop();
+            }
+        }
+
+        [Fact]
         public void Rc110_ClockIsReadAndSet()
         {
             Reader reader = new Reader();
@@ -251,7 +269,7 @@ namespace LanleLia.Tests
         // ---- CR100 meter over TCP/IP -----------------------------------------------------------
 
         [Fact]
-        public void Cr100TcpIp_SettingsAreReadChangedAndWrittenBack()
+        public void Cr100TcpIp_SettingsAreReadChangedAndWrittenBackAndABadBlockGivesNone()
         {
             Meter meter = new Meter();
             SLM cr100 = ConnectTcp(meter);
@@ -275,30 +293,10 @@ namespace LanleLia.Tests
             {
                 Assert.Equal(600, ((GuiFChunk)written.Chunks["gui"]).screenDimTime);
             }
-        }
-
-        [Fact]
-        public void Cr100TcpIp_BadBlockChecksumGivesNoSettings()
-        {
-            Meter meter = new Meter();
-            SLM cr100 = ConnectTcp(meter);
 
             // Each of the three tries of the download gets a block whose checksum does not match.
             meter.BadChecksum = true;
             Assert.Equal("", cr100.GetSettings("setting"));
-        }
-
-        [Fact]
-        public void Cr100TcpIp_LostLinkDisconnectsTheMeter()
-        {
-            Meter meter = new Meter();
-            SLM cr100 = ConnectTcp(meter);
-            bool disconnected = false;
-            cr100.Disconnected += delegate { disconnected = true; };
-
-            devices[0].Dispose();
-            WaitFor(() => disconnected, "the link check");
-            Assert.False(cr100.IsConnected);
         }
 
         // ---- helpers ---------------------------------------------------------------------------

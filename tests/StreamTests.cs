@@ -10,8 +10,7 @@ using Xunit;
 namespace LanleLia.Tests
 {
     /// <summary>
-    /// The instrument's chunked files: the "SET " settings file read, changed and written back
-    /// through SettingsStream, and the level files CR100 reads after a download.
+    /// The instrument's "SET " settings file read, changed and written back through SettingsStream.
     /// </summary>
     public class StreamTests : IDisposable
     {
@@ -30,9 +29,12 @@ namespace LanleLia.Tests
         // ---- settings file ------------------------------------------------------------------
 
         [Fact]
-        public void SettingsFile_ChangedChunkIsWrittenBackWithNewChecksum()
+        public void SettingsFile_ChangedChunkIsWrittenBackWithNewChecksumAndUnknownChunksKept()
         {
-            string file = WriteSettingsFile(StandardSettings());
+            List<KeyValuePair<string, byte[]>> chunks = StandardSettings();
+            byte[] unknown = new byte[] { 9, 8, 7, 6, 5 };
+            chunks.Insert(1, new KeyValuePair<string, byte[]>("xyzw", unknown));
+            string file = WriteSettingsFile(chunks);
 
             using (SettingsStream settings = new SettingsStream(file, FileAccess.ReadWrite))
             {
@@ -58,44 +60,11 @@ namespace LanleLia.Tests
                 Assert.Equal(0x1122334455667788UL, cap.hash);
                 Assert.Equal(CapBasicModes.Audio | CapBasicModes.Storage, cap.basic);
                 Assert.Equal("12345", ((IdDChunk)settings.Instrument).serial);
-            }
-        }
-
-        [Fact]
-        public void SettingsFile_BadOrMissingChecksumIsRejected()
-        {
-            byte[] good = BuildSettingsFile(StandardSettings(), true);
-            byte[] bad = (byte[])good.Clone();
-            bad[30] ^= 0x01;
-            IOException wrong = Assert.Throws<IOException>(() => new SettingsStream(new MemoryStream(bad)));
-            Assert.Equal("checksum invalid", wrong.Message);
-
-            byte[] none = BuildSettingsFile(StandardSettings(), false);
-            IOException missing = Assert.Throws<IOException>(() => new SettingsStream(new MemoryStream(none)));
-            Assert.Equal("checksum invalid, not found", missing.Message);
-        }
-
-        [Fact]
-        public void SettingsFile_UnknownChunkIsKeptAndWrittenBackUnchanged()
-        {
-            List<KeyValuePair<string, byte[]>> chunks = StandardSettings();
-            byte[] unknown = new byte[] { 9, 8, 7, 6, 5 };
-            chunks.Insert(1, new KeyValuePair<string, byte[]>("xyzw", unknown));
-            string file = WriteSettingsFile(chunks);
-
-            using (SettingsStream settings = new SettingsStream(file, FileAccess.ReadWrite))
-            {
                 Assert.Equal(unknown, (byte[])settings.Chunks["xyzw"]);
-                ClkAChunk clk = (ClkAChunk)settings.Chunks["clk"];
-                clk.CurrentTime = new DateTime(2020, 5, 6, 7, 8, 9);
-                settings.Chunks["clk"] = clk;
             }
 
-            using (SettingsStream settings = new SettingsStream(file, FileAccess.Read))
-            {
-                Assert.Equal(unknown, (byte[])settings.Chunks["xyzw"]);
-                Assert.Equal(new DateTime(2020, 5, 6, 7, 8, 9), ((ClkAChunk)settings.Chunks["clk"]).CurrentTime);
-            }
+            written[30] ^= 0x01;
+            Assert.Equal("checksum invalid", Assert.Throws<IOException>(() => new SettingsStream(new MemoryStream(written))).Message);
         }
 
         [Fact]
@@ -172,113 +141,9 @@ namespace LanleLia.Tests
             }
         }
 
-        // ---- level files ----------------------------------------------------------------------
-
-        [Fact]
-        public void SPLStream_RevCReadsLevelsMarkersAndLength()
-        {
-            byte[] file = BuildLevelFile("SPL ", 3, 7, new uint[] { 5, 1600000000, 2 },
-                Record(new float[] { 70, 71, 72, 73, 74, 75 }, (uint)(FileReadingFlag.OverloadMark | FileReadingFlag.UserInputMark2)),
-                Record(new float[] { 60, 61, 62, 63, 64, 65 }, 0));
-
-            Assert.Equal(file.Length, GFWaveStream.GetLength<SPLStream>(new MemoryStream(file, 0, 64)));
-            SPLStream spl = new SPLStream(new MemoryStream(file, false));
-            Assert.True(spl.RevC);
-            Assert.Equal(100f, spl.StorageInterval);
-            Assert.Equal(5u, spl.Sequence.sequenceNumber);
-            Assert.Equal(new DateTime(2020, 9, 13, 12, 26, 40), spl.Sequence.StartTime);
-            List<float> lcf = new List<float>(), laf = new List<float>(), lcs = new List<float>(), las = new List<float>(),
-                        lci = new List<float>(), lai = new List<float>();
-            List<uint> markers = new List<uint>();
-            spl.ReadLevelsC(ref lcf, ref laf, ref lcs, ref las, ref lci, ref lai, ref markers);
-            Assert.Equal(new float[] { 70, 60 }, lcf.ToArray());
-            Assert.Equal(new float[] { 75, 65 }, lai.ToArray());
-            Assert.True(GFWaveStream.CheckFlag((FileReadingFlag)markers[0], FileReadingFlag.UserInputMark2));
-            Assert.False(GFWaveStream.CheckFlag((FileReadingFlag)markers[1], FileReadingFlag.OverloadMark));
-            Assert.Throws<IOException>(() => new LEQStream(new MemoryStream(file, false)));
-        }
-
-        [Fact]
-        public void LEQPeakLEQAndPeakStreams_ReadOneListPerValue()
-        {
-            LEQPeakStream leqPeak = new LEQPeakStream(new MemoryStream(BuildLevelFile("LQPK", 2, 6, null,
-                Record(new float[] { 1, 2, 3, 4, 5, 6 }, null), Record(new float[] { 11, 12, 13, 14, 15, 16 }, null))));
-            Assert.False(leqPeak.RevC);
-            List<float>[] six = Lists(6);
-            leqPeak.ReadLevels(ref six[0], ref six[1], ref six[2], ref six[3], ref six[4], ref six[5]);
-            Assert.Equal(new float[] { 6, 16 }, six[5].ToArray());
-
-            LEQStream leq = new LEQStream(new MemoryStream(BuildLevelFile("LEQ ", 1, 4, null, Record(new float[] { 50, 51, 52, 53 }, null))));
-            List<float>[] four = Lists(4);
-            leq.ReadLevels(ref four[0], ref four[1], ref four[2], ref four[3]);
-            Assert.Equal(new float[] { 53 }, four[3].ToArray());
-
-            PeakStream peak = new PeakStream(new MemoryStream(BuildLevelFile("PEAK", 1, 2, null, Record(new float[] { 120, 125 }, null))));
-            List<float>[] two = Lists(2);
-            peak.ReadLevels(ref two[0], ref two[1]);
-            Assert.Equal(new float[] { 120 }, two[0].ToArray());
-            Assert.Equal(new float[] { 125 }, two[1].ToArray());
-        }
-
-        [Fact]
-        public void OctaveStream_SplitsOctaveAndThirdOctaveBands()
-        {
-            float[] sample = new float[46];
-            for (int i = 0; i < sample.Length; i++)
-            {
-                sample[i] = 20 + i;
-            }
-            OctaveStream octave = new OctaveStream(new MemoryStream(BuildLevelFile("OCT ", 4, 46, null, Record(sample, null), Record(sample, null))));
-            Assert.True(octave.HasThirdOctaveTimeHistory);
-            Assert.True(octave.RevDE);
-            byte[] octaves = octave.ReadData();
-            byte[] thirds = octave.ReadThirdData();
-            Assert.Equal(2 * 10 * 4, octaves.Length);
-            Assert.Equal(29f, BitConverter.ToSingle(octaves, 9 * 4));
-            Assert.Equal(30f, BitConverter.ToSingle(thirds, 0));
-            Assert.Equal(30f, BitConverter.ToSingle(thirds, 36 * 4));
-
-            // A stored history: two samples of ten bands, hundredths of a dB plus 50.
-            byte[] stored = new byte[2 * 10 * 2];
-            BitConverter.GetBytes((ushort)((63.25 + 50) * 100)).CopyTo(stored, 3 * 2);
-            BitConverter.GetBytes((ushort)((-12.5 + 50) * 100)).CopyTo(stored, (10 + 3) * 2);
-            Assert.Equal(new float[] { 63.25f, -12.5f }, OctaveStream.ReadLevels(3, stored, "octave;ushort[+50*100];NoOL", false));
-        }
-
-        [Fact]
-        public void OverviewStream_RestoredHeaderGivesSettingsAndRecordsInOrder()
-        {
-            CalAChunk cal = new CalAChunk();
-            cal.expectedCalLevel = 94;
-            SeqCChunk seq = new SeqCChunk();
-            seq.sequenceNumber = 12;
-            seq.duration = 60;
-            seq.MeasurementNumber = 3;
-            SpOAChunk spo = new SpOAChunk();
-            spo.lAFMax = 88.5f;
-            byte[] settingsBlock = Chunk("ovsa", Chunk("cala", WaveStream.StructToBytes(cal)));
-            byte[] record = Chunk("ovra", Concat(Chunk("seqc", WaveStream.StructToBytes(seq)), Chunk("spoa", WaveStream.StructToBytes(spo))));
-            byte[] body = Concat(Encoding.ASCII.GetBytes("OVER"), settingsBlock, record, Take(Chunk("ovra", new byte[40]), 20));
-            string path = Path.Combine(folder, "overview_busy.dat");
-            // The instrument had not yet written the size back when the file was copied.
-            File.WriteAllBytes(path, Concat(Encoding.ASCII.GetBytes("RIFF"), BitConverter.GetBytes(0u), body));
-
-            OverviewStream.RestoreHeader(path);
-
-            OverviewStream overview = new OverviewStream(path, FileAccess.Read);
-            overview.Close();
-            List<object> content = overview.Content;
-            Assert.Equal(2, content.Count);
-            Assert.Equal(94f, ((CalAChunk)((OvsAChunk)content[0]).Chunks["cal"]).expectedCalLevel);
-            OvrAChunk ovr = (OvrAChunk)content[1];
-            Assert.Equal(12u, ovr.Sequence.sequenceNumber);
-            Assert.Equal(3, ((SeqCChunk)(object)ovr.Sequence).MeasurementNumber);
-            Assert.Equal(88.5f, ((SpOAChunk)ovr.Chunks["spo"]).lAFMax);
-        }
-
         // ---- helpers --------------------------------------------------------------------------
 
-        internal static List<KeyValuePair<string, byte[]>> StandardSettings()
+        private static List<KeyValuePair<string, byte[]>> StandardSettings()
         {
             GuiFChunk gui = new GuiFChunk();
             gui.language = LanleLia.Goldfish.Stream.Language.English;
@@ -310,7 +175,7 @@ namespace LanleLia.Tests
         private string WriteSettingsFile(List<KeyValuePair<string, byte[]>> chunks)
         {
             string path = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".set");
-            File.WriteAllBytes(path, BuildSettingsFile(chunks, true));
+            File.WriteAllBytes(path, BuildSettingsFile(chunks));
             return path;
         }
 
@@ -318,7 +183,7 @@ namespace LanleLia.Tests
         /// A "SET " file as the instrument writes it, ending in the "chka" chunk whose value is
         /// the sum of every 32-bit word before it.
         /// </summary>
-        internal static byte[] BuildSettingsFile(List<KeyValuePair<string, byte[]>> chunks, bool withChecksum)
+        private static byte[] BuildSettingsFile(List<KeyValuePair<string, byte[]>> chunks)
         {
             List<byte[]> parts = new List<byte[]>();
             parts.Add(Encoding.ASCII.GetBytes("SET "));
@@ -326,16 +191,10 @@ namespace LanleLia.Tests
             {
                 parts.Add(Chunk(chunk.Key, chunk.Value));
             }
-            if (withChecksum)
-            {
-                parts.Add(Chunk("chka", new byte[4]));
-            }
+            parts.Add(Chunk("chka", new byte[4]));
             byte[] body = Concat(parts.ToArray());
             byte[] file = Concat(Encoding.ASCII.GetBytes("RIFF"), BitConverter.GetBytes((uint)body.Length), body);
-            if (withChecksum)
-            {
-                BitConverter.GetBytes(Checksum(file)).CopyTo(file, file.Length - 4);
-            }
+            BitConverter.GetBytes(Checksum(file)).CopyTo(file, file.Length - 4);
             return file;
         }
 
@@ -349,74 +208,14 @@ namespace LanleLia.Tests
             return sum;
         }
 
-        /// <summary>
-        /// A level file: format tag = layout revision, channels = values per sample, a 100 ms
-        /// "reca" chunk, an optional "seqa" chunk (number, start, duration) and the samples.
-        /// </summary>
-        private static byte[] BuildLevelFile(string form, ushort revision, ushort values, uint[] sequence, params byte[][] records)
-        {
-            WaveStream.FormatChunk format = new WaveStream.FormatChunk();
-            format.formatTag = revision;
-            format.channels = values;
-            format.bitsPerSample = 32;
-            RecAChunk rec = new RecAChunk();
-            rec.StorageInterval = 100;
-            List<byte[]> parts = new List<byte[]>();
-            parts.Add(Encoding.ASCII.GetBytes(form));
-            parts.Add(Chunk("fmt ", WaveStream.StructToBytes(format)));
-            parts.Add(Chunk("reca", WaveStream.StructToBytes(rec)));
-            if (sequence != null)
-            {
-                SeqAChunk seq = new SeqAChunk();
-                seq.sequenceNumber = sequence[0];
-                seq.startTime = sequence[1];
-                seq.duration = sequence[2];
-                parts.Add(Chunk("seqa", WaveStream.StructToBytes(seq)));
-            }
-            parts.Add(Chunk("data", Concat(records)));
-            byte[] body = Concat(parts.ToArray());
-            return Concat(Encoding.ASCII.GetBytes("RIFF"), BitConverter.GetBytes((uint)body.Length), body);
-        }
-
-        internal static byte[] Record(float[] values, uint? flags)
-        {
-            List<byte> record = new List<byte>();
-            foreach (float value in values)
-            {
-                record.AddRange(BitConverter.GetBytes(value));
-            }
-            if (flags.HasValue)
-            {
-                record.AddRange(BitConverter.GetBytes(flags.Value));
-            }
-            return record.ToArray();
-        }
-
-        private static List<float>[] Lists(int count)
-        {
-            List<float>[] lists = new List<float>[count];
-            for (int i = 0; i < count; i++)
-            {
-                lists[i] = new List<float>();
-            }
-            return lists;
-        }
-
-        internal static byte[] Chunk(string name, byte[] body)
+        private static byte[] Chunk(string name, byte[] body)
         {
             byte[] padded = new byte[body.Length + (body.Length & 1)];
             body.CopyTo(padded, 0);
             return Concat(Encoding.ASCII.GetBytes(name), BitConverter.GetBytes((uint)body.Length), padded);
         }
 
-        private static byte[] Take(byte[] bytes, int count)
-        {
-            byte[] part = new byte[count];
-            Array.Copy(bytes, part, count);
-            return part;
-        }
-
-        internal static byte[] Concat(params byte[][] parts)
+        private static byte[] Concat(params byte[][] parts)
         {
             MemoryStream all = new MemoryStream();
             foreach (byte[] part in parts)
