@@ -222,12 +222,16 @@ namespace LanleLia.Tests
 
             // Markers stored with the measurement: a pause the meter marked, one an import made.
             Insert("INSERT INTO THAudioMarker (Measurement, StartTime, EndTime, Type, Name, Exclude) VALUES (@M, @S, @E, 'Data:Pause', 'P', 1)", "@M", measurement.Id, "@S", start, "@E", start.AddSeconds(1));
-            Insert("INSERT INTO TimeHistoryMarker (Measurement, StartTime, EndTime, Type, Label) VALUES (@M, @S, @E, 'LeqFile', 'L')", "@M", measurement.Id, "@S", start, "@E", start.AddSeconds(2));
+            Insert("INSERT INTO TimeHistoryMarker (Instrument, Measurement, StartTime, EndTime, Type, Label) VALUES (5, @M, @S, @E, 'LeqFile', 'L')", "@M", measurement.Id, "@S", start, "@E", start.AddSeconds(2));
             List<LanleLia.Data.Marker> markers = measurement.GetTHAudioMarkers(core, false);
             Assert.Equal(LanleLia.Data.Marker.SubType.Pause, markers.Single(m => m.Name == "P").MarkerSubType);
             Assert.True(markers.Single(m => m.Name == "P").Exclude);
             Assert.Equal(LanleLia.Data.Marker.Type.Other, markers.Single(m => m.Name == "L").MarkerType);
             Assert.Same(markers, measurement.GetTHAudioMarkers(core, false));
+            // An instrument's markers over a time, as SquidMeasurement loads them.
+            IList<LanleLia.Data.Marker> byInstrument = new List<LanleLia.Data.Marker>();
+            core.LoadMarkers(5, ref byInstrument, start, start.AddSeconds(1));
+            Assert.Equal("L", Assert.Single(byInstrument).Name);
         }
 
         [Fact]

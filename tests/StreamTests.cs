@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading;
 using LanleLia.Audio;
 using LanleLia.Goldfish.Stream;
+using DeviceSimulator;
 using Xunit;
 
 namespace LanleLia.Tests
@@ -189,11 +190,11 @@ namespace LanleLia.Tests
             parts.Add(Encoding.ASCII.GetBytes("SET "));
             foreach (KeyValuePair<string, byte[]> chunk in chunks)
             {
-                parts.Add(Chunk(chunk.Key, chunk.Value));
+                parts.Add(Meter.Chunk(chunk.Key, chunk.Value));
             }
-            parts.Add(Chunk("chka", new byte[4]));
-            byte[] body = Concat(parts.ToArray());
-            byte[] file = Concat(Encoding.ASCII.GetBytes("RIFF"), BitConverter.GetBytes((uint)body.Length), body);
+            parts.Add(Meter.Chunk("chka", new byte[4]));
+            byte[] body = Meter.Concat(parts.ToArray());
+            byte[] file = Meter.Concat(Encoding.ASCII.GetBytes("RIFF"), BitConverter.GetBytes((uint)body.Length), body);
             BitConverter.GetBytes(Checksum(file)).CopyTo(file, file.Length - 4);
             return file;
         }
@@ -206,23 +207,6 @@ namespace LanleLia.Tests
                 sum += BitConverter.ToUInt32(file, i);
             }
             return sum;
-        }
-
-        private static byte[] Chunk(string name, byte[] body)
-        {
-            byte[] padded = new byte[body.Length + (body.Length & 1)];
-            body.CopyTo(padded, 0);
-            return Concat(Encoding.ASCII.GetBytes(name), BitConverter.GetBytes((uint)body.Length), padded);
-        }
-
-        private static byte[] Concat(params byte[][] parts)
-        {
-            MemoryStream all = new MemoryStream();
-            foreach (byte[] part in parts)
-            {
-                all.Write(part, 0, part.Length);
-            }
-            return all.ToArray();
         }
     }
 }

@@ -165,14 +165,14 @@ namespace DeviceSimulator
             return sum;
         }
 
-        private static byte[] Chunk(string name, byte[] body)
+        public static byte[] Chunk(string name, byte[] body)
         {
             byte[] padded = new byte[body.Length + (body.Length & 1)];
             body.CopyTo(padded, 0);
             return Concat(SimulatedDevice.BYTES.GetBytes(name), BitConverter.GetBytes((uint)body.Length), padded);
         }
 
-        private static byte[] Concat(params byte[][] parts)
+        public static byte[] Concat(params byte[][] parts)
         {
             MemoryStream all = new MemoryStream();
             foreach (byte[] part in parts)

@@ -126,7 +126,7 @@ namespace LanleLia.Goldfish
             DatabaseInfo[] databases = settings.Databases ?? new DatabaseInfo[0];
             for (int i = 0; i < databases.Length; i++)
             {
-                if (databases[i] != null && databases[i].Enabled && databases[i].Path != null && File.Exists(databases[i].Path))
+                if (Usable(databases[i]))
                 {
                     DBConnection test = new DBConnection(databases[i].Path);
                     try
@@ -142,6 +142,14 @@ namespace LanleLia.Goldfish
                 }
             }
             throw new CoreException("No valid database found.");
+        }
+
+        /// <summary>
+        /// An enabled database whose file is there: FindDatabase opens the first such.
+        /// </summary>
+        private static bool Usable(DatabaseInfo database)
+        {
+            return database != null && database.Enabled && database.Path != null && File.Exists(database.Path);
         }
 
         #region Settings and databases
@@ -202,7 +210,7 @@ namespace LanleLia.Goldfish
             {
                 if (e.Message == "PACK")
                 {
-                    currentDatabase = Array.FindIndex(settings.Databases, d => d != null && d.Enabled && d.Path != null && File.Exists(d.Path));
+                    currentDatabase = Array.FindIndex(settings.Databases, Usable);
                 }
                 throw;
             }
@@ -857,7 +865,7 @@ namespace LanleLia.Goldfish
             try
             {
                 connection.Open();
-                DBCommand command = Command("SELECT ID, StartTime, EndTime, Type, Name, Label FROM TimeHistoryMarker WHERE Instrument = @Instrument AND StartTime < @End AND EndTime > @Start", "@Instrument", instrument);
+                DBCommand command = Command("SELECT ID, StartTime, EndTime, Type, Name, Label, 0 FROM TimeHistoryMarker WHERE Instrument = @Instrument AND StartTime < @End AND EndTime > @Start", "@Instrument", instrument);
                 command.AddParameter("@Start", start);
                 command.AddParameter("@End", end);
                 DBReader r = connection.ExecuteReader(command);
