@@ -202,7 +202,7 @@ namespace LanleLia.Tests
         public void Cr100Usb2_MeasurementsAreListedAndATimeHistoryStored()
         {
             SLM cr100 = ConnectDrive(new Meter());
-            Assert.Equal("12345", cr100.SerialNumber);
+            Assert.Equal("54321", cr100.SerialNumber);
             Assert.Equal("CR:171A", cr100.SubType);
 
             // Rows keyed by the instrument's record, as a core storing by instrument keeps them.
@@ -242,7 +242,7 @@ namespace LanleLia.Tests
             using (DBReader r = Query("SELECT ID, Instrument, StartTime FROM Measurement"))
             {
                 Assert.True(r.Read());
-                Assert.Equal("12345", r.GetString(1));
+                Assert.Equal("54321", r.GetString(1));
                 Assert.Equal(new DateTime(2020, 9, 13, 13, 26, 40), DateTime.Parse(r.GetString(2), CultureInfo.InvariantCulture));
                 // Its six level histories, linked to it.
                 Assert.Equal(6, Count("TimeHistory WHERE Measurement = " + r.GetInt(0)));
@@ -273,7 +273,7 @@ namespace LanleLia.Tests
         {
             Meter meter = new Meter();
             SLM cr100 = ConnectTcp(meter);
-            Assert.Equal("12345", cr100.SerialNumber);
+            Assert.Equal("54321", cr100.SerialNumber);
             Assert.Equal(new DateTime(2019, 1, 2, 3, 4, 5), cr100.ReadRTC());
 
             string hex = cr100.GetSettings("setting");

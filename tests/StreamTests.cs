@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -32,17 +31,15 @@ namespace LanleLia.Tests
         [Fact]
         public void SettingsFile_ChangedChunkIsWrittenBackWithNewChecksumAndUnknownChunksKept()
         {
-            List<KeyValuePair<string, byte[]>> chunks = StandardSettings();
             byte[] unknown = new byte[] { 9, 8, 7, 6, 5 };
-            chunks.Insert(1, new KeyValuePair<string, byte[]>("xyzw", unknown));
-            string file = WriteSettingsFile(chunks);
+            string file = WriteSettingsFile(WithUnknownChunk(unknown));
 
             using (SettingsStream settings = new SettingsStream(file, FileAccess.ReadWrite))
             {
                 GuiFChunk gui = (GuiFChunk)settings.Chunks["gui"];
                 Assert.Equal(LanleLia.Goldfish.Stream.Language.English, gui.language);
                 Assert.Equal("CR:171A", ((SysAChunk)settings.Chunks["sys"]).typeName);
-                Assert.Equal("12345", settings.Instrument.serial);
+                Assert.Equal("54321", settings.Instrument.serial);
                 Assert.Equal(new Version(2, 4, 1), settings.Instrument.FirmwareVersion);
                 gui.language = LanleLia.Goldfish.Stream.Language.German;
                 gui.screenDimTime = 600;
@@ -60,18 +57,18 @@ namespace LanleLia.Tests
                 CapAChunk cap = (CapAChunk)settings.Chunks["cap"];
                 Assert.Equal(0x1122334455667788UL, cap.hash);
                 Assert.Equal(CapBasicModes.Audio | CapBasicModes.Storage, cap.basic);
-                Assert.Equal("12345", ((IdDChunk)settings.Instrument).serial);
+                Assert.Equal("54321", ((IdDChunk)settings.Instrument).serial);
                 Assert.Equal(unknown, (byte[])settings.Chunks["xyzw"]);
             }
 
-            written[30] ^= 0x01;
+            written[20] ^= 0x01;
             Assert.Equal("checksum invalid", Assert.Throws<IOException>(() => new SettingsStream(new MemoryStream(written))).Message);
         }
 
         [Fact]
         public void Command_IsAnsweredByTheInstrument()
         {
-            string file = WriteSettingsFile(StandardSettings());
+            string file = WriteSettingsFile(new Meter().Settings);
             uint instruction = (uint)SettingsStream.HostState.IsCardConnected;
             // The instrument's side: once the instruction is in the file, it clears it and leaves
             // its answer in state.
@@ -116,8 +113,8 @@ namespace LanleLia.Tests
         [Fact]
         public void ConvertSettings_CopiesCurrentSettingsButRefusesToResignCapabilities()
         {
-            string source = WriteSettingsFile(StandardSettings());
-            string dest = WriteSettingsFile(StandardSettings());
+            string source = WriteSettingsFile(new Meter().Settings);
+            string dest = WriteSettingsFile(new Meter().Settings);
             using (SettingsStream s = new SettingsStream(source, FileAccess.ReadWrite))
             {
                 ((UsrEChunk)s.Chunks["usr"]).preTriggerBufferSize = 7;
@@ -144,56 +141,24 @@ namespace LanleLia.Tests
 
         // ---- helpers --------------------------------------------------------------------------
 
-        private static List<KeyValuePair<string, byte[]>> StandardSettings()
-        {
-            GuiFChunk gui = new GuiFChunk();
-            gui.language = LanleLia.Goldfish.Stream.Language.English;
-            gui.screenDimTime = 300;
-            gui.DisplayModeUI = true;
-            CapAChunk cap = new CapAChunk();
-            cap.basic = CapBasicModes.Audio | CapBasicModes.Storage;
-            cap.hash = 0x1122334455667788UL;
-            SysDChunk sys = new SysDChunk();
-            sys.typeName = "CR:171A";
-            IdDChunk id = new IdDChunk();
-            id.serial = "12345";
-            id.FirmwareVersion = new Version(2, 4, 1);
-            UsrEChunk usr = new UsrEChunk();
-            ClkAChunk clk = new ClkAChunk();
-            clk.CurrentTime = new DateTime(2019, 1, 2, 3, 4, 5);
-            return new List<KeyValuePair<string, byte[]>>
-            {
-                new KeyValuePair<string, byte[]>("guif", WaveStream.StructToBytes(gui)),
-                new KeyValuePair<string, byte[]>("capa", WaveStream.StructToBytes(cap)),
-                new KeyValuePair<string, byte[]>("sysd", WaveStream.StructToBytes(sys)),
-                new KeyValuePair<string, byte[]>("id d", WaveStream.StructToBytes(id)),
-                new KeyValuePair<string, byte[]>("usre", WaveStream.StructToBytes(usr)),
-                new KeyValuePair<string, byte[]>("clka", WaveStream.StructToBytes(clk)),
-                new KeyValuePair<string, byte[]>("cmda", WaveStream.StructToBytes(new CmdAChunk()))
-            };
-        }
-
-        private string WriteSettingsFile(List<KeyValuePair<string, byte[]>> chunks)
+        private string WriteSettingsFile(byte[] settings)
         {
             string path = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".set");
-            File.WriteAllBytes(path, BuildSettingsFile(chunks));
+            File.WriteAllBytes(path, settings);
             return path;
         }
 
         /// <summary>
-        /// A "SET " file as the instrument writes it, ending in the "chka" chunk whose value is
-        /// the sum of every 32-bit word before it.
+        /// The meter's "SET " file with an unknown chunk before its own, ending as the instrument
+        /// writes it in the "chka" chunk whose value is the sum of every 32-bit word before it.
         /// </summary>
-        private static byte[] BuildSettingsFile(List<KeyValuePair<string, byte[]>> chunks)
+        private static byte[] WithUnknownChunk(byte[] unknown)
         {
-            List<byte[]> parts = new List<byte[]>();
-            parts.Add(Encoding.ASCII.GetBytes("SET "));
-            foreach (KeyValuePair<string, byte[]> chunk in chunks)
-            {
-                parts.Add(Meter.Chunk(chunk.Key, chunk.Value));
-            }
-            parts.Add(Meter.Chunk("chka", new byte[4]));
-            byte[] body = Meter.Concat(parts.ToArray());
+            // The meter's chunks lie between "RIFF", the size and "SET " and its "chka" chunk.
+            byte[] standard = new Meter().Settings;
+            byte[] chunks = new byte[standard.Length - 24];
+            Array.Copy(standard, 12, chunks, 0, chunks.Length);
+            byte[] body = Meter.Concat(Encoding.ASCII.GetBytes("SET "), Meter.Chunk("xyzw", unknown), chunks, Meter.Chunk("chka", new byte[4]));
             byte[] file = Meter.Concat(Encoding.ASCII.GetBytes("RIFF"), BitConverter.GetBytes((uint)body.Length), body);
             BitConverter.GetBytes(Checksum(file)).CopyTo(file, file.Length - 4);
             return file;

@@ -1,3 +1,4 @@
+// Stand-in for the CR100 meter, which is not to be had here (see Program.cs).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -10,14 +11,24 @@ namespace DeviceSimulator
     /// <summary>
     /// The CR100 meter: on its drive the settings file, the factory settings and two measurements
     /// (sequences 7 and 8, with their level histories); on its command link the text commands and
-    /// the framed transfer of the settings file.
+    /// the framed transfer of the settings file, the battery reading and the firmware upload.
     /// </summary>
     public sealed class Meter
     {
         public byte[] Settings;
         public string Drive;
         public bool BadChecksum;
+        /// <summary>
+        /// The battery, in millivolts.
+        /// </summary>
+        public int Battery = 5400;
         private DateTime clock = new DateTime(2019, 1, 2, 3, 4, 5);
+        private readonly DateTime calibrated = new DateTime(2020, 9, 13, 12, 0, 0);
+        private string uploadTarget;
+        private int uploadLines;
+        private int uploadReceived;
+        private uint uploadChecksum;
+        private uint uploadSum;
 
         public Meter()
         {
@@ -31,16 +42,18 @@ namespace DeviceSimulator
             SysDChunk sys = new SysDChunk();
             sys.typeName = "CR:171A";
             IdDChunk id = new IdDChunk();
-            id.serial = "12345";
+            id.serial = "54321";
+            id.boardRevision = "A142J1G";
             id.FirmwareVersion = new Version(2, 4, 1);
             ClkAChunk clk = new ClkAChunk();
             clk.CurrentTime = clock;
-            CalAChunk cal = new CalAChunk();
+            CalBChunk cal = new CalBChunk();
             cal.expectedCalLevel = 94;
+            cal.LastUserCalibration = calibrated;
             byte[] chunks = Concat(Chunk("guif", WaveStream.StructToBytes(gui)), Chunk("capa", WaveStream.StructToBytes(cap)),
                 Chunk("sysd", WaveStream.StructToBytes(sys)), Chunk("id d", WaveStream.StructToBytes(id)),
                 Chunk("usre", WaveStream.StructToBytes(new UsrEChunk())), Chunk("clka", WaveStream.StructToBytes(clk)),
-                Chunk("cmda", WaveStream.StructToBytes(new CmdAChunk())), Chunk("cala", WaveStream.StructToBytes(cal)));
+                Chunk("cmda", WaveStream.StructToBytes(new CmdAChunk())), Chunk("calb", WaveStream.StructToBytes(cal)));
             // The settings file fills one whole 2 KiB transfer block: "RIFF", its size, "SET ",
             // the chunks, the padding chunk and the "chka" chunk holding the sum of the words
             // before it.
@@ -67,10 +80,11 @@ namespace DeviceSimulator
         /// long) and two samples, each six levels rising from the given one and the marker flags
         /// (none).
         /// </summary>
-        private static void WriteMeasurement(string root, uint sequence, uint start, float lafMax, float level)
+        private void WriteMeasurement(string root, uint sequence, uint start, float lafMax, float level)
         {
             CalAChunk cal = new CalAChunk();
             cal.expectedCalLevel = 94;
+            cal.LastUserCalibration = calibrated;
             SpOAChunk spo = new SpOAChunk();
             spo.lAFMax = lafMax;
             SeqAChunk seq = new SeqAChunk();
@@ -103,7 +117,48 @@ namespace DeviceSimulator
         {
             if (line == "IDN?")
             {
-                SimulatedDevice.Write(stream, "IDN CR:171A 12345 2.5\r\n");
+                SimulatedDevice.Write(stream, "IDN CR:171A 54321 2.4.1\r\n");
+            }
+            else if (line == "INFO?")
+            {
+                // Battery, preamp temperature and input voltages; the fields the client reads.
+                SimulatedDevice.Write(stream, "INFO " + Battery + " 0 25 0 0 0 0 0 0\r\n");
+            }
+            else if (line.StartsWith("###UPLOAD "))
+            {
+                // "###UPLOAD <target> 0 <lines> <checksum>": the firmware's record lines follow.
+                string[] words = line.Substring(10).Split(' ');
+                uploadTarget = words[0];
+                uploadLines = int.Parse(words[2]);
+                uploadChecksum = uint.Parse(words[3]);
+                uploadReceived = 0;
+                uploadSum = 0;
+                SimulatedDevice.Write(stream, "UPLOAD " + uploadTarget + " READY\r\n");
+            }
+            else if (line.StartsWith(":") && uploadTarget != null)
+            {
+                // Each record is confirmed with the count received; after the last, the sum of
+                // the records' bytes is checked against the checksum announced.
+                try
+                {
+                    for (int i = 1; i + 1 < line.Length; i += 2)
+                    {
+                        uploadSum += byte.Parse(line.Substring(i, 2), NumberStyles.HexNumber);
+                    }
+                }
+                catch (FormatException)
+                {
+                    uploadTarget = null;
+                    SimulatedDevice.Write(stream, "NEG " + uploadReceived.ToString("D6") + "\r\n");
+                    return;
+                }
+                uploadReceived++;
+                SimulatedDevice.Write(stream, "POS " + uploadReceived.ToString("D6") + "\r\n");
+                if (uploadReceived == uploadLines)
+                {
+                    SimulatedDevice.Write(stream, "UPLOAD FIRMWARE " + (uploadSum == uploadChecksum ? "OK" : "FAILED") + "\r\n");
+                    uploadTarget = null;
+                }
             }
             else if (line == "LIVE STOP")
             {

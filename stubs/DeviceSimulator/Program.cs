@@ -4,8 +4,8 @@
 //   mono DeviceSimulator.exe meter <folder> <port>
 //     lays out the meter's drive in <folder> (its settings file "setting", the "factory" settings
 //     and two measurements in "SPL") and answers the meter's commands on <port>. The client finds
-//     it with LANLELIA_USB2_DRIVES=<folder>@<port> (USB2), or as a TCP/IP instrument at
-//     127.0.0.1 and <port>.
+//     it with LANLELIA_USB2_DRIVES=<folder>@<port> (USB2); the client makes no TCP/IP
+//     instrument record.
 //   mono DeviceSimulator.exe reader <port>
 //     answers as an RC110 reader holding two dose-badge measurements. The client finds it with
 //     FTD2XX_NET_DEVICES="Dose Badge Reader@<port>".

@@ -1,3 +1,4 @@
+// Stand-in for the RC110 dose-badge reader, which is not to be had here (see Program.cs).
 using System;
 using System.Globalization;
 using System.IO;

@@ -1,3 +1,4 @@
+// Stand-in for a device's link: the loopback port on which a simulated device answers (see Program.cs).
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1242,12 +1242,13 @@ namespace LanleLia.Goldfish
         /// A measurement list (a batch with "Measurement" rows, which the instruments send among
         /// their "Calibration" rows): its calibrations are queued for the storage thread at once,
         /// and the rest becomes the current download, offered through StoreMeasurementCalled.
-        /// Anything else is queued for the storage thread, after telling the download window what
-        /// arrived.
+        /// The one empty Measurement (no table) that a reader with nothing on it sends is an empty
+        /// list. Anything else is queued for the storage thread, after telling the download window
+        /// what arrived.
         /// </summary>
         public override void StoreMeasurements(SquidData.Measurement[] measurements)
         {
-            if (Array.Exists(measurements, m => m.TableName == "Measurement"))
+            if (Array.Exists(measurements, m => m.TableName == "Measurement" || m.TableName == null))
             {
                 // A calibration that the list repeats for several measurements is stored once.
                 List<SquidData.Measurement> calibrations = new List<SquidData.Measurement>();
@@ -1265,7 +1266,7 @@ namespace LanleLia.Goldfish
                         measurementStorageQueue.Enqueue(calibrations.ToArray());
                     }
                 }
-                currentDownload = new List<SquidData.Measurement>(Array.FindAll(measurements, m => m.TableName != "Calibration"));
+                currentDownload = new List<SquidData.Measurement>(Array.FindAll(measurements, m => m.TableName != "Calibration" && m.TableName != null));
                 Raise(StoreMeasurementCalled);
                 return;
             }
