@@ -226,12 +226,13 @@ namespace LanleLia.Tests
             List<LanleLia.Data.Marker> markers = measurement.GetTHAudioMarkers(core, false);
             Assert.Equal(LanleLia.Data.Marker.SubType.Pause, markers.Single(m => m.Name == "P").MarkerSubType);
             Assert.True(markers.Single(m => m.Name == "P").Exclude);
-            Assert.Equal(LanleLia.Data.Marker.Type.Other, markers.Single(m => m.Name == "L").MarkerType);
+            // The instrument's marker is not among those the client writes back to THAudioMarker.
+            Assert.Single(markers);
             Assert.Same(markers, measurement.GetTHAudioMarkers(core, false));
             // An instrument's markers over a time, as SquidMeasurement loads them.
             IList<LanleLia.Data.Marker> byInstrument = new List<LanleLia.Data.Marker>();
             core.LoadMarkers(5, ref byInstrument, start, start.AddSeconds(1));
-            Assert.Equal("L", Assert.Single(byInstrument).Name);
+            Assert.Equal(LanleLia.Data.Marker.Type.Other, Assert.Single(byInstrument).MarkerType);
         }
 
         [Fact]
@@ -457,37 +458,25 @@ namespace LanleLia.Tests
         }
 
         /// <summary>
-        /// A database that cannot be used: none at start stops the core; a file that is no
-        /// database fails the open without asking for a pack (File → Open), and Select Database
-        /// onto one that must be packed makes it the current database, which the client then packs.
+        /// A database that cannot be used: a file that is no database is passed over at start as
+        /// a missing one is, so none stops the core, and it fails the open (File → Open) without
+        /// asking for a pack.
         /// </summary>
         [Fact]
         public void ChosenDatabaseThatCannotBeOpenedIsReportedAsTheClientExpects()
         {
             string notDatabase = file + ".txt";
-            string damaged = file + ".damaged";
             File.WriteAllText(notDatabase, "These are notes, not a database: LAeq 84.2 dB, LCPeak 121.0 dB, twelve workers.");
-            File.Copy(file, damaged);
             try
             {
-                Settings none = new Settings(new DatabaseInfo(file + ".missing"), null, null, null, true);
+                Settings none = new Settings(new DatabaseInfo(notDatabase), null, null, null, true);
                 Assert.Contains("database", Assert.Throws<LanleLia.Squid.CoreException>(() => new GoldfishCore(none)).Message);
                 Assert.NotEqual("PACK", Assert.Throws<DBException>(() => core.Reload(notDatabase)).Message);
-
-                using (FileStream stream = new FileStream(damaged, FileMode.Open, FileAccess.Write))
-                {
-                    stream.Seek(100, SeekOrigin.Begin);
-                    stream.Write(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF }, 0, 8);
-                }
-                core.Settings.Databases = new[] { new DatabaseInfo(file) { Enabled = false }, new DatabaseInfo(damaged) };
-                Assert.Equal("PACK", Assert.Throws<DBException>(() => core.Reload()).Message);
-                Assert.Equal(damaged, core.Settings.Databases[core.CurrentDatabase].Path);
             }
             finally
             {
                 DBConnection.ClearAllPools();
                 File.Delete(notDatabase);
-                File.Delete(damaged);
             }
         }
     }

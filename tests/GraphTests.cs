@@ -170,8 +170,10 @@ namespace LanleLia.Tests
         [Fact]
         public void ExportsTheVisibleTimeHistoryToCsv()
         {
-            // LAeq has 5 s, LAFMax only the first 4; an overload covers second 1.
-            List<SeriesBase> series = new List<SeriesBase> { Series("LAeq", Color.Red, 60, 61, 62, 63, 64), Series("LAFMax", Color.Blue, 70, 71, 72, 73) };
+            // LAeq has 5 s, LAFMax only the first 4, at twice LAeq's rate; an overload covers second 1.
+            TimeHistorySeries max = new TimeHistorySeries("LAFMax", GraphLineStyle.Stepped, 1, Color.Blue, GraphApproximationType.Max, GraphRecalculationType.MinMax, null);
+            max.AddBlock(START, 2, new List<float> { 70, 71, 72, 73, 74, 75, 76, 77 });
+            List<SeriesBase> series = new List<SeriesBase> { Series("LAeq", Color.Red, 60, 61, 62, 63, 64), max };
             List<Marker> markers = new List<Marker> { new Marker(START.AddSeconds(1), START.AddSeconds(1), "", Marker.Type.Data, Marker.SubType.Overload) };
             string file = Path.Combine(Path.GetTempPath(), "graphtests-export.csv");
 
@@ -180,11 +182,12 @@ namespace LanleLia.Tests
             string[] lines = File.ReadAllLines(file);
             File.Delete(file);
             Assert.Equal(string.Join(",", Language.Date, Language.Time, "LAeq", "LAFMax", Language.Status) + ",", lines[0]);
-            Assert.Equal(6, lines.Length);
-            string[] second = lines[2].Split(',');
-            Assert.Equal(new[] { "61", "71", Language.Overload }, second.Skip(2).Take(3));
-            // The last row has an empty LAFMax cell, and Status stays in its own column.
-            Assert.Equal(new[] { "64", "", "", "" }, lines[5].Split(',').Skip(2));
+            Assert.Equal(10, lines.Length);
+            Assert.Equal(new[] { "61", "72", Language.Overload }, lines[3].Split(',').Skip(2).Take(3));
+            // Rows where only one series has a value have an empty cell for the other, and Status
+            // stays in its own column.
+            Assert.Equal(new[] { "", "71", "", "" }, lines[2].Split(',').Skip(2));
+            Assert.Equal(new[] { "64", "", "", "" }, lines[9].Split(',').Skip(2));
         }
 
         [Fact]

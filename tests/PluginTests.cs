@@ -231,8 +231,10 @@ namespace LanleLia.Tests
         {
             Meter meter = LayOutDrive(new Meter());
             SLM cr100 = ConnectClient("CR:100", "USB2", meter.Drive, null);
-            // As the client's instrument search connects it.
+            // As the client's instrument search connects it; the driver's Preline branch is not
+            // another system's.
             cr100.CurrentNoiseSystem = NoiseSystem.Actual;
+            Assert.NotEqual(NoiseSystem.Predictor, NoiseSystem.Preline);
 
             Download(cr100, 8);
             Assert.Equal(new[] { 7, 8 }, client.CurrentDownload.Select(m => (int)m.GetMeasurementValue("SequenceNum")).OrderBy(n => n));

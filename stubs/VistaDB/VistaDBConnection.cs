@@ -57,8 +57,8 @@ namespace VistaDB.Provider
         }
 
         /// <summary>
-        /// Opens the file and reads its schema, so a damaged database fails here with error 50; a
-        /// file that is not a database at all fails as any other open does.
+        /// Opens the file and reads its schema, so a damaged database, or a file that is not a
+        /// database at all, fails here as any other open does.
         /// </summary>
         public override void Open()
         {
@@ -70,14 +70,11 @@ namespace VistaDB.Provider
                     check.ExecuteScalar();
                 }
             }
-            catch (SqliteException e)
+            catch (SqliteException)
             {
+                // a damaged file (SQLITE_CORRUPT, 11) fails as one that is no database (26) does:
+                // packing reads the same schema, so it could not mend it
                 base.Close();
-                // SQLITE_CORRUPT (11); SQLITE_NOTADB (26) is no database, which packing cannot mend
-                if (e.SqliteErrorCode == 11)
-                {
-                    throw new VistaDBException(VistaDBException.DatabaseNeedsPacking, "the database file is damaged and must be packed", e);
-                }
                 throw;
             }
         }

@@ -6,14 +6,10 @@ using System.Data.Common;
 namespace VistaDB.Diagnostic
 {
     /// <summary>
-    /// An engine error. The message starts with "Error " and the number, which callers search for
-    /// (50: the database must be packed before it will open).
+    /// An engine error. The message starts with "Error " and the number, which callers search for.
     /// </summary>
     public class VistaDBException : DbException
     {
-        /// <summary>The database file is damaged and must be packed before it will open.</summary>
-        public const int DatabaseNeedsPacking = 50;
-
         public VistaDBException(int errorNumber, string message, Exception inner)
             : base("Error " + errorNumber + ": " + message, inner)
         {

@@ -394,16 +394,20 @@ namespace LanleLia.GUI
                                 if (timesIndexes.ContainsKey(current))
                                 {
                                     int lineIndex = 1 + timesIndexes[current];
+                                    // Rows of the merged grid between this series' samples (a
+                                    // faster series beside it) get an empty cell, as gaps do.
+                                    for (; exportDataRowIndex < lineIndex; exportDataRowIndex++)
+                                    {
+                                        exportData[exportDataRowIndex].Add("");
+                                        progressCurrentValue++;
+                                    }
                                     exportData[lineIndex].Add(blockData[i].ToString());
+                                    exportDataRowIndex = lineIndex + 1;
                                     progressCurrentValue++;
                                     if (progress != null)
                                         progress((progressValue + (double)progressCurrentValue / (double)progressTotalValues * 100 * progressValueMultiplier));
                                 }
                             }
-                            // The cursor moves forward by the drawn sample count, not by the rows
-                            // actually written. When this series' samples are sparser than the
-                            // merged grid, the cursor can trail the rows already filled.
-                            exportDataRowIndex = exportDataRowIndex + drawingCount;
                         }
                     }
                     // The tail is padded up to the last row, so every row has this series' cell

@@ -118,8 +118,9 @@ namespace LanleLia.Goldfish
         }
 
         /// <summary>
-        /// The index of the first enabled database of the settings that exists. Opening it once
-        /// surfaces a "PACK" DBException here, before Core starts its storage thread.
+        /// The index of the first enabled database of the settings that exists and opens; one that
+        /// does not open is passed over as a missing one is, but a "PACK" DBException surfaces
+        /// here, before Core starts its storage thread.
         /// </summary>
         private static int FindDatabase(Settings settings)
         {
@@ -133,6 +134,14 @@ namespace LanleLia.Goldfish
                     {
                         test.Open();
                     }
+                    catch (DBException e)
+                    {
+                        if (e.Message == "PACK")
+                        {
+                            throw;
+                        }
+                        continue;
+                    }
                     finally
                     {
                         test.Close();
@@ -145,7 +154,7 @@ namespace LanleLia.Goldfish
         }
 
         /// <summary>
-        /// An enabled database whose file is there: FindDatabase opens the first such.
+        /// An enabled database whose file is there: FindDatabase tries to open each such.
         /// </summary>
         private static bool Usable(DatabaseInfo database)
         {
@@ -196,24 +205,11 @@ namespace LanleLia.Goldfish
         public float? SpeakerCalibration { get { return settings.SpeakerCalibration; } }
 
         /// <summary>
-        /// Opens the databases of the settings again (after they changed or were packed). When the
-        /// database found must be packed first, it is the current one as "PACK" is thrown, so the
-        /// caller packs that file.
+        /// Opens the databases of the settings again (after they changed or were packed).
         /// </summary>
         public void Reload()
         {
-            try
-            {
-                currentDatabase = FindDatabase(settings);
-            }
-            catch (DBException e)
-            {
-                if (e.Message == "PACK")
-                {
-                    currentDatabase = Array.FindIndex(settings.Databases, Usable);
-                }
-                throw;
-            }
+            currentDatabase = FindDatabase(settings);
             ReopenMain(settings.Databases[currentDatabase].Path);
         }
 
@@ -827,7 +823,8 @@ namespace LanleLia.Goldfish
         }
 
         /// <summary>
-        /// The markers stored with the measurement (THAudioMarker and TimeHistoryMarker rows).
+        /// The markers stored with the measurement (THAudioMarker rows, which the client writes
+        /// back); the instruments' own (TimeHistoryMarker) are read by instrument.
         /// </summary>
         internal List<Marker> LoadMarkers(GoldfishMeasurement measurement)
         {
@@ -836,17 +833,12 @@ namespace LanleLia.Goldfish
             try
             {
                 connection.Open();
-                foreach (string table in new string[] { "THAudioMarker", "TimeHistoryMarker" })
+                DBReader r = connection.ExecuteReader(Command("SELECT ID, StartTime, EndTime, Type, Name, Label, Exclude FROM THAudioMarker WHERE Measurement = @ID", "@ID", measurement.Id));
+                while (r.Read())
                 {
-                    // Only the user's markers (THAudioMarker) keep an Exclude flag.
-                    string exclude = table == "THAudioMarker" ? "Exclude" : "0";
-                    DBReader r = connection.ExecuteReader(Command("SELECT ID, StartTime, EndTime, Type, Name, Label, " + exclude + " FROM " + table + " WHERE Measurement = @ID", "@ID", measurement.Id));
-                    while (r.Read())
-                    {
-                        markers.Add(ReadMarker(r));
-                    }
-                    Close(r);
+                    markers.Add(ReadMarker(r));
                 }
+                Close(r);
             }
             finally
             {

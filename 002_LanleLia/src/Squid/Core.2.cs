@@ -87,7 +87,10 @@ namespace LanleLia.Squid
                 DBReader r = connection.ExecuteReader(command);
                 while (r.Read())
                 {
-                    Data.Instrument instrument = new Data.Instrument(r.GetInt(0), r.GetString(1), ToDecimal(r[2]), ToDecimal(r[3]), r.GetString(4), r.GetString(5), r.GetString(6), true, r.GetString(7), null);
+                    // An instrument stored without a name (Goldfish keeps serial and type only)
+                    // shows its serial.
+                    string name = string.IsNullOrEmpty(r.GetString(1)) ? r.GetString(5) : r.GetString(1);
+                    Data.Instrument instrument = new Data.Instrument(r.GetInt(0), name, ToDecimal(r[2]), ToDecimal(r[3]), r.GetString(4), r.GetString(5), r.GetString(6), true, r.GetString(7), null);
                     list.Add(instrument);
                     byId[instrument.Id] = instrument;
                 }

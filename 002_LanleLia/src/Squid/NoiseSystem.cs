@@ -13,12 +13,12 @@ namespace LanleLia.Squid
         R398,
         Actual,
         Predictor,
+        Integrating,
+        Preline,
         // The CR:100 driver names the same two systems three ways (CR100.4, .5 and .7).
         BKK2250 = Actual,
         NVX = Predictor,
-        Integrating,
         NoiseAccount = Predictor,
-        SoundAdvisor = Actual,
-        Preline
+        SoundAdvisor = Actual
     }
 }

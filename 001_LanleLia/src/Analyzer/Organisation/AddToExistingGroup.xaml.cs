@@ -41,8 +41,8 @@ namespace Analyzer.Organisation
 
             // This connection is never opened here.
             DBConnection connection = core.MainDatabase;
-            // Only groups are listed: a measurement can be added to nothing else.
-            this.cmbExistingGroups.ItemsSource = core.Groups;
+            // The blank project entry is put first so the list starts with an empty choice.
+            this.cmbExistingGroups.ItemsSource = GetList(core.Groups, Project.BLANK);
         }
 
         private List<Object> GetList(IList<Object> list, Object toAdd)
@@ -62,6 +62,7 @@ namespace Analyzer.Organisation
         {
             try
             {
+                // A cast error on the blank entry is caught below and does nothing.
                 Group temporaryGroup = (Group)this.cmbExistingGroups.SelectedItem;
                 // With nothing selected the click is ignored and the dialog stays open.
                 if (cmbExistingGroups.SelectedIndex != -1)

@@ -721,8 +721,8 @@ namespace LanleLia.Goldfish.Data
         }
 
         /// <summary>
-        /// The markers stored with the measurement's time history (tables THAudioMarker and
-        /// TimeHistoryMarker), loaded once unless forceReload.
+        /// The markers stored with the measurement's time history (table THAudioMarker), loaded
+        /// once unless forceReload.
         /// </summary>
         public virtual List<Marker> GetTHAudioMarkers(GoldfishCore core, bool forceReload)
         {

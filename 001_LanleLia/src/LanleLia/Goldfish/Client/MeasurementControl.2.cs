@@ -651,7 +651,7 @@ namespace LanleLia.Goldfish.Client
 
                     foreach (string item in availableOctaveTimeHistory)
                     {
-                        if (item.Contains("octave"))
+                        if (item == "octave")
                         {
                             foreach (string octaveBand in GoldfishMeasurement.GetOctaveBands_Display())
                             {
