@@ -149,8 +149,8 @@ namespace LanleLia.Tests
             {
                 read = (update)new XmlSerializer(typeof(update)).Deserialize(sr);
             }
-            Assert.DoesNotContain("B", read.info.BoardRevision);
-            Assert.All(read.info.MinVersion, v => Assert.Null(v.target));
+            Assert.Equal(new[] { "" }, read.info.BoardRevision);
+            Assert.Null(Assert.Single(read.info.MinVersion).target);
         }
 
         [Fact]
@@ -161,6 +161,27 @@ namespace LanleLia.Tests
             Write(install + ".version", "1.0");
             Write(install + "old.txt", "old");
             Write(install + "keep.txt", "keep");
+            WriteInstallInfo(updates, install);
+            byte[] binary = { 1, 2, 3, 10, 10, 0 };
+            MakeCup(updates, binary);
+
+            Assert.True(Updater.InstallUpdates(updates, true));
+
+            Assert.Equal("new a", File.ReadAllText(install + "a.txt"));
+            Assert.Equal(binary, File.ReadAllBytes(install + Path.Combine("sub", "b.bin")));
+            Assert.Equal("plugin c", File.ReadAllText(install + Path.Combine("plugins", "c.txt")));
+            Assert.False(File.Exists(install + "c.txt"));
+            Assert.False(File.Exists(install + "old.txt"));
+            // The entry from version 0.9 does not apply to 1.0.
+            Assert.True(File.Exists(install + "keep.txt"));
+        }
+
+        [Fact]
+        public void InstallUpdatesKeepsACupThatAppliesToNothingUntilItsVersionsAreThere()
+        {
+            string updates = Folder("updates");
+            string install = Folder("install");
+            Write(install + ".version", "1.0");
             WriteInstallInfo(updates, install);
 
             // 1.2 waits alone: its rows, from 1.1 and from 0.0 for zero.dll (not there yet, so at the
@@ -185,26 +206,14 @@ namespace LanleLia.Tests
             zero.DefineDynamicModule("zero", "zero.dll");
             zero.DefineVersionInfoResource();
             zero.Save("zero.dll");
-            byte[] binary = { 1, 2, 3, 10, 10, 0 };
-            MakeCup(updates, binary);
+            MakeCup(updates, new byte[] { 1 });
 
+            // 1.1 goes first; then 1.2's row from 1.1 applies, and its row from 0.0 to zero.dll.
             Assert.True(Updater.InstallUpdates(updates, true));
-
-            Assert.Equal("new a", File.ReadAllText(install + "a.txt"));
-            Assert.Equal(binary, File.ReadAllBytes(install + Path.Combine("sub", "b.bin")));
-            Assert.Equal("plugin c", File.ReadAllText(install + Path.Combine("plugins", "c.txt")));
-            Assert.False(File.Exists(install + "c.txt"));
-            Assert.False(File.Exists(install + "old.txt"));
-            // The entry from version 0.9 does not apply to 1.0.
-            Assert.True(File.Exists(install + "keep.txt"));
-            // Then 1.2: its row from 1.1 applies now, and its row from 0.0 to zero.dll.
             Assert.Equal("new d", File.ReadAllText(install + "d.txt"));
             Assert.Equal("new z", File.ReadAllText(install + "z.txt"));
             Assert.Equal("1.2", File.ReadAllText(install + ".version"));
-            Assert.False(File.Exists(updates + "Prod_1.1.cup"));
-            Assert.False(File.Exists(updates + "Prod_1.2.cup"));
-            // Nothing is left to install.
-            Assert.False(Updater.InstallUpdates(updates, true));
+            Assert.Empty(Directory.GetFiles(updates, "*.cup"));
         }
 
         [Fact]

@@ -14,15 +14,15 @@ using Xunit;
 namespace LanleLia.Tests
 {
     /// <summary>
-    /// A data database made from the schema holding a measurement with octave bands, and a
-    /// GoldfishCore on it.
+    /// A data database made from the schema holding three measurements (one with octave bands, two in
+    /// a group), and a GoldfishCore on it.
     /// </summary>
     public class ReportFixture : IDisposable
     {
         public readonly string DataFile = Path.Combine(Path.GetTempPath(), "lanlelia-report-" + Guid.NewGuid().ToString("N") + ".piapd");
         public readonly string SettingsFile = GoldfishCore.MAIN_PATH + GoldfishCore.SETTINGS_DB_FILE;
         public readonly GoldfishCore Core;
-        public readonly int OctaveId;
+        public readonly int OctaveId, GroupId;
 
         public ReportFixture()
         {
@@ -42,6 +42,18 @@ namespace LanleLia.Tests
                 { "LAeq", "84.2" }, { "LAFMax", "97.3" }, { "LCPeak", "121.4" }, { "LCFMax", "99.1" },
                 { "31.5Hz", "90" }, { "63Hz", "90" }, { "125Hz", "90" }, { "250Hz", "90" }, { "500Hz", "90" },
                 { "1KHz", "90" }, { "2KHz", "90" }, { "4KHz", "90" }, { "8KHz", "90" }, { "16KHz", "90" } });
+            int a = AddMeasurement(data, "Press", start, start.AddHours(4), new Dictionary<string, string> { { "LAeq", "85.0" } });
+            int b = AddMeasurement(data, "Saw", start.AddHours(4), start.AddHours(8), new Dictionary<string, string> { { "LAeq", "91.0" } });
+            DBCommand group = new DBCommand("INSERT INTO GroupTab (Name, Notes) VALUES (@Name, '')");
+            group.AddParameter("@Name", "Shift A");
+            GroupId = Insert(data, group);
+            foreach (int id in new[] { a, b })
+            {
+                DBCommand link = new DBCommand("INSERT INTO GroupLink (GroupID, Measurement) VALUES (@Group, @Measurement)");
+                link.AddParameter("@Group", GroupId);
+                link.AddParameter("@Measurement", id);
+                data.Execute(link);
+            }
             data.Close();
             data.Dispose();
 
@@ -66,13 +78,7 @@ namespace LanleLia.Tests
             m.AddParameter("@Name", name);
             m.AddParameter("@Start", start);
             m.AddParameter("@End", end);
-            data.Execute(m);
-            int id;
-            using (DBReader r = data.ExecuteReader(new DBCommand("SELECT @@IDENTITY")))
-            {
-                r.Read();
-                id = r.GetInt(0);
-            }
+            int id = Insert(data, m);
             foreach (var v in values)
             {
                 DBCommand c = new DBCommand("INSERT INTO MeasurementValue (Name, Value, Units, ParameterData, Measurement) VALUES (@Name, @Value, 'dB', @ParameterData, @Measurement)");
@@ -83,6 +89,19 @@ namespace LanleLia.Tests
                 data.Execute(c);
             }
             return id;
+        }
+
+        /// <summary>
+        /// Runs the INSERT and gives the id of the row it made.
+        /// </summary>
+        private static int Insert(DBConnection data, DBCommand insert)
+        {
+            data.Execute(insert);
+            using (DBReader r = data.ExecuteReader(new DBCommand("SELECT @@IDENTITY")))
+            {
+                r.Read();
+                return r.GetInt(0);
+            }
         }
 
         public void Dispose()
@@ -188,6 +207,26 @@ namespace LanleLia.Tests
             Assert.Contains("Night shift", html);
             Assert.Contains("src=\"" + image + "\"", html);
             Assert.DoesNotContain("NaN", html);
+        }
+
+        [Fact]
+        public void ExposureReportOfAGroupLabelsItsExposureLevelAndTotalLAeq()
+        {
+            // as the group's exposure tab does: the group's measurements with their values, each an
+            // item of an 8 h day (read as the tree lists them: GroupedMeasurement does not load under Mono)
+            Group group = fixture.Core.FindGroup(fixture.GroupId);
+            GoldfishMeasurement[] shift = fixture.Core.LoadMeasurementsSearch("").Where(m => m.Groups.Contains(group)).ToArray();
+            new Group().LoadDetails(fixture.Core.MainDatabaseReadOnly, shift);
+            List<ExposureMeasurementItem> items = shift.Select(m => new ExposureMeasurementItem(m) { Maximum = 28800 }).ToList();
+            items.ForEach(item => item.Init());
+            GoldfishReport report = new GoldfishReport(Path.Combine(Report.REPORTS_DIR, "Exposure.xml"), fixture.Core);
+            report.ExposureItems = items.ToArray();
+
+            XmlDocument doc = Load(Generate(report));
+
+            // 4 h at 85 dB and 4 h at 91 dB: LEX,8h = 10·log10((4·10^8.5 + 4·10^9.1) / 8) = 88.96 dB; the
+            // total LAeq, the energy mean of the two, is 88.96 shown to one place
+            Assert.Contains("LEX,8 (dB): 88.96   Total LAeq (dB): " + Report.ShowValue(89.0), doc.DocumentElement.InnerText);
         }
 
         [Fact]
