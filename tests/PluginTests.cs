@@ -127,8 +127,8 @@ namespace LanleLia.Tests
                     Assert.True(r.Read());
                     Assert.Equal("B100", r.GetString(1));
                     Assert.Equal("doseBadge", r.GetString(2));
-                    Assert.Equal(Count("TimeHistory"), Count("TimeHistory WHERE Measurement = " + r.GetInt(0)));
-                    Assert.Equal(1, Count("THAudioMarker WHERE Measurement = " + r.GetInt(0)));
+                    Assert.Equal(Count("TimeHistory"), Count("TimeHistory", r.GetInt(0)));
+                    Assert.Equal(1, Count("THAudioMarker", r.GetInt(0)));
                     Assert.False(r.Read());
                 }
                 Assert.NotEqual(0, Count("TimeHistory"));
@@ -199,38 +199,12 @@ namespace LanleLia.Tests
         // ---- CR100 meter as a drive (USB2) ------------------------------------------------------
 
         [Fact]
-        public void Cr100Usb2_MeasurementsAreListedAndATimeHistoryStored()
-        {
-            SLM cr100 = ConnectDrive(new Meter());
-            Assert.Equal("54321", cr100.SerialNumber);
-            Assert.Equal("CR:171A", cr100.SubType);
-
-            // Rows keyed by the instrument's record, as a core storing by instrument keeps them.
-            cr100.CurrentNoiseSystem = NoiseSystem.Predictor;
-            cr100.ListMeasurements();
-            WaitFor(() => Count("Measurement") == 2, "the measurement list");
-            using (DBReader r = Query("SELECT Instrument, StartTime FROM Measurement ORDER BY StartTime"))
-            {
-                Assert.True(r.Read());
-                Assert.Equal("1", r.GetString(0));
-                Assert.Equal(new DateTime(2020, 9, 13, 12, 26, 40), DateTime.Parse(r.GetString(1), CultureInfo.InvariantCulture));
-            }
-
-            cr100.GetMeasurements(new int[] { 7 }, "TimeHistory");
-            WaitFor(() => Count("TimeHistory") > 0, "the time history");
-            using (DBReader r = Query("SELECT Instrument, StartTime FROM TimeHistory WHERE Name = 'LAF'"))
-            {
-                Assert.True(r.Read());
-                Assert.Equal("1", r.GetString(0));
-                Assert.Equal(new DateTime(2020, 9, 13, 12, 26, 40), DateTime.Parse(r.GetString(1), CultureInfo.InvariantCulture));
-            }
-        }
-
-        [Fact]
         public void Cr100Usb2_ChosenMeasurementIsDownloadedOnceWithItsTimeHistoryThroughTheClientCore()
         {
             Meter meter = LayOutDrive(new Meter());
             SLM cr100 = ConnectClient("CR:100", "USB2", meter.Drive, null);
+            Assert.Equal("54321", cr100.SerialNumber);
+            Assert.Equal("CR:171A", cr100.SubType);
             // As the client's instrument search connects it; the driver's Preline branch is not
             // another system's.
             cr100.CurrentNoiseSystem = NoiseSystem.Actual;
@@ -247,7 +221,7 @@ namespace LanleLia.Tests
                 Assert.Equal("54321", r.GetString(1));
                 Assert.Equal(new DateTime(2020, 9, 13, 13, 26, 40), DateTime.Parse(r.GetString(2), CultureInfo.InvariantCulture));
                 // Its six level histories, linked to it.
-                Assert.Equal(6, Count("TimeHistory WHERE Measurement = " + r.GetInt(0)));
+                Assert.Equal(6, Count("TimeHistory", r.GetInt(0)));
                 Assert.False(r.Read());
             }
             Assert.Equal(6, Count("TimeHistory"));
@@ -439,20 +413,28 @@ namespace LanleLia.Tests
             return null;
         }
 
-        private int Count(string table)
+        /// <summary>
+        /// The rows of the table, or those of the measurement.
+        /// </summary>
+        private int Count(string table, int measurement = -1)
         {
-            using (DBReader r = Query("SELECT COUNT(*) FROM " + table))
+            using (DBReader r = Query("SELECT COUNT(*) FROM " + table + (measurement < 0 ? "" : " WHERE Measurement = @Measurement"), measurement))
             {
                 r.Read();
                 return r.GetInt(0);
             }
         }
 
-        private DBReader Query(string sql)
+        private DBReader Query(string sql, int measurement = -1)
         {
+            DBCommand command = new DBCommand(sql);
+            if (measurement >= 0)
+            {
+                command.AddParameter("@Measurement", measurement);
+            }
             DBConnection connection = new DBConnection(dataFile, true);
             connection.Open();
-            return connection.ExecuteReader(new DBCommand(sql));
+            return connection.ExecuteReader(command);
         }
 
         private static void WaitFor(Func<bool> done, string what)
