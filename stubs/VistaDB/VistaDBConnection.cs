@@ -4,7 +4,6 @@ using System;
 using System.Data;
 using System.Data.Common;
 using Microsoft.Data.Sqlite;
-using VistaDB.Diagnostic;
 
 namespace VistaDB.Provider
 {
