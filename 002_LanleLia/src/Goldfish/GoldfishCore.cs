@@ -829,22 +829,7 @@ namespace LanleLia.Goldfish
         internal List<Marker> LoadMarkers(GoldfishMeasurement measurement)
         {
             List<Marker> markers = new List<Marker>();
-            DBConnection connection = MainDatabaseReadOnly;
-            try
-            {
-                connection.Open();
-                DBReader r = connection.ExecuteReader(Command("SELECT ID, StartTime, EndTime, Type, Name, Label, Exclude FROM THAudioMarker WHERE Measurement = @ID", "@ID", measurement.Id));
-                while (r.Read())
-                {
-                    markers.Add(ReadMarker(r));
-                }
-                Close(r);
-            }
-            finally
-            {
-                connection.Close();
-                connection.Dispose();
-            }
+            ReadMarkers(Command("SELECT ID, StartTime, EndTime, Type, Name, Label, Exclude FROM THAudioMarker WHERE Measurement = @ID", "@ID", measurement.Id), markers);
             return markers;
         }
 
@@ -853,13 +838,21 @@ namespace LanleLia.Goldfish
         /// </summary>
         public void LoadMarkers(int instrument, ref IList<Marker> markers, DateTime start, DateTime end)
         {
+            DBCommand command = Command("SELECT ID, StartTime, EndTime, Type, Name, Label, 0 FROM TimeHistoryMarker WHERE Instrument = @Instrument AND StartTime < @End AND EndTime > @Start", "@Instrument", instrument);
+            command.AddParameter("@Start", start);
+            command.AddParameter("@End", end);
+            ReadMarkers(command, markers);
+        }
+
+        /// <summary>
+        /// Adds the markers the query selects from the main database.
+        /// </summary>
+        private void ReadMarkers(DBCommand command, ICollection<Marker> markers)
+        {
             DBConnection connection = MainDatabaseReadOnly;
             try
             {
                 connection.Open();
-                DBCommand command = Command("SELECT ID, StartTime, EndTime, Type, Name, Label, 0 FROM TimeHistoryMarker WHERE Instrument = @Instrument AND StartTime < @End AND EndTime > @Start", "@Instrument", instrument);
-                command.AddParameter("@Start", start);
-                command.AddParameter("@End", end);
                 DBReader r = connection.ExecuteReader(command);
                 while (r.Read())
                 {
