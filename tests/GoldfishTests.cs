@@ -395,7 +395,7 @@ namespace LanleLia.Tests
             first.Init();
             Assert.Equal(14400, first.End - first.Start);
             Assert.Equal(86.99, first.Lex, 2);
-            Assert.Equal(0.5 * Math.Pow(10, (86.99 - 85) / 10), first.FracExposure, 3);
+            Assert.Equal(Math.Pow(10, (86.99 - 85) / 10), first.FracExposure, 3);
 
             // Lavg1 is normalised with the measurement's own integrator (5 dB exchange rate).
             first.DataType = "Lavg1";

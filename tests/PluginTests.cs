@@ -227,6 +227,18 @@ namespace LanleLia.Tests
             Assert.Equal(6, Count("TimeHistory"));
             // The meter's calibration, which the list gives with each measurement, is stored once.
             Assert.Equal(1, Count("Calibration"));
+
+            // Emptied, the meter lists only its calibration: the list offered is empty, which
+            // closes the Download window, and the calibration is not stored again.
+            Array.ForEach(Directory.GetFiles(Path.Combine(meter.Drive, "SPL")), File.Delete);
+            int lists = 0;
+            bool calibrated = false;
+            client.StoreMeasurementCalled += delegate { lists++; };
+            client.StoringComplete += type => calibrated = calibrated || type == "Calibration";
+            cr100.ListMeasurements();
+            WaitFor(() => lists == 1 && calibrated, "the empty list");
+            Assert.Empty(client.CurrentDownload);
+            Assert.Equal(1, Count("Calibration"));
         }
 
         [Fact]

@@ -1227,13 +1227,13 @@ namespace LanleLia.Goldfish
         /// A measurement list (a batch with "Measurement" rows, which the instruments send among
         /// their "Calibration" rows): its calibrations are queued for the storage thread at once,
         /// and the rest becomes the current download, offered through StoreMeasurementCalled.
-        /// The one empty Measurement (no table) that a reader with nothing on it sends is an empty
-        /// list. Anything else is queued for the storage thread, after telling the download window
+        /// The one empty Measurement (no table) that a reader with nothing on it sends, a batch
+        /// holding only calibrations and an empty batch are empty lists. Anything else is queued for the storage thread, after telling the download window
         /// what arrived.
         /// </summary>
         public override void StoreMeasurements(SquidData.Measurement[] measurements)
         {
-            if (Array.Exists(measurements, m => m.TableName == "Measurement" || m.TableName == null))
+            if (Array.TrueForAll(measurements, m => m.TableName == "Calibration") || Array.Exists(measurements, m => m.TableName == "Measurement" || m.TableName == null))
             {
                 // A calibration that the list repeats for several measurements is stored once.
                 List<SquidData.Measurement> calibrations = new List<SquidData.Measurement>();

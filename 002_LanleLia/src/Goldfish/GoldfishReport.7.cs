@@ -613,20 +613,13 @@ namespace LanleLia.Goldfish
                 case "FracExposure":
                     if (exposureItems != null && exposureItems.Length > 0)
                     {
-                        TimeSpan duration = new TimeSpan();
-                        foreach (ExposureMeasurementItem EI in exposureItems)
-                        {
-                            duration = duration.Add(EI.Duration);
-                        }
                         double Dose = ExposureMeasurementItem.TotalExposure(DailyExposure, exposureItems);
-                        // The reference dose is 8 hours (28800 s) at 85 dB, in linear energy
-                        // units. The fraction is the energy of Dose over the summed durations
-                        // divided by that reference, so a Dose of 85 over 28800 s gives 1.00000
-                        // and a Dose of 88 over the same time gives about 1.99526.
-                        double Dm = 28800.0 * Math.Pow(10, 0.1 * 85.0);
+                        // Dose is already the 8-hour (or weekly) level, so the fraction is its
+                        // energy against the 85 dB reference: a Dose of 85 gives 1.00000 and a
+                        // Dose of 88 about 1.99526.
                         // This is rounded to five places before formatting so that the text
                         // matches the "0.00000" pattern on the next line.
-                        double value1 = Math.Round((Math.Pow(10, 0.1 * Dose) * duration.TotalSeconds) / Dm, 5);
+                        double value1 = Math.Round(Math.Pow(10, 0.1 * (Dose - 85)), 5);
                         return value1.ToString("0.00000");
                     }
                     else

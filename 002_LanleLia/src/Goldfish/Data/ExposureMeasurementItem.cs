@@ -260,10 +260,9 @@ namespace LanleLia.Goldfish.Data
         {
             get
             {
-                // 28800 s is 8 h and 10^8.5 is the 85 dB reference, so End-Start = 28800 with Lex
-                // = 85 gives a fraction of 1.0.
-                double exp = 28800d * Math.Pow(10, 8.5);
-                return Math.Round(((double)(End-Start) * Math.Pow(10, 0.1 * Lex)/exp),3);
+                // Lex is already the 8-hour level, so the fraction is its energy against the 85 dB
+                // reference: Lex = 85 gives 1.0.
+                return Math.Round(Math.Pow(10, 0.1 * (Lex - 85)), 3);
             }
         }
         /// <summary>
