@@ -54,6 +54,7 @@ namespace Analyzer
                 }
                 catch (CommunicationException)
                 {
+                    timeout = 0;
                 }
                 if (timeout != 0)
                 {
