@@ -79,23 +79,24 @@ namespace Analyzer.Organisation
                             // are inserted.
                             if (!item.Groups.Contains(temporaryGroup))
                             {
-                                item.Groups.Add(temporaryGroup);
-
                                 command = new DBCommand();
                                 command.CommandText = "INSERT INTO GroupLink (GroupID, Measurement) VALUES (@GroupID, @Measurement)";
                                 command.AddParameter("@GroupID", temporaryGroup.Id);
                                 command.AddParameter("@Measurement", item.Id);
                                 connection.Execute(command);
+                                item.Groups.Add(temporaryGroup);
                             }
                         }
-                        // The finally block also closes and disposes, so a database error still
-                        // ends up with the dialog closing.
+                        // The finally block also closes and disposes; a database error keeps the
+                        // dialog open.
                         connection.Close();
 
                     }
                     catch (DBException)
                     {
                         connection.Close();                    
+                        MessageBox.Show("The measurements could not be added to the group.");
+                        return;
                     }
                     finally
                     {
