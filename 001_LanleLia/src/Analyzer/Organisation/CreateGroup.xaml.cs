@@ -136,9 +136,6 @@ namespace Analyzer.Organisation
                 {
                     connection.Open();
 
-                    // Adds the group to the core's in-memory list before its ID is known.
-                    core.AddGroup(group);
-
                     command.CommandText = "INSERT INTO GroupTab (Name, Notes) VALUES (@Name, @Notes)";
                     command.AddParameter("@Name", group.Name);
                     command.AddParameter("@Notes", group.Notes);
@@ -158,21 +155,25 @@ namespace Analyzer.Organisation
                         // appearing twice in the list.
                         if (!item.Groups.Contains(group))
                         {
-                            item.Groups.Add(group);
-
                             command = new DBCommand();
                             command.CommandText = "INSERT INTO GroupLink (GroupID, Measurement) VALUES (@GroupID, @Measurement)";
                             command.AddParameter("@GroupID", group.Id);
                             command.AddParameter("@Measurement", item.Id);
                             connection.Execute(command);
+                            item.Groups.Add(group);
                         }
                     }
+
+                    // Adds the group to the core's in-memory list once its ID is known.
+                    core.AddGroup(group);
                     connection.Close();
 
                 }
                 catch (DBException)
                 {
+                    System.Windows.Forms.MessageBox.Show("Group could not be saved to the database", "AnalyzerPlus", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning, System.Windows.Forms.MessageBoxDefaultButton.Button1);
                     connection.Close();                    
+                    return;
                 }
                 finally
                 {
@@ -210,7 +211,9 @@ namespace Analyzer.Organisation
                 }
                 catch (DBException)
                 {
+                    System.Windows.Forms.MessageBox.Show("Group could not be updated in the database", "AnalyzerPlus", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning, System.Windows.Forms.MessageBoxDefaultButton.Button1);
                     connection.Close();                    
+                    return;
                 }
                 finally
                 {
