@@ -64,8 +64,8 @@ namespace Analyzer.Utils
             }
             catch (Exception exp)
             {
-                // A failure leaves wavePlayer null, so later Play, Pause or Stop calls will throw;
-                // only AudioState checks for null.
+                // A failure leaves wavePlayer null, so later Pause calls will throw;
+                // Play, Stop and AudioState check for null.
                 LanleLia.ErrorReporter.ErrorLogger.Exception(exp);
                 Console.WriteLine("Audio create error.");
                 try
@@ -172,7 +172,10 @@ namespace Analyzer.Utils
         {
             // Disposes the stream once playback ends, so Position and LastPosition must not be
             // read after a natural stop.
-            this.stream.Dispose();
+            if (this.wavePlayer != null && this.wavePlayer.PlaybackState == PlaybackState.Stopped && this.stream != null)
+            {
+                this.stream.Dispose();
+            }
         }
 
         /// <summary>
@@ -198,7 +201,7 @@ namespace Analyzer.Utils
         {
             // Resumes from the paused position instead of rebuilding the stream, which would
             // restart at zero.
-            if (this.wavePlayer.PlaybackState == PlaybackState.Paused)
+            if (this.wavePlayer != null && this.wavePlayer.PlaybackState == PlaybackState.Paused)
             {
                 this.wavePlayer.Play();
                 return true;
@@ -285,7 +288,10 @@ namespace Analyzer.Utils
         public void Stop()
         {
             // Stop also disposes the stream, so a later Play always builds a new one.
-            this.wavePlayer.Stop();
+            if (this.wavePlayer != null)
+            {
+                this.wavePlayer.Stop();
+            }
             if (this.stream != null)
             {
                 this.stream.Dispose();
