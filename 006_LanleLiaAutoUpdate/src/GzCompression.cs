@@ -95,7 +95,7 @@ namespace LanleLia.AutoUpdate
                         }
                         BufferedStream output = new BufferedStream(File.OpenWrite(file));
 
-                        if (file.EndsWith(".version"))
+                        if (Encoding.ASCII.GetString(fileNameBytes.ToArray()) == ".version")
                         {
                             output.Write(compressedData, 0, compressedData.Length);
                             output.Close();

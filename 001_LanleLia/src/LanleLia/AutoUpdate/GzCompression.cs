@@ -135,7 +135,7 @@ namespace LanleLia.AutoUpdate
 						File.Delete(filename);
 					}
 					output = new BufferedStream(File.OpenWrite(filename));
-					if (filename.EndsWith(".version"))
+					if (System.Text.Encoding.ASCII.GetString(name.ToArray()) == ".version")
 					{
 						// Plain text; no extraction necessary
 						output.Write(data, 0, data.Length);
