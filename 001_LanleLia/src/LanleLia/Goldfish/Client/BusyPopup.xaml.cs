@@ -69,6 +69,8 @@ namespace LanleLia.Goldfish.Client
 					// built.
 					if (abortEarly)
 					{
+						popup.Closed -= new EventHandler(popup_Closed);
+						popup = null;
 						return;
 					}
 					popupDisplayed = true;
@@ -183,10 +185,18 @@ namespace LanleLia.Goldfish.Client
 		{
 			if (popup != null)
 			{
-				if (!popup.CheckAccess() && popupDisplayed)
+				if (!popup.CheckAccess())
 				{
-					SetProgressDelegate d = SetProgress;
-					popup.Dispatcher.Invoke(d, current, total);
+					if (popupDisplayed)
+					{
+						SetProgressDelegate d = SetProgress;
+						popup.Dispatcher.Invoke(d, current, total);
+					}
+					else
+					{
+						currentMeas = current;
+						totalMeas = total;
+					}
 					return;
 				}
 
