@@ -276,8 +276,15 @@ namespace LanleLia.Goldfish.Client
                 // Fixes the level axis to the text box values instead of fitting it to the data,
                 // so the scale stays the same from one defender to the next.
                 chartDefenders.DefaultView.ChartArea.AxisY.AutoRange = false;
-                chartDefenders.DefaultView.ChartArea.AxisY.MaxValue = Math.Round(double.Parse(txtAxisMax.Text));
-                chartDefenders.DefaultView.ChartArea.AxisY.MinValue = Math.Round(double.Parse(txtAxisMin.Text));
+                double axisMax, axisMin;
+                if (double.TryParse(txtAxisMax.Text, out axisMax))
+                {
+                    chartDefenders.DefaultView.ChartArea.AxisY.MaxValue = Math.Round(axisMax);
+                }
+                if (double.TryParse(txtAxisMin.Text, out axisMin))
+                {
+                    chartDefenders.DefaultView.ChartArea.AxisY.MinValue = Math.Round(axisMin);
+                }
                 chartDefenders.DefaultView.ChartArea.AxisY.Step = 20;
                 btnGenerateReport.IsEnabled = true;
             }
@@ -370,7 +377,8 @@ namespace LanleLia.Goldfish.Client
             // negative or unreadable value clears every filter instead.
             if (chkFilterLevel.IsChecked.Value && lvlAbove > 0)
             {
-                // Adds a descriptor on each call without clearing the existing ones first.
+                // Replaces any existing descriptors with one for the current value.
+                lstDefenders.FilterDescriptors.Clear();
                 FilterDescriptor fd = new FilterDescriptor("AssumedLevel", FilterOperator.IsLessThanOrEqualTo, lvlAbove, false, typeof(float));
                 lstDefenders.FilterDescriptors.Add(fd);
             }
