@@ -24,7 +24,7 @@ namespace LanleLia.Goldfish.Client
         private HearingDefender defender;
         /// <summary>
         /// Key of the stored row when editing; stays null for a new entry, which tells the save
-        /// step there is no old row to remove.
+        /// step there is no old row to update.
         /// </summary>
         private String originalName;
         private String originalManufacturer;
@@ -90,8 +90,8 @@ namespace LanleLia.Goldfish.Client
         }
 
         /// <summary>
-        /// Saves by deleting the row under the original Manufacturer and Name, then inserting the
-        /// current values. This lets a rename replace the old row instead of leaving a copy.
+        /// Saves by updating the row under the original Manufacturer and Name with the current
+        /// values, or inserting them for a new entry. This lets a rename replace the old row instead of leaving a copy.
         /// </summary>
         private void button1_Click(object sender, RoutedEventArgs e)
         {
@@ -99,17 +99,16 @@ namespace LanleLia.Goldfish.Client
             {
                 connection.Open();
                 // Both parts of the key must be known, and that is only true in edit mode.
+                // Favourite is always written as 0, also when an existing entry is saved again.
+                DBCommand com;
                 if (originalName != null && originalManufacturer != null)
                 {
-                    //ari da se izbrise
-                    DBCommand command = new DBCommand("DELETE FROM Defender WHERE Manufacturer = @Manufacturer AND Name = @Name");
-                    command.AddParameter("@Name", originalName);
-                    command.AddParameter("@Manufacturer", originalManufacturer);
-                    connection.Execute(command);
+                    com = new DBCommand("UPDATE Defender SET Manufacturer = @Manufacturer, Name = @Name, Type = @Type, Approval = @Approval, Notes = @Notes, APV31 = @APV31, APV63 = @APV63, APV125 = @APV125, APV250 = @APV250, APV500 = @APV500, APV1000 = @APV1000, APV2000 = @APV2000, APV4000 = @APV4000, APV8000 = @APV8000, APV16000 = @APV16000, Favourite = 0 WHERE Manufacturer = @OriginalManufacturer AND Name = @OriginalName");
                 }
-
-                // Favourite is always written as 0, also when an existing entry is saved again.
-                DBCommand com = new DBCommand("INSERT INTO Defender (Manufacturer, Name, Type, Approval, Notes, APV31, APV63, APV125, APV250, APV500, APV1000, APV2000, APV4000, APV8000, APV16000, Favourite) VALUES (@Manufacturer, @Name, @Type, @Approval, @Notes, @APV31, @APV63, @APV125, @APV250, @APV500, @APV1000, @APV2000, @APV4000, @APV8000, @APV16000, 0)");
+                else
+                {
+                    com = new DBCommand("INSERT INTO Defender (Manufacturer, Name, Type, Approval, Notes, APV31, APV63, APV125, APV250, APV500, APV1000, APV2000, APV4000, APV8000, APV16000, Favourite) VALUES (@Manufacturer, @Name, @Type, @Approval, @Notes, @APV31, @APV63, @APV125, @APV250, @APV500, @APV1000, @APV2000, @APV4000, @APV8000, @APV16000, 0)");
+                }
 
                 com.AddParameter("@Manufacturer", defender.Manufacturer);
                 com.AddParameter("@Name", defender.Name);
@@ -126,12 +125,17 @@ namespace LanleLia.Goldfish.Client
                 com.AddParameter("@APV4000", defender.Apv4000);
                 com.AddParameter("@APV8000", defender.Apv8000);
                 com.AddParameter("@APV16000", defender.Apv16000);
+                if (originalName != null && originalManufacturer != null)
+                {
+                    com.AddParameter("@OriginalManufacturer", originalManufacturer);
+                    com.AddParameter("@OriginalName", originalName);
+                }
 
                 connection.Execute(com);
 
                 connection.Close();
 
-                // Reached only when both commands succeed; after a DBException the dialog stays
+                // Reached only when the command succeeds; after a DBException the dialog stays
                 // open and no result is set.
                 DialogResult = true;
             }
