@@ -915,6 +915,7 @@ namespace LanleLia.Goldfish.Client
 			downloadInProgress = true;
 
 			gridProgress.Visibility = Visibility.Visible;
+			downloadCancelled = false;
 
 			btnCancelDownload.Content = LanleLia.Squid.Languages.Language.Cancel;
 			btnCancelDownload.IsEnabled = true;
@@ -1235,8 +1236,8 @@ namespace LanleLia.Goldfish.Client
 		private void btnCancelDownload_Click(object sender, RoutedEventArgs e)
 		{
 			this.instrument.CancelCommand();
-			// This flag is never reset, so after a cancel every later storing-complete event in
-			// this window is treated as finishing a download.
+			// This flag is reset when the next download starts, so until then every storing-complete
+			// event in this window is treated as finishing a download.
 			this.downloadCancelled = true;
 
 			btnCancelDownload.Content = LanleLia.Squid.Languages.Language.Cancelling;
