@@ -26,6 +26,7 @@ namespace LanleLia.Goldfish.Client
         private bool create;
         private Person person;
         private Person backup;
+        private bool saveFailed;
 
         public Person Person
         {
@@ -62,10 +63,11 @@ namespace LanleLia.Goldfish.Client
         }
 
         /// <summary>
-        /// Builds no window content and stores the person at once, but only when personName is not
-        /// empty.
+        /// Chains to the create constructor for the window setup and stores the person at once, but
+        /// only when personName is not empty.
         /// </summary>
         public EditPerson(GoldfishCore core, string personName)
+            : this(core)
         {
             this.core = core;
             this.create = true;
@@ -115,8 +117,12 @@ namespace LanleLia.Goldfish.Client
             }
             else
             {
-                // The dialog closes with true even when SaveToDatabase reported an error.
+                // The dialog stays open when SaveToDatabase reported an error.
                 SaveToDatabase();
+                if (saveFailed)
+                {
+                    return;
+                }
                 this.DialogResult = true;
                 this.Close();
             }
@@ -125,6 +131,7 @@ namespace LanleLia.Goldfish.Client
         private void SaveToDatabase()
         {
             DBConnection conn = core.MainDatabase;
+            saveFailed = false;
             try
             {
                 DBCommand cmd = new DBCommand();
@@ -162,6 +169,7 @@ namespace LanleLia.Goldfish.Client
             catch (DBException)
             {
                 // Every DBException is reported as a duplicate identifier, next to the ID box.
+                saveFailed = true;
                 ep.DisplayError(txtID, LanleLia.Squid.Languages.Language.Input_UniqueIdentifier);
             }
             finally
