@@ -38,6 +38,10 @@ namespace LanleLia.Goldfish.Client
         /// </summary>
         private LanleLia.Goldfish.Data.Place backup;
         private ErrorProvider ep;     
+        /// <summary>
+        /// Message of the last database error raised by SaveToDatabase, or null if it succeeded.
+        /// </summary>
+        private string saveError;
         public LanleLia.Goldfish.Data.Place Place
         {
             get { return place; }
@@ -115,9 +119,15 @@ namespace LanleLia.Goldfish.Client
                 return;
             }
             
-            // Any DBException is swallowed inside SaveToDatabase, so the dialog closes with true
-            // even when nothing was written.
+            // A DBException inside SaveToDatabase is recorded in saveError, and the dialog then
+            // stays open instead of closing with true.
+            saveError = null;
             SaveToDatabase();
+            if (saveError != null)
+            {
+                MessageBox.Show(this, saveError, this.Title);
+                return;
+            }
             DialogResult = true;
             Close();
         }
@@ -163,9 +173,10 @@ namespace LanleLia.Goldfish.Client
                     core.AddPlace(place);
                 }
             }
-            catch (DBException)
+            catch (DBException ex)
             {
                 //connection already error checked. EG no insert permission
+                saveError = ex.Message;
             }
             finally
             {
