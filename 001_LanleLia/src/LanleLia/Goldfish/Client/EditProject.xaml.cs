@@ -38,6 +38,10 @@ namespace LanleLia.Goldfish.Client
         /// </summary>
         private LanleLia.Goldfish.Data.Project backup;
         private ErrorProvider ep;     
+        /// <summary>
+        /// Set by SaveToDatabase once the record has been stored.
+        /// </summary>
+        private bool saved;
         public LanleLia.Goldfish.Data.Project Project
         {
             get { return project; }
@@ -119,9 +123,13 @@ namespace LanleLia.Goldfish.Client
                 return;
             }
             
-            // Database errors are swallowed in SaveToDatabase, so OK still returns true when the
-            // save fails.
+            // Database errors are caught in SaveToDatabase; the dialog stays open when the save
+            // fails.
             SaveToDatabase();
+            if (!saved)
+            {
+                return;
+            }
             DialogResult = true;
             Close();
         }
@@ -168,6 +176,7 @@ namespace LanleLia.Goldfish.Client
                     project.Id = reader.GetInt(0);
                     core.AddProject(project);
                 }
+                saved = true;
             }
             catch (DBException)
             {
