@@ -461,13 +461,13 @@ namespace LanleLia.Goldfish.Client
                         if(sameIntegrator1) 
                         {
                             float combineLavg1 = 0;
-                            combineLavg1 = Convert.ToSingle(Math.Round(CombineLeq(lavg1List), 2));
+                            combineLavg1 = Convert.ToSingle(Math.Round(CombineLeq(lavg1List, integrator1), 2));
                             ValueDisplayHelper(pnlSummary1, "Total Lavg1", combineLavg1, "dB", 220);
                         }
                         if (sameIntegrator2)
                         {
                             float combineLavg2 = 0;
-                            combineLavg2 = Convert.ToSingle(Math.Round(CombineLeq(lavg2List), 2));
+                            combineLavg2 = Convert.ToSingle(Math.Round(CombineLeq(lavg2List, integrator2), 2));
                             ValueDisplayHelper(pnlSummary1, "Total Lavg2", combineLavg2, "dB", 220);
                         }
 
@@ -817,7 +817,7 @@ namespace LanleLia.Goldfish.Client
                 }
                 else if (cmbView.SelectedItem.ToString() == Lang.NoiseAtWorkUK)
                 {
-                    fieldName.Add(Tuple.Create("TimeHistory", "LAFMax"));
+                    fieldName.Add(Tuple.Create("TimeHistory", "LAeq"));
                     fieldName.Add(Tuple.Create("TimeHistory", "LCPeak"));
                     fieldName.Add(Tuple.Create("TimeHistory", "LEPd"));
                     fieldName.Add(Tuple.Create("TimeHistory", "LAFMax"));
