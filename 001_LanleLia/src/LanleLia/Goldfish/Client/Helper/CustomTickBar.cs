@@ -45,7 +45,7 @@ namespace LanleLia.Goldfish.Client.Helper
                 tickmarkText = new FormattedText(tick.ToString(), System.Globalization.CultureInfo.CurrentUICulture, 
                     FlowDirection.LeftToRight, new Typeface("Verdana"), 8, Brushes.Black);
 
-                if (Minimum == i)
+                if (i == 0)
                 {
                     left = 0;
                 }
