@@ -131,7 +131,11 @@ namespace LanleLia.Goldfish.Client.Helper
         private void button1_Click(object sender, RoutedEventArgs e)
         {
             // OK does nothing unless the start is strictly before the end, so an empty period
-            // cannot be accepted.
+            // cannot be accepted. An empty date or time keeps the dialog open as well.
+            if (!radDatePicker.SelectedDate.HasValue || !radDatePicker1.SelectedDate.HasValue || !radTimePicker.SelectedTime.HasValue || !radTimePicker1.SelectedTime.HasValue)
+            {
+                return;
+            }
             if (this.Start >= this.End)
             {
                 return;
@@ -167,6 +171,10 @@ namespace LanleLia.Goldfish.Client.Helper
             // Only on the first day of the span is the start time held back to the span start. On
             // any other day the whole day is open, up to 23:59:59 or, on the last day, the span
             // end.
+            if (!radDatePicker.SelectedDate.HasValue)
+            {
+                return;
+            }
             if (radDatePicker.SelectedDate.Value.Date == startTime.Date)
             {
                 radTimePicker.StartTime = startTime.TimeOfDay;
@@ -198,6 +206,10 @@ namespace LanleLia.Goldfish.Client.Helper
             catch (NullReferenceException) { }
 
             // Same limits for the end time picker, depending on which date the end picker shows.
+            if (!radDatePicker1.SelectedDate.HasValue)
+            {
+                return;
+            }
             if (radDatePicker1.SelectedDate.Value.Date == startTime.Date)
             {
                 radTimePicker1.StartTime = startTime.TimeOfDay;
