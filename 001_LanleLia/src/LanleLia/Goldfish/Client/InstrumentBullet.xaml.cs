@@ -605,13 +605,19 @@ namespace LanleLia.Goldfish.Client
 
                 zBoxWorker.DoWork += delegate(object sender, DoWorkEventArgs e)
                 {
-                    zCalibrationData = instrument.Calibrate();
-                    // The popup belongs to the UI thread, so it is closed through the dispatcher.
-                    // This releases the ShowDialog call below.
-                    this.Dispatcher.Invoke(new Action(() =>
+                    try
                     {
-                        progressPopUp.Close();
-                    }));
+                        zCalibrationData = instrument.Calibrate();
+                    }
+                    finally
+                    {
+                        // The popup belongs to the UI thread, so it is closed through the dispatcher.
+                        // This releases the ShowDialog call below.
+                        this.Dispatcher.Invoke(new Action(() =>
+                        {
+                            progressPopUp.Close();
+                        }));
+                    }
                 };
                 zBoxWorker.RunWorkerCompleted += (sender, e) =>
                 {
