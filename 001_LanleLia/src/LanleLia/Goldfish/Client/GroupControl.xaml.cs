@@ -839,6 +839,10 @@ namespace LanleLia.Goldfish.Client
             {
                 reportWD.report.CustomLogo = reportData.customLogo;
             }
+            else
+            {
+                reportWD.report.CustomLogo = null;
+            }
 
             reportData.readyToUse = false;
             btnPreview.IsEnabled = reportData.readyToUse;

@@ -302,6 +302,10 @@ namespace LanleLia.Goldfish.Client
             {
                 reportWD.report.CustomLogo = reportData.customLogo;
             }
+            else
+            {
+                reportWD.report.CustomLogo = null;
+            }
             DateTime startTime;
             DateTime endTime;
             GetTimeHistoryStartEnd(out startTime, out endTime);
