@@ -842,9 +842,8 @@ namespace LanleLia.Goldfish.Client
                     }
                 }
                 // Outside every snippet: before the first selects none (-1), otherwise the last
-                // snippet is selected. This indexes Snippets[0], so an empty snippet list throws
-                // here.
-                if (jumptime < AudioPlayBack.Snippets[0].StartTime)
+                // snippet is selected. An empty snippet list also selects none.
+                if (AudioPlayBack.Snippets.Count() == 0 || jumptime < AudioPlayBack.Snippets[0].StartTime)
                     graphAudioSnippets.SelectedSnippetIndex = -1;
                 else
                     graphAudioSnippets.SelectedSnippetIndex = AudioPlayBack.Snippets.Count() - 1;
