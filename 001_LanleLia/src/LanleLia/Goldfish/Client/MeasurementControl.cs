@@ -409,10 +409,12 @@ namespace LanleLia.Goldfish.Client {
                 }
             }
             // When no view could be restored the first entry is chosen; SelectedItem is then set
-            // to the UK view, which exists only when that item was added above.
+            // to the UK view when that item was added above.
             if (cmbView.SelectedIndex == -1) {
                 cmbView.SelectedIndex = 0;
-                cmbView.SelectedItem = Lang.NoiseAtWorkUK;
+                if (cmbView.Items.Contains(Lang.NoiseAtWorkUK)) {
+                    cmbView.SelectedItem = Lang.NoiseAtWorkUK;
+                }
             }
 
             tabMain.SelectedIndex = 0;
