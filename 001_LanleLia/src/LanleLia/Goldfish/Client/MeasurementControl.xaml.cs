@@ -882,7 +882,13 @@ namespace LanleLia.Goldfish.Client
                             if (availableTimeHistory.Contains("Lavg2"))
                             {
                                 var graphStyle = GraphLineStyle.AveragingIntervalLine;
-                                new TimeHistorySeries("Lavg2", graphStyle, 1, graphTimeHistory.GetNextPalletteColour(), GraphApproximationType.Step, GraphRecalculationType.Average, measurement.CustomIntegrator2);
+                                var lineseries = new TimeHistorySeries("Lavg2", graphStyle, 1, graphTimeHistory.GetNextPalletteColour(), GraphApproximationType.Step, GraphRecalculationType.Average, measurement.CustomIntegrator2);
+
+                                foreach (Tuple<DateTime, IList<float>> time in core.GetTimeHistory(measurement, "Lavg2", out samplePeriod, markers))
+                                {
+                                    lineseries.AddBlock(time.Item1, samplePeriod, time.Item2);
+                                }
+                                graphTimeHistory.Series.Add(lineseries);
                             }
                         }
                         else if ((string)cmbView.SelectedItem == LanleLia.Squid.Languages.Language.Environmental)
