@@ -251,6 +251,7 @@ namespace LanleLia.Goldfish.Client
                     measurement.Picture = ResizeImage(imageData, 1000);
                 }
                 catch (IOException) { }
+                catch (ArgumentException) { }
                 catch (UnauthorizedAccessException) { }
                 imgPicture.Source = measurement.PictureFull;
                 btnSave.IsEnabled = true;
@@ -369,6 +370,7 @@ namespace LanleLia.Goldfish.Client
                     measurement.Picture = ResizeImage(imageData, 1000);
                 }
                 catch (IOException) { }
+                catch (ArgumentException) { }
                 catch (UnauthorizedAccessException) { }
                 imgPicture.Source = measurement.PictureFull;
                 btnSave.IsEnabled = true;
