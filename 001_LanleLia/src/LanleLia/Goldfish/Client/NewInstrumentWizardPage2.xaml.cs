@@ -97,7 +97,15 @@ namespace LanleLia.Goldfish.Client
 			{
 				// No flag is selected here. The language, date and time lists each show the stored
 				// setting on its own.
+				InstrumentLanguage storedLang = data.lang;
+				DateFormat storedDate = data.date;
+				TimeFormat storedTime = data.time;
+				QuickSetting storedQuickset = data.quickset;
 				lstLanguage.SelectedIndex = -1;
+				data.lang = storedLang;
+				data.date = storedDate;
+				data.time = storedTime;
+				data.quickset = storedQuickset;
 				cmbLanguage.SelectedItem = data.lang.ToString();
 				lstDateFormat.SelectedIndex = (int)data.date;
 				lstTimeFormat.SelectedIndex = (int)data.time;
