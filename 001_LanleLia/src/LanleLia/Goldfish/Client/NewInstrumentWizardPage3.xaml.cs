@@ -150,6 +150,7 @@ namespace LanleLia.Goldfish.Client
                         data.screenBrightness = int.Parse(txtBrightness.Text) + 1;
                     }
                     catch (System.FormatException) { }
+                    catch (System.OverflowException) { }
                     sldBrightness.Value = data.screenBrightness - 1;
                 }
             }
@@ -184,6 +185,7 @@ namespace LanleLia.Goldfish.Client
                     data.level1 = int.Parse(txtAction1.Text);
                 }
                 catch (System.FormatException) { }
+                catch (System.OverflowException) { }
                 sldLevel1.Value = data.level1;
             }
             catch (System.NullReferenceException) { }
@@ -215,6 +217,7 @@ namespace LanleLia.Goldfish.Client
                     data.level2 = int.Parse(txtAction2.Text);
                 }
                 catch (System.FormatException) { }
+                catch (System.OverflowException) { }
                 sldLevel2.Value = data.level2;
             }
             catch (System.NullReferenceException) { }
