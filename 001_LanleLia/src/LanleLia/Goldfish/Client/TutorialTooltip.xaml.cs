@@ -69,7 +69,7 @@ namespace LanleLia.Goldfish.Client
                     arrowImage.RenderTransform = new RotateTransform(180);
                     break;
                 case WindowPosition.Bottom:
-                    Location = control.PointToScreen(new Point(Control.ActualWidth / 2 - Width / 2, Control.ActualHeight + Height));
+                    Location = control.PointToScreen(new Point(Control.ActualWidth / 2 - Width / 2, Control.ActualHeight));
                     break;
                 case WindowPosition.Left:
                     Location = control.PointToScreen(new Point(0 - Width, 0));
