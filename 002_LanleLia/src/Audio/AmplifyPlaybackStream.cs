@@ -135,7 +135,7 @@ namespace LanleLia.Audio
                 // of data or buffer runs out first.
                 for (int i = 0; i < data.Length & outOffset < offset + count; outOffset += 4, i++)
                 {
-                    byte[] interval = BitConverter.GetBytes((int)(data[i] * scaleFactor));
+                    byte[] interval = BitConverter.GetBytes((int)Math.Max(int.MinValue, Math.Min(int.MaxValue, (double)data[i] * scaleFactor)));
                     buffer[outOffset] = interval[0];
                     buffer[outOffset + 1] = interval[1];
                     buffer[outOffset + 2] = interval[2];
@@ -146,9 +146,9 @@ namespace LanleLia.Audio
             {
                 for (int i = 0; i < data.Length & outOffset < offset + count; outOffset += 2, i++)
                 {
-                    // The cast to short does not clamp, so large scale factors wrap around instead
-                    // of clipping.
-                    byte[] interval = BitConverter.GetBytes((short)(data[i] * scaleFactor));
+                    // The value is clamped to the short range before the cast, so large scale
+                    // factors clip instead of wrapping around.
+                    byte[] interval = BitConverter.GetBytes((short)Math.Max(short.MinValue, Math.Min(short.MaxValue, data[i] * scaleFactor)));
                     buffer[outOffset] = interval[0];
                     buffer[outOffset + 1] = interval[1];
                 }
@@ -164,9 +164,9 @@ namespace LanleLia.Audio
                 {
                     read = 0;
                 }
-                // The clear starts at index read, not offset + read, so it matches the written
-                // region only when offset is 0.
-                Array.Clear(buffer, read, count - read);
+                // The clear starts at offset + read, so only the unused part of the requested
+                // slice is zeroed.
+                Array.Clear(buffer, offset + read, count - read);
             }
 
             // Position advances by bytes reported, so a read clamped to 0 ends playback.
