@@ -101,7 +101,7 @@ namespace LanleLia.Betta.Data.Calculation
                 integrator.criterionTime = Int32.Parse(data[1], Converter.INTERNAL_CULTURE);
                 integrator.threshold = Single.Parse(data[2], Converter.INTERNAL_CULTURE);
 
-                string exchangeRate = data[5].Replace("(", "").Replace(")", "");
+                string exchangeRate = data[5].Split('(')[0];
                 // Anything other than 3, 4 or 5 leaves the preset's exchange rate unchanged.
                 if (exchangeRate == @"Q=3" || exchangeRate == "Q3")
                     integrator.exchangeRate = ExchangeRate.Q3;

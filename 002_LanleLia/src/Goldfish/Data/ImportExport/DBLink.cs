@@ -95,8 +95,8 @@ namespace LanleLia.Goldfish.Data.ImportExport
 
 		/// <summary>
 		/// Parses a settings string split on colons and spaces: index 0 is criterion level, 1
-		/// criterion time, 2 threshold, 5 exchange rate and 6 time weighting, with brackets
-		/// stripped from the last two. Any format or argument error falls back to ISO_LAEQ.
+		/// criterion time, 2 threshold, 5 exchange rate (up to its bracket) and 6 time weighting
+		/// (brackets stripped). Any format or argument error falls back to ISO_LAEQ.
 		/// </summary>
 		private static Integrator GetIntegratorObject(string settings)
 		{					
@@ -108,7 +108,7 @@ namespace LanleLia.Goldfish.Data.ImportExport
 				integrator.criterionTime = int.Parse(parts[1], Converter.INTERNAL_CULTURE);
 				integrator.threshold = float.Parse(parts[2], Converter.INTERNAL_CULTURE);
 				
-				string exch = parts[5].Replace("(","").Replace(")","");
+				string exch = parts[5].Split('(')[0];
 					
 				// An exchange rate that matches none of these forms leaves the value set by the
 				// ISO_LAEQ constructor.
