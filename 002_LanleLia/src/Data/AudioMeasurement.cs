@@ -65,11 +65,11 @@ namespace LanleLia.Data
             {
                 return start;
             }
-            // The setter body is empty, so a deserialized value is dropped and the field keeps its
-            // default; the getter reads the field.
+            // The setter stores a deserialized value in the field; the getter reads the field.
             private set
             {
                 // Make DataMember settable (privately).
+                start = value;
             }
         }
 
@@ -86,6 +86,7 @@ namespace LanleLia.Data
             private set
             {
                 // Make DataMember settable (privately).
+                end = value;
             }
         }
 
@@ -102,6 +103,7 @@ namespace LanleLia.Data
             private set
             {
                 // Make DataMember settable (privately).
+                fileName = value;
             }
         }
 
