@@ -153,7 +153,8 @@ namespace LanleLia.Data
         {
             // Equality uses the times and the file name only; Id, caching and thumbnail are
             // ignored.
-            return startTime.Equals(((AudioSnippet)obj).startTime) && endTime.Equals(((AudioSnippet)obj).endTime) && fileName.Equals(((AudioSnippet)obj).fileName);
+            AudioSnippet other = obj as AudioSnippet;
+            return other != null && startTime.Equals(other.startTime) && endTime.Equals(other.endTime) && String.Equals(fileName, other.fileName);
         }
 
         /// <summary>
