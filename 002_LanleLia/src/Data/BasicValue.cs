@@ -51,7 +51,7 @@ namespace LanleLia.Data
         public string Name
         {
             get { return name; }
-            private set { }
+            private set { name = value; }
         }
         /// <summary>
         /// Gets the value.
@@ -63,7 +63,7 @@ namespace LanleLia.Data
         public object Value
         {
             get { return this.value; }
-            private set { }
+            private set { this.value = value; }
         }
 
         #endregion
