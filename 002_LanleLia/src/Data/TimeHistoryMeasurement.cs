@@ -98,12 +98,12 @@ namespace LanleLia.Data
         /// Gets the measurement name.
         /// </summary>
         [DataMember]
-        public string Name { get { return name; } private set { } }
+        public string Name { get { return name; } private set { name = value; } }
         /// <summary>
         /// Gets the measurement units.
         /// </summary>
         [DataMember]
-        public string Units { get { return units; } private set { } }
+        public string Units { get { return units; } private set { units = value; } }
         /// <summary>
         /// Gets the measurement values. If only the byte data was provided, the values are calculated from it.
         /// </summary>
@@ -133,7 +133,7 @@ namespace LanleLia.Data
                 // keep the result.
                 return temp; //cannot keep as no setter
             }
-            private set { }
+            private set { values = value; }
         }
         /// <summary>
         /// Gets the byte array of data. If values alone are provided the data is serialized from them.
@@ -176,17 +176,17 @@ namespace LanleLia.Data
         /// Gets the starting time.
         /// </summary>
         [DataMember]
-        public DateTime StartTime { get { return start; } private set { } }
+        public DateTime StartTime { get { return start; } private set { start = value; } }
         /// <summary>
         /// Gets the ending time.
         /// </summary>
         [DataMember]
-        public DateTime EndTime { get { return end; } private set { } }
+        public DateTime EndTime { get { return end; } private set { end = value; } }
         /// <summary>
         /// Gets the sample rate.
         /// </summary>
         [DataMember]
-        public float SampleRate { get { return sampleRate; } private set { } }
+        public float SampleRate { get { return sampleRate; } private set { sampleRate = value; } }
 
         /// <summary>
         /// Sets the byte array data. The measurement lazy loads Values from this when Values is called, but only if values do not already exist.
