@@ -300,15 +300,17 @@ namespace LanleLia.GUI.Drawing {
                     }
 
                     // The manager is opened only for the export. If an IO or access error occurs,
-                    // Close is skipped and the error is swallowed without a message.
+                    // Close is skipped and the error is shown to the user in a message.
                     manager.Open();
                     manager.Export(snippet, saveFileDialog.FileName);
                     manager.Close();
 
                     // The folder is remembered only after a successful export.
                     ExportHelper.LastExportDirectory = System.IO.Path.GetDirectoryName(saveFileDialog.FileName);
-                } catch (System.IO.IOException) {
-                } catch (UnauthorizedAccessException) {
+                } catch (System.IO.IOException ex) {
+                    MessageBox.Show(ex.Message);
+                } catch (UnauthorizedAccessException ex) {
+                    MessageBox.Show(ex.Message);
                 }
             }
         }
