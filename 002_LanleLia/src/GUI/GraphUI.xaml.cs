@@ -54,6 +54,7 @@ namespace LanleLia.GUI
 
         private Point lastMousePosition;
         private Point contextMenuMousePosition;
+        private double selectionAnchor;
 
         private DateTime prevStart;
         private DateTime prevEnd;
@@ -511,6 +512,7 @@ namespace LanleLia.GUI
             if ( !this.SimpleMode )
             {
                 this.menuMark.Visibility = Visibility.Visible;
+                this.menuCreateEvent.Visibility = Visibility.Visible;
             }
             if ( !APMode )
             {
@@ -830,18 +832,19 @@ namespace LanleLia.GUI
                             x = graph.GraphAreaRight;
                         }
 
-                        double width = x - this.selection.Margin.Left;
+                        double width = x - this.selectionAnchor;
 
-                        // Dragging left of the current left edge flips the rectangle: the width
-                        // becomes positive and the margin moves left by that width.
+                        // Dragging left of the press point flips the rectangle: the width
+                        // becomes positive and the margin sits that far left of the press point.
                         if ( width < 0 )
                         {
                             this.selection.Width = Math.Abs( width );
-                            this.selection.Margin = new Thickness( this.selection.Margin.Left - this.selection.Width, this.selection.Margin.Top, 0, 0 );
+                            this.selection.Margin = new Thickness( this.selectionAnchor - this.selection.Width, this.selection.Margin.Top, 0, 0 );
                         }
                         else
                         {
                             this.selection.Width = width;
+                            this.selection.Margin = new Thickness( this.selectionAnchor, this.selection.Margin.Top, 0, 0 );
                         }
                         return;
                     }
@@ -941,6 +944,7 @@ namespace LanleLia.GUI
                     // Offset by one pixel down and one shorter, so the selection sits inside the
                     // plot area's top edge. It starts at zero width and grows in MouseMove.
                     selection.Margin = new Thickness( x, graph.GraphAreaTop + 1, 0, 0 );
+                    selectionAnchor = x;
                     selection.Width = 0;
                     selection.Height = graph.GraphAreaHeight - 1;
                     selection.Visibility = Visibility.Visible;
@@ -986,7 +990,7 @@ namespace LanleLia.GUI
                     {
                         if ( this.selection.Visibility == Visibility.Visible )   // check selection visible
                         {
-                            double dragWidth = e.GetPosition( this ).X - this.selection.Margin.Left;
+                            double dragWidth = e.GetPosition( this ).X - this.selectionAnchor;
 
                             // A click without a drag gives zero width and only hides the
                             // selection.
@@ -999,11 +1003,12 @@ namespace LanleLia.GUI
                                 if ( dragWidth < 0 )
                                 {
                                     this.selection.Width = Math.Abs( dragWidth );
-                                    this.selection.Margin = new Thickness( this.selection.Margin.Left - this.selection.Width, this.selection.Margin.Top, 0, 0 );
+                                    this.selection.Margin = new Thickness( this.selectionAnchor - this.selection.Width, this.selection.Margin.Top, 0, 0 );
                                 }
                                 else
                                 {
                                     this.selection.Width = dragWidth;
+                                    this.selection.Margin = new Thickness( this.selectionAnchor, this.selection.Margin.Top, 0, 0 );
                                 }
 
                                 DateTime start = graph.PositionToTime( graph.ViewStartTime, (int) this.selection.Margin.Left - graph.GraphAreaLeft );
