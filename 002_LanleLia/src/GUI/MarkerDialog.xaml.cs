@@ -211,6 +211,9 @@ namespace LanleLia.GUI
             }
             catch (NullReferenceException) { }
 
+            if (this.radDatePicker1.SelectedDate == null)
+            { return; }
+
             //if the data is on the start date then set the start time to the start time
             if (this.radDatePicker1.SelectedDate.Value.Date == start.Date)
             { this.radTimePicker1.StartTime = start.TimeOfDay; }
@@ -242,6 +245,8 @@ namespace LanleLia.GUI
             catch (System.InvalidOperationException) { }
 
             Telerik.Windows.Controls.RadTimePicker picker = sender as Telerik.Windows.Controls.RadTimePicker;
+            if (picker.SelectedTime == null)
+            { return; }
             // After that check, the time is clamped into this picker's own StartTime to EndTime
             // window.
             if (picker.SelectedTime.Value < picker.StartTime)
@@ -271,6 +276,8 @@ namespace LanleLia.GUI
             catch (System.InvalidOperationException) { }
 
             Telerik.Windows.Controls.RadTimePicker picker = sender as Telerik.Windows.Controls.RadTimePicker;
+            if (picker.SelectedTime == null)
+            { return; }
             // After that check, the time is clamped into this picker's own StartTime to EndTime
             // window.
             if (picker.SelectedTime.Value < picker.StartTime)
