@@ -175,14 +175,14 @@ namespace LanleLia.GUI {
 
 		/// <summary>
 		/// Returns true only when at least one thumbnail was newly computed. Passing the list
-		/// already held returns false and does nothing; passing null leaves Snippets null, which
-		/// later draw and search calls index without a null check.
+		/// already held returns false and does nothing; passing null leaves Snippets empty and
+		/// returns false.
 		/// </summary>
 		public bool SetSnippets(IList<AudioSnippet> value, AudioManager manager) {
 			if(this.Snippets == value) {
 				return false;
 			} else if(value == null) {
-				this.Snippets = null;
+				this.Snippets = new List<AudioSnippet>();
 				return false;
 			}
 
