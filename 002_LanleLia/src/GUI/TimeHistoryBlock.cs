@@ -107,6 +107,13 @@ namespace LanleLia.GUI
                     return;
                 }
             }
+            else
+            {
+                ApproxValues = Values;
+                ApproxCombineCount = 1;
+                CurrentApproximation = GraphApproximationType.None;
+                return;
+            }
 
             ApproxValues = approxData;
             ApproxCombineCount = combineCount;
@@ -145,6 +152,7 @@ namespace LanleLia.GUI
             // Stores a new List copy. A length past Count keeps everything, and a negative length
             // gives an empty list.
             Values = Values.Take(newLength).ToList();
+            ApproxCombineCount = 0;
         }
 
         public bool Overlaps(TimeHistoryBlock other, int tolerance = 0)
