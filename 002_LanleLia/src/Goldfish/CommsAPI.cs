@@ -83,9 +83,19 @@ namespace LanleLia.Goldfish
         void instrumentSearchTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             instrumentSearchTimer.Stop();
-            GetAvailableInstruments();
-            instrumentSearchTimer.Interval = 5000;
-            instrumentSearchTimer.Start();
+            try
+            {
+                GetAvailableInstruments();
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Instrument search failed: " + ex.ToString());
+            }
+            finally
+            {
+                instrumentSearchTimer.Interval = 5000;
+                instrumentSearchTimer.Start();
+            }
         }
 
         /// <summary>
@@ -225,8 +235,8 @@ namespace LanleLia.Goldfish
         }
 
         /// <summary>
-        /// Retries until the file is read or created. An unreadable file, or a persistent sharing
-        /// violation, keeps the search thread looping here.
+        /// Reads or creates the file. If it cannot be accessed, the current settings are kept and
+        /// the next search tries again.
         /// </summary>
         private void GetConfiguration()
         {
@@ -278,10 +288,12 @@ namespace LanleLia.Goldfish
                 }
                 catch (IOException ex)
                 {
-                    //sharing violation. don't do anything.
+                    //sharing violation. keep current settings until the next search.
+                    break;
                 }
                 catch (UnauthorizedAccessException uae)
                 {
+                    break;
                 }
             }
         }
