@@ -48,13 +48,14 @@ namespace LanleLia.Goldfish.Data
 
                     // A line with one or two fields continues the previous record. A note holding
                     // a line break splits across lines, so the text is appended to that record's
-                    // last field with the break restored.
+                    // last field with the break restored. A record is read from columns 0 to 32, so
+                    // any line with at least 33 fields starts one.
                     if (parts.Length == 1 || parts.Length == 2)
                     {
                         string[] aggregate = cvsLines[cvsLines.Count - 1];
                         aggregate[aggregate.Length - 1] += Environment.NewLine + parts[0];
                     }
-                    else if (parts.Length != 34)
+                    else if (parts.Length >= 33)
                     {
                         cvsLines.Add(parts);
                     }
