@@ -69,14 +69,14 @@ namespace LanleLia.Goldfish.Data
             // example 90 + (-3.2) - 20 = 66.8.
             DefenderResult apv = this.Protection;
             DefenderResult aWeighting = GoldfishCore.A_WEIGHTING;
-            // A band set to 999 in the measured values no longer equals 999 after this sum, so
-            // Disp shows it as a number rather than "--".
+            // A band set to 999 in the measured values is kept as 999, so
+            // Disp shows it as "--".
             DefenderResult result = new DefenderResult(Language.Resultant,
-                measured.f31 + aWeighting.f31 - apv.f31, measured.f63 + aWeighting.f63 - apv.f63,
-                measured.f125 + aWeighting.f125 - apv.f125, measured.f250 + aWeighting.f250 - apv.f250,
-                measured.f500 + aWeighting.f500 - apv.f500, measured.f1 + aWeighting.f1 - apv.f1,
-                measured.f2 + aWeighting.f2 - apv.f2, measured.f4 + aWeighting.f4 - apv.f4, measured.f8 + aWeighting.f8 - apv.f8,
-                measured.f16 + aWeighting.f16 - apv.f16);
+                Band(measured.f31, aWeighting.f31, apv.f31), Band(measured.f63, aWeighting.f63, apv.f63),
+                Band(measured.f125, aWeighting.f125, apv.f125), Band(measured.f250, aWeighting.f250, apv.f250),
+                Band(measured.f500, aWeighting.f500, apv.f500), Band(measured.f1, aWeighting.f1, apv.f1),
+                Band(measured.f2, aWeighting.f2, apv.f2), Band(measured.f4, aWeighting.f4, apv.f4), Band(measured.f8, aWeighting.f8, apv.f8),
+                Band(measured.f16, aWeighting.f16, apv.f16));
             // Negative results are clamped to 0 dB, one band at a time, so heavy attenuation never
             // gives a negative level.
             if (result.f31 < 0)
@@ -100,6 +100,11 @@ namespace LanleLia.Goldfish.Data
             if (result.f16 < 0)
                 result.f16 = 0;
             return result;
+        }
+
+        private static float Band(float measured, float aWeighting, float apv)
+        {
+            return measured == 999 ? 999 : measured + aWeighting - apv;
         }
     }
 }
