@@ -189,7 +189,7 @@ namespace LanleLia.Goldfish.Data {
                             long length = pair.Value;
 
                             FileStream f =
-                                new FileStream(audioPath + pair.Key, FileMode.Create, FileAccess.Write);
+                                new FileStream(audioPath + Path.GetFileName(pair.Key), FileMode.Create, FileAccess.Write);
                             CopyFromGZip(gz, length, f);
 
                             f.Close();
@@ -640,6 +640,7 @@ namespace LanleLia.Goldfish.Data {
             try {
                 connection.Execute(cmd);
             } catch (DBException) {
+                return;
             }
             
             // get former id and map to new id, we will use it when create measurement value table
@@ -730,6 +731,9 @@ namespace LanleLia.Goldfish.Data {
 
             cmd.CommandText = "INSERT INTO " + table + " (" + columns + " Measurement)";
             cmd.CommandText += " VALUES (" + values + " @Measurement)";
+            if (!measLookup.ContainsKey(id)) {
+                return;
+            }
             cmd.AddParameter("@Measurement", measLookup[id]);
 
             try {
@@ -910,6 +914,7 @@ namespace LanleLia.Goldfish.Data {
 
 
                 // compress xml to gzip
+                try {
                 GZipStream gz =
                     new GZipStream(File.Create(fileName), CompressionMode.Compress, false);
                 
@@ -937,6 +942,9 @@ namespace LanleLia.Goldfish.Data {
                 gz.Flush();
                 gz.Close();
                 gz.Dispose();
+                } catch (IOException) {
+                } catch (UnauthorizedAccessException) {
+                }
 
 
                 try {
