@@ -51,8 +51,8 @@ namespace LanleLia.Goldfish.Data
 		}
 
 		/// <summary>
-		/// Never throws for a null value: null, unparseable text and boxed types not handled below,
-		/// such as int, all give NaN.
+		/// Never throws for a null value: null, unparseable text and boxed types not handled below
+		/// all give NaN.
 		/// </summary>
 		public static float ToSingle(this AcousticValue value)
 		{
@@ -67,6 +67,9 @@ namespace LanleLia.Goldfish.Data
 
 			if (value.Value is decimal)
 				return Convert.ToSingle((decimal)value.Value);
+
+			if (value.Value != null && IsValueNumeric(value.Value.GetType()))
+				return Convert.ToSingle(value.Value, CultureInfo.InvariantCulture);
 
 			float result;
 			// Text is parsed with the fixed internal culture, so "12.5" reads the same whatever
