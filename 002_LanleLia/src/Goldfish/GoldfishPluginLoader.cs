@@ -44,7 +44,7 @@ namespace LanleLia.Goldfish
                         Type[] types = asm.GetTypes();
                         foreach (Type type in types)
                         {
-                            if (type.IsSubclassOf(typeof(Instrument.InstrumentSettings)))
+                            if (type.IsSubclassOf(typeof(Instrument.InstrumentSettings)) && !type.IsAbstract)
                             {
                                 // The settings objects are created on the WPF dispatcher thread
                                 // because they may be UI types. This needs a running
