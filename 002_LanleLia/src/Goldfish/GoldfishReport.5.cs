@@ -444,7 +444,7 @@ namespace LanleLia.Goldfish
                 recalc = GraphRecalculationType.MinMax;
             }
 
-            if (list.Count > 0)
+            if (timeHistoryData.Count > 0)
             {
                 TimeHistorySeries series = new TimeHistorySeries(displayName, lineStyle, 
                     Graph.LineWidthTimeHistory, Color.Black, approx, recalc, integrator);
@@ -510,7 +510,7 @@ namespace LanleLia.Goldfish
 
                 measListXml.Append("\n\t<measurement>");
                 measListXml.Append("<value>" + Language.Name + "</value>");
-                measListXml.Append("<value>" + msmt.Name + "</value>");
+                measListXml.Append("<value>" + System.Security.SecurityElement.Escape(msmt.Name) + "</value>");
                 measListXml.Append("</measurement>\n");
 
                 // At most seven custom quantities are listed per measurement. Any further entries
@@ -633,7 +633,7 @@ namespace LanleLia.Goldfish
                 measListXml.Append("<data>");
                 measListXml.Append("<measurement>");
                 measListXml.Append("<value>");
-                measListXml.Append(msmt.Notes);
+                measListXml.Append(System.Security.SecurityElement.Escape(msmt.Notes));
                 measListXml.Append("</value>");
                 measListXml.Append("</measurement>");
                 measListXml.Append("\n</data>");

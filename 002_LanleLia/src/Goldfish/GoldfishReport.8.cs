@@ -129,7 +129,7 @@ namespace LanleLia.Goldfish {
 					}
 					writer.Append("</value>");
 					writer.Append("<value>");
-					writer.Append(marker.Name);
+					writer.Append(System.Security.SecurityElement.Escape(marker.Name));
 					writer.Append("</value>");
 					foreach (var value in Graph.GetMarkerSummaryValues(marker, seriesList, 0, ref warning))
 					{

@@ -683,7 +683,7 @@ namespace LanleLia.Goldfish
 							break;
 						case "Defender":
 							if (measurement.SelectedDefender != null)
-								sb.Append(measurement.SelectedDefender.Manufacturer + " " + measurement.SelectedDefender.Name);
+								sb.Append(System.Security.SecurityElement.Escape(measurement.SelectedDefender.Manufacturer + " " + measurement.SelectedDefender.Name));
 							break;
 						case "AssumedLevel":
 							if (measurement.SelectedDefender != null)
