@@ -146,7 +146,7 @@ namespace LanleLia.Goldfish.Instrument
                         Used[i] = (capa.octave & CapOctaveModes.ThirdOctave) == CapOctaveModes.ThirdOctave;
                         break;
                     case "Overview":
-                        Used[i] = true;
+                        Used[i] = NewFileSystem;
                         break;
                     default:
                         Used[i] = false;
