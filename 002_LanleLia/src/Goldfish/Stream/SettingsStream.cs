@@ -723,6 +723,7 @@ namespace LanleLia.Goldfish.Stream
                     if (actualInstruction != noInstruction 
                         && actualInstruction != triggerAndStopInstruction)
                     {
+                        actualInstruction = noInstruction;
                         break;
                     }
                 }
@@ -1070,7 +1071,7 @@ namespace LanleLia.Goldfish.Stream
                 {
                     sys = (SysDChunk)source.Chunks["sys"];
                 }
-                if (source.Chunks["sys"] is SysCChunk)
+                else if (source.Chunks["sys"] is SysCChunk)
                 {
                     // SysC and older keep only the common fields; the rest keep dest's values.
                     SysCChunk sysC = (SysCChunk)source.Chunks["sys"];
@@ -1242,7 +1243,7 @@ namespace LanleLia.Goldfish.Stream
                     // analogOutModule is forced to DC_Out on every path, whatever the source held.
                     io.analogOutModule = AnalogOutModule.DC_Out;
                 }
-                if (source.Chunks["io"] is IOCChunk)
+                else if (source.Chunks["io"] is IOCChunk)
                 {
                     IOCChunk ioC = (IOCChunk)source.Chunks["io"];
                     io.external = ioC.external;
