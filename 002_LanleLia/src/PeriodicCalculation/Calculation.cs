@@ -181,21 +181,22 @@ namespace LanleLia.PeriodicCalculation
                 Calculation calc = (Calculation)obj;
                 // Sort order is data type, then calculation type, frequency weighting, time
                 // weighting, percentile and clock-pulse time.
-                if (DataType.CompareTo(calc.DataType) != 0)
-                    return DataType.CompareTo(calc.DataType);
+                if (String.Compare(DataType, calc.DataType) != 0)
+                    return String.Compare(DataType, calc.DataType);
                 if (CalcType.CompareTo(calc.CalcType) != 0)
                     return CalcType.CompareTo(calc.CalcType);
-                if (FrequencyWeighting != null && FrequencyWeighting.Value.CompareTo(calc.FrequencyWeighting.Value) != 0)
-                    return FrequencyWeighting.Value.CompareTo(calc.FrequencyWeighting.Value);
-                if (TimeWeighting != null && TimeWeighting.Value.CompareTo(calc.TimeWeighting.Value) != 0)
-                    return TimeWeighting.Value.CompareTo(calc.TimeWeighting.Value);
+                if (Nullable.Compare(FrequencyWeighting, calc.FrequencyWeighting) != 0)
+                    return Nullable.Compare(FrequencyWeighting, calc.FrequencyWeighting);
+                if (Nullable.Compare(TimeWeighting, calc.TimeWeighting) != 0)
+                    return Nullable.Compare(TimeWeighting, calc.TimeWeighting);
                 if (Ln.CompareTo(calc.Ln) != 0)
                     return Ln.CompareTo(calc.Ln);
                 if (TaktMaxTime.CompareTo(calc.TaktMaxTime) != 0)
                     return TaktMaxTime.CompareTo(calc.TaktMaxTime);
+                return 0;
             }
 
-            // Also reached when every compared field is equal, so this method never returns 0.
+            // Reached only when obj is not a Calculation.
             return 1;
         }
 
