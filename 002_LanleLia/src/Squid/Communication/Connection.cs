@@ -196,7 +196,7 @@ namespace LanleLia.Squid.Communication {
         /// Each call adds one pending notification; Process raises DataReceived once for each.
         /// </summary>
         protected void InvokeDataReceived() {
-            dataReceived += 1;
+            System.Threading.Interlocked.Increment(ref dataReceived);
         }
         
         /// <summary>
@@ -205,8 +205,8 @@ namespace LanleLia.Squid.Communication {
         /// </summary>
         private void Process() {
             while (this.running) {
-                if ((dataReceived > 0)) {
-                    dataReceived -= 1;
+                if ((System.Threading.Thread.VolatileRead(ref dataReceived) > 0)) {
+                    System.Threading.Interlocked.Decrement(ref dataReceived);
                     if (this.DataReceived != null) {
                         this.DataReceived(this);
                     }
