@@ -80,6 +80,7 @@ namespace LanleLia.Squid.Data.ImportExport {
 			ThreadPool.QueueUserWorkItem(delegate {
 				GZipStream gzip = new GZipStream(System.IO.File.OpenRead(fileName), CompressionMode.Decompress);
 				XmlTextReader reader = new XmlTextReader(gzip);
+				reader.XmlResolver = null;
 				Dictionary<int, int> calibrationLookup = new Dictionary<int, int>();
 				Dictionary<int, int> eventLookup = new Dictionary<int, int>();
 				Dictionary<int, int> measurementLookup = new Dictionary<int, int>();
@@ -88,7 +89,12 @@ namespace LanleLia.Squid.Data.ImportExport {
 				reader.Read();	// <?xml version="1.0" encoding="utf-8" ?>
 				reader.Read();	// <NoiseHubMTP>
 				if(reader.Name != "NoiseHubMTP") {
-					throw new FormatException("not a noisehub mtp file");
+					// not a noisehub mtp file
+					reader.Close();
+					gzip.Close();
+					gzip.Dispose();
+					callback();
+					return;
 				}
 				try {
 					connection.Open();
@@ -300,11 +306,13 @@ namespace LanleLia.Squid.Data.ImportExport {
 				command.CommandText = command.CommandText.Replace(", @InstrumentID", "");
 			}
 			command.AddParameter("@InstrumentID", instrument);
-			if(idLookup2 != null && flight != 0) { command.AddParameter("@Flight", idLookup2[flight]); }
+			if(idLookup2 != null && flight != 0 && idLookup2.ContainsKey(flight)) { command.AddParameter("@Flight", idLookup2[flight]); }
+			bool inserted = false;
 			try {
 				connection.Execute(command);
+				inserted = true;
 			} catch(DBException) { }
-			if(idLookup != null && calId != 0) {
+			if(inserted && idLookup != null && calId != 0) {
 				try {
 					DBCommand idCommand = new DBCommand("SELECT @@IDENTITY");
 					DBReader r = connection.ExecuteReader(idCommand);
