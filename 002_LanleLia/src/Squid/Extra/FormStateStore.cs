@@ -53,9 +53,9 @@ namespace LanleLia.Squid.Extra {
                             foreach (XmlNode node in form.ChildNodes) {
                                 // Keys were stored with EncodeName, so decoding restores
                                 // characters that are not legal in element names, such as spaces.
-                                // Dictionary.Add throws on a key already in State, so Load expects
-                                // an empty State, for example one call per instance.
-                                currentState.Add(XmlConvert.DecodeName(node.Name), node.InnerText);
+                                // A stored value replaces any value already held in State under
+                                // the same key.
+                                currentState[XmlConvert.DecodeName(node.Name)] = node.InnerText;
                             }
                         }
                     }
