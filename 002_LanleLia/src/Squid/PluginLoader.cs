@@ -183,11 +183,17 @@ namespace LanleLia.Squid
                             // try to load connection plugins
                             if (type.IsSubclassOf(typeof(Connection)))
                             {
-                                // Unlike the instrument branches, a missing constructor here
-                                // escapes the per-type handling. It is not among the per-file
-                                // catches, so it aborts the whole scan.
-                                var com = (Connection)asm.CreateInstance(type.FullName);
-                                connectionPlugins.Add(com);
+                                // As in the instrument branches, a type that cannot be created
+                                // is skipped, and the rest of the assembly still loads.
+                                try
+                                {
+                                    var com = (Connection)asm.CreateInstance(type.FullName);
+                                    connectionPlugins.Add(com);
+                                }
+                                catch (MissingMethodException)
+                                {
+                                    continue;
+                                }
 
                             }
                             else if (system == NoiseSystem.AnalyzerPlus)
