@@ -159,11 +159,12 @@ namespace LanleLia.Squid.Report
                             {
                                 //Do not add this report to the treeView or delete it because it is hard to reverse this.
                                 MessageBox.Show(string.Format(Language.ReportInvalid, filename));
+                                continue;
                             }
                         }
 
-                        // This runs whether or not the hash matched and whether or not the file
-                        // passed validation. Category nodes are keyed by their ID text, so the
+                        // This runs when the hash matched or the changed file passed
+                        // validation. Category nodes are keyed by their ID text, so the
                         // Category column must equal a ReportCategory ID as a string.
                         treeReports.Nodes[c.GetString(5)].Nodes.Add(node);
                     }
@@ -332,13 +333,16 @@ namespace LanleLia.Squid.Report
                 report.Operator = cmbOperator.Text;
             }
             // Empty text means no threshold is set. The text is parsed with the current culture.
+            float level;
             if (txtLeqAbove.Enabled && txtLeqAbove.Text.Length > 0)
             {
-                report.LeqAbove = float.Parse(txtLeqAbove.Text);
+                if (!float.TryParse(txtLeqAbove.Text, out level)) { StopRun(); return; }
+                report.LeqAbove = level;
             }
             if (txtLmaxAbove.Enabled && txtLmaxAbove.Text.Length > 0)
             {
-                report.LmaxAbove = float.Parse(txtLmaxAbove.Text);
+                if (!float.TryParse(txtLmaxAbove.Text, out level)) { StopRun(); return; }
+                report.LmaxAbove = level;
             }
             report.Notes = txtNotes.Text;
 
@@ -359,6 +363,15 @@ namespace LanleLia.Squid.Report
             // thread when it finishes. If Generate throws, the exception is logged and reportTemp
             // keeps whatever it held before.
             task.BeginInvoke(ReportGenerated, null);
+        }
+
+        private void StopRun()
+        {
+            generatingNow = false;
+            Cursor = Cursors.Default;
+            proGenerating.Style = ProgressBarStyle.Continuous;
+            proGenerating.Value = 0;
+            lblGenerating.Text = Language.ReportNoData;
         }
 
         private delegate void ReportGeneratedDelegate(IAsyncResult result);
