@@ -447,7 +447,7 @@ namespace LanleLia.Goldfish.Instrument
                         // overview is taken as not yet written; the device is reset and the scan
                         // repeated after ten seconds. This retries without limit for as long as
                         // the condition holds.
-                        if (oldest < oldest1)
+                        if (oldest > oldest1)
                         {
                             Reset(false);
                             Thread.Sleep(10000);
