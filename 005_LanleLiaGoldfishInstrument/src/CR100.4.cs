@@ -657,7 +657,19 @@ namespace LanleLia.Goldfish.Instrument
 						}
 					}
 				}
-				catch (CommunicationException) { }
+				catch (CommunicationException)
+				{
+					// Cached parts of the interrupted measurement are removed before the error is passed on.
+					foreach (string file in Directory.GetFiles(cachePath, "RECORD *.wav"))
+					{
+						try
+						{
+							File.Delete(file);
+						}
+						catch (Exception) { }
+					}
+					throw;
+				}
 
 				core.StoreMeasurements(dataTCPIP.ToArray());
 
