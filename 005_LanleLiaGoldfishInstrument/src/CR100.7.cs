@@ -1017,22 +1017,9 @@ namespace LanleLia.Goldfish.Instrument
                     int indexOfSeq = octaveSeqNums.IndexOf(measurementNumber);
                     if (indexOfSeq >= 0)
                     {
-                        // The sample count is taken before the octave files are read. It therefore
-                        // uses the tempRate and tempDur left by the SPL, Leq/Peak, Leq or Peak
-                        // section for this measurement, or the initial zeros if none of them ran.
-                        // The octave files' own values are only read into these variables
-                        // afterwards.
-                        int uncaDur = (int)(tempDur * (1000 / tempRate));
-                        // Each sample holds 10 bands of 4 bytes. For example, 600 samples give 600
-                        // * 10 * 4 = 24000 bytes.
-                        int uncaTentlength = uncaDur * 10 * 4;
-                        // Third-octave samples hold 36 bands of 4 bytes. For example, 600 samples
-                        // give 600 * 36 * 4 = 86400 bytes.
-                        int uncaThirdLength = uncaDur * 36 * 4;
-                        // Capacity is reserved with 5% headroom so appending the files rarely
-                        // reallocates. For example, 24000 bytes reserves 25200.
-                        List<byte> tempTenTimeHistory = new List<byte>((int)(uncaTentlength * 1.05F));
-                        List<byte> tempThirdTimeHistory = new List<byte>((int)(uncaThirdLength * 1.05F));
+                        // The lists grow as the files are appended.
+                        List<byte> tempTenTimeHistory = new List<byte>();
+                        List<byte> tempThirdTimeHistory = new List<byte>();
                         for (int i = 0; i < octaveSequences[indexOfSeq].Count; i++)
                         {
                             OctaveStream curStream = new OctaveStream(octaveSequences[indexOfSeq][i], FileAccess.Read);
@@ -1065,6 +1052,16 @@ namespace LanleLia.Goldfish.Instrument
                             statusMessage = string.Format(Language.ProcessingTimeHistoryPercent, Math.Round(((float)fileCounter / (float)fileCount * 100.0F), 1).ToString("0.0"));
                             InvokeStatusChanged(this);
                         }
+
+                        // The sample count uses the tempRate and tempDur read from the last
+                        // octave file of this measurement.
+                        int uncaDur = (int)(tempDur * (1000 / tempRate));
+                        // Each sample holds 10 bands of 4 bytes. For example, 600 samples give 600
+                        // * 10 * 4 = 24000 bytes.
+                        int uncaTentlength = uncaDur * 10 * 4;
+                        // Third-octave samples hold 36 bands of 4 bytes. For example, 600 samples
+                        // give 600 * 36 * 4 = 86400 bytes.
+                        int uncaThirdLength = uncaDur * 36 * 4;
 
                         // Octave data is trimmed from the front, keeping only the last
                         // uncaTentlength bytes, the same way markers are. Data shorter than the
