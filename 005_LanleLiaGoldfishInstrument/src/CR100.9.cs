@@ -106,15 +106,15 @@ namespace LanleLia.Goldfish.Instrument
                 var dataValues = data.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 var info = new Info2();
                 info.measCount = int.Parse(dataValues[0]);
-                // float.Parse and double.Parse here use the current culture, unlike the live-data
-                // parse, which uses Converter.INTERNAL_CULTURE.
-                info.memoryFree = float.Parse(dataValues[1]);
-                info.audioFree = float.Parse(dataValues[2]);
+                // float.Parse and double.Parse here use Converter.INTERNAL_CULTURE, as the
+                // live-data parse does.
+                info.memoryFree = float.Parse(dataValues[1], Converter.INTERNAL_CULTURE);
+                info.audioFree = float.Parse(dataValues[2], Converter.INTERNAL_CULTURE);
                 info.modemSignalStrength = int.Parse(dataValues[3]);
                 info.modemConnType = int.Parse(dataValues[4]);
-                info.hdop = float.Parse(dataValues[5]);
-                info.latitude = double.Parse(dataValues[6]);
-                info.longitude = double.Parse(dataValues[7]);
+                info.hdop = float.Parse(dataValues[5], Converter.INTERNAL_CULTURE);
+                info.latitude = double.Parse(dataValues[6], Converter.INTERNAL_CULTURE);
+                info.longitude = double.Parse(dataValues[7], Converter.INTERNAL_CULTURE);
                 instrumentInfo2 = info;
             }
             catch (IndexOutOfRangeException) { }
@@ -682,9 +682,11 @@ namespace LanleLia.Goldfish.Instrument
         {
             fileTransactionCounter++;
             connection.BinaryMode = true;
-            // The resend carries only the header line and not the block data.
-            string cmd = string.Format("FILE UPLOAD{0:X8}{1:X8}{2:X8}\r\n", fileTransactionCounter, fileTransferBlockNo, fileTransferBlockSize);
-            connection.Send(cmd);            
+            // The resend carries the header, the block data and its framing, as FileUpload does.
+            string cmd = string.Format("FILE UPLOAD{0:X8}{1:X8}{2:X8}|[", fileTransactionCounter, fileTransferBlockNo, fileTransferBlockSize);
+            connection.Send(cmd);
+            connection.Send(fileTransferBlockList[(int)fileTransferBlockNo]);
+            connection.Send("]\r\n");
         }
 
         /// <summary>
@@ -1012,7 +1014,7 @@ namespace LanleLia.Goldfish.Instrument
 
         public override bool SupportsMeasurementRestart
         {
-            get { return true; }
+            get { return false; }
         }
 
         public override void ForceStatusUpdate()
