@@ -68,6 +68,11 @@ namespace LanleLia.AutoUpdate
         {
             List<string> newerFiles = new List<string>();
 
+            if (!Directory.Exists(path))
+            {
+                return newerFiles.ToArray();
+            }
+
             foreach (string @file in Directory.GetFiles(path, FILE_NAME))
             {
                 if (FirmwareUpdater.GetVersion(@file).CompareTo(currentVersion) > 0)
