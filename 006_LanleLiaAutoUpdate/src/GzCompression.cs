@@ -87,6 +87,13 @@ namespace LanleLia.AutoUpdate
 
                         string file = dir + Encoding.ASCII.GetString(fileNameBytes.ToArray());
 
+                        string root = Path.GetFullPath(dir.Length > 0 ? dir : ".").TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                        if (!Path.GetFullPath(file).StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                        {
+                            input.Close();
+                            throw new InvalidDataException("Archive entry is outside the target directory.");
+                        }
+
                         Directory.CreateDirectory(Path.GetDirectoryName(file));
 
                         if (File.Exists(file))
