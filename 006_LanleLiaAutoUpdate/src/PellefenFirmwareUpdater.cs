@@ -53,6 +53,9 @@ namespace LanleLia.AutoUpdate
         {
             List<string> availableUpdates = new List<string>();
 
+            if (!Directory.Exists(path))
+                return availableUpdates.ToArray();
+
             string[] updates = Directory.GetFiles(path, FILE_NAME);
             foreach (string update in updates)
             {
