@@ -243,10 +243,13 @@ namespace LanleLia.Goldfish.Instrument {
 						bad = true;
 					}
 					catch (System.Runtime.Remoting.RemotingException) {
+						bad = true;
 					}
 					catch (System.Net.WebException) {
+						bad = true;
 					}
 					catch (System.Net.Sockets.SocketException) {
+						bad = true;
 					}
 				}
 				catch (TimeoutException) {
@@ -719,9 +722,14 @@ namespace LanleLia.Goldfish.Instrument {
 		private void btnSetRTC_Click(object sender, RoutedEventArgs e) {
 			// The instrument is set one second ahead of the PC, and the clock is then read back to
 			// refresh the offset shown by Update.
-			instrument.SetRTC(DateTime.Now.AddSeconds(1));
+			try {
+				instrument.SetRTC(DateTime.Now.AddSeconds(1));
 
-			GetClock();
+				GetClock();
+			}
+			catch (TimeoutException toex) {
+				ErrorLogger.Exception(toex, LOUPE_ERROR_CATEGORY);
+			}
 		}
 
 		/// <summary>
@@ -731,7 +739,21 @@ namespace LanleLia.Goldfish.Instrument {
 		private void btnClearMemory_Click_1(object sender, RoutedEventArgs e) {
 			System.Windows.Forms.DialogResult result = System.Windows.Forms.MessageBox.Show(LanleLia.Squid.Languages.Language.ClearMemoryPrompt, LanleLia.Squid.Languages.Language.AnalyzerPlus, System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Warning, System.Windows.Forms.MessageBoxDefaultButton.Button2);
 			if (result == System.Windows.Forms.DialogResult.Yes) {
-				instrument.ClearMemory();
+				try {
+					instrument.ClearMemory();
+				}
+				catch (TimeoutException toex) {
+					ErrorLogger.Exception(toex, LOUPE_ERROR_CATEGORY);
+				}
+				catch (System.Runtime.Remoting.RemotingException re) {
+					ErrorLogger.Exception(re, LOUPE_ERROR_CATEGORY);
+				}
+				catch (System.Net.WebException we) {
+					ErrorLogger.Exception(we, LOUPE_ERROR_CATEGORY);
+				}
+				catch (System.Net.Sockets.SocketException se) {
+					ErrorLogger.Exception(se, LOUPE_ERROR_CATEGORY);
+				}
 			}
 		}
 	}
