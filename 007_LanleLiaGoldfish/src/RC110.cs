@@ -637,6 +637,12 @@ namespace LanleLia.Goldfish
             while (this.downloadInProgress)
             {
                 Thread.Sleep(0x3e8);
+                if (this.downloadInProgress && !this.connection.IsConnected)
+                {
+                    this.downloadInProgress = false;
+                    this.downloadFile.Close();
+                    return;
+                }
             }
             this.statusMessage = Language.FetchingMeasurementList_;
             this.InvokeStatusChanged(this);
