@@ -84,7 +84,11 @@ namespace LanleLia.Squid.Communication
 
                 //now open the device with the known address
                 try{
-                     ftdi.OpenByIndex((uint)deviceIndex);
+                     FTDI.FT_STATUS openStatus = ftdi.OpenByIndex((uint)deviceIndex);
+                     if (openStatus != FTDI.FT_STATUS.FT_OK)
+                     {
+                         throw new IOException(openStatus.ToString());
+                     }
                 }
                 catch (System.IO.IOException ex)
                 {
