@@ -445,6 +445,9 @@ namespace LanleLia.Tests
 
             GoldfishCore.CalculateAssumedLevels(defenders, measured, true);
             Assert.Equal(aSum - 6, muff.AssumedLevel, 1);
+            // A band measured as 999 has no value and stays shown as such at the ear.
+            DefenderResult atEar = plug.GetResult(new DefenderResult("Measured", 999, bands[1], bands[2], bands[3], bands[4], bands[5], bands[6], bands[7], bands[8], bands[9]));
+            Assert.Equal("--", atEar.Freq31);
 
             // The protector chosen for a measurement is stored with it and found again.
             int id = Insert("INSERT INTO Measurement (Name, StartTime, EndTime, Instrument) VALUES ('D', @T, @T, 'D1')", "@T", new DateTime(2024, 2, 2));

@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using LanleLia.Betta.Data.Calculation;
 using LanleLia.Data;
 using LanleLia.Data.ImportExport;
 using LanleLia.Goldfish;
@@ -234,6 +235,8 @@ namespace LanleLia.Tests
                 string xml = Path.Combine(folder, "dbOutput.xml");
                 DBLink.Convert(Path.Combine(DATA, "download.crdbm"), xml);
                 Assert.Null(DBLink.Import(core, xml, true));
+                // the exchange rate of a dBLink settings string carries its kind in brackets
+                Assert.Equal(LanleLia.Squid.Data.Calculation.ExchangeRate.Q5, IntegratorHelper.FromdBLink("90 : 28800 : 80 : 5dB : threshold : Q=5(H) : Slow").exchangeRate);
             }
             finally
             {
@@ -286,14 +289,19 @@ namespace LanleLia.Tests
             GoldfishCore core = NewCore(db, folder);
             string[] cells = { "2020-03-15", "10:00:00", "00:00:04", "70.1", "85.1", "90.2", "101.3", "91.0", "", "", "88.0", "10", "86.0", "50",
                 "84.0", "90", "83.0", "95", "82.0", "99", "80.0", "", "Fast", "A", "FALSE", "30-130 dB", "2021-03-15", "DD1", "DeafDefier", "", "", "Press shop", "quiet" };
+            // a second record one column longer, from another meter on the next day
+            string[] longer = cells.Concat(new[] { "" }).ToArray();
+            longer[0] = "2020-03-16";
+            longer[27] = "DD2";
             string csv = Path.Combine(folder, "export.csv");
-            File.WriteAllLines(csv, new[] { "header", string.Join(";", cells) });
+            File.WriteAllLines(csv, new[] { "header", string.Join(";", cells), string.Join(";", longer) });
             // DeafDefier looks for the level history beside the export, named by the start time:
             // 2 levels a second, offset 5, the third level the raw no-value 1946
             File.Copy(Path.Combine(DATA, "level.leq"), Path.Combine(folder, "150320 100000.leq"));
 
             DeafDefier.ImportBroadband(core, csv, true);
 
+            Assert.Single(Rows(db, "SELECT ID FROM Measurement WHERE Instrument = 'DD2'"));
             Dictionary<string, object> m = Rows(db, "SELECT * FROM Measurement WHERE Instrument = 'DD1'").Single();
             int id = Convert.ToInt32(m["ID"]);
             Assert.Equal("Press shop", Rows(db, "SELECT Name FROM Place WHERE ID = @P", "@P", Convert.ToInt32(m["Place"])).Single()["Name"]);
