@@ -410,7 +410,6 @@ namespace LanleLia.Goldfish
             GraphApproximationType approx = GraphApproximationType.None;
             GraphRecalculationType recalc = GraphRecalculationType.None;
 
-            List<float> list = new List<float>();
             double dt = 1;
             List<Marker> additionalMarkers = new List<Marker>();
             IList<Tuple<DateTime, IList<float>>> timeHistoryData = this.core.GetTimeHistory(this.measurement, dataType, out dt, additionalMarkers);

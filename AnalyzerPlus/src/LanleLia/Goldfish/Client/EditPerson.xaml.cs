@@ -69,10 +69,6 @@ namespace LanleLia.Goldfish.Client
         public EditPerson(GoldfishCore core, string personName)
             : this(core)
         {
-            this.core = core;
-            this.create = true;
-
-            person = new Person();
             person.FirstNames = personName;
             if (personName.Length > 0)
             {
