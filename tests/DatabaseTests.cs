@@ -76,6 +76,9 @@ namespace LanleLia.Tests
             reader.Dispose();
 
             Assert.Throws<DBException>(() => DBConnection.ExecuteRemoteReader(connection, new DBCommand("SELECT Name FROM NoSuchTable"), null));
+            // Reading the database's version leaves the caller's open connection open.
+            connection.GetVersion();
+            connection.Execute(AddPerson("P2"));
             connection.Close();
             connection.Dispose();
         }
@@ -117,6 +120,16 @@ namespace LanleLia.Tests
             DateTime[] days = core.GetMeasurementIndex(-1, "Measurement", 2024);
             Assert.Equal(new[] { day.Date.AddDays(-30), day.Date }, days.OrderBy(d => d));
             Assert.Equal(new[] { day.Date.AddDays(2) }, core.GetMeasurementIndex(-1, "Measurement", 2025));
+
+            // The comms service's store (not the client's) gives the id of a row without values too.
+            Measurement calibration = new Measurement();
+            calibration.TableName = "Calibration";
+            calibration.InstrumentID = 7;
+            calibration.AddMeasurementValue("Time", day);
+            using (DBConnection connection = core.MainDatabase)
+            {
+                Assert.Equal(new[] { 1 }, Measurement.Store(connection, new[] { calibration }, core, false));
+            }
         }
     }
 }

@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using LanleLia.Data;
 using LanleLia.GUI;
 using LanleLia.Squid;
 using LanleLia.Squid.Data;
+using LanleLia.Squid.Data.Calculation;
 using LanleLia.Squid.Database;
 using Xunit;
 using Language = LanleLia.Squid.Languages.Language;
@@ -143,11 +145,23 @@ namespace LanleLia.Tests
                 Assert.Equal("LAFT5eq", values[1].Name);
                 Assert.Equal(80, Convert.ToDouble(values[1].Value), 1);
                 Assert.False(overlap);
+
+                // The reports' short forms hold no time history to recalculate TaktMax from, so
+                // that series adds nothing.
+                Assert.Equal(new[] { "LAeq" }, Graph.GetMarkerSummaryValues(marker, new SeriesBase[] { laeq, takt }, 0, ref overlap).Select(v => v.Name));
+                Assert.Equal(new[] { "LAeq" }, Graph.GetMarkerGroupSummaryValues(new List<Marker> { marker }, new SeriesBase[] { laeq, takt }, false, 0, ref overlap).Select(v => v.Name));
             }
 
             // A selection over the LAF series gives its maximum.
             bool err = false;
             Assert.Equal(80f, Graph.GetRecalculatedValue(laf, START.AddSeconds(3), START.AddSeconds(12), 0, ref err));
+
+            // A TWA series holds the running TWA from its start: 10 s at 80 dB, then 10 s at 90 dB.
+            // A selection of the last ten seconds gives the TWA of those alone.
+            TimeHistorySeries twa = new TimeHistorySeries("TWA", GraphLineStyle.Stepped, 1, Color.Red, GraphApproximationType.Max, GraphRecalculationType.MinMax, null);
+            double energy = 0;
+            twa.AddBlock(START, 1, Enumerable.Range(0, 20).Select(i => CalcHelper.Calc_TWAFromEnergy(new[] { energy += Math.Pow(2, (i < 10 ? 80 : 90) / 3.0) }, new[] { i + 1.0 }, null)).ToList());
+            Assert.Equal(CalcHelper.Calc_TWAFromEnergy(new[] { 10 * Math.Pow(2, 30) }, new[] { 10.0 }, null), Graph.GetRecalculatedValue(twa, START.AddSeconds(10), START.AddSeconds(19), 0, ref err).Value, 1);
 
             // Hovering over a thinned block: the value stands for ApproxCombineCount samples, so the
             // "to" time lies that many sample periods on.
@@ -188,6 +202,24 @@ namespace LanleLia.Tests
             // stays in its own column.
             Assert.Equal(new[] { "", "71", "", "" }, lines[2].Split(',').Skip(2));
             Assert.Equal(new[] { "64", "", "", "" }, lines[9].Split(',').Skip(2));
+
+            // Where the decimal separator is a comma, levels and seconds keep a point, so each
+            // stays in its own column.
+            TimeHistorySeries half = new TimeHistorySeries("LAFMax", GraphLineStyle.Stepped, 1, Color.Blue, GraphApproximationType.Max, GraphRecalculationType.MinMax, null);
+            half.AddBlock(START, 2, new List<float> { 70, 70.5f });
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                ExportHelper.WriteTimeHistoryFile(file, ExportHelper.GetTimeHistoryExportData(new List<SeriesBase> { half }, markers, START, START.AddSeconds(1)));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            lines = File.ReadAllLines(file);
+            File.Delete(file);
+            Assert.Equal(new[] { "10:00:00.5", "70.5", "", "" }, lines[2].Split(',').Skip(1));
         }
 
         [Fact]

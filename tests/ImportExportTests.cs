@@ -317,6 +317,13 @@ namespace LanleLia.Tests
             Assert.Equal(new DateTime(2020, 3, 15, 10, 0, 0, 500), (DateTime)marker["StartTime"]);
             Assert.Equal(new DateTime(2020, 3, 15, 10, 0, 1, 500), (DateTime)marker["EndTime"]);
             Assert.Empty(Rows(db, "SELECT ID FROM TimeHistoryMarker"));
+
+            // Imported with a callback, a level history that is not there calls back too.
+            LeqFile missing = new LeqFile();
+            missing.SetupImport(Properties("Instrument", 1, "FileName", Path.Combine(folder, "none.leq"), "Database", new DBConnection(db)));
+            ManualResetEvent done = new ManualResetEvent(false);
+            missing.DoImport(new ImportExportCallback(delegate { done.Set(); }));
+            Assert.True(done.WaitOne(20000), "the import did not call back");
         }
 
         /// <summary>

@@ -79,6 +79,23 @@ namespace LanleLia.Tests
                 engine.Calculate(START, START, START.AddHours(2), PeriodType.Repeat, TimeSpan.FromHours(1), null, MarkerUsage.Custom, false, new[] { group },
                     new[] { leq }, History(), new[] { lorry });
                 Assert.InRange(engine.Results[1].Duration.TotalSeconds, 2999, 3001);
+
+                // Joined blocks, 60 dB to 10:30, then 80 dB for ten minutes and 70 dB to 11:30, from
+                // 10:10 with a lorry over 11:20-11:40: the first block's ten minutes before the start
+                // are skipped, and the second block keeps all its samples at their own times.
+                TimeHistorySeries joined = new TimeHistorySeries("LAeq", GraphLineStyle.Stepped, 1, Color.Black, GraphApproximationType.Leq, GraphRecalculationType.Leq, null);
+                joined.AddBlock(START, 1, Enumerable.Repeat(60f, 1800).ToList());
+                joined.AddBlock(START.AddMinutes(30), 1, Enumerable.Repeat(80f, 600).Concat(Enumerable.Repeat(70f, 3000)).ToList());
+                LanleLia.Data.Marker late = new LanleLia.Data.Marker(START.AddMinutes(80), START.AddMinutes(100), "Lorry", Color.Red, LanleLia.Data.Marker.Type.User, true);
+                engine.Calculate(START.AddMinutes(10), START.AddMinutes(10), START.AddMinutes(90), PeriodType.Single, TimeSpan.Zero, null, MarkerUsage.Custom, false, new[] { group },
+                    new[] { leq }, joined, new[] { late });
+                Assert.InRange(engine.Results[0].Duration.TotalSeconds, 4199, 4201);
+                Assert.Equal(73.1, engine.Results[0].GetValue(leq), 1);
+
+                // Hourly periods counted from 9:30 begin at the start: two hours give two periods.
+                engine.Calculate(START, START.AddMinutes(-30), START.AddHours(2), PeriodType.Repeat, TimeSpan.FromHours(1), null, MarkerUsage.None, false, null,
+                    new[] { leq }, History(), new List<LanleLia.Data.Marker>());
+                Assert.Equal(2, engine.Results.Length);
             }
         }
     }

@@ -7,6 +7,7 @@ using System.Xml.Xsl;
 using LanleLia.Data;
 using LanleLia.Goldfish;
 using LanleLia.Goldfish.Data;
+using LanleLia.Squid.Data.Calculation;
 using LanleLia.Squid.Database;
 using LanleLia.Squid.Report;
 using Xunit;
@@ -227,6 +228,39 @@ namespace LanleLia.Tests
             // 4 h at 85 dB and 4 h at 91 dB: LEX,8h = 10·log10((4·10^8.5 + 4·10^9.1) / 8) = 88.96 dB; the
             // total LAeq, the energy mean of the two, is 88.96 shown to one place
             Assert.Contains("LEX,8 (dB): 88.96   Total LAeq (dB): " + Report.ShowValue(89.0), doc.DocumentElement.InnerText);
+        }
+
+        [Fact]
+        public void ExposureLavg1IsCombinedWithItsOwnIntegrator()
+        {
+            // Both measurements hold a Lavg1 taken with the same (slow) first integrator and no second.
+            Group group = fixture.Core.FindGroup(fixture.GroupId);
+            GoldfishMeasurement[] shift = fixture.Core.LoadMeasurementsSearch("").Where(m => m.Groups.Contains(group)).ToArray();
+            new Group().LoadDetails(fixture.Core.MainDatabaseReadOnly, shift);
+            foreach (GoldfishMeasurement m in shift)
+            {
+                m.Detail["Lavg1"] = new LanleLia.Squid.Data.AcousticValue("Lavg1", m.Detail["LAeq"].Value, "dB");
+                m.CustomIntegrator1 = new Integrator(Integrator.ISO_LAEQ) { timeWeighting = TimeWeighting.Slow };
+            }
+            string template = Path.Combine(Path.GetTempPath(), "lanlelia-template-" + Guid.NewGuid().ToString("N") + ".xml");
+            File.WriteAllText(template, "<?xml version=\"1.0\" encoding=\"utf-8\"?><report source=\"GoldfishMeasurement\"><title>t</title>" +
+                "<text>[<value source=\"Lavg1\"/>]</text><text>[<value source=\"Lavg1\"/>]</text><text>[<value source=\"ExposureTotalData\"/>]</text></report>");
+            try
+            {
+                GoldfishReport report = new GoldfishReport(template, fixture.Core);
+                report.Measurement = shift[0];
+                report.ExposureItems = shift.Select(m => new ExposureMeasurementItem(m) { Maximum = 28800, DataType = "Lavg1" }).ToArray();
+
+                XmlNodeList texts = Load(Generate(report)).SelectNodes("//text");
+
+                // 85 and 91 dB average to 89.0 each time; the measurement's integrator keeps its weighting.
+                Assert.Equal(new[] { "[" + Report.ShowValue(89.0) + "]", "[" + Report.ShowValue(89.0) + "]", "[" + Report.ShowValue(89.0) + "]" }, texts.Cast<XmlNode>().Select(t => t.InnerText));
+                Assert.Equal(TimeWeighting.Slow, shift[0].CustomIntegrator1.timeWeighting);
+            }
+            finally
+            {
+                File.Delete(template);
+            }
         }
 
         [Fact]

@@ -334,7 +334,8 @@ namespace LanleLia.GUI
             {
                 List<string> row = new List<string>(sortedSeries.Count + 3);
                 row.Add(time.ToShortDateString());
-                row.Add(Converter.TimeSpanToString(time.TimeOfDay, maxSampleRate, true));
+                // The file is comma separated, so a decimal comma in the seconds becomes a point.
+                row.Add(Converter.TimeSpanToString(time.TimeOfDay, maxSampleRate, true).Replace(System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator, "."));
                 exportData.Add(row);
                 // tIndex keeps counting from the lookup loop, so this loop reports the second half
                 // of the 10–20 range.
@@ -401,7 +402,7 @@ namespace LanleLia.GUI
                                         exportData[exportDataRowIndex].Add("");
                                         progressCurrentValue++;
                                     }
-                                    exportData[lineIndex].Add(blockData[i].ToString());
+                                    exportData[lineIndex].Add(blockData[i].ToString(System.Globalization.CultureInfo.InvariantCulture));
                                     exportDataRowIndex = lineIndex + 1;
                                     progressCurrentValue++;
                                     if (progress != null)

@@ -1599,9 +1599,12 @@ namespace LanleLia.GUI
                         }
                         else if (series.Label.StartsWith("TWA"))
                         {
-                            int endPos = Math.Min(drawStartIndex + sampleCount, block.Values.Count - 1);
-                            double energy1 = Squid.Data.Calculation.CalcHelper.ConvertTWAToEnergy(block.Values[drawStartIndex], 1 / block.SampleRate, drawStartIndex, series.Integrator);
-                            double energy2 = Squid.Data.Calculation.CalcHelper.ConvertTWAToEnergy(block.Values[endPos], 1 / block.SampleRate, sampleCount, series.Integrator);
+                            // A TWA sample covers the block from its start up to and including
+                            // that sample, so the period's energy is the energy up to its last
+                            // sample less the energy before its first.
+                            int endPos = drawStartIndex + sampleCount - 1;
+                            double energy1 = Squid.Data.Calculation.CalcHelper.ConvertTWAToEnergy(block.Values[Math.Max(drawStartIndex - 1, 0)], 1 / block.SampleRate, drawStartIndex, series.Integrator);
+                            double energy2 = Squid.Data.Calculation.CalcHelper.ConvertTWAToEnergy(block.Values[endPos], 1 / block.SampleRate, endPos + 1, series.Integrator);
                             lavgs.Add(Squid.Data.Calculation.CalcHelper.Calc_TWAFromEnergy(new double[] { (energy2 - energy1) }, new double[] { sampleCount / block.SampleRate }, series.Integrator));
                         }
                         else if (series.SupportedRecalculation == GraphRecalculationType.Leq)
@@ -1775,12 +1778,16 @@ namespace LanleLia.GUI
                             Engine eng = new Engine(Squid.Core.CurrentCore);
                             int takt;
                             string type = CalcHelper.GetTaktMaxTypeAndTime(s.Label, out takt);
+                            // Without the time history of the parsed type there is nothing to
+                            // recalculate from, and the series adds nothing.
+                            if (extraRecalculationData == null || !extraRecalculationData.ContainsKey(type))
+                            {
+                                continue;
+                            }
                             Calculation cm = new Calculation();
                             cm.CalcType = CalculationType.TaktMax;
                             cm.DataType = type;
                             cm.TaktMaxTime = takt;
-                            // extraRecalculationData must contain an entry for the parsed type, or
-                            // the lookup throws.
                             eng.Calculate(mark.Start, mark.Start, mark.End, PeriodType.Single, TimeSpan.Zero, null, MarkerUsage.Default, true, null, new Calculation[] { cm }, extraRecalculationData[type], null);
                             values.Add(new AcousticValue(s.Label.Replace("dB", "").Trim(), Math.Round((double)(eng.Results[0].GetValue(cm)), 1), Language.dB));
                         }
@@ -1989,6 +1996,13 @@ namespace LanleLia.GUI
                                     cm.CalcType = CalculationType.TaktMax;
                                     cm.DataType = type;
                                     cm.TaktMaxTime = takt;
+                                }
+
+                                // As in the single-marker summary, a series without the time
+                                // history of its type adds nothing.
+                                if (extraRecalculationData == null || !extraRecalculationData.ContainsKey(type))
+                                {
+                                    continue;
                                 }
 
                                 IList<Marker> newNewMarkerList = MarkerGroup.GetMarkerGroups(markers, true, true, true, false);

@@ -408,9 +408,11 @@ namespace LanleLia.Goldfish
                             else
                                 return "--";
                         }
-                        // The time weighting is cleared on the shared integrator object before
-                        // recombining. The stored Lavg1 values have already been time-weighted and
-                        // should only be energy-averaged here.
+                        // The time weighting is cleared on a copy of the integrator before
+                        // recombining, so the measurement's own integrator keeps its settings. The
+                        // stored Lavg1 values have already been time-weighted and should only be
+                        // energy-averaged here.
+                        customIntegrator1 = new Integrator(customIntegrator1);
                         customIntegrator1.timeWeighting = TimeWeighting.None;
                         return ShowValue(Math.Round(Converter.RecalculateLeq(Leqs.ToArray(), Leqs.Count, 0, Leqs.Count, false, customIntegrator1)[0], 1));
                     }
@@ -664,13 +666,14 @@ namespace LanleLia.Goldfish
                             case "Lavg1":
                             case "Lavg2":
                                 List<float> Leqs2 = new List<float>();
-                                // CustomIntegrator2 is the reference for both Lavg1 and Lavg2 data
-                                // types. A null reference integrator, or any item that differs
-                                // from it, makes the total "--".
-                                Integrator customIntegrator2 = exposureItems[0].Measurement.CustomIntegrator2;
+                                // The data type's own integrator (CustomIntegrator1 for Lavg1,
+                                // CustomIntegrator2 for Lavg2) is the reference. A null reference
+                                // integrator, or any item that differs from it, makes the total "--".
+                                bool lavg1 = exposureItems[0].DataType == "Lavg1";
+                                Integrator customIntegrator2 = lavg1 ? exposureItems[0].Measurement.CustomIntegrator1 : exposureItems[0].Measurement.CustomIntegrator2;
                                 foreach (var EI in exposureItems)
                                 {
-                                    if (customIntegrator2 != null && customIntegrator2.Equals(EI.Measurement.CustomIntegrator2))
+                                    if (customIntegrator2 != null && customIntegrator2.Equals(lavg1 ? EI.Measurement.CustomIntegrator1 : EI.Measurement.CustomIntegrator2))
                                     {
                                         var val = EI.Measurement.GetValue(exposureItems[0].DataType);
                                         if (val != null)

@@ -55,7 +55,7 @@ namespace LanleLia.PeriodicCalculation
             // Window length in samples. For example, 2 hours at 1 sample/s gives 7200.
             int totalLength = (int)(end.Subtract(start).TotalSeconds * samplesPerSec);
             // The number of samples between the earliest block start and the requested start. That
-            // many leading samples are skipped when values are enqueued.
+            // many leading samples of the earliest block are skipped when values are enqueued.
             int timeHistoryStart = (int)(start.Subtract(earliestStart).TotalSeconds * samplesPerSec);
 
             List<int> periods = CreatePeriods(start, firstPeriod, end, periodType, repeatPeriod, fixedPeriods, samplesPerSec, totalLength);
@@ -91,7 +91,9 @@ namespace LanleLia.PeriodicCalculation
                     // Whatever value this holds after enqueueing is the one used to fill a short
                     // gap before the next block.
                     float lastValue = 0; // value to use for time when a single value isn't available
-                    FilterAndEnqueueValues(start, markerUsage, excludeUnmarked, customMarkers, samplesPerSec, timeHistoryStart, markers, queue, ref currentEndTime, thisStoragerate, thData, out lastValue);
+                    // Only the block's own samples before the requested start are skipped.
+                    int blockStart = timeHistoryStart - (int)(timeHistory.Blocks[m].StartTime.Subtract(earliestStart).TotalSeconds * samplesPerSec);
+                    FilterAndEnqueueValues(start, markerUsage, excludeUnmarked, customMarkers, samplesPerSec, blockStart, markers, queue, ref currentEndTime, thisStoragerate, thData, out lastValue);
 
                     // Gap filling only applies between consecutive blocks. Nothing is added after
                     // the last block.
@@ -195,7 +197,8 @@ namespace LanleLia.PeriodicCalculation
                     IList<float> thData = LoadTimeHistory(measurements, masterLeqt1Param, masterLeqt2Param, octavethData, thirdoctavethData, parameterData1, parameterData2, thisStorageRate1, thisStorageRate2, calc, m, out thisStoragerate);
 
                     float lastValue = 0; // value to use for time when a single value isn't available
-                    FilterAndEnqueueValues(start, markerUsage, excludeUnmarked, customMarkers, samplesPerSec, timeHistoryStart, markers, queue, ref currentEndTime, thisStoragerate, thData, out lastValue);
+                    int measurementStart = timeHistoryStart - (int)(measurements[m].StartTime.Subtract(earliestStart).TotalSeconds * samplesPerSec);
+                    FilterAndEnqueueValues(start, markerUsage, excludeUnmarked, customMarkers, samplesPerSec, measurementStart, markers, queue, ref currentEndTime, thisStoragerate, thData, out lastValue);
 
                     if (m + 1 < measurements.Count)
                     {
@@ -342,6 +345,7 @@ namespace LanleLia.PeriodicCalculation
             // A copy is needed because a ref parameter cannot be captured in the marker lambdas
             // below.
             DateTime currentEndTime_Copy = currentEndTime;
+            int queuedBefore = queue.Count;
             lastValue = 0;
             int thCount = -1;
             if (thisStoragerate == samplesPerSec)
@@ -430,9 +434,9 @@ namespace LanleLia.PeriodicCalculation
                         }
                     }
                 }
-                // The end time moves forward by the whole block, including any skipped leading
-                // samples.
-                currentEndTime = currentEndTime.AddSeconds((double)thData.Count / samplesPerSec);
+                // The end time moves forward by the samples queued, so the skipped leading
+                // samples, which lie before the start, are not counted twice.
+                currentEndTime = currentEndTime.AddSeconds((double)(queue.Count - queuedBefore) / samplesPerSec);
             }
             else
             {
@@ -578,7 +582,7 @@ namespace LanleLia.PeriodicCalculation
                 if (firstPeriodTHLength > 0)
                     periods.Add(firstPeriodTHLength);
 
-                int beginning = firstPeriodTHLength;
+                int beginning = Math.Max(firstPeriodTHLength, 0);
                 // For example, totalLength 7200, a first period of 1800 and a repeat of 3600 give
                 // [1800, 3600, 1800]. A repeat length of 0 keeps this loop running forever.
                 while (beginning < totalLength)

@@ -172,6 +172,8 @@ namespace LanleLia.Squid
                         catch (CommunicationException) { }
                         this.InvokeStatusChanged(instrumentID, String.Format(Languages.Language.ConnectFailed, ex.Message));
                         exception = ex;
+                        // A plugin whose link failed is not kept, so it is never taken as connected.
+                        myPlugin = null;
                         continue;
                     }
                     break;

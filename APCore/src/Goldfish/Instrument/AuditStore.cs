@@ -1089,8 +1089,8 @@ namespace LanleLia.Goldfish.Instrument
 			byte srcType = 0;
 			uint firstLoopOffset = 0;
 
-			// The system area holds only header, firmware-update and capability-change records.
-			// Parsing stops at the first 0xFF tag, or at any tag outside those three.
+			// The system area holds only header (plain or Pellefen), firmware-update and
+			// capability-change records. Parsing stops at the first 0xFF tag, or at any other tag.
 			while (firstLoopOffset < AUDITSTORE_SYSTEM_SIZE)
 			{
 				reader.BaseStream.Seek(firstLoopOffset, SeekOrigin.Begin);
@@ -1101,7 +1101,7 @@ namespace LanleLia.Goldfish.Instrument
 					break;
 				}
 
-				if ((srcType != AUDITSTORE_HEADER) && (srcType != AUDITSTORE_FIRMWAREUPDATE) && (srcType != AUDITSTORE_CAPACHANGE)) {
+				if ((srcType != AUDITSTORE_HEADER) && (srcType != AUDITSTORE_FIRMWAREUPDATE) && (srcType != AUDITSTORE_CAPACHANGE) && (srcType != AUDITSTORE_PELLEFEN_HEADER)) {
 					break;
 				}
 
@@ -1137,6 +1137,11 @@ namespace LanleLia.Goldfish.Instrument
 					case AUDITSTORE_PELLEFEN_HEADER:
 					{
 						PellefenAuditStoreHeader pellefenHeader = (PellefenAuditStoreHeader)ReadStruct(reader, typeof(PellefenAuditStoreHeader));
+						// The Pellefen layout begins with the plain header's fields, so the
+						// instrument's identity is read from the same bytes.
+						reader.BaseStream.Seek(firstLoopOffset, SeekOrigin.Begin);
+						originalHeader = (AuditStoreHeader)ReadStruct(reader, typeof(AuditStoreHeader));
+						updatedHeader = originalHeader;
 						firstLoopOffset += (uint)Marshal.SizeOf(pellefenHeader);
 						break;
 					}

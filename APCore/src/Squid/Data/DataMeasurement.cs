@@ -323,16 +323,16 @@ namespace LanleLia.Squid.Data
 					return false;
 				}
 
-				// The new row's identity is read only when child values exist, because they need
-				// it as their Measurement key; otherwise measurementID keeps its earlier value.
+				// The new row's identity is read for every row: the caller gets it as
+				// MeasurementID, and child values need it as their Measurement key.
+				DBCommand getIdentity = new DBCommand( "SELECT @@IDENTITY" );
+				DBReader reader = dbConn.ExecuteReader( getIdentity, trans );
+				reader.Read();
+				this.measurementID = reader.GetInt( 0 );
+				reader.Close();
+
 				if ( this.values.Count > 0 )
 				{
-					DBCommand getIdentity = new DBCommand( "SELECT @@IDENTITY" );
-					DBReader reader = dbConn.ExecuteReader( getIdentity, trans );
-					reader.Read();
-					this.measurementID = reader.GetInt( 0 );
-					reader.Close();
-
 					foreach ( AcousticValue av in this.values )
 					{
 						// The time-history segment is held back and written after the named

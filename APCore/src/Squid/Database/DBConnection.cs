@@ -540,11 +540,12 @@ namespace LanleLia.Squid.Database
         }
 
         /// <summary>
-        /// Opens and closes around one statement. Because of pooling, the Close returns the
-        /// connection to the pool.
+        /// Opens and closes around one statement, unless the caller already has the connection
+        /// open. Because of pooling, the Close returns the connection to the pool.
         /// </summary>
         public void ExecuteScript(string sql)
         {
+            bool wasOpen = connection.State == ConnectionState.Open;
             try
             {
                 this.Open();
@@ -553,7 +554,10 @@ namespace LanleLia.Squid.Database
             }
             finally
             {
-                this.Close();
+                if (!wasOpen)
+                {
+                    this.Close();
+                }
             }
         }
 
@@ -569,11 +573,12 @@ namespace LanleLia.Squid.Database
 
         /// <summary>
         /// Returns an empty string when the name is absent or any DBException occurs, so a missing
-        /// Info table and a missing key look the same.
+        /// Info table and a missing key look the same. A connection the caller has open stays open.
         /// </summary>
         public string GetInfo(string name)
         {
             string info = "";
+            bool wasOpen = connection.State == ConnectionState.Open;
             try
             {
                 this.Open();
@@ -597,7 +602,10 @@ namespace LanleLia.Squid.Database
             }
             finally
             {
-                this.Close();
+                if (!wasOpen)
+                {
+                    this.Close();
+                }
             }
             return info;
         }

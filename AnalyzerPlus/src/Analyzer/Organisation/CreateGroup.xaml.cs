@@ -193,15 +193,17 @@ namespace Analyzer.Organisation
                 {
                     connection.Open();
 
-                    // This adds the edited group to the core's list again as a new entry.
+                    // The edited group takes the ID of the group it edits, looked up by the old name
+                    // before the rename reaches the database, so it replaces that group in the
+                    // core's list.
+                    group.Id = core.GetGroupID(this.previousGroupName);
                     core.AddGroup(group);
 
                     command = new DBCommand();
                     command.CommandText = "UPDATE GroupTab SET Name = @Name, Notes = @Notes WHERE ID = @ID";
                     command.AddParameter("@Name", this.txtName.Text);
                     command.AddParameter("@Notes", this.txtNotes.Text);
-                    // The ID is looked up by the old name, before the rename reaches the database.
-                    command.AddParameter("@ID", core.GetGroupID(this.previousGroupName));
+                    command.AddParameter("@ID", group.Id);
 
                     connection.Execute(command);
 

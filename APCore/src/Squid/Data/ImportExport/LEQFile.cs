@@ -159,10 +159,17 @@ namespace LanleLia.Squid.Data.ImportExport {
         public virtual void DoImport(LanleLia.Data.ImportExport.ImportExportCallback callback) {
             
             if (callback != null) {
-                // With a callback, the import runs on a pool thread and the callback fires only
-                // after it returns. An exception thrown there skips the callback.
+                // With a callback, the import runs on a pool thread and the callback fires after
+                // it returns. A file that is missing, short or has a bad count is logged, and the
+                // callback fires then too.
                 System.Threading.ThreadPool.QueueUserWorkItem(delegate(object a) {
-                    this.DoImport();
+                    try {
+                        this.DoImport();
+                    } catch (IOException e) {
+                        LanleLia.ErrorReporter.ErrorLogger.Exception(e, "error in leq import");
+                    } catch (InvalidDataException e) {
+                        LanleLia.ErrorReporter.ErrorLogger.Exception(e, "error in leq import");
+                    }
                     callback();
                 });
             } else {

@@ -104,8 +104,8 @@ namespace LanleLia.Goldfish.Client
             catch (DBException ex)
             {
                 // A DBException whose message is exactly "PACK" means the database must be
-                // compacted before the core can start. Any other DBException is swallowed, and
-                // core stays null, which fails later at core.Plugins.
+                // compacted before the core can start. Any other DBException leaves DoWork and
+                // reaches RunWorkerCompleted as e.Error.
                 if (ex.Message == "PACK")
                 {
                     // A single disabled database is enabled so that the loop below has at least
@@ -128,6 +128,8 @@ namespace LanleLia.Goldfish.Client
 						// the exception leaves DoWork and reaches RunWorkerCompleted as e.Error.
 						core = new GoldfishCore(settings);
                 }
+                else
+                    throw;
 
             }
             catch (Squid.CoreException ex)
@@ -307,7 +309,10 @@ namespace LanleLia.Goldfish.Client
             }
             catch (InvalidOperationException ex)
             {
+                // A settings file that cannot be read is logged and left as it is; this start
+                // uses the default settings, as a first run does.
                 ErrorReporter.ErrorLogger.Exception(ex);
+                settings = new Settings(new LanleLia.Data.DatabaseInfo(GoldfishCore.MAIN_PATH + "data.piapd"), null, GoldfishCore.DEFAULT_AUDIO_PATH, GoldfishCore.TRIGGER_TEMPLATE_PATH, true);
             }
             catch (Exception ex)
             {
