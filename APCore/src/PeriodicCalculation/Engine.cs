@@ -92,8 +92,8 @@ namespace LanleLia.PeriodicCalculation
                     // gap before the next block.
                     float lastValue = 0; // value to use for time when a single value isn't available
                     // Only the block's own samples before the requested start are skipped.
-                    int blockStart = timeHistoryStart - (int)(timeHistory.Blocks[m].StartTime.Subtract(earliestStart).TotalSeconds * samplesPerSec);
-                    FilterAndEnqueueValues(start, markerUsage, excludeUnmarked, customMarkers, samplesPerSec, blockStart, markers, queue, ref currentEndTime, thisStoragerate, thData, out lastValue);
+                    int blockStartPoint = timeHistoryStart - (int)(timeHistory.Blocks[m].StartTime.Subtract(earliestStart).TotalSeconds * samplesPerSec);
+                    FilterAndEnqueueValues(start, markerUsage, excludeUnmarked, customMarkers, samplesPerSec, blockStartPoint, markers, queue, ref currentEndTime, thisStoragerate, thData, out lastValue);
 
                     // Gap filling only applies between consecutive blocks. Nothing is added after
                     // the last block.
@@ -197,8 +197,8 @@ namespace LanleLia.PeriodicCalculation
                     IList<float> thData = LoadTimeHistory(measurements, masterLeqt1Param, masterLeqt2Param, octavethData, thirdoctavethData, parameterData1, parameterData2, thisStorageRate1, thisStorageRate2, calc, m, out thisStoragerate);
 
                     float lastValue = 0; // value to use for time when a single value isn't available
-                    int measurementStart = timeHistoryStart - (int)(measurements[m].StartTime.Subtract(earliestStart).TotalSeconds * samplesPerSec);
-                    FilterAndEnqueueValues(start, markerUsage, excludeUnmarked, customMarkers, samplesPerSec, measurementStart, markers, queue, ref currentEndTime, thisStoragerate, thData, out lastValue);
+                    int measurementStartPoint = timeHistoryStart - (int)(measurements[m].StartTime.Subtract(earliestStart).TotalSeconds * samplesPerSec);
+                    FilterAndEnqueueValues(start, markerUsage, excludeUnmarked, customMarkers, samplesPerSec, measurementStartPoint, markers, queue, ref currentEndTime, thisStoragerate, thData, out lastValue);
 
                     if (m + 1 < measurements.Count)
                     {
