@@ -60,6 +60,57 @@ namespace LanleLia.Tests
             return command;
         }
 
+        private static DBCommand AddTimeHistory(DateTime start, byte[] data)
+        {
+            DBCommand command = new DBCommand("INSERT INTO TimeHistory (Instrument, StartTime, EndTime, Data, Name, Units, StorageRate, ParameterData) VALUES (@Instrument, @StartTime, @EndTime, @Data, @Name, @Units, @StorageRate, @ParameterData)");
+            command.AddParameter("@Instrument", 7);
+            command.AddParameter("@StartTime", start);
+            command.AddParameter("@EndTime", start.AddSeconds(data.Length / 2));
+            command.AddParameter("@Data", data);
+            command.AddParameter("@Name", "LAeq");
+            command.AddParameter("@Units", "dB");
+            command.AddParameter("@StorageRate", 1000f);
+            command.AddParameter("@ParameterData", "Leq");
+            return command;
+        }
+
+        [Fact]
+        public void TimeHistoryRecordsAreJoinedWithMarkersAtTheirSamples()
+        {
+            // Two records of 1 s samples, 20 s apart; 60 dB is (60 + 10) * 10 = 700 = 10 * 64 + 60, and 0, 0 is invalid.
+            DateTime start = new DateTime(2024, 5, 1, 10, 0, 0);
+            DBConnection connection = new DBConnection(file);
+            connection.Open();
+            connection.Execute(AddTimeHistory(start, new byte[] { 10, 60, 10, 60, 10, 60, 0, 0, 0, 0, 10, 60 }));
+            connection.Execute(AddTimeHistory(start.AddSeconds(20), new byte[] { 10, 60, 0, 0, 10, 60 }));
+            connection.Close();
+
+            float rate;
+            Marker[] markers = new Marker[0];
+            DateTime from = start;
+            float[] data = LanleLia.Squid.Core.LoadTimeHistory(connection, 7, "LAeq", out rate, ref markers, ref from, start.AddMinutes(1));
+            connection.Dispose();
+
+            // Invalid samples 3-4, no data from 6 s to the second record, invalid sample 21.
+            Assert.Equal(23, data.Length);
+            Assert.Equal(new[] { 3.0, 4.0, 6.0, 20.0, 21.0, 21.0 }, markers.SelectMany(m => new[] { m.Start, m.End }).Select(t => (t - start).TotalSeconds));
+        }
+
+        [Fact]
+        public void PackCompletesAlsoWhenTheFileCannotBePacked()
+        {
+            // The client waits for PackComplete before it opens the database again.
+            foreach (string database in new[] { file, file + ".gone" })
+            {
+                bool complete = false;
+                DBConnection connection = new DBConnection(database);
+                connection.PackComplete += delegate { complete = true; };
+                connection.Pack().Join();
+                connection.Dispose();
+                Assert.True(complete);
+            }
+        }
+
         [Fact]
         public void RemoteReaderReadsRowsAndReportsAFailedQuery()
         {
@@ -130,6 +181,11 @@ namespace LanleLia.Tests
             {
                 Assert.Equal(new[] { 1 }, Measurement.Store(connection, new[] { calibration }, core, false));
             }
+
+            // A core paused and not restarted is still disposed whole.
+            core.Pause();
+            core.Dispose();
+            core = null;
         }
     }
 }

@@ -150,6 +150,12 @@ namespace LanleLia.Tests
                 // that series adds nothing.
                 Assert.Equal(new[] { "LAeq" }, Graph.GetMarkerSummaryValues(marker, new SeriesBase[] { laeq, takt }, 0, ref overlap).Select(v => v.Name));
                 Assert.Equal(new[] { "LAeq" }, Graph.GetMarkerGroupSummaryValues(new List<Marker> { marker }, new SeriesBase[] { laeq, takt }, false, 0, ref overlap).Select(v => v.Name));
+
+                // Overlapping markers are summed once as one period; the caller's markers keep their ends.
+                Marker first = new Marker(START, START.AddSeconds(30), "First", Color.Blue, Marker.Type.User);
+                Marker second = new Marker(START.AddSeconds(20), START.AddSeconds(59), "Second", Color.Blue, Marker.Type.User);
+                Assert.Equal(77.4, Convert.ToDouble(Graph.GetMarkerGroupSummaryValues(new List<Marker> { first, second }, new SeriesBase[] { laeq }, false, 0, ref overlap)[0].Value), 1);
+                Assert.Equal(START.AddSeconds(30), first.End);
             }
 
             // A selection over the LAF series gives its maximum.

@@ -999,6 +999,7 @@ namespace LanleLia.Goldfish.Instrument
             catch (Exception e)
             {
                 Console.WriteLine((e.InnerException ?? e).ToString());
+                MessageBox.Show(LanleLia.Squid.Languages.Language.ErrorSavingSettings, LanleLia.Squid.Languages.Language.AnalyzerPlus, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 if(ParentWindow!=null) ParentWindow.Close();
             }
         }

@@ -1847,7 +1847,7 @@ namespace LanleLia.GUI
                             {
                                 if (newMarkerList.Count == 0)
                                 {
-                                    newMarkerList.Add(mark);
+                                    newMarkerList.Add(new Marker(mark));
                                 }
                                 else
                                 {
@@ -1857,13 +1857,12 @@ namespace LanleLia.GUI
                                         marker = newMarkerList.FirstOrDefault(x => x.Start <= mark.Start && x.End >= mark.Start && x.End <= mark.End);
                                         if (marker != null)
                                         {
-                                            // This assigns to a Marker taken from the caller's
-                                            // list, so the caller's marker end changes too.
+                                            // The list holds copies, so the caller's markers keep their ends.
                                             marker.End = mark.End; // if its 1 then 2, change end to 2 to fix, only changes by seconds not worried
                                         }
                                         else
                                         {
-                                            newMarkerList.Add(mark);
+                                            newMarkerList.Add(new Marker(mark));
                                         }
                                     }
                                 }

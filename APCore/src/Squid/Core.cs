@@ -877,8 +877,15 @@ namespace LanleLia.Squid
                     sgCorrelateTimer.Dispose();
                 }
                 this.Disconnect();
-                dataDBConn.Dispose();
-                settingsDBConn.Dispose();
+                // Pause leaves both connections null until Restart makes them again.
+                if (dataDBConn != null)
+                {
+                    dataDBConn.Dispose();
+                }
+                if (settingsDBConn != null)
+                {
+                    settingsDBConn.Dispose();
+                }
                 LanleLia.Squid.Database.DBConnection.ClearAllPools();
                 if (scheduleTimer != null)
                 {
@@ -956,7 +963,7 @@ namespace LanleLia.Squid
                         if (expectedLength - flData.Count > 5)
                         {
                             ol = new Marker();
-                            ol.Start = recordStart.AddSeconds(flData.Count / storageRate);
+                            ol.Start = startDate.AddMilliseconds(flData.Count * storageRate);
                             ol.Name = Languages.Language.NoDataAvailable;
                             ol.End = recordStart;
                             ol.MarkerType = Marker.Type.Data;
@@ -1010,7 +1017,7 @@ namespace LanleLia.Squid
                                     if (ol == null)
                                     {
                                         ol = new Marker();
-                                        ol.Start = recordStart.AddSeconds(flData.Count / storageRate);
+                                        ol.Start = startDate.AddMilliseconds(flData.Count * storageRate);
                                         ol.Name = Languages.Language.Overload;
                                         ol.Colour = System.Drawing.Color.FromArgb(140, System.Drawing.Color.Red);
                                     }
@@ -1022,7 +1029,7 @@ namespace LanleLia.Squid
                                     if (ol == null)
                                     {
                                         ol = new Marker();
-                                        ol.Start = recordStart.AddSeconds(flData.Count / storageRate);
+                                        ol.Start = startDate.AddMilliseconds(flData.Count * storageRate);
                                         ol.Name = Languages.Language.ClockBack;
                                     }
                                     flData.Add(0);
@@ -1032,7 +1039,7 @@ namespace LanleLia.Squid
                                     if (ol == null)
                                     {
                                         ol = new Marker();
-                                        ol.Start = recordStart.AddSeconds(flData.Count / storageRate);
+                                        ol.Start = startDate.AddMilliseconds(flData.Count * storageRate);
                                         ol.Name = Languages.Language.ClockForward;
                                     }
                                     flData.Add(0);
@@ -1042,7 +1049,7 @@ namespace LanleLia.Squid
                                     if (ol == null)
                                     {
                                         ol = new Marker();
-                                        ol.Start = recordStart.AddSeconds(flData.Count / storageRate);
+                                        ol.Start = startDate.AddMilliseconds(flData.Count * storageRate);
                                     }
                                     ol.Name = Languages.Language.InvalidData;
                                     flData.Add(0);
@@ -1051,7 +1058,7 @@ namespace LanleLia.Squid
                                 {
                                     if (ol != null)
                                     {
-                                        ol.End = recordStart.AddSeconds(flData.Count - 1.0f / storageRate);
+                                        ol.End = startDate.AddMilliseconds((flData.Count - 1) * storageRate);
                                         ol.MarkerType = Marker.Type.Data;
                                         markers.Add(ol);
                                         ol = null;
@@ -1064,7 +1071,7 @@ namespace LanleLia.Squid
                                 if (ol == null)
                                 {
                                     ol = new Marker();
-                                    ol.Start = recordStart.AddSeconds(flData.Count / storageRate);
+                                    ol.Start = startDate.AddMilliseconds(flData.Count * storageRate);
                                 }
                                 ol.Name = Languages.Language.InvalidData;
                                 flData.Add(0);
@@ -1074,7 +1081,7 @@ namespace LanleLia.Squid
                                 if (ol == null)
                                 {
                                     ol = new Marker();
-                                    ol.Start = recordStart.AddSeconds(flData.Count / storageRate);
+                                    ol.Start = startDate.AddMilliseconds(flData.Count * storageRate);
                                 }
                                 ol.Name = Languages.Language.InvalidData;
                                 flData.Add(0);
@@ -1101,7 +1108,7 @@ namespace LanleLia.Squid
                                 if (ol == null)
                                 {
                                     ol = new Marker();
-                                    ol.Start = recordStart.AddSeconds(flData.Count / storageRate);
+                                    ol.Start = startDate.AddMilliseconds(flData.Count * storageRate);
                                 }
                                 ol.Name = Languages.Language.InvalidData;
                                 flData.Add(0);
@@ -1110,7 +1117,7 @@ namespace LanleLia.Squid
                             {
                                 if (ol != null)
                                 {
-                                    ol.End = recordStart.AddSeconds(flData.Count - 1.0f / storageRate);
+                                    ol.End = startDate.AddMilliseconds((flData.Count - 1) * storageRate);
                                     ol.MarkerType = Marker.Type.Data;
                                     markers.Add(ol);
                                     ol = null;
@@ -1120,7 +1127,7 @@ namespace LanleLia.Squid
                         }
                         if (ol != null)
                         {
-                            ol.End = recordStart.AddSeconds(flData.Count - 1.0f / storageRate);
+                            ol.End = startDate.AddMilliseconds((flData.Count - 1) * storageRate);
                             ol.MarkerType = Marker.Type.Data;
                             markers.Add(ol);
                             ol = null;
@@ -1137,7 +1144,7 @@ namespace LanleLia.Squid
                                 if (ol == null)
                                 {
                                     ol = new Marker();
-                                    ol.Start = recordStart.AddSeconds(flData.Count / storageRate);
+                                    ol.Start = startDate.AddMilliseconds(flData.Count * storageRate);
                                 }
                                 ol.Name = Languages.Language.InvalidData;
                                 flData.Add(0);
@@ -1146,7 +1153,7 @@ namespace LanleLia.Squid
                             {
                                 if (ol != null)
                                 {
-                                    ol.End = recordStart.AddSeconds(flData.Count - 1.0f / storageRate);
+                                    ol.End = startDate.AddMilliseconds((flData.Count - 1) * storageRate);
                                     ol.MarkerType = Marker.Type.Data;
                                     markers.Add(ol);
                                     ol = null;
@@ -1156,7 +1163,7 @@ namespace LanleLia.Squid
                         }
                         if (ol != null)
                         {
-                            ol.End = recordStart.AddSeconds(flData.Count - 1.0f / storageRate);
+                            ol.End = startDate.AddMilliseconds((flData.Count - 1) * storageRate);
                             ol.MarkerType = Marker.Type.Data;
                             markers.Add(ol);
                             ol = null;
@@ -1339,14 +1346,20 @@ namespace LanleLia.Squid
         public virtual void StoreMeasurements(LanleLia.Squid.Data.Measurement[] measurements)
         {
             // Batches are stored in arrival order by the storage thread.
-            measurementStorageQueue.Enqueue(measurements);
+            lock (measurementStorageQueue)
+            {
+                measurementStorageQueue.Enqueue(measurements);
+            }
         }
 
         public virtual void StoreFakeTimeHistory()
         {
             LanleLia.Squid.Data.Measurement m = new LanleLia.Squid.Data.Measurement();
             m.TableName = "FakeTimeHistory";
-            this.measurementStorageQueue.Enqueue(new LanleLia.Squid.Data.Measurement[] { m });
+            lock (measurementStorageQueue)
+            {
+                this.measurementStorageQueue.Enqueue(new LanleLia.Squid.Data.Measurement[] { m });
+            }
         }
 
         protected virtual void RunStoreMeasurements()
@@ -1355,12 +1368,20 @@ namespace LanleLia.Squid
             {
                 // At most one batch is stored per second. The batch is dequeued before Store runs,
                 // so a batch whose storage fails is logged and not retried.
-                if (this.measurementStorageQueue.Count > 0)
+                LanleLia.Squid.Data.Measurement[] batch = null;
+                lock (measurementStorageQueue)
+                {
+                    if (this.measurementStorageQueue.Count > 0)
+                    {
+                        batch = this.measurementStorageQueue.Dequeue();
+                    }
+                }
+                if (batch != null)
                 {
                     try
                     {
                         DBConnection connection = this.MainDatabase;
-                        LanleLia.Squid.Data.Measurement.Store(connection, this.measurementStorageQueue.Dequeue(), this);
+                        LanleLia.Squid.Data.Measurement.Store(connection, batch, this);
                         try
                         {
                             connection.Dispose();

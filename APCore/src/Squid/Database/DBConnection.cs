@@ -624,10 +624,19 @@ namespace LanleLia.Squid.Database
                     OperationCallbackDelegate callback = new OperationCallbackDelegate(this.InvokePackStatus);
                     // Packing generally needs exclusive access to the file. Connections on this
                     // instance and in the pool may have to be closed and cleared first.
-                    dda.PackDatabase(databaseFile, password, true, callback);
-                    dda.Dispose();
-                    // If PackDatabase throws, dda is not disposed, PackComplete is never raised,
-                    // and the exception escapes on the worker thread.
+                    // A failed pack is logged and still raises PackComplete.
+                    try
+                    {
+                        dda.PackDatabase(databaseFile, password, true, callback);
+                    }
+                    catch (Exception e)
+                    {
+                        ErrorLogger.Exception(e, "Error occured when packing database.");
+                    }
+                    finally
+                    {
+                        dda.Dispose();
+                    }
                     if (this.PackComplete != null)
                     {
                         this.PackComplete(this, new EventArgs());

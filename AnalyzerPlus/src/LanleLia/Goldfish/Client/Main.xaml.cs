@@ -458,6 +458,8 @@ namespace LanleLia.Goldfish.Client {
         #region Menus
         private void mnuGettingStarted_Click(object sender, RoutedEventArgs e) {
 
+            // Open tabs are closed as the user closes them, so their controls save what they hold.
+            this.CloseAll();
             openMeasurements.Clear();
             openGroups.Clear();
             tabControl.Items.Clear();
@@ -1913,7 +1915,7 @@ namespace LanleLia.Goldfish.Client {
                     if(item is GoldfishMeasurement) {
                         measurementsToDelete.Add((GoldfishMeasurement)item);
                     }
-                    if (item is Group) {
+                    if (item is Group && MessageBox.Show(Languages.Language.RemoveGroup, Languages.Language.Delete, System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Warning) == System.Windows.Forms.DialogResult.Yes) {
                         core.RemoveGroup((Group)item);
 
                     }
